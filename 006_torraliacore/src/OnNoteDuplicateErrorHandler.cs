@@ -1,0 +1,13 @@
+using torralia.core.configuration;
+using Microsoft.Office.Interop.Outlook;
+using System;
+
+namespace torralia.core
+{
+	/// <summary>This delegate handles NOTE DUPLICATE error messages</summary>
+	public delegate void OnNoteDuplicateHandler(
+		Exception ex,
+		NotesFeedMapping feedMapping,
+		NoteItem contactItem, string subject,
+		ref bool cancel);
+}

@@ -1,0 +1,21 @@
+using System.Xml.Serialization;
+//Daily=0, Weekly=1, Monthly=2, Yearly=3
+namespace PocketInformantLib
+{
+    public enum PIRecurrenceRuleEnum
+    {
+        /// <summary>
+        /// An empty XML value maps to None, whose numeric value is -1.
+        /// </summary>
+        [XmlEnum("")]
+        None =-1,
+        [XmlEnum("0")]
+        Daily=0,
+        [XmlEnum("1")]
+        Weekly =1,
+        [XmlEnum("2")]
+        Monthly = 2,
+        [XmlEnum("3")]
+        Yearly =3,
+    }
+}

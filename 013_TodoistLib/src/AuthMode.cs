@@ -1,0 +1,11 @@
+namespace TodoistLib
+{
+    /// <summary>
+    /// Chooses how sign-in is done: through an Internet Explorer window or through the native flow.
+    /// </summary>
+    public enum AuthMode
+    {
+        InternetExplorer,
+        Native
+    }
+}

@@ -1,0 +1,7 @@
+namespace ToodledoLib
+{
+    /// <summary>
+    /// Parameterless callback; declared without public, so it is internal to this assembly.
+    /// </summary>
+    delegate void CloseWindowHandler();
+}
