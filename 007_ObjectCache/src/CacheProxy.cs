@@ -433,9 +433,9 @@ namespace ObjectCache
             if (_sqlCache != null)
                 return true;
 
-            // File mode looks for a folder named after the region under CacheDir\cache\. For
+            // File mode looks for a folder named after the region under CacheDir/cache. For
             // example, a CacheDir of C:\data and a region of "ab12" give C:\data\cache\ab12.
-            return Directory.Exists(Path.Combine(CacheDir, "cache\\", regionName));
+            return Directory.Exists(Path.Combine(CacheDir, "cache", regionName));
         }
 
 

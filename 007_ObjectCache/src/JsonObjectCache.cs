@@ -40,7 +40,10 @@ namespace ObjectCache
         public enum CacheMode
         {
             File,
-            Database
+            Database,
+            // Names the libraries pass: each selects one of the two stores above.
+            FlatFile = File, File_JSON = File, JsonCache = File, AllDisk = File, PerSync = File, Mobile = File,
+            Persistent = Database, Storage = Database, Binary = Database
         }
 
         private CacheProxy _objectCache = null;
@@ -50,7 +53,9 @@ namespace ObjectCache
         public enum CacheObjectType
         {
             json,
-            text
+            text,
+            // Names the libraries pass; they all store objects, so each is JSON.
+            Json = json, OAuth = json, Encrypt = json, Memory = json
         }
 
         /// <summary>
