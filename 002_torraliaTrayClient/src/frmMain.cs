@@ -306,7 +306,7 @@ namespace torralia.TrayClient
 
             // SetProcessDPIAware exists only from Windows major version 6 onward, so the call is
             // guarded to avoid a missing entry point on older systems.
-            if (Environment.OSVersion.Version.Major >= 6) SetProcessDPIAware();
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT && Environment.OSVersion.Version.Major >= 6) SetProcessDPIAware();
 
             Application.EnableVisualStyles();
 
@@ -343,8 +343,13 @@ namespace torralia.TrayClient
             this.Close();
         }
 
+        private bool _exiting;
         private void OnFormClosing(object sender, System.ComponentModel.CancelEventArgs e)
         {
+            // Mono's Application.Exit raises Closing again; .NET ignores the nested call.
+            if (_exiting) return;
+            _exiting = true;
+
             // Drops the Outlook reference before the message loop ends.
             _outlookActivator.Instance =  null;
 
@@ -419,12 +424,17 @@ namespace torralia.TrayClient
         private void OnFormLoad(object sender, System.EventArgs e)
         {
             this.Visible = false;
+            // Mono shows the form after Load and does not minimize a borderless form: hide it then.
+            BeginInvoke(new MethodInvoker(Hide));
 
             // PATH has to be patched before the library loads and MAPIInitialize below, because
             // those searches use it.
             MAPIPatch() ;
-            LoadLibrary("riched20");
-            MAPI.MAPIInitialize(IntPtr.Zero);
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+            {
+                LoadLibrary("riched20");
+                MAPI.MAPIInitialize(IntPtr.Zero);
+            }
 
             try
             {
@@ -708,7 +718,7 @@ namespace torralia.TrayClient
 						    throw new Exception("Failed to read torraLia tray client settings.");
 					    }
 
-					    m_settings.SYNC_FROM_TRAY = trayService.AutoSync;
+					    settings.SYNC_FROM_TRAY = trayService.AutoSync;
 
                         m_frmSettings = new frmSettingsEx(ref settings, _outlookActivator.Instance);
                         {
@@ -856,6 +866,7 @@ namespace torralia.TrayClient
             // DestroyIcon follows.
             IntPtr pointer = ((Bitmap)imageList1.Images[_trayImgIdx]).GetHicon();
             notifyIcon1.Icon = Icon.FromHandle(pointer);
+            _trayLastImage = index;
             DestroyIcon(pointer);
         }
 

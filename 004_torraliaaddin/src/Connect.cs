@@ -15,7 +15,7 @@ namespace torralia.addin
 	// This is the entry point for our add-in. Outlook queries our add-in via the IDTExtensibility2 interface, which 
 	// this class is required to expose.
 	//
-	[GuidAttribute("372473D0-6DAD-4BD8-87A4-C6C7E7CDD984"), ProgId("gsyncaddin.Connect")]
+	[GuidAttribute("372473D0-6DAD-4BD8-87A4-C6C7E7CDD984"), ProgId("torraLia.Connect")]
 	public partial class Connect : Object, Extensibility.IDTExtensibility2, IRibbonEventHandler, IOutlookAccessor
 	{
 		private System.Collections.ArrayList m_toolBars;
@@ -254,7 +254,7 @@ namespace torralia.addin
 					// for that sync, so a quit message is posted to end it.
 					if (!IsExplorerVisible())
 					{
-						PostQuitMessage(0);
+						QuitOutlook();
 					}
 				};
 			}
@@ -330,7 +330,7 @@ namespace torralia.addin
 						
 						if (useShutdownAssist)
 						{
-							PostQuitMessage(0);
+							QuitOutlook();
 						}
 					}
 				}
@@ -489,6 +489,22 @@ namespace torralia.addin
 
 		[DllImport("user32", SetLastError=true)]
 		public static extern void PostQuitMessage(int nExitCode);
+
+		/// <summary>
+		/// Ends Outlook's message loop. Where there is no user32 (Mono on Linux) the host is asked
+		/// to quit instead.
+		/// </summary>
+		private void QuitOutlook()
+		{
+			try
+			{
+				PostQuitMessage(0);
+			}
+			catch (DllNotFoundException)
+			{
+				applicationObject.Quit();
+			}
+		}
 	
 		public bool IsExplorerVisible()
 		{

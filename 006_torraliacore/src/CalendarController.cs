@@ -22,6 +22,44 @@ namespace torralia.core
     public partial class CalendarController : IController
     {
         /// <summary>
+        /// Checked before each event and each delete; cleared when a sync starts, so an abort
+        /// stops only the run in progress.
+        /// </summary>
+        private bool _abortSync;
+        private Outlook._Application _outlook;
+        private OutlookService _outlookService;
+
+        public event OnCalendarErrorHandler OnError;
+        public event OnStatusEventHandler OnStatus;
+        /// <summary>
+        /// Raised without a null check when both sides changed and OverwriteOlderEntries is off.
+        /// </summary>
+        public event OnCalendarGenericCollisionHandler OnCollision;
+
+        /// <summary>
+        /// The subject of the event being synced, for the status and error handlers.
+        /// </summary>
+        public string ActiveSubject { get; set; }
+
+        /// <summary>
+        /// The service's caches must be filled (RefreshCache) before a sync: events are read from
+        /// them only.
+        /// </summary>
+        public CalendarController(Outlook._Application outlook, GoogleLib.Service.CalendarService calendarService)
+        {
+            _outlook = outlook;
+            _outlookService = new OutlookService(_outlook);
+            _calendarService = calendarService;
+            _abortSync = false;
+        }
+
+        public void AbortCurrentSync()
+        {
+            EventLogger.TraceEntry();
+            _abortSync = true;
+        }
+
+        /// <summary>
         /// This is the main function exported from this module. It calls the function(s) necessary 
         /// to synchronize Google with Outlook.
         /// </summary>
@@ -809,6 +847,217 @@ namespace torralia.core
             }
 
             return true;
+        }
+
+        /// <summary>
+        /// The Outlook item paired with the event; an occurrence is named by the master's EntryID
+        /// and its date. Null when the item is gone.
+        /// </summary>
+        private Outlook._AppointmentItem GetOutlookAppointment(SyncEntry syncEntry, Event googleEvent, Outlook.MAPIFolder folder)
+        {
+            EventLogger.Trace("GetOutlookAppointment() [{0}] [{1}]", syncEntry.OUTLOOK_ENTRYID, googleEvent.Id);
+            return _outlookService.GetOutlookAppointment(folder, syncEntry.OUTLOOK_ENTRYID);
+        }
+
+        /// <summary>
+        /// Copies the Google event into the Outlook item: subject, body, location, times (an
+        /// all-day event keeps its dates, its end date exclusive), visibility, busy status,
+        /// reminder, categories and a series' RRULE. Returns the account's own answer to the
+        /// event (declined makes the caller drop the item); olResponseOrganized when the account
+        /// organizes it, olResponseNone when it is no attendee.
+        /// </summary>
+        private Outlook.OlResponseStatus WriteOutlookEvent(Event googleEvent, Outlook.MAPIFolder folder, ref Outlook._AppointmentItem apptItem, CalendarFeedMapping feedMapping, bool newAppt)
+        {
+            EventLogger.Trace("WriteOutlookEvent() [{0}]", googleEvent.Summary);
+
+            Outlook.OlResponseStatus response = Outlook.OlResponseStatus.olResponseNone;
+            if (googleEvent.Organizer != null && googleEvent.Organizer.Self == true)
+            {
+                response = Outlook.OlResponseStatus.olResponseOrganized;
+            }
+            var self = googleEvent.Attendees == null ? null : googleEvent.Attendees.FirstOrDefault(x => x.Self == true || (x.Email != null && string.Compare(x.Email, feedMapping.Username, true) == 0));
+            if (self != null && response != Outlook.OlResponseStatus.olResponseOrganized)
+            {
+                switch (self.ResponseStatus)
+                {
+                    case "declined": return Outlook.OlResponseStatus.olResponseDeclined;
+                    case "accepted": response = Outlook.OlResponseStatus.olResponseAccepted; break;
+                    case "tentative": response = Outlook.OlResponseStatus.olResponseTentative; break;
+                    default: response = Outlook.OlResponseStatus.olResponseNotResponded; break;
+                }
+            }
+
+            if (newAppt && !feedMapping.UseOutlookDefaultReminder)
+            {
+                apptItem.ReminderSet = false;
+            }
+
+            if (feedMapping.SyncSubject || newAppt)
+            {
+                apptItem.Subject = googleEvent.Summary ?? "";
+            }
+            if (feedMapping.SyncBody && googleEvent.Description != null)
+            {
+                apptItem.Body = googleEvent.Description;
+            }
+            if (feedMapping.SyncLocation)
+            {
+                apptItem.Location = googleEvent.Location ?? "";
+            }
+
+            // All-day events carry dates only: Outlook takes them as local midnights, the end
+            // being the day after the last day, as Google gives it.
+            bool allDay = _calendarService.IsAllDay(googleEvent);
+            DateTime start = _calendarService.GetDate(googleEvent.Start).Value;
+            DateTime end = googleEvent.End == null ? start : _calendarService.GetDate(googleEvent.End) ?? start;
+            if (allDay)
+            {
+                if (end <= start)
+                {
+                    end = start.AddDays(1);
+                }
+                apptItem.AllDayEvent = true;
+                apptItem.Start = start.Date;
+                apptItem.End = end.Date;
+            }
+            else
+            {
+                apptItem.AllDayEvent = false;
+                apptItem.Start = start;
+                apptItem.End = end;
+            }
+
+            if (_calendarService.IsPrivateConfidential(googleEvent) || feedMapping.FlagAsPrivate)
+            {
+                apptItem.Sensitivity = googleEvent.Visibility == "confidential" ? Outlook.OlSensitivity.olConfidential : Outlook.OlSensitivity.olPrivate;
+            }
+            else
+            {
+                apptItem.Sensitivity = Outlook.OlSensitivity.olNormal;
+            }
+
+            if (feedMapping.SyncAppointmentStatus)
+            {
+                apptItem.BusyStatus = googleEvent.BusyStatus() == "free" ? Outlook.OlBusyStatus.olFree
+                    : googleEvent.BusyStatus() == "tentative" ? Outlook.OlBusyStatus.olTentative : Outlook.OlBusyStatus.olBusy;
+            }
+
+            // A pop-up reminder override becomes Outlook's reminder; with none, the event's
+            // reminder is off unless the calendar default applies.
+            if (feedMapping.SyncReminders && googleEvent.Reminders != null)
+            {
+                var popup = googleEvent.Reminders.Overrides == null ? null : googleEvent.Reminders.Overrides.Where(x => x.Method == "popup" && x.Minutes != null).OrderBy(x => x.Minutes).FirstOrDefault();
+                if (popup != null)
+                {
+                    apptItem.ReminderSet = true;
+                    apptItem.ReminderMinutesBeforeStart = popup.Minutes.Value;
+                }
+                else if (googleEvent.Reminders.UseDefault != true)
+                {
+                    apptItem.ReminderSet = false;
+                }
+            }
+
+            if (feedMapping.AssignCategores && feedMapping.Categories != null && feedMapping.Categories.Length > 0 && (newAppt || !feedMapping.AssignCategoresToNewItems))
+            {
+                var categories = (apptItem.Categories ?? "").Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries).Select(x => x.Trim()).ToList();
+                foreach (var category in feedMapping.Categories.Where(x => !categories.Contains(x, StringComparer.OrdinalIgnoreCase)))
+                {
+                    categories.Add(category);
+                }
+                apptItem.Categories = string.Join(", ", categories);
+            }
+
+            if (googleEvent.RecurringEventId == null && googleEvent.Recurrence != null)
+            {
+                var rrule = googleEvent.Recurrence.FirstOrDefault(x => x.StartsWith("RRULE:"));
+                if (rrule != null)
+                {
+                    SetRecurrence(apptItem, rrule.Substring("RRULE:".Length), apptItem.Start, apptItem.End);
+                }
+            }
+            else if (googleEvent.RecurringEventId == null && apptItem.IsRecurring)
+            {
+                apptItem.ClearRecurrencePattern();
+            }
+
+            return response;
+        }
+
+        /// <summary>
+        /// Sets the item's recurrence from an RRULE (FREQ, INTERVAL, COUNT, UNTIL, BYDAY with
+        /// ordinals, BYSETPOS, BYMONTHDAY, BYMONTH), the reverse of CreateRRule.
+        /// </summary>
+        private void SetRecurrence(Outlook._AppointmentItem apptItem, string rrule, DateTime start, DateTime end)
+        {
+            var parts = GoogleLib.Service.CalendarService.ParseRRule(rrule);
+            Outlook.RecurrencePattern pattern = apptItem.GetRecurrencePattern();
+            int interval = parts["INTERVAL"] == null ? 1 : int.Parse(parts["INTERVAL"]);
+            var days = new Dictionary<string, Outlook.OlDaysOfWeek>
+            {
+                { "SU", Outlook.OlDaysOfWeek.olSunday }, { "MO", Outlook.OlDaysOfWeek.olMonday }, { "TU", Outlook.OlDaysOfWeek.olTuesday },
+                { "WE", Outlook.OlDaysOfWeek.olWednesday }, { "TH", Outlook.OlDaysOfWeek.olThursday }, { "FR", Outlook.OlDaysOfWeek.olFriday }, { "SA", Outlook.OlDaysOfWeek.olSaturday }
+            };
+            Outlook.OlDaysOfWeek mask = 0;
+            int instance = parts["BYSETPOS"] == null ? 0 : int.Parse(parts["BYSETPOS"]);
+            if (parts["BYDAY"] != null)
+            {
+                foreach (var day in parts["BYDAY"].Split(','))
+                {
+                    var m = Regex.Match(day, "^([+-]?[0-9]*)([A-Z]{2})$");
+                    if (!m.Success) continue;
+                    mask |= days[m.Groups[2].Value];
+                    if (m.Groups[1].Value.Length > 0) instance = int.Parse(m.Groups[1].Value);
+                }
+            }
+            switch (parts["FREQ"])
+            {
+                case "DAILY":
+                    pattern.RecurrenceType = Outlook.OlRecurrenceType.olRecursDaily;
+                    pattern.Interval = interval;
+                    break;
+                case "WEEKLY":
+                    pattern.RecurrenceType = Outlook.OlRecurrenceType.olRecursWeekly;
+                    pattern.Interval = interval;
+                    pattern.DayOfWeekMask = mask != 0 ? mask : days[start.DayOfWeek.ToString().Substring(0, 2).ToUpper()];
+                    break;
+                case "MONTHLY":
+                    pattern.RecurrenceType = mask != 0 ? Outlook.OlRecurrenceType.olRecursMonthNth : Outlook.OlRecurrenceType.olRecursMonthly;
+                    pattern.Interval = interval;
+                    break;
+                case "YEARLY":
+                    pattern.RecurrenceType = mask != 0 ? Outlook.OlRecurrenceType.olRecursYearNth : Outlook.OlRecurrenceType.olRecursYearly;
+                    pattern.Interval = interval * 12;
+                    pattern.MonthOfYear = parts["BYMONTH"] == null ? start.Month : int.Parse(parts["BYMONTH"]);
+                    break;
+                default:
+                    return;
+            }
+            if (mask != 0 && parts["FREQ"] != "WEEKLY")
+            {
+                pattern.DayOfWeekMask = mask;
+                // Outlook keeps "last" as instance 5.
+                pattern.Instance = instance < 0 ? 5 : Math.Max(instance, 1);
+            }
+            else if (parts["FREQ"] == "MONTHLY" || parts["FREQ"] == "YEARLY")
+            {
+                pattern.DayOfMonth = parts["BYMONTHDAY"] == null ? start.Day : int.Parse(parts["BYMONTHDAY"]);
+            }
+            pattern.PatternStartDate = start.Date;
+            pattern.StartTime = start;
+            pattern.EndTime = end;
+            if (parts["COUNT"] != null)
+            {
+                pattern.Occurrences = int.Parse(parts["COUNT"]);
+            }
+            else if (parts["UNTIL"] != null)
+            {
+                pattern.PatternEndDate = GoogleLib.Service.CalendarService.TextToDate(parts["UNTIL"]).Date;
+            }
+            else
+            {
+                pattern.NoEndDate = true;
+            }
         }
     }
 }

@@ -17,6 +17,7 @@ using Recurrence = CalDav.Recurrence;
 using Timer = System.Timers.Timer;
 using WebDavLib.Calendar;
 using WebDavLib.Utils;
+using TimeZoneMap = WebDavLib.Utils.TimeZoneMap;
 
 namespace torralia.core
 {
@@ -629,15 +630,15 @@ namespace torralia.core
 
                 if (feedMapping.DefaultGoogleVisibilityType == "Public")
                 {
-                    vEvent.Class = CalDav.Classes.Public;
+                    vEvent.Class = CalDav.Classes.PUBLIC;
                 }
                 else if (feedMapping.DefaultGoogleVisibilityType == "Private")
                 {
-                    vEvent.Class = CalDav.Classes.Private;
+                    vEvent.Class = CalDav.Classes.PRIVATE;
                 }
                 else if (feedMapping.DefaultGoogleVisibilityType == "Confidential")
                 {
-                    vEvent.Class = CalDav.Classes.Confidential;
+                    vEvent.Class = CalDav.Classes.CONFIDENTIAL;
                 }
             }
             #endregion
@@ -830,19 +831,19 @@ namespace torralia.core
         {
             if (sensitivity == OlSensitivity.olConfidential)
             {
-                return CalDav.Classes.Confidential;
+                return CalDav.Classes.CONFIDENTIAL;
             }
             if (sensitivity == OlSensitivity.olNormal)
             {
-                return CalDav.Classes.Public;
+                return CalDav.Classes.PUBLIC;
             }
             if (sensitivity == OlSensitivity.olPrivate)
             {
-                return CalDav.Classes.Private;
+                return CalDav.Classes.PRIVATE;
             }
             if (sensitivity == OlSensitivity.olPersonal)
             {
-                return CalDav.Classes.Private;
+                return CalDav.Classes.PRIVATE;
             }
             return null;
         }
@@ -1134,7 +1135,7 @@ namespace torralia.core
                 {
                     // PUBLIC does not overwrite the current sensitivity, and a Personal item keeps
                     // its value.
-                    if (vEvent.Class != CalDav.Classes.Public &&
+                    if (vEvent.Class != CalDav.Classes.PUBLIC &&
                         apptItem.Sensitivity != OlSensitivity.olPersonal)
                     {
                         apptItem.Sensitivity = GetSensitvity(vEvent.Class);
@@ -1605,11 +1606,11 @@ namespace torralia.core
         /// </summary>
         private OlSensitivity GetSensitvity(CalDav.Classes? sensitivity)
         {
-            if (sensitivity == CalDav.Classes.Confidential)
+            if (sensitivity == CalDav.Classes.CONFIDENTIAL)
             {
                 return OlSensitivity.olConfidential;
             }
-            if (sensitivity == CalDav.Classes.Private)
+            if (sensitivity == CalDav.Classes.PRIVATE)
             {
                 return OlSensitivity.olPrivate;
             }
@@ -2817,7 +2818,7 @@ namespace torralia.core
                          catch (Exception e)
                          {
                              EventLogger.TraceError(e.Message, e);
-                             if (feedMapping.PrimarySyncDirection == PrimaryControl.OutlookPrimary)
+                             if (feedMapping.PrimarySyncDirection == SyncDirection.Outlook2Google)
                              {
                                  // A precondition failure or conflict is retried once, and only
                                  // when Outlook is primary. Otherwise the error goes to OnError.

@@ -11,7 +11,7 @@ using ObjectCache;
 using Microsoft.Office.Interop.Outlook;
 using PocketInformantLib;
 using torralia.core.configuration;
-using torralia.core.Utility;
+using torralia.core.utility;
 using torralia.core.utility;
 using Exception = System.Exception;
 
@@ -718,7 +718,9 @@ namespace torralia.core
 					// which keeps COM objects from piling up over large folders.
 					if (apptItem != null)
 					{
-						Marshal.FinalReleaseComObject(apptItem);
+						// Outlook's items are COM objects; a managed stand-in has nothing to release.
+						if (Marshal.IsComObject(apptItem))
+							Marshal.FinalReleaseComObject(apptItem);
 						apptItem = null;
 					}
 					
@@ -2036,7 +2038,8 @@ namespace torralia.core
 					}
 				}
 			}
-			if ((feedMapping.SyncParticipants && eventEntry.Attendees != null && eventEntry.Attendees.Any()) && (newEntry || organizerIsUpdated) && (!newOlAppt))
+			// The organizer is written through MAPI, which only an item with a MAPI object has.
+			if ((feedMapping.SyncParticipants && eventEntry.Attendees != null && eventEntry.Attendees.Any()) && (newEntry || organizerIsUpdated) && (!newOlAppt) && apptItem.MAPIOBJECT != null)
 			{
 				EventLogger.Trace("EventToAppointment() [SyncOrganizer]");
 				// The item is saved first so its MAPI object exists before the organizer
@@ -2106,7 +2109,7 @@ namespace torralia.core
 
 			if (feedMapping.SyncParticipants && eventEntry.Attendees != null && eventEntry.Attendees.Any() 
                 && (newEntry || organizerIsUpdated) 
-                && newOlAppt && apptItem.MeetingStatus == OlMeetingStatus.olMeeting)
+                && newOlAppt && apptItem.MeetingStatus == OlMeetingStatus.olMeeting && apptItem.MAPIOBJECT != null)
 			{
 				// Meetings organized by the user are saved and marked as sent, then read again by
 				// EntryID.

@@ -10,5 +10,8 @@ namespace torralia.core
 		KeepOutlook,
 		KeepOther,
 		SkipOver,
+		KeepThis,
+		UseNewer,
+		Cancel,
 	}
 }

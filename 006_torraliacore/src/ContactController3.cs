@@ -2615,7 +2615,7 @@ namespace torralia.core
 							{
 								if (filePath != null)
 								{
-                                    Utility.ExecutionHelper.ExecuteWithRetry(() =>
+                                    GoogleLib.Utility.ExecutionHelper.ExecuteWithRetry(() =>
                                     {
                                         File.SetAttributes(filePath, FileAttributes.Normal);
                                         File.Delete(filePath);

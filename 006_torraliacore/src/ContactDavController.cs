@@ -392,15 +392,15 @@ namespace torralia.core
 
       if (!string.IsNullOrEmpty(contactItem.HomeAddress))
       {
-        vCard.Addresses.Add(CardDav.Card.DeliveryAddressType_enum.Address_Type_Home, contactItem.HomeAddressPostOfficeBox, "", contactItem.HomeAddressStreet, contactItem.HomeAddressCity, contactItem.HomeAddressState, contactItem.HomeAddressPostalCode, contactItem.HomeAddressCountry);
+        vCard.Addresses.Add(CardDav.Card.DeliveryAddressType_enum.Home, contactItem.HomeAddressPostOfficeBox, "", contactItem.HomeAddressStreet, contactItem.HomeAddressCity, contactItem.HomeAddressState, contactItem.HomeAddressPostalCode, contactItem.HomeAddressCountry);
       }
       if (!string.IsNullOrEmpty(contactItem.BusinessAddress))
       {
-        vCard.Addresses.Add(CardDav.Card.DeliveryAddressType_enum.Address_Type_Work, contactItem.BusinessAddressPostOfficeBox, "", contactItem.BusinessAddressStreet, contactItem.BusinessAddressCity, contactItem.BusinessAddressState, contactItem.BusinessAddressPostalCode, contactItem.BusinessAddressCountry);
+        vCard.Addresses.Add(CardDav.Card.DeliveryAddressType_enum.Work, contactItem.BusinessAddressPostOfficeBox, "", contactItem.BusinessAddressStreet, contactItem.BusinessAddressCity, contactItem.BusinessAddressState, contactItem.BusinessAddressPostalCode, contactItem.BusinessAddressCountry);
       }
       if (!string.IsNullOrEmpty(contactItem.OtherAddress))
       {
-        vCard.Addresses.Add(CardDav.Card.DeliveryAddressType_enum.Address_Type_Other, contactItem.OtherAddressPostOfficeBox, "", contactItem.OtherAddressStreet, contactItem.OtherAddressCity, contactItem.OtherAddressState, contactItem.OtherAddressPostalCode, contactItem.OtherAddressCountry);
+        vCard.Addresses.Add(CardDav.Card.DeliveryAddressType_enum.Other, contactItem.OtherAddressPostOfficeBox, "", contactItem.OtherAddressStreet, contactItem.OtherAddressCity, contactItem.OtherAddressState, contactItem.OtherAddressPostalCode, contactItem.OtherAddressCountry);
       }
 
 
@@ -412,7 +412,7 @@ namespace torralia.core
       {
         if (webPage == null)
         { 
-           vCard.WebAddresses.Add(CardDav.Card.WebAddressType_enum.Internet | CardDav.Card.WebAddressType_enum.Work, contactItem.WebPage);
+           vCard.WebAddresses.Add(CardDav.Card.WebAddressType_enum.Work, contactItem.WebPage);
         }
         else
         {
@@ -757,9 +757,9 @@ namespace torralia.core
 
       // When a home, work or other address is missing, all of its fields are blanked, so an
       // address removed on the server is also removed in Outlook.
-      if ( deliveryAddress.Any(x=> (x.AddressType & CardDav.Card.DeliveryAddressType_enum.Address_Type_Home) == CardDav.Card.DeliveryAddressType_enum.Address_Type_Home))
+      if ( deliveryAddress.Any(x=> (x.AddressType & CardDav.Card.DeliveryAddressType_enum.Home) == CardDav.Card.DeliveryAddressType_enum.Home))
       {
-        var adr = GetCardAdresss(deliveryAddress, CardDav.Card.DeliveryAddressType_enum.Address_Type_Home);
+        var adr = GetCardAdresss(deliveryAddress, CardDav.Card.DeliveryAddressType_enum.Home);
 
         contactItem.HomeAddressPostOfficeBox = adr.PostOfficeAddress;
         contactItem.HomeAddressStreet = adr.Street;
@@ -778,9 +778,9 @@ namespace torralia.core
         contactItem.HomeAddressCountry = "";
       }
 
-      if (deliveryAddress.Any(x => (x.AddressType & CardDav.Card.DeliveryAddressType_enum.Address_Type_Work) == CardDav.Card.DeliveryAddressType_enum.Address_Type_Work))
+      if (deliveryAddress.Any(x => (x.AddressType & CardDav.Card.DeliveryAddressType_enum.Work) == CardDav.Card.DeliveryAddressType_enum.Work))
       {
-        var adr = GetCardAdresss(deliveryAddress, CardDav.Card.DeliveryAddressType_enum.Address_Type_Work);
+        var adr = GetCardAdresss(deliveryAddress, CardDav.Card.DeliveryAddressType_enum.Work);
 
         contactItem.BusinessAddressPostOfficeBox = adr.PostOfficeAddress;
         contactItem.BusinessAddressStreet = adr.Street;
@@ -799,9 +799,9 @@ namespace torralia.core
         contactItem.BusinessAddressCountry = "";
       }
 
-      if (deliveryAddress.Any(x => (x.AddressType & CardDav.Card.DeliveryAddressType_enum.Address_Type_Other) == CardDav.Card.DeliveryAddressType_enum.Address_Type_Other))
+      if (deliveryAddress.Any(x => (x.AddressType & CardDav.Card.DeliveryAddressType_enum.Other) == CardDav.Card.DeliveryAddressType_enum.Other))
       {
-        var adr = GetCardAdresss(deliveryAddress, CardDav.Card.DeliveryAddressType_enum.Address_Type_Other);
+        var adr = GetCardAdresss(deliveryAddress, CardDav.Card.DeliveryAddressType_enum.Other);
 
         contactItem.OtherAddressPostOfficeBox = adr.PostOfficeAddress;
         contactItem.OtherAddressStreet = adr.Street;

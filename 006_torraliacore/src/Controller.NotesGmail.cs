@@ -669,10 +669,11 @@ namespace torralia.core
 
                               // The old entry is removed before the update, because the message is
                               // written again and its Message-ID is read back. A new ID is then
-                              // stored in place of the old one.
+                              // stored in place of the old one, as a new row (ID -1 makes Set insert).
                               if (entry != null)
                               {
                                  syncTable.RemoveEntry(entry);
+                                 entry.ID = -1;
                               }
 
                               existingNote = this._notesService.UpdateMessage(this._feedMapping.DocumentFolderUri, existingNote);

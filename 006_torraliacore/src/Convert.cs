@@ -115,5 +115,12 @@ namespace torralia.core
 
             return d;
         }
+
+        // The System.Convert calls made inside torralia.core, where this class hides it.
+        public static short ToInt16(string s) { return System.Convert.ToInt16(s); }
+        public static int ToInt32(string s) { return System.Convert.ToInt32(s); }
+        public static long ToInt64(string s) { return System.Convert.ToInt64(s); }
+        public static bool ToBoolean(string s) { return System.Convert.ToBoolean(s); }
+        public static object ChangeType(object value, Type conversionType) { return System.Convert.ChangeType(value, conversionType); }
     }
 }

@@ -7,7 +7,7 @@ using System.Text;
 
 using torralia.core.configuration;
 using torralia.core.utility;
-using torralia.core.Utility;
+using torralia.core.utility;
 using Outlook = Microsoft.Office.Interop.Outlook;
 using PocketInformantLib;
 
@@ -252,7 +252,7 @@ namespace torralia.core
                             ConflictResolve resolve = ConflictResolve.SkipOver;
                             // Assumes a collision handler is attached when OverwriteOlderEntries
                             // is off.
-                            OnCollision(olItem, piNoteEntry, out resolve);
+                            OnCollision(olItem, piNoteEntry, ref resolve);
 
                             if (resolve == ConflictResolve.KeepThis || resolve == ConflictResolve.SkipOver)
                             {
@@ -306,7 +306,7 @@ namespace torralia.core
 
                     bool bAbort = true;
                     if (OnError != null)
-                        OnError(ex, feedMapping, ActiveSubject, out bAbort);
+                        OnError(ex, feedMapping, ActiveSubject, ref bAbort);
                     if (bAbort)
                         return false;
                 }
@@ -591,7 +591,7 @@ namespace torralia.core
                             ConflictResolve resolve = ConflictResolve.SkipOver;
                             // As above, a handler must be attached when OverwriteOlderEntries is
                             // off.
-                            OnCollision(olNote, entry, out resolve);
+                            OnCollision(olNote, entry, ref resolve);
 
                             if (resolve == ConflictResolve.KeepOther || resolve == ConflictResolve.SkipOver)
                             {
@@ -658,7 +658,7 @@ namespace torralia.core
 
                     bool bAbort = true;
                     if (OnError != null)
-                        OnError(ex, feedMapping, ActiveSubject, out bAbort);
+                        OnError(ex, feedMapping, ActiveSubject, ref bAbort);
                     if (bAbort)
                         return false;
                 }
@@ -922,7 +922,7 @@ namespace torralia.core
             // Non-short-circuit & on bools: both sides are evaluated, with the same result as &&.
             if (OnDelete != null & confirmDelete)
             {
-                OnDelete(noteItem.Subject, "Outlook", out delete, DateTime.Now);
+                OnDelete(noteItem.Subject, "Outlook", ref delete, DateTime.Now);
             }
             if (delete)
             {
@@ -939,7 +939,7 @@ namespace torralia.core
             bool delete = true;
             if (OnDelete != null & confirmDelete)
             {
-                OnDelete(piNoteEntry.title, "PocketInformant", out delete, piNoteEntry.lastUpdated);
+                OnDelete(piNoteEntry.title, "PocketInformant", ref delete, piNoteEntry.lastUpdated);
             }
             if (delete)
             {

@@ -1011,7 +1011,7 @@ namespace torralia.core
 
                 if (testEntry == null)
                 {
-                    List<SyncEntry> entries = syncTable.FindByEntryID(noteItem.EntryID);
+                    IList<long> entries = syncTable.FindByEntryID(noteItem.EntryID);
                     // Items paired in any other feed are also skipped.
                     if (entries.Count > 0)
                     {
@@ -1199,7 +1199,7 @@ namespace torralia.core
 
             // The cleaned body is written back to the Outlook item, so Outlook changes too. That
             // changes its modification time, and the stamp stored afterwards uses the new time.
-            noteItem.Body = noteItem.Body.TrimNewLinesAndClearNotes();
+            noteItem.Body = ParseUtil.TrimNewLinesAndClearNotes(noteItem.Body);
             entry.Content = noteItem.Body;
 
             if (!string.IsNullOrEmpty(feedMapping.DocumentFolderUri) &&
@@ -1216,7 +1216,7 @@ namespace torralia.core
                 // When category sync is on, the tags are rebuilt from categories only, which drops
                 // the folder tag added above unless a category has the same name.
                 entry.Tags.Clear();
-                var split = noteItem.Categories.SplitString();
+                var split = ParseUtil.SplitString(noteItem.Categories);
                 foreach (string tag in split)
                 {
                     entry.Tags.Add(tag.Replace(" ", "_"));

@@ -6,7 +6,7 @@ namespace torralia.core
 {
 	/// <summary>This delegate handles contact DUPLICATE error messages</summary>
 	public delegate void OnContactDuplicateHandler(
-		Exception ex,
+		System.Exception ex,
 		ContactFeedMapping feedMapping,
 		ContactItem contactItem, string contactEmail,
 		ref bool cancel);

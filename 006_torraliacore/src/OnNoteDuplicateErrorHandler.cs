@@ -6,7 +6,7 @@ namespace torralia.core
 {
 	/// <summary>This delegate handles NOTE DUPLICATE error messages</summary>
 	public delegate void OnNoteDuplicateHandler(
-		Exception ex,
+		System.Exception ex,
 		NotesFeedMapping feedMapping,
 		NoteItem contactItem, string subject,
 		ref bool cancel);

@@ -740,7 +740,7 @@ namespace torralia.core
                 foreach (var result in results)
                 {
                     EventLogger.Trace("Update Result: [{0}] [{1}] [{2}] [{3}]", result.Index, result.Status, result.Message, result.Error != null ? result.Error.Code : -1);
-                    if (result.Status == System.Net.HttpStatusCode.OK)
+                    if (result.Status == QueryStatus.Ok)
                     {
                         EventLogger.Trace("Update Result: Ref {0} ID {1}", result.Ref, result.Item.Id);
 
@@ -775,7 +775,7 @@ namespace torralia.core
                 {
                     var result = results[i];
                     EventLogger.Trace("Insert Result: [{0}] [{1}] [{2}] [{3}]", result.Index, result.Status, result.Message, result.Error != null ? result.Error.Code : -1);
-                    if (result.Status == System.Net.HttpStatusCode.OK || result.Status == System.Net.HttpStatusCode.Created)
+                    if (result.Status == QueryStatus.Ok || result.Status == QueryStatus.Created)
                     {
                         EventLogger.Trace("Update Result: Ref {0} ID {1}", result.Ref, result.Item.Id);
                         // Relies on results coming back in the same order as insertEvents, and on
@@ -891,7 +891,7 @@ namespace torralia.core
                         EventLogger.Trace("Insert Result: [{0}] [{1}] [{2}] [{3}] [{3}]", result.Index, result.Status, result.Message, result.Error != null ? result.Error.Code : -1, result.Error != null ? result.Error.Message : null);
                         // Not Found and Gone mean the event is already missing on Google, so the
                         // pairing is dropped just as if the delete had succeeded.
-                        if (result.Error == null || result.Status == System.Net.HttpStatusCode.NotFound || result.Status == System.Net.HttpStatusCode.Gone)
+                        if (result.Error == null || result.Status == QueryStatus.NotFound || result.Status == QueryStatus.Gone)
                         {
                             var findSource =
                                 syncTable.FindByGoogleID(feedMapping.FeedId, result.Item.Id,
@@ -1151,9 +1151,9 @@ namespace torralia.core
                 else if (eventEntry.Visibility == "confidential")
                     taskItem.Sensitivity = OlSensitivity.olConfidential;
                 else if (eventEntry.Visibility == "public")
-                    taskItem.Sensitivity = OlSensitivity.olPublic;
+                    taskItem.Sensitivity = OlSensitivity.olPersonal;
                 else
-                    taskItem.Sensitivity = OlSensitivity.olNormalSensitivity;
+                    taskItem.Sensitivity = OlSensitivity.olNormal;
             }
             catch (System.Exception e)
             {
@@ -1289,7 +1289,7 @@ namespace torralia.core
                 googleEvent.Visibility = "private";
             else if (taskItem.Sensitivity == OlSensitivity.olConfidential)
                 googleEvent.Visibility = "confidential";
-            else if (taskItem.Sensitivity == OlSensitivity.olPublic)
+            else if (taskItem.Sensitivity == OlSensitivity.olPersonal)
                 googleEvent.Visibility = "public";
             else
                 googleEvent.Visibility = "default";

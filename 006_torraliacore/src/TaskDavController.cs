@@ -360,9 +360,9 @@ namespace torralia.core
                 todo.Priority = null;
 
             if (taskItem.Complete)
-                todo.Status = Statuses.Completed;
+                todo.Status = Statuses.COMPLETED;
             else
-                todo.Status = Statuses.NeedsAction;
+                todo.Status = Statuses.NEEDS_ACTION;
 
             // Alarms are rebuilt on every write, so server-side alarms beyond the single reminder
             // are replaced.
@@ -467,10 +467,10 @@ namespace torralia.core
             else
                 taskItem.Importance = OlImportance.olImportanceNormal;
 
-            if (todo.Status == Statuses.Completed)
+            if (todo.Status == Statuses.COMPLETED)
                 taskItem.Status = OlTaskStatus.olTaskComplete;
             else
-            if ((todo.Status != Statuses.Completed) && (taskItem.Status == OlTaskStatus.olTaskComplete))
+            if ((todo.Status != Statuses.COMPLETED) && (taskItem.Status == OlTaskStatus.olTaskComplete))
                 taskItem.Status = OlTaskStatus.olTaskNotStarted;
 
             // A partial percentage overrides the status set above; for example, 40 gives In

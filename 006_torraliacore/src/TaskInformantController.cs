@@ -1463,7 +1463,8 @@ namespace torralia.core
       {
         RecurrencePattern recurrencePattern = taskItem.GetRecurrencePattern();
         OlRecurrenceType recurrenceType = recurrencePattern.RecurrenceType;
-        if (recurrencePattern.Regenerate)
+        // The blob is read through MAPI, which only an item with a MAPI object has.
+        if (recurrencePattern.Regenerate && taskItem.MAPIOBJECT != null)
         {
           short restOfRecurPattern = 0;
           // For regenerating patterns the RecurrenceType reported by Outlook is not used as is;
@@ -1481,7 +1482,7 @@ namespace torralia.core
         }
         entry.recurrenceType = !recurrencePattern.Regenerate ? PIRecurrenceEnum.PIRecurrenceFixed : PIRecurrenceEnum.PIRecurrenceRegeneration;
         entry.recurrence = new PIRecurrence();
-        entry.recurrence.creationTz = TimeZoneMap.ToICalTimeZone(TimeZone.CurrentTimeZone.StandardName);
+        entry.recurrence.creationTz = TimeZoneMap.ToICalTimeZone(System.TimeZone.CurrentTimeZone.StandardName);
         entry.recurrence.interval = recurrencePattern.Interval > 0 ? recurrencePattern.Interval : 1;
         if (recurrencePattern.MonthOfYear > 0)
           entry.recurrence.monthsOfYear = new int[1]

@@ -629,7 +629,7 @@ namespace torralia.core
                         dueTime = new DateTime?();
                     }
 
-                    var possibleTasks = _taskService.FindTask(feedMapping.GoogleFeedPath, taskItem.Subject, dueTime);
+                    var possibleTasks = _taskService.FindTask(feedMapping.GoogleFeedPath, taskItem.Subject, dueTime, true);
 
                     // A candidate is skipped if it is already mapped in the sync table or claimed
                     // earlier in this run. Otherwise two Outlook items with the same subject and

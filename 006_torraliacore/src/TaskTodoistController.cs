@@ -11,7 +11,6 @@ namespace torralia.core {
     using System.Windows.Forms;
     using torralia.core.configuration;
     using utility;
-    using constants;
 
     using Outlook = Microsoft.Office.Interop.Outlook;
     using ObjectCache;

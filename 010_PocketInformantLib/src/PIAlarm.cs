@@ -16,7 +16,9 @@ namespace PocketInformantLib
         public enum ReminderTypeEnum
         {
             Date,
-            MinutesBefore
+            MinutesBefore,
+            // Names the add-in's controllers use for the same values.
+            ABSOLUTE = Date, RELATIVE = MinutesBefore, PIAlarmRelativeMinutesBefore = MinutesBefore
         }
 
         public PIAlarm():base()

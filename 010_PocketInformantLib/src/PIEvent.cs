@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Xml;
 using System.Xml.Serialization;
 
@@ -47,11 +48,11 @@ namespace PocketInformantLib
         }
 
         [XmlIgnore, JsonIgnore]
-        public PIAttendee[] Attendees
+        public List<PIAttendee> Attendees
         {
             get;
             set;
-        }
+        } = new List<PIAttendee>();
 
         [XmlIgnore, JsonIgnore]
         public PIAttachment[] Attachments
@@ -158,6 +159,11 @@ namespace PocketInformantLib
         /// </summary>
         [XmlElement]
         public DateTime occurrence { get; set; }
+        /// <summary>
+        /// 1 when occurrence carries the instance's start time, 0 for a date only.
+        /// </summary>
+        [XmlElement]
+        public int occurrenceHasTime { get; set; }
         [XmlElement]
         public bool isDeleted { get; set; }
     }

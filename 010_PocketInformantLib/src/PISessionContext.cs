@@ -2,6 +2,8 @@ using System;
 using System.Xml.Serialization;
 using System.Net;
 
+using ObjectCache;
+
 namespace PocketInformantLib
 {
     /// <summary>
@@ -22,9 +24,9 @@ namespace PocketInformantLib
 		CookieCollection _cookies = new CookieCollection();
         PIUser _user;
         PISession _session;
-        PIObjectCache _objectCache;
+        JsonObjectCache _objectCache;
 
-        public PIObjectCache Cache
+        public JsonObjectCache Cache
         {
             get { return this._objectCache; }
             set { this._objectCache = value; }

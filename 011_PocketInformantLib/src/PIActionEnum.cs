@@ -35,5 +35,8 @@ namespace PocketInformantLib
         Reference = 10,
         [XmlEnum("11")]
         NotUsed0 = 11,
+        // Names the add-in's controllers use for the same values.
+        PIActionEnumNone = None, PIActionEnumNextAction = NextAction, PIActionEnumInProgress = Active, PIActionEnumWaiting = Waiting,
+        PIActionEnumDone = Waiting, PIActionEnumCanceled = Canceled,
     }
 }

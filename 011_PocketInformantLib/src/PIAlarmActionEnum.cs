@@ -19,6 +19,8 @@ namespace PocketInformantLib
         [XmlEnum("5")]
         None = 5,
         [XmlEnum("6")]
-        All = 6
+        All = 6,
+        // Names the add-in's controllers use for the same values.
+        CUSTOM = Display,
     }
 }

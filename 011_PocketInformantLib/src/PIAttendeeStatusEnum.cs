@@ -14,6 +14,8 @@ namespace PocketInformantLib
         [XmlEnum("2")]
         Declined = 2,
         [XmlEnum("3")]
-        Tentative = 3
+        Tentative = 3,
+        // Names the add-in's controllers use for the same values.
+        NEEDS_ACTION = NeedsAction, CONFIRMED = Accepted, CANCELED = Declined, TENTATIVE = Tentative,
     }
 }

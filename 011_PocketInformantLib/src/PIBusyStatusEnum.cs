@@ -22,5 +22,7 @@ namespace PocketInformantLib
         UnSupported2 = 5,
         [XmlEnum("6")]
         UnSupported3 = 6,
+        // Names the add-in's controllers use for the same values.
+        BUSY = Busy, FREE = Free, TENTATIVE = Tentative, OUT_OF_OFFICE = OutofOffice, WORKING_ELSEWHERE = WorkingElsewhere,
     }
 }

@@ -13,5 +13,7 @@ namespace PocketInformantLib
         Tentative = 1,
         [XmlEnum("2")]
         Canceled = 2,
+        // Names the add-in's controllers use for the same values.
+        CONFIRMED = Confirmed, TENTATIVE = Tentative, CANCELED = Canceled,
     }
 }

@@ -17,5 +17,7 @@ namespace PocketInformantLib
         Medium =10,
         [XmlEnum("15")]
         Low =15,
+        // Names the add-in's controllers use for the same values.
+        PIPriorityNone = None, PIPriorityHigh = High, PIPriorityNormal = Medium, PIPriorityLow = Low,
     }
 }

@@ -15,6 +15,8 @@ namespace PocketInformantLib
         [XmlEnum("2")]
         Restarting=2,
         [XmlEnum("3")]
-        RepeatWithParent=3
+        RepeatWithParent=3,
+        // Names the add-in's controllers use for the same values.
+        PIRecurrenceFixed = Repeating, PIRecurrenceRegeneration = Regenerating,
     }
 }

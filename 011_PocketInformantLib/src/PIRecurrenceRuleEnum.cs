@@ -17,5 +17,8 @@ namespace PocketInformantLib
         Monthly = 2,
         [XmlEnum("3")]
         Yearly =3,
+        // Names the add-in's controllers use for the same values.
+        DAILY = Daily, WEEKLY = Weekly, MONTHLY = Monthly, YEARLY = Yearly,
+        PIRecurrenceRuleDaily = Daily, PIRecurrenceRuleWeekly = Weekly, PIRecurrenceRuleMontly = Monthly, PIRecurrenceRuleYearly = Yearly,
     }
 }

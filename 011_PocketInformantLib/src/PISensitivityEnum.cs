@@ -15,6 +15,9 @@ namespace PocketInformantLib
         [XmlEnum("2")]
         Private = 2,
         [XmlEnum("3")]
-        Confidential = 3
+        Confidential = 3,
+        // Names the add-in's controllers use for the same values.
+        PUBLIC = Normal, NON_BLOCKING = Personal, PRIVATE = Private, CONFIDENTIAL = Confidential,
+        PISensitivityNormal = Normal, PISensitivityPersonal = Personal, PISensitivityPrivate = Private, PISensitivityConfidential = Confidential,
     }
 }

@@ -6,6 +6,8 @@ namespace TodoistLib
     public enum AuthMode
     {
         InternetExplorer,
-        Native
+        Native,
+        // The name the add-in passes for the embedded window.
+        Web = InternetExplorer
     }
 }

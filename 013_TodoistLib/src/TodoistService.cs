@@ -79,7 +79,17 @@ namespace TodoistLib
         private int _retry = 2;
         private int _timeout = -1;// no timeout
 
-        private string _baseUri = "https://todoist.com/api/v1/";
+        /// <summary>
+        /// The Todoist host; appSettings "TodoistBaseUri" points it elsewhere (e.g. a stand-in).
+        /// </summary>
+        private static string ServiceRoot = System.Configuration.ConfigurationManager.AppSettings["TodoistBaseUri"] ?? "https://todoist.com/";
+
+        private string _baseUri = ServiceRoot + "api/v1/";
+
+        internal static string AuthorizeUrl(string state)
+        {
+            return string.Format("{0}oauth/authorize?client_id={1}&scope={2}&state={3}", ServiceRoot, TodoistAccessKeys.CLIENT_ID, HttpUtility.UrlEncode(TodoistAccessKeys.SCOPE), state);
+        }
 
         public IWebProxy Proxy { get { return _proxy; } set { _proxy = value; } }
         public int Retry { get { return _retry; } set { _retry = value; } }
@@ -221,7 +231,7 @@ namespace TodoistLib
             WebClient webClient = new WebClient();
             webClient.Proxy = this._proxy;
             webClient.Headers["Content-Type"] = "application/x-www-form-urlencoded";
-            string url = @"https://todoist.com/oauth/access_token";
+            string url = ServiceRoot + "oauth/access_token";
            var result = JsonConvert.DeserializeXNode(webClient.UploadString(url, "POST", String.Format("client_id={0}&client_secret={1}&code={2}", TodoistLib.TodoistAccessKeys.CLIENT_ID, TodoistLib.TodoistAccessKeys.CLIENT_SECRET, authorizationCode)), "Response");
             // The authorization code is stored as Token. The access token from the response goes
             // into Key, which the Bearer header uses.
@@ -645,9 +655,11 @@ namespace TodoistLib
             // Process response
             if (httpWebResponse.StatusCode != HttpStatusCode.OK)
             {
-                // For 502, the body is left out of the message. Every other non-OK status includes
-                // it.
-                if (httpWebResponse.StatusCode == HttpStatusCode.BadGateway)
+                // A refused token is InvalidCredentialsException. For 502, the body is left out of
+                // the message. Every other non-OK status includes it.
+                if (httpWebResponse.StatusCode == HttpStatusCode.Unauthorized)
+                    throw new InvalidCredentialsException(string.Format("[{0}] [{1}]", httpWebResponse.StatusDescription, url));
+                else if (httpWebResponse.StatusCode == HttpStatusCode.BadGateway)
                     throw new TodoistException(string.Format("[{0}] [{1}]", httpWebResponse.StatusDescription, url));
                 else
                     throw new TodoistException(string.Format("[{0}] [{1}] [{2}]", httpWebResponse.StatusDescription, url, strResponseValue));

@@ -10,7 +10,9 @@ namespace WunderlistLib
     public enum AuthMode 
     { 
         InternetExplorer, 
-        Native 
+        Native,
+        // The name the add-in passes for the embedded sign-in window.
+        Account = InternetExplorer
     }
     
     internal delegate void CloseWindowHandler();

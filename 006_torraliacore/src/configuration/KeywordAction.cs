@@ -6,6 +6,7 @@ namespace torralia.core.configuration
 		/// Include is the zero default for an unset action.
 		/// </summary>
 		Include,
-		Exclude
+		Exclude,
+		None
 	}
 }

@@ -7,6 +7,7 @@ namespace torralia.core.configuration
 		/// </summary>
 		Disable,
 		Include,
-		Exclude
+		Exclude,
+		None
 	}
 }

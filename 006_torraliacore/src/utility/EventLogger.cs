@@ -51,6 +51,11 @@ namespace torralia.core.utility
 			EventLogger._Trace("info", null);
 		}
 
+		public static void TraceVerbose(string message)
+		{
+			EventLogger._Trace("verbose", message);
+		}
+
 		public static void Trace(string message)
 		{
             EventLogger._Trace("info", message);

@@ -16,7 +16,8 @@ namespace torralia.core.utility
         }
 
 		private static List<TimeZoneEntry> _iCalTimeZoneTable;
-		private static List<TimeZoneEntry> _OutlookTimeZoneTable;
+		// Empty, not null, when the table has no override entries.
+		private static List<TimeZoneEntry> _OutlookTimeZoneTable = new List<TimeZoneEntry>();
 		
 		public static string ToICalTimeZone(string windowsTimeZone)
 		{

@@ -5,7 +5,7 @@ using System.Threading;
 
 namespace GoogleLib.Utility
 {
-	internal class ExecutionHelper
+	public class ExecutionHelper
 	{
 		public static void ExecuteWithRetry(Action action, TimeSpan retryInterval, int retryCount)
 		{

@@ -8,7 +8,6 @@ using System.Xml.Xsl;
 using System.Text.RegularExpressions;
 
 using CardDav.Card;
-using CardDav.Utils;
 using CardDav.Response;
 using WebDavEndpoint;
 using System.Collections.Generic;

@@ -1,3 +1,4 @@
+using EvernoteLib;
 namespace torralia.core.services.EverNote {
     /// <summary>
     /// Holds the Evernote service for code that shares this context; the setter replaces it with no

@@ -41,6 +41,12 @@ namespace WebDavLib.Utils
             {
                 timezone = System.TimeZone.CurrentTimeZone.StandardName;
             }
+            // A zone id (IANA or Windows) is taken as it is, on any platform.
+            TimeZoneInfo known;
+            if (TimeZoneConverter.TZConvert.TryGetTimeZoneInfo(timezone, out known))
+            {
+                return known;
+            }
             // Lets names written with a "(GMT" prefix match.
             string gmttz = timezone.Replace("(UTC", "(GMT");
             // Text after the first ')'. For example, "(UTC+01:00) Amsterdam, Berlin" gives
@@ -189,6 +195,19 @@ namespace WebDavLib.Utils
         }
 
         /// <summary>
+        /// The week of a rule: its own, or for a fixed date the week that date falls in (its last
+        /// week as "5").
+        /// </summary>
+        static string WeekOf(TimeZoneInfo.TransitionTime transition, int year)
+        {
+            if (!transition.IsFixedDateRule)
+            {
+                return transition.Week.ToString();
+            }
+            return transition.Day + 7 > DateTime.DaysInMonth(year, transition.Month) ? "5" : ((transition.Day - 1) / 7 + 1).ToString();
+        }
+
+        /// <summary>
         /// Get an icalendar format timezone
         /// </summary>
         /// <param name="tzName">timezone name</param>
@@ -205,9 +224,11 @@ namespace WebDavLib.Utils
                 var rules = timezone.GetAdjustmentRules();
                 if (rules.Any())
                 {
-                    // Transition dates come from the last rule only, and both components start in
-                    // that rule's start year.
-                    var rule = rules.Last();
+                    // Transition dates come from the daylight rule covering the year (else the last
+                    // rule), and both components start in that rule's start year. Mono gives one
+                    // fixed-date rule per period; its dates are read as the weekday rule they follow.
+                    var y = year ?? DateTime.Now.Year;
+                    var rule = rules.LastOrDefault(x => x.DaylightDelta != TimeSpan.Zero && x.DateStart.Year <= y && x.DateEnd.Year >= y) ?? rules.Last();
                     // Create Daylight Savings component
                     var daylight = new CalDav.TimeZone.TimeZoneDetail
                     {
@@ -217,13 +238,12 @@ namespace WebDavLib.Utils
                         Name = timezone.DisplayName,
                         Start = rule.DaylightTransitionStart.GetDateForYear(rule.DateStart.Year),
                         OffsetFrom = timezone.BaseUtcOffset,
-                        OffsetTo = rules[0].DaylightDelta.Add(timezone.BaseUtcOffset)
+                        OffsetTo = rule.DaylightDelta.Add(timezone.BaseUtcOffset)
                     };
                     // First two letters of the day name, upper-cased below. Week 2 on a Sunday
                     // gives "2SU".
-                    var offsetFrom = rule.DaylightTransitionStart.IsFixedDateRule ?
-                        rule.DaylightTransitionStart.Day.ToString().Substring(0, 2) : rule.DaylightTransitionStart.DayOfWeek.ToString().Substring(0, 2);
-                    var week = rule.DaylightTransitionStart.Week.ToString();
+                    var offsetFrom = GetDateFromTransitionTime(rule.DaylightTransitionStart, rule.DateStart.Year).DayOfWeek.ToString().Substring(0, 2);
+                    var week = WeekOf(rule.DaylightTransitionStart, rule.DateStart.Year);
                     // Week 5 means the last week, written as -1 in BYDAY, giving "-1SU".
                     week = week == "5" ? "-1" : week;
                     // Only the daylight recurrence carries an end, taken from the rule's DateEnd.
@@ -232,7 +252,7 @@ namespace WebDavLib.Utils
                         ByMonth = rule.DaylightTransitionStart.Month,
                         ByDay = new[] { week + offsetFrom.ToUpper() },
                         Frequency = Frequencies.Yearly,
-                        Until = rule.DateEnd
+                        Until = rule.DaylightTransitionStart.IsFixedDateRule ? (DateTime?)null : rule.DateEnd
                     });
                     vtimezone.Add(daylight);
 
@@ -248,9 +268,8 @@ namespace WebDavLib.Utils
                         OffsetTo = timezone.BaseUtcOffset
                     };
                     // Same BYDAY encoding as the daylight component.
-                    offsetFrom = rule.DaylightTransitionEnd.IsFixedDateRule ?
-                        rule.DaylightTransitionEnd.Day.ToString().Substring(0, 2) : rule.DaylightTransitionEnd.DayOfWeek.ToString().Substring(0, 2);
-                    week = rule.DaylightTransitionEnd.Week.ToString();
+                    offsetFrom = GetDateFromTransitionTime(rule.DaylightTransitionEnd, rule.DateStart.Year).DayOfWeek.ToString().Substring(0, 2);
+                    week = WeekOf(rule.DaylightTransitionEnd, rule.DateStart.Year);
                     week = week == "5" ? "-1" : week;
                     standard.Recurrences.Add(new Recurrence
                     {

@@ -1,12 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Windows.Forms;
 using Sharpnote;
 using Sharpnote.Interfaces;
 
-namespace torralia.core.services.SimpleNote {
+namespace SimpleNoteLib {
     public class SimplenoteInvalidCredException : Exception {
         public SimplenoteInvalidCredException() { }
     }
@@ -27,12 +28,35 @@ namespace torralia.core.services.SimpleNote {
 
         private Dictionary<string, Note> _noteList = null;
 
+        private string _workingDir;
+
         public SimpleNoteService() {
             _repository = SharpnoteRepository<Note>.Instance;
         }
 
+        /// <summary>
+        /// workingDir keeps one token file per user, so later runs log in without a request.
+        /// </summary>
+        public SimpleNoteService(string workingDir) : this() {
+            _workingDir = workingDir;
+        }
+
+        /// <summary>
+        /// Drops the stored token, so the next Authenticate logs in with the credentials.
+        /// </summary>
+        public void ResetToken() {
+            _authenticated = false;
+            _repository.TokenFile = GetTokenFile();
+            _repository.Disconnect();
+        }
+
+        private string GetTokenFile() {
+            return _workingDir == null ? null : Path.Combine(_workingDir, "simplenote." + Credentials.UserName + ".tkn");
+        }
+
         public void Authenticate() {
             _repository.Proxy = _proxy;
+            _repository.TokenFile = GetTokenFile();
             // Later calls authenticate only while this flag is false, so a successful login is
             // reused for the life of the service.
             _authenticated = _repository.Connect(Credentials.UserName, Credentials.Password);

@@ -1,0 +1,8 @@
+namespace GoogleLib.Models.Keep
+{
+	public class GKLabel
+	{
+		public string mainId;
+		public string name;
+	}
+}

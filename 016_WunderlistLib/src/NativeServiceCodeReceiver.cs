@@ -1,0 +1,37 @@
+using System;
+using System.Diagnostics;
+using System.Net;
+using System.Text;
+
+namespace WunderlistLib
+{
+    /// <summary>
+    /// Sign-in through the default browser: the authorize page redirects to a listener on
+    /// localhost, whose request carries the code.
+    /// </summary>
+    class NativeServiceCodeReceiver : IWunderlistAuthenticator
+    {
+        private const string LoopbackCallback = "http://localhost:8095/auth/";
+        private const string ClosePageResponse =
+            "<html><head><title>Authorization received</title></head><body>Authorization response received. Please close window.</body></html>";
+
+        public string GetAuth()
+        {
+            var state = Guid.NewGuid().ToString("N");
+            var authorizeUrl = string.Format("https://www.wunderlist.com/oauth/authorize?client_id={0}&redirect_uri={1}&state={2}",
+                WunderlistAccessKeys.CLIENT_ID, Uri.EscapeDataString(LoopbackCallback), state);
+
+            using (var listener = new HttpListener())
+            {
+                listener.Prefixes.Add(LoopbackCallback);
+                listener.Start();
+                Process.Start(authorizeUrl);
+                var context = listener.GetContext();
+                var query = context.Request.QueryString;
+                context.Response.Close(Encoding.UTF8.GetBytes(ClosePageResponse), true);
+                // A reply for another request is not taken.
+                return query["state"] == state ? query["code"] : null;
+            }
+        }
+    }
+}

@@ -1,0 +1,105 @@
+// Stand-in for the Evernote SDK's data types (Evernote.EDAM.Type, .Error, .NoteStore.NoteList/NoteFilter,
+// .UserStore.AuthenticationResult): the fields EvernoteLib and the task controller use, same names.
+using System.Collections.Generic;
+
+namespace Evernote.EDAM.Type
+{
+    public class NoteAttributes
+    {
+        /// <summary>Milliseconds since the Unix epoch (UTC); 0 = no reminder.</summary>
+        public long ReminderTime { get; set; }
+        public long ReminderDoneTime { get; set; }
+    }
+
+    public class Note
+    {
+        public string Guid { get; set; }
+        public string Title { get; set; }
+        /// <summary>ENML: an en-note document.</summary>
+        public string Content { get; set; }
+        /// <summary>Milliseconds since the Unix epoch (UTC).</summary>
+        public long Created { get; set; }
+        public long Updated { get; set; }
+        public long Deleted { get; set; }
+        public bool Active { get; set; } = true;
+        public int UpdateSequenceNum { get; set; }
+        public string NotebookGuid { get; set; }
+        public List<string> TagGuids { get; set; }
+        /// <summary>Names sent on create/update; the store turns them into TagGuids.</summary>
+        public List<string> TagNames { get; set; }
+        public NoteAttributes Attributes { get; set; }
+    }
+
+    public class Notebook
+    {
+        public string Guid { get; set; }
+        public string Name { get; set; }
+        public int UpdateSequenceNum { get; set; }
+    }
+
+    public class Tag
+    {
+        public string Guid { get; set; }
+        public string Name { get; set; }
+        public int UpdateSequenceNum { get; set; }
+    }
+}
+
+namespace Evernote.EDAM.Error
+{
+    public enum EDAMErrorCode
+    {
+        UNKNOWN = 1, BAD_DATA_FORMAT = 2, PERMISSION_DENIED = 3, INTERNAL_ERROR = 4, DATA_REQUIRED = 5,
+        LIMIT_REACHED = 6, QUOTA_REACHED = 7, INVALID_AUTH = 8, AUTH_EXPIRED = 9, DATA_CONFLICT = 10
+    }
+
+    public class EDAMUserException : System.Exception
+    {
+        public EDAMUserException(EDAMErrorCode errorCode, string parameter) : base(errorCode + " " + parameter)
+        {
+            ErrorCode = errorCode;
+            Parameter = parameter;
+        }
+
+        public EDAMErrorCode ErrorCode { get; set; }
+        public string Parameter { get; set; }
+    }
+
+    public class EDAMNotFoundException : System.Exception
+    {
+        public EDAMNotFoundException(string identifier, string key) : base(identifier + " " + key + " not found")
+        {
+            Identifier = identifier;
+            Key = key;
+        }
+
+        public string Identifier { get; set; }
+        public string Key { get; set; }
+    }
+}
+
+namespace Evernote.EDAM.NoteStore
+{
+    public class NoteFilter
+    {
+        public string NotebookGuid { get; set; }
+        /// <summary>Search words: a note matches when each word is in its title or text.</summary>
+        public string Words { get; set; }
+    }
+
+    public class NoteList
+    {
+        public int StartIndex { get; set; }
+        public int TotalNotes { get; set; }
+        public List<Evernote.EDAM.Type.Note> Notes { get; set; } = new List<Evernote.EDAM.Type.Note>();
+    }
+}
+
+namespace Evernote.EDAM.UserStore
+{
+    public class AuthenticationResult
+    {
+        public string AuthenticationToken { get; set; }
+        public long CurrentTime { get; set; }
+    }
+}

@@ -1,0 +1,138 @@
+using System;
+using System.Reflection;
+using System.Windows.Forms;
+using Microsoft.Win32;
+using torralia.core;
+using torralia.Tests.Addin;
+using torralia.TrayClient;
+using Xunit;
+
+namespace torralia.Tests.Core
+{
+    /// <summary>
+    /// The tray menu's jobs, each run through frmMain's own handler as a click runs it.
+    /// </summary>
+    [Collection("Outlook stand-in")]
+    public class TrayJobsTests
+    {
+        private static object Call(frmMain tray, string method, params object[] args)
+        {
+            return typeof(frmMain).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(tray, args);
+        }
+
+        private static T Field<T>(frmMain tray, string name)
+        {
+            return (T)typeof(frmMain).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(tray);
+        }
+
+        private static frmMain StartTray()
+        {
+            var tray = new frmMain();
+            Call(tray, "InitApp");
+            return tray;
+        }
+
+        [Fact]
+        public void TrayStartsAndItsTooltipShowsTheLastSync()
+        {
+            using (new TrayUser())
+            {
+                var s = new UserSettings(Controller.SettingsFile);
+                s.SYNCTASK_LASTSYNC = new DateTime(2026, 1, 2, 3, 4, 5);
+                s.Save();
+                using (var tray = StartTray())
+                {
+                    Assert.NotNull(Field<SyncProcess>(tray, "m_syncProcess"));
+                    Call(tray, "OnTrayIconAnimTimer", null, EventArgs.Empty);
+                    Assert.Equal("torraLia - Last Sync [" + s.SYNCTASK_LASTSYNC + "]", Field<NotifyIcon>(tray, "notifyIcon1").Text);
+                }
+            }
+        }
+
+        [Fact]
+        public void AutoSyncFlipsTheTraySwitch()
+        {
+            using (new TrayUser())
+            using (var tray = StartTray())
+            {
+                Call(tray, "OnMenuAutoSync", null, EventArgs.Empty);
+                Assert.True(TrayClientSettings.Get().AutoSync);
+                Assert.True(Field<MenuItem>(tray, "mnuAutoSync").Checked);
+                Call(tray, "OnMenuAutoSync", null, EventArgs.Empty);
+                Assert.False(TrayClientSettings.Get().AutoSync);
+            }
+        }
+
+        [Fact]
+        public void SyncProfileIsStored_DefaultAsNone()
+        {
+            using (new TrayUser())
+            using (var tray = StartTray())
+            {
+                Call(tray, "OnMenuProfileClick", new MenuItem("Work"), EventArgs.Empty);
+                Assert.Equal("Work", TrayClientSettings.Get().ProfileName);
+                Call(tray, "OnMenuProfileClick", new MenuItem("(default)"), EventArgs.Empty);
+                Assert.Null(TrayClientSettings.Get().ProfileName);
+            }
+        }
+
+        [Fact]
+        public void AutoStartTogglesTheRunEntry()
+        {
+            const string run = @"Software\Microsoft\Windows\CurrentVersion\Run";
+            using (new TrayUser())
+            using (var tray = StartTray())
+            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(run))
+            {
+                object before = key.GetValue("torraLia");
+                try
+                {
+                    if (before != null) key.DeleteValue("torraLia");
+                    Call(tray, "OnMenuAutoStart", null, EventArgs.Empty);
+                    Assert.EndsWith("torraLia.exe", (string)Registry.CurrentUser.OpenSubKey(run).GetValue("torraLia"));
+                    Call(tray, "OnMenuAutoStart", null, EventArgs.Empty);
+                    Assert.Null(Registry.CurrentUser.OpenSubKey(run).GetValue("torraLia"));
+                }
+                finally
+                {
+                    if (before != null) key.SetValue("torraLia", before);
+                }
+            }
+        }
+
+        [Fact]
+        public void SyncAsksTheAddInInOutlook_WhichSyncsAfterTheNag()
+        {
+            using (var outlook = new OutlookWithAddin())
+            using (var tray = StartTray())
+            {
+                DateTime since = DateTime.Now;
+                Call(tray, "OnSyncManual", null, EventArgs.Empty);
+                outlook.AssertSyncedAfterNag(since);
+            }
+        }
+
+        [Fact]
+        public void RepairRegistersTheAddInWithOutlook()
+        {
+            const string addins = @"Software\Microsoft\Office\Outlook\Addins";
+            using (var outlook = new OutlookWithAddin())
+            using (var tray = StartTray())
+            {
+                try
+                {
+                    Call(tray, "OnRepairAddin", null, EventArgs.Empty);
+                    using (RegistryKey key = Registry.CurrentUser.OpenSubKey(addins + @"\torraLia.Connect"))
+                    {
+                        Assert.Equal(3, key.GetValue("LoadBehavior"));
+                    }
+                    lock (outlook.Windows) Assert.Contains("MessageBoxForm: torraLia", outlook.Windows);
+                }
+                finally
+                {
+                    Registry.CurrentUser.DeleteSubKeyTree(addins + @"\torraLia.Connect", false);
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,90 @@
+using System;
+using System.Linq;
+using TodoistLib;
+using TodoistLib.Models;
+using Xunit;
+
+namespace torralia.Tests.Todoist
+{
+    // Through the library and the Todoist stand-in (stubs/start-servers.sh).
+    public class TodoistServiceTests
+    {
+        // Tasks (one due in a project, one completed, one recurring) go to the server; a second device
+        // reads them, edits one, and the first device picks the edit up on its next sync.
+        [Fact]
+        public void TasksReachTheServerAndEditsComeBackOnTheNextSync()
+        {
+            var account = new TodoistAccount();
+            var desktop = account.Open("desktop");
+            desktop.Sync();
+            var work = desktop.UpsertProject(new TodoistProject() { name = "Work" });
+            var rent = desktop.UpsertItem(new TodoistItem() { content = "Pay rent", project_id = work.id, DueDate = new DateTime(2030, 5, 1), priority = 4 });
+            desktop.UpsertItem(new TodoistItem() { content = "File taxes", CompletionDate = DateTime.Now });
+            desktop.UpsertItem(new TodoistItem() { content = "Water plants", due = new TodoistDueDate() { date = "2030-05-01", _string = "every week" } });
+
+            var laptop = account.Open("laptop");
+            laptop.Sync();
+            // A full read leaves completed items out and GetItems recurring ones.
+            Assert.Equal(new[] { "Pay rent" }, laptop.GetItems(false).Select(x => x.content));
+            Assert.Equal(new[] { "Pay rent" }, laptop.GetItems(work.id).Select(x => x.content));
+            Assert.True(laptop.GetItems(true).Single(x => x.content == "Water plants").IsRecurring);
+            var seen = laptop.GetItem(rent.id);
+            Assert.Equal(new DateTime(2030, 5, 1), seen.DueDate);
+            Assert.Equal(4, seen.priority);
+
+            seen.content = "Pay rent (May)";
+            laptop.UpsertItem(seen);
+            desktop.Sync();
+            Assert.Equal("Pay rent (May)", desktop.GetItem(rent.id).content);
+            Assert.False(desktop.GetItem(rent.id)._checked.GetValueOrDefault());
+        }
+
+        // Completing a recurring task moves it to its next date and leaves it open; completing a
+        // plain one closes it.
+        [Fact]
+        public void CompletingARecurringTaskAdvancesItsDueDate()
+        {
+            var account = new TodoistAccount();
+            var desktop = account.Open("desktop");
+            desktop.Sync();
+            desktop.UpsertItem(new TodoistItem() { content = "Water plants", due = new TodoistDueDate() { date = "2030-05-01", _string = "every 2 weeks" } });
+            desktop.UpsertItem(new TodoistItem() { content = "Buy pots", DueDate = new DateTime(2030, 5, 1) });
+            desktop.Sync();
+
+            foreach (var item in desktop.GetItems(true).ToList())
+            {
+                item._checked = true;
+                desktop.UpsertItem(item);
+            }
+            desktop.Sync();
+
+            var plants = desktop.GetItems(true).Single(x => x.content == "Water plants");
+            Assert.Equal(new DateTime(2030, 5, 15), plants.DueDate);
+            Assert.False(plants._checked.GetValueOrDefault());
+            Assert.True(desktop.GetItems(true).Single(x => x.content == "Buy pots")._checked);
+        }
+
+        // An account that never signed in has no token: the service refuses it as invalid credentials,
+        // which ends a sync instead of failing item by item.
+        [Fact]
+        public void WithoutATokenTheSyncIsRefusedAsInvalidCredentials()
+        {
+            var dir = new TodoistAccount().Dir;
+            var cache = new ObjectCache.JsonObjectCache(System.IO.Path.Combine(dir, "other"), ObjectCache.JsonObjectCache.CacheMode.Persistent, "cache");
+            var service = new TodoistService(dir, new TodoistContext() { Username = "other@example.org", Cache = cache });
+            Assert.False(service.IsAuthorized());
+            Assert.Throws<InvalidCredentialsException>(() => service.Sync());
+        }
+
+        // A command the server refuses comes back as its per-command error and nothing is cached.
+        [Fact]
+        public void ATaskWithoutContentIsRefused()
+        {
+            var desktop = new TodoistAccount().Open("desktop");
+            desktop.Sync();
+            var ex = Assert.Throws<TodoistException>(() => desktop.UpsertItem(new TodoistItem() { content = "" }));
+            Assert.Contains("content", ex.Message);
+            Assert.Empty(desktop.GetItems(true));
+        }
+    }
+}
