@@ -47,6 +47,7 @@ namespace torralia.core
         private const string VCalUidMarker = "7643616C2D55696401000000";
 
         private readonly _Application _outlook;
+        private static bool s_mapiHelperMissing;
 
         public OutlookService(_Application outlook)
         {
@@ -108,13 +109,14 @@ namespace torralia.core
             try
             {
                 StringBuilder profileName = new StringBuilder(256);
-                if (MAPI.GetOutlookDefaultProfileName(profileName, (uint)profileName.Capacity))
+                if (!s_mapiHelperMissing && MAPI.GetOutlookDefaultProfileName(profileName, (uint)profileName.Capacity))
                 {
                     return profileName.ToString();
                 }
             }
             catch (Exception ex)
             {
+                s_mapiHelperMissing = true;
                 EventLogger.TraceError("MAPI profile lookup failed. " + ex.Message);
             }
 

@@ -35,6 +35,8 @@ namespace torralia.Tests.Addin
         {
             using (var outlook = new OutlookWithAddin("12.0.0.6680"))
             {
+                // OnStartupComplete after OnConnection (the explorer was already there) adds no second bar.
+                Assert.Equal(1, outlook.App.ActiveExplorer().CommandBars.Count);
                 CommandBar bar = outlook.App.ActiveExplorer().CommandBars["torraLia"];
                 Assert.True(bar.Visible);
                 Assert.Equal(new[] { "Sync", "Settings", "More" }, bar.Controls.Cast<CommandBarControl>().Select(c => c.Caption));
@@ -148,13 +150,15 @@ namespace torralia.Tests.Addin
             {
                 Array custom = new object[] { "torraLia.Settings" };
                 outlook.Connect.OnAddInsUpdate(ref custom);
+                // A second request brings the open dialog forward instead of opening another.
+                outlook.Connect.OnAddInsUpdate(ref custom);
                 // The dialog is modeless: Outlook's message loop runs it.
                 for (int i = 0; i < 100 && System.Windows.Forms.Application.OpenForms.Count > 0; i++)
                 {
                     System.Windows.Forms.Application.DoEvents();
                     System.Threading.Thread.Sleep(50);
                 }
-                Assert.StartsWith("frmSettingsEx", outlook.Windows.FirstOrDefault());
+                Assert.StartsWith("frmSettingsEx", Assert.Single(outlook.Windows));
             }
         }
 

@@ -106,7 +106,8 @@ namespace torralia.Tests.Addin
             WaitForSync();
             lock (Windows)
             {
-                Assert.Equal("frmSplash: torraLia - Unregistered", Windows.FirstOrDefault());
+                // The nag is modal: the sync starts only once it is closed.
+                Assert.Contains("frmSplash: torraLia - Unregistered", Windows);
                 Assert.DoesNotContain(Windows, w => w.StartsWith("frmError"));
             }
             Assert.True(Settings.SYNCTASK_LASTSYNC >= since.AddSeconds(-1), "no sync ended after " + since);
