@@ -491,8 +491,8 @@ namespace torralia.addin
 		public static extern void PostQuitMessage(int nExitCode);
 
 		/// <summary>
-		/// Ends Outlook's message loop. Where there is no user32 (Mono on Linux) the host is asked
-		/// to quit instead.
+		/// Ends Outlook's message loop. Where there is no user32 (Mono on Linux) there is no such
+		/// loop to end; the host quits on its own.
 		/// </summary>
 		private void QuitOutlook()
 		{
@@ -500,9 +500,9 @@ namespace torralia.addin
 			{
 				PostQuitMessage(0);
 			}
-			catch (DllNotFoundException)
+			catch (Exception e) when (e is DllNotFoundException || e is EntryPointNotFoundException)
 			{
-				applicationObject.Quit();
+				EventLogger.Trace("No message loop to end: " + e.Message);
 			}
 		}
 	

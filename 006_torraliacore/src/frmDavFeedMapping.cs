@@ -30,10 +30,6 @@ namespace torralia.core
         protected MAPIFolder _folder;
         Dictionary<string, string> _collections = new Dictionary<string, string>();
 
-        public frmDavFeedMapping()
-        {
-        }
-
         protected frmDavFeedMapping(_Application outlook, string title, string collectionLabel)
         {
             _outlook = outlook;

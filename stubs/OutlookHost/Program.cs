@@ -27,6 +27,11 @@ namespace OutlookHost
 			new[] { "settings", "OnSettings" },
 			new[] { "dupes", "OnRemoveDuplicates" },
 			new[] { "help", "OnHelp" },
+			// Outlook's own part: another program's command through OnAddInsUpdate ("command torraLia.Sync"),
+			// the user closing the last window, and Outlook left running a while after it started.
+			new[] { "command", null },
+			new[] { "close", null },
+			new[] { "start", null },
 		};
 
 		[STAThread]
@@ -63,7 +68,17 @@ namespace OutlookHost
 				return 1;
 			}
 
-			addIn.Object.GetType().GetMethod(command[1]).Invoke(addIn.Object, null);
+			if (word == "command")
+			{
+				Array custom = new object[] { args.Length > 1 ? args[1] : "" };
+				((Extensibility.IDTExtensibility2)addIn.Object).OnAddInsUpdate(ref custom);
+			}
+			else if (word == "close")
+				outlook.ActiveExplorer().Close();
+			else if (word == "start")
+				for (int i = 0; i < 650; i++) { System.Windows.Forms.Application.DoEvents(); Thread.Sleep(100); } // a startup sync comes a minute after start
+			else
+				addIn.Object.GetType().GetMethod(command[1]).Invoke(addIn.Object, null);
 
 			// Outlook keeps running while the command's work goes on: a sync, or windows it opened.
 			while (System.Windows.Forms.Application.OpenForms.Count > 0 || SyncRunning())

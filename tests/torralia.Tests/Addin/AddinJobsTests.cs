@@ -183,6 +183,10 @@ namespace torralia.Tests.Addin
                 DateTime start = DateTime.Now;
                 outlook.App.ActiveExplorer().Close();
                 outlook.AssertSyncedAfterNag(start);
+
+                // The sync's end with no window left must not fail (no message loop to end here).
+                System.Threading.Thread.Sleep(1000);
+                lock (outlook.Windows) Assert.DoesNotContain(outlook.Windows, w => w.StartsWith("frmError"));
             }
         }
 
