@@ -10,52 +10,35 @@ namespace torralia.core
 	/// <summary>
 	/// A Google Drive folder of documents to an Outlook notes folder, both ways.
 	/// </summary>
-	public class frmNotesFeedMapping : frmGoogleFeedMapping
+	public class frmNotesFeedMapping : frmServiceFeedMapping
 	{
 		private NotesFeedMapping _mapping;
-		private CheckBox chkConversion = new CheckBox { Text = "Create new notes as Google documents", AutoSize = true };
+		private CheckBox chkConversion;
 
 		public frmNotesFeedMapping(Outlook._Application outlook, NotesFeedMapping mapping, UserSettings settings)
-			: base(outlook, settings, "Google Drive Notes", "Drive folder", Outlook.OlDefaultFolders.olFolderNotes)
+			: base(outlook, settings, "Google Drive Notes", "Google", false, false, "Drive folder", Outlook.OlDefaultFolders.olFolderNotes)
 		{
 			_mapping = mapping ?? new NotesFeedMapping();
-			Options.Controls.Add(chkConversion);
-			txtName.Text = _mapping.FeedName;
-			txtUser.Text = _mapping.Username;
-			chkToOutlook.Checked = _mapping.Sync2Outlook;
-			chkToGoogle.Checked = _mapping.Sync2Google;
-			chkDeletes.Checked = _mapping.AllowDeletes;
-			chkConfirmDeletes.Checked = _mapping.ConfirmDeletes;
-			chkOverwrite.Checked = _mapping.OverwriteOlderEntries;
-			chkConversion.Checked = _mapping.AllowConversion;
+			Exchange(false, _mapping);
+			chkConversion = AddOption("Create new notes as Google documents", _mapping.AllowConversion);
 			if (mapping != null) SignIn(mapping.DocumentFolderUri);
 		}
 
 		/// <summary>
 		/// "My Drive" (the root, an empty folder id) and the account's folders.
 		/// </summary>
-		protected override IEnumerable<ListItem> ReadRemote(string user)
+		protected override IEnumerable<ListItem> ReadRemote(string user, string password)
 		{
 			var service = new DocumentService();
-			service.AuthMode = AuthMode;
+			service.AuthMode = NativeAuth ? AuthMode.Native : AuthMode.InternetExplorer;
 			service.Initialize(user);
 			return new[] { new ListItem("My Drive", "") }.Concat(service.GetFolders().Select(x => new ListItem(x.Title, x.Id))).ToList();
 		}
 
 		public NotesFeedMapping GetNotesFeedMapping()
 		{
-			_mapping.FeedName = txtName.Text;
-			_mapping.Username = txtUser.Text.Trim();
+			Exchange(true, _mapping);
 			_mapping.GoogleNotesSource = NotesFeedMapping.NotesSource.GDocs;
-			_mapping.DocumentFolderName = Remote.ToString();
-			_mapping.DocumentFolderUri = Remote.StringValue;
-			_mapping.OutlookFolderId = _folder.EntryID;
-			_mapping.OutlookStoreId = _folder.StoreID;
-			_mapping.Sync2Outlook = chkToOutlook.Checked;
-			_mapping.Sync2Google = chkToGoogle.Checked;
-			_mapping.AllowDeletes = chkDeletes.Checked;
-			_mapping.ConfirmDeletes = chkConfirmDeletes.Checked;
-			_mapping.OverwriteOlderEntries = chkOverwrite.Checked;
 			_mapping.AllowConversion = chkConversion.Checked;
 			return _mapping;
 		}

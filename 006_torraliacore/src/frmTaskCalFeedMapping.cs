@@ -9,29 +9,23 @@ namespace torralia.core
 	/// <summary>
 	/// Outlook tasks to and from events of a Google calendar.
 	/// </summary>
-	public class frmTaskCalFeedMapping : frmGoogleFeedMapping
+	public class frmTaskCalFeedMapping : frmServiceFeedMapping
 	{
 		private TaskFeedMapping _mapping;
 
 		public frmTaskCalFeedMapping(Outlook._Application outlook, TaskFeedMapping mapping, UserSettings settings)
-			: base(outlook, settings, "Google Calendar Tasks", "Google calendar", Outlook.OlDefaultFolders.olFolderTasks)
+			: base(outlook, settings, "Google Calendar Tasks", "Google", false, false, "Google calendar", Outlook.OlDefaultFolders.olFolderTasks)
 		{
 			_mapping = mapping ?? new TaskFeedMapping();
-			txtName.Text = _mapping.FeedName;
-			txtUser.Text = _mapping.Username;
-			chkToOutlook.Checked = _mapping.Sync2Outlook;
-			chkToGoogle.Checked = _mapping.Sync2Google;
-			chkDeletes.Checked = _mapping.AllowDeletes;
-			chkConfirmDeletes.Checked = _mapping.ConfirmDeletes;
-			chkOverwrite.Checked = _mapping.OverwriteOlderEntries;
+			Exchange(false, _mapping);
 			if (mapping != null) SignIn(mapping.GoogleFeedPath);
 		}
 
-		protected override IEnumerable<ListItem> ReadRemote(string user)
+		protected override IEnumerable<ListItem> ReadRemote(string user, string password)
 		{
 			using (var service = CalendarService.CreateInstance(Controller.WorkingDir, user))
 			{
-				service.AuthMode = AuthMode;
+				service.AuthMode = NativeAuth ? AuthMode.Native : AuthMode.InternetExplorer;
 				service.Initialize(user);
 				return service.GetCalendarList(true).Select(x => new ListItem(x.Summary, x.Id)).ToList();
 			}
@@ -39,17 +33,7 @@ namespace torralia.core
 
 		public TaskFeedMapping GetTaskFeedMapping()
 		{
-			_mapping.FeedName = txtName.Text;
-			_mapping.Username = txtUser.Text.Trim();
-			_mapping.GoogleFeedName = Remote.ToString();
-			_mapping.GoogleFeedPath = Remote.StringValue;
-			_mapping.OutlookFolderId = _folder.EntryID;
-			_mapping.OutlookStoreId = _folder.StoreID;
-			_mapping.Sync2Outlook = chkToOutlook.Checked;
-			_mapping.Sync2Google = chkToGoogle.Checked;
-			_mapping.AllowDeletes = chkDeletes.Checked;
-			_mapping.ConfirmDeletes = chkConfirmDeletes.Checked;
-			_mapping.OverwriteOlderEntries = chkOverwrite.Checked;
+			Exchange(true, _mapping);
 			return _mapping;
 		}
 	}

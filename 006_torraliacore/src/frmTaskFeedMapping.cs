@@ -9,29 +9,23 @@ namespace torralia.core
 	/// <summary>
 	/// A Google Tasks list to an Outlook task folder, both ways.
 	/// </summary>
-	public class frmTaskFeedMapping : frmGoogleFeedMapping
+	public class frmTaskFeedMapping : frmServiceFeedMapping
 	{
 		private TaskFeedMapping _mapping;
 
 		public frmTaskFeedMapping(Outlook._Application outlook, TaskFeedMapping mapping, UserSettings settings)
-			: base(outlook, settings, "Google Tasks", "Task list", Outlook.OlDefaultFolders.olFolderTasks)
+			: base(outlook, settings, "Google Tasks", "Google", false, false, "Task list", Outlook.OlDefaultFolders.olFolderTasks)
 		{
 			_mapping = mapping ?? new TaskFeedMapping();
-			txtName.Text = _mapping.FeedName;
-			txtUser.Text = _mapping.Username;
-			chkToOutlook.Checked = _mapping.Sync2Outlook;
-			chkToGoogle.Checked = _mapping.Sync2Google;
-			chkDeletes.Checked = _mapping.AllowDeletes;
-			chkConfirmDeletes.Checked = _mapping.ConfirmDeletes;
-			chkOverwrite.Checked = _mapping.OverwriteOlderEntries;
+			Exchange(false, _mapping);
 			if (mapping != null) SignIn(mapping.GoogleFeedPath);
 		}
 
-		protected override IEnumerable<ListItem> ReadRemote(string user)
+		protected override IEnumerable<ListItem> ReadRemote(string user, string password)
 		{
 			using (var service = TaskService.CreateInstance(Controller.WorkingDir, user))
 			{
-				service.AuthMode = AuthMode;
+				service.AuthMode = NativeAuth ? AuthMode.Native : AuthMode.InternetExplorer;
 				service.Initialize(user);
 				service.RefreshCache();
 				return service.GetTaskLists().Select(x => new ListItem(x.Title, x.Id)).ToList();
@@ -40,17 +34,7 @@ namespace torralia.core
 
 		public TaskFeedMapping GetTaskFeedMapping()
 		{
-			_mapping.FeedName = txtName.Text;
-			_mapping.Username = txtUser.Text.Trim();
-			_mapping.GoogleFeedName = Remote.ToString();
-			_mapping.GoogleFeedPath = Remote.StringValue;
-			_mapping.OutlookFolderId = _folder.EntryID;
-			_mapping.OutlookStoreId = _folder.StoreID;
-			_mapping.Sync2Outlook = chkToOutlook.Checked;
-			_mapping.Sync2Google = chkToGoogle.Checked;
-			_mapping.AllowDeletes = chkDeletes.Checked;
-			_mapping.ConfirmDeletes = chkConfirmDeletes.Checked;
-			_mapping.OverwriteOlderEntries = chkOverwrite.Checked;
+			Exchange(true, _mapping);
 			return _mapping;
 		}
 	}
