@@ -1,75 +1,57 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.Net;
-using Microsoft.Office.Interop.Outlook;
+using System.Windows.Forms;
 using torralia.core.configuration;
+using Outlook = Microsoft.Office.Interop.Outlook;
 
 namespace torralia.core
 {
-    /// <summary>
-    /// Links an Outlook calendar folder to a CalDAV calendar. WebDavServer holds the calendar
-    /// collection's URL and GoogleFeedName its display name.
-    /// </summary>
-    public class frmCalendarDavFeedMapping : frmDavFeedMapping
-    {
-        readonly CalendarFeedMapping _feedMapping;
-        readonly System.Windows.Forms.CheckBox chkSubject, chkBody, chkLocation, chkReminders, chkCategories, chkAccepted, chkUtc;
+	/// <summary>
+	/// Links an Outlook calendar folder to a CalDAV calendar. GoogleFeedPath holds the server URL,
+	/// WebDavServer the calendar collection's URL and GoogleFeedName its display name.
+	/// </summary>
+	public class frmCalendarDavFeedMapping : frmServiceFeedMapping
+	{
+		private CalendarFeedMapping _mapping;
+		private CheckBox chkSubject, chkBody, chkLocation, chkReminders, chkCategories, chkAccepted, chkUtc;
 
-        public frmCalendarDavFeedMapping(_Application outlook, CalendarFeedMapping feedMapping, UserSettings settings)
-            : base(outlook, "CalDav Calendar Mapping", "Calendar:")
-        {
-            _feedMapping = feedMapping ?? new CalendarFeedMapping();
-            tbServer.Text = _feedMapping.GoogleFeedPath;
-            tbUsername.Text = _feedMapping.Username;
-            tbPassword.Text = _feedMapping.Password;
-            SetCollection(_feedMapping.WebDavServer, _feedMapping.GoogleFeedName);
-            SetFolder(_feedMapping.OutlookFolderId, _feedMapping.OutlookStoreId, OlDefaultFolders.olFolderCalendar);
-            tbFeedName.Text = _feedMapping.FeedName;
-            chkToOutlook.Checked = _feedMapping.Sync2Outlook;
-            chkToServer.Checked = _feedMapping.Sync2Google;
-            chkAllowDeletes.Checked = _feedMapping.AllowDeletes;
-            chkConfirmDeletes.Checked = _feedMapping.ConfirmDeletes;
-            chkSubject = AddOption("Subject", _feedMapping.SyncSubject);
-            chkBody = AddOption("Description", _feedMapping.SyncBody);
-            chkLocation = AddOption("Location", _feedMapping.SyncLocation);
-            chkReminders = AddOption("Reminders", _feedMapping.SyncReminders);
-            chkCategories = AddOption("Categories", _feedMapping.SyncCategories);
-            chkAccepted = AddOption("Only accepted meetings", _feedMapping.OnlySyncAcceptedMeetings);
-            chkUtc = AddOption("Send times as UTC only", _feedMapping.SyncAsUTCOnly);
-        }
+		public frmCalendarDavFeedMapping(Outlook._Application outlook, CalendarFeedMapping mapping, UserSettings settings)
+			: base(outlook, settings, "CalDav Calendar Mapping", "CalDav", true, true, "Calendar", Outlook.OlDefaultFolders.olFolderCalendar)
+		{
+			_mapping = mapping ?? new CalendarFeedMapping();
+			Exchange(false, _mapping);
+			txtServer.Text = _mapping.GoogleFeedPath;
+			SetRemote(_mapping.GoogleFeedName, _mapping.WebDavServer);
+			chkSubject = AddOption("Subject", _mapping.SyncSubject);
+			chkBody = AddOption("Description", _mapping.SyncBody);
+			chkLocation = AddOption("Location", _mapping.SyncLocation);
+			chkReminders = AddOption("Reminders", _mapping.SyncReminders);
+			chkCategories = AddOption("Categories", _mapping.SyncCategories);
+			chkAccepted = AddOption("Only accepted meetings", _mapping.OnlySyncAcceptedMeetings);
+			chkUtc = AddOption("Send times as UTC only", _mapping.SyncAsUTCOnly);
+		}
 
-        protected override Dictionary<string, string> ListCollections()
-        {
-            var client = new WebDavLib.CalDavClient(new WebDavEndpoint.Endpoint { uri = tbServer.Text.Trim(), credentials = new NetworkCredential(tbUsername.Text, tbPassword.Text) });
-            return client.GetCalendars("VEVENT");
-        }
+		protected override IEnumerable<ListItem> ReadRemote(string user, string password)
+		{
+			var client = new WebDavLib.CalDavClient(new WebDavEndpoint.Endpoint { uri = txtServer.Text.Trim(), credentials = new NetworkCredential(user, password) });
+			return client.GetCalendars("VEVENT").Select(x => new ListItem(x.Key, x.Value)).ToList();
+		}
 
-        protected override void Apply()
-        {
-            _feedMapping.GoogleFeedPath = tbServer.Text.Trim();
-            _feedMapping.Username = tbUsername.Text.Trim();
-            _feedMapping.Password = tbPassword.Text;
-            _feedMapping.WebDavServer = CollectionUrl;
-            _feedMapping.GoogleFeedName = CollectionName;
-            _feedMapping.GoogleAccountType = "CalDav";
-            _feedMapping.OutlookFolderId = _folder.EntryID;
-            _feedMapping.OutlookStoreId = _folder.StoreID;
-            _feedMapping.FeedName = tbFeedName.Text;
-            _feedMapping.Sync2Outlook = chkToOutlook.Checked;
-            _feedMapping.Sync2Google = chkToServer.Checked;
-            _feedMapping.AllowDeletes = chkAllowDeletes.Checked;
-            _feedMapping.ConfirmDeletes = chkConfirmDeletes.Checked;
-            _feedMapping.SyncSubject = chkSubject.Checked;
-            _feedMapping.SyncBody = chkBody.Checked;
-            _feedMapping.SyncLocation = chkLocation.Checked;
-            _feedMapping.SyncReminders = chkReminders.Checked;
-            _feedMapping.SyncCategories = chkCategories.Checked;
-            _feedMapping.OnlySyncAcceptedMeetings = chkAccepted.Checked;
-            _feedMapping.SyncAsUTCOnly = chkUtc.Checked;
-        }
-
-        public CalendarFeedMapping GetFeedMapping()
-        {
-            return _feedMapping;
-        }
-    }
+		public CalendarFeedMapping GetFeedMapping()
+		{
+			Exchange(true, _mapping);
+			_mapping.WebDavServer = _mapping.GoogleFeedPath;
+			_mapping.GoogleFeedPath = txtServer.Text.Trim();
+			_mapping.GoogleAccountType = "CalDav";
+			_mapping.SyncSubject = chkSubject.Checked;
+			_mapping.SyncBody = chkBody.Checked;
+			_mapping.SyncLocation = chkLocation.Checked;
+			_mapping.SyncReminders = chkReminders.Checked;
+			_mapping.SyncCategories = chkCategories.Checked;
+			_mapping.OnlySyncAcceptedMeetings = chkAccepted.Checked;
+			_mapping.SyncAsUTCOnly = chkUtc.Checked;
+			return _mapping;
+		}
+	}
 }

@@ -1,66 +1,46 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
-using Microsoft.Office.Interop.Outlook;
+using System.Windows.Forms;
 using torralia.core.configuration;
+using Outlook = Microsoft.Office.Interop.Outlook;
 
 namespace torralia.core
 {
-    /// <summary>
-    /// Links an Outlook contact folder to a CardDAV address book. ContactServer holds the server
-    /// URL, ContactGroupPath the address book's URL and ContactGroupName its display name.
-    /// </summary>
-    public class frmContactDavFeedMapping : frmDavFeedMapping
-    {
-        readonly ContactFeedMapping _feedMapping;
-        readonly System.Windows.Forms.CheckBox chkPhotos, chkGroups;
+	/// <summary>
+	/// Links an Outlook contact folder to a CardDAV address book. ContactServer holds the server
+	/// URL, ContactGroupPath the address book's URL and ContactGroupName its display name.
+	/// </summary>
+	public class frmContactDavFeedMapping : frmServiceFeedMapping
+	{
+		private ContactFeedMapping _mapping;
+		private CheckBox chkPhotos, chkGroups;
 
-        public frmContactDavFeedMapping(_Application outlook, ContactFeedMapping feedMapping, UserSettings settings)
-            : base(outlook, "CardDav Contact Mapping", "Address book:")
-        {
-            _feedMapping = feedMapping ?? new ContactFeedMapping();
-            tbServer.Text = _feedMapping.ContactServer;
-            tbUsername.Text = _feedMapping.Username;
-            tbPassword.Text = _feedMapping.Password;
-            SetCollection(_feedMapping.ContactGroupPath, _feedMapping.ContactGroupName);
-            SetFolder(_feedMapping.OutlookFolderId, _feedMapping.OutlookStoreId, OlDefaultFolders.olFolderContacts);
-            tbFeedName.Text = _feedMapping.FeedName;
-            chkToOutlook.Checked = _feedMapping.Sync2Outlook;
-            chkToServer.Checked = _feedMapping.Sync2Google;
-            chkAllowDeletes.Checked = _feedMapping.AllowDeletes;
-            chkConfirmDeletes.Checked = _feedMapping.ConfirmDeletes;
-            chkPhotos = AddOption("Photos", _feedMapping.SyncPhotos);
-            chkGroups = AddOption("Categories as groups", _feedMapping.AutoLinkCategory2Groups);
-        }
+		public frmContactDavFeedMapping(Outlook._Application outlook, ContactFeedMapping mapping, UserSettings settings)
+			: base(outlook, settings, "CardDav Contact Mapping", "CardDav", true, true, "Address book", Outlook.OlDefaultFolders.olFolderContacts)
+		{
+			_mapping = mapping ?? new ContactFeedMapping();
+			Exchange(false, _mapping);
+			txtServer.Text = _mapping.ContactServer;
+			SetRemote(_mapping.ContactGroupName, _mapping.ContactGroupPath);
+			chkPhotos = AddOption("Photos", _mapping.SyncPhotos);
+			chkGroups = AddOption("Categories as groups", _mapping.AutoLinkCategory2Groups);
+		}
 
-        protected override Dictionary<string, string> ListCollections()
-        {
-            var client = new WebDavLib.CardDavClient(null, new WebDavEndpoint.Endpoint { uri = tbServer.Text.Trim(), credentials = new NetworkCredential(tbUsername.Text, tbPassword.Text) });
-            return client.GetAddressBooks().GroupBy(x => x.DisplayName ?? x.Url.ToString()).ToDictionary(x => x.Key, x => x.First().Url.ToString());
-        }
+		protected override IEnumerable<ListItem> ReadRemote(string user, string password)
+		{
+			var client = new WebDavLib.CardDavClient(null, new WebDavEndpoint.Endpoint { uri = txtServer.Text.Trim(), credentials = new NetworkCredential(user, password) });
+			return client.GetAddressBooks().Select(x => new ListItem(x.DisplayName ?? x.Url.ToString(), x.Url.ToString())).ToList();
+		}
 
-        protected override void Apply()
-        {
-            _feedMapping.ContactServer = tbServer.Text.Trim();
-            _feedMapping.Username = tbUsername.Text.Trim();
-            _feedMapping.Password = tbPassword.Text;
-            _feedMapping.ContactGroupPath = CollectionUrl;
-            _feedMapping.ContactGroupName = CollectionName;
-            _feedMapping.GoogleAccountType = "CardDav";
-            _feedMapping.OutlookFolderId = _folder.EntryID;
-            _feedMapping.OutlookStoreId = _folder.StoreID;
-            _feedMapping.FeedName = tbFeedName.Text;
-            _feedMapping.Sync2Outlook = chkToOutlook.Checked;
-            _feedMapping.Sync2Google = chkToServer.Checked;
-            _feedMapping.AllowDeletes = chkAllowDeletes.Checked;
-            _feedMapping.ConfirmDeletes = chkConfirmDeletes.Checked;
-            _feedMapping.SyncPhotos = chkPhotos.Checked;
-            _feedMapping.AutoLinkCategory2Groups = chkGroups.Checked;
-        }
-
-        public ContactFeedMapping GetContactFeedMapping()
-        {
-            return _feedMapping;
-        }
-    }
+		public ContactFeedMapping GetContactFeedMapping()
+		{
+			Exchange(true, _mapping);
+			_mapping.ContactServer = txtServer.Text.Trim();
+			_mapping.GoogleAccountType = "CardDav";
+			_mapping.SyncPhotos = chkPhotos.Checked;
+			_mapping.AutoLinkCategory2Groups = chkGroups.Checked;
+			return _mapping;
+		}
+	}
 }

@@ -18,18 +18,11 @@ namespace torralia.core
 		private CheckBox chkFileExt;
 
 		public frmNotesDropboxFeedMapping(Outlook._Application outlook, NotesFeedMapping mapping, UserSettings settings)
-			: base(outlook, settings, "Dropbox", false, "Folder", Outlook.OlDefaultFolders.olFolderNotes)
+			: base(outlook, settings, "Dropbox Mapping", "Dropbox", false, false, "Folder", Outlook.OlDefaultFolders.olFolderNotes)
 		{
 			_mapping = mapping ?? new NotesFeedMapping();
+			Exchange(false, _mapping);
 			chkFileExt = AddOption("Add .txt to file names", _mapping.AppendFileExt);
-			txtName.Text = _mapping.FeedName;
-			txtUser.Text = _mapping.Username;
-			chkToOutlook.Checked = _mapping.Sync2Outlook;
-			chkToService.Checked = _mapping.Sync2Google;
-			chkDeletes.Checked = _mapping.AllowDeletes;
-			chkConfirmDeletes.Checked = _mapping.ConfirmDeletes;
-			chkOverwrite.Checked = _mapping.OverwriteOlderEntries;
-			SetFolder(_mapping.OutlookFolderId, _mapping.OutlookStoreId);
 			if (mapping != null) SignIn(mapping.DocumentFolderUri);
 		}
 
@@ -45,18 +38,8 @@ namespace torralia.core
 
 		public NotesFeedMapping GetNotesFeedMapping()
 		{
-			_mapping.FeedName = txtName.Text;
-			_mapping.Username = txtUser.Text.Trim();
+			Exchange(true, _mapping);
 			_mapping.GoogleAccountType = "Dropbox";
-			_mapping.DocumentFolderName = Remote.ToString();
-			_mapping.DocumentFolderUri = Remote.StringValue;
-			_mapping.OutlookFolderId = _folder.EntryID;
-			_mapping.OutlookStoreId = _folder.StoreID;
-			_mapping.Sync2Outlook = chkToOutlook.Checked;
-			_mapping.Sync2Google = chkToService.Checked;
-			_mapping.AllowDeletes = chkDeletes.Checked;
-			_mapping.ConfirmDeletes = chkConfirmDeletes.Checked;
-			_mapping.OverwriteOlderEntries = chkOverwrite.Checked;
 			_mapping.AppendFileExt = chkFileExt.Checked;
 			return _mapping;
 		}

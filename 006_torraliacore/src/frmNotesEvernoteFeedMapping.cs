@@ -17,19 +17,11 @@ namespace torralia.core
 		private CheckBox chkTags;
 
 		public frmNotesEvernoteFeedMapping(Outlook._Application outlook, NotesFeedMapping mapping, UserSettings settings)
-			: base(outlook, settings, "Evernote", true, "Notebook", Outlook.OlDefaultFolders.olFolderNotes)
+			: base(outlook, settings, "Evernote Mapping", "Evernote", false, true, "Notebook", Outlook.OlDefaultFolders.olFolderNotes)
 		{
 			_mapping = mapping ?? new NotesFeedMapping();
+			Exchange(false, _mapping);
 			chkTags = AddOption("Tags as categories", _mapping.AutoSyncCategoryWithTags);
-			txtName.Text = _mapping.FeedName;
-			txtUser.Text = _mapping.Username;
-			txtPassword.Text = _mapping.Password;
-			chkToOutlook.Checked = _mapping.Sync2Outlook;
-			chkToService.Checked = _mapping.Sync2Google;
-			chkDeletes.Checked = _mapping.AllowDeletes;
-			chkConfirmDeletes.Checked = _mapping.ConfirmDeletes;
-			chkOverwrite.Checked = _mapping.OverwriteOlderEntries;
-			SetFolder(_mapping.OutlookFolderId, _mapping.OutlookStoreId);
 			if (mapping != null) SignIn(mapping.DocumentFolderUri);
 		}
 
@@ -45,19 +37,8 @@ namespace torralia.core
 
 		public NotesFeedMapping GetNotesFeedMapping()
 		{
-			_mapping.FeedName = txtName.Text;
-			_mapping.Username = txtUser.Text.Trim();
-			_mapping.Password = txtPassword.Text;
+			Exchange(true, _mapping);
 			_mapping.GoogleAccountType = "Evernote";
-			_mapping.DocumentFolderName = Remote.ToString();
-			_mapping.DocumentFolderUri = Remote.StringValue;
-			_mapping.OutlookFolderId = _folder.EntryID;
-			_mapping.OutlookStoreId = _folder.StoreID;
-			_mapping.Sync2Outlook = chkToOutlook.Checked;
-			_mapping.Sync2Google = chkToService.Checked;
-			_mapping.AllowDeletes = chkDeletes.Checked;
-			_mapping.ConfirmDeletes = chkConfirmDeletes.Checked;
-			_mapping.OverwriteOlderEntries = chkOverwrite.Checked;
 			_mapping.AutoSyncCategoryWithTags = chkTags.Checked;
 			return _mapping;
 		}

@@ -14,21 +14,13 @@ namespace torralia.core
 		private System.Windows.Forms.CheckBox chkUncategorized, chkPin, chkLabels;
 
 		public frmNotesKeepFeedMapping(Outlook._Application outlook, NotesFeedMapping mapping, UserSettings settings)
-			: base(outlook, settings, "Google Keep", true, "Notes", Outlook.OlDefaultFolders.olFolderNotes)
+			: base(outlook, settings, "Google Keep Mapping", "Google Keep", false, true, "Notes", Outlook.OlDefaultFolders.olFolderNotes)
 		{
 			_mapping = mapping ?? new NotesFeedMapping();
-			txtName.Text = _mapping.FeedName;
-			txtUser.Text = _mapping.Username;
-			txtPassword.Text = _mapping.Password;
-			chkToOutlook.Checked = _mapping.Sync2Outlook;
-			chkToService.Checked = _mapping.Sync2Google;
-			chkDeletes.Checked = _mapping.AllowDeletes;
-			chkConfirmDeletes.Checked = _mapping.ConfirmDeletes;
-			chkOverwrite.Checked = _mapping.OverwriteOlderEntries;
+			Exchange(false, _mapping);
 			chkUncategorized = AddOption("Only sync uncategorized notes", _mapping.OnlySyncUncategorizedItems);
 			chkPin = AddOption("Pin new notes", _mapping.PinNotes);
 			chkLabels = AddOption("Categories as labels", _mapping.AutoSyncCategoryWithFolder);
-			SetFolder(_mapping.OutlookFolderId, _mapping.OutlookStoreId);
 			if (mapping != null) SignIn(mapping.DocumentFolderUri);
 		}
 
@@ -43,18 +35,7 @@ namespace torralia.core
 
 		public NotesFeedMapping GetNotesFeedMapping()
 		{
-			_mapping.FeedName = txtName.Text;
-			_mapping.Username = txtUser.Text.Trim();
-			_mapping.Password = txtPassword.Text;
-			_mapping.DocumentFolderName = Remote.ToString();
-			_mapping.DocumentFolderUri = Remote.StringValue;
-			_mapping.OutlookFolderId = _folder.EntryID;
-			_mapping.OutlookStoreId = _folder.StoreID;
-			_mapping.Sync2Outlook = chkToOutlook.Checked;
-			_mapping.Sync2Google = chkToService.Checked;
-			_mapping.AllowDeletes = chkDeletes.Checked;
-			_mapping.ConfirmDeletes = chkConfirmDeletes.Checked;
-			_mapping.OverwriteOlderEntries = chkOverwrite.Checked;
+			Exchange(true, _mapping);
 			_mapping.OnlySyncUncategorizedItems = chkUncategorized.Checked;
 			_mapping.PinNotes = chkPin.Checked;
 			_mapping.AutoSyncCategoryWithFolder = chkLabels.Checked;

@@ -15,40 +15,23 @@ namespace torralia.core
 		private CheckBox chkFolder;
 
 		public frmNotesToodleDoFeedMapping(Outlook._Application outlook, NotesFeedMapping mapping, UserSettings settings)
-			: base(outlook, settings, "Toodledo", false, "Folder", Outlook.OlDefaultFolders.olFolderNotes)
+			: base(outlook, settings, "Toodledo Mapping", "Toodledo", false, false, "Folder", Outlook.OlDefaultFolders.olFolderNotes)
 		{
 			_mapping = mapping ?? new NotesFeedMapping();
+			Exchange(false, _mapping);
 			chkFolder = AddOption("Folder as category", _mapping.AutoSyncCategoryWithFolder);
-			txtName.Text = _mapping.FeedName;
-			txtUser.Text = _mapping.Username;
-			chkToOutlook.Checked = _mapping.Sync2Outlook;
-			chkToService.Checked = _mapping.Sync2Google;
-			chkDeletes.Checked = _mapping.AllowDeletes;
-			chkConfirmDeletes.Checked = _mapping.ConfirmDeletes;
-			chkOverwrite.Checked = _mapping.OverwriteOlderEntries;
-			SetFolder(_mapping.OutlookFolderId, _mapping.OutlookStoreId);
 			if (mapping != null) SignIn(mapping.DocumentFolderUri);
 		}
 
 		protected override IEnumerable<ListItem> ReadRemote(string user, string password)
 		{
-			return frmTaskToodleDoFeedMapping.ReadFolders(user, _settings);
+			return frmTaskToodleDoFeedMapping.ReadFolders(user, NativeAuth);
 		}
 
 		public NotesFeedMapping GetNotesFeedMapping()
 		{
-			_mapping.FeedName = txtName.Text;
-			_mapping.Username = txtUser.Text.Trim();
+			Exchange(true, _mapping);
 			_mapping.GoogleAccountType = "Toodledo";
-			_mapping.DocumentFolderName = Remote.ToString();
-			_mapping.DocumentFolderUri = Remote.StringValue;
-			_mapping.OutlookFolderId = _folder.EntryID;
-			_mapping.OutlookStoreId = _folder.StoreID;
-			_mapping.Sync2Outlook = chkToOutlook.Checked;
-			_mapping.Sync2Google = chkToService.Checked;
-			_mapping.AllowDeletes = chkDeletes.Checked;
-			_mapping.ConfirmDeletes = chkConfirmDeletes.Checked;
-			_mapping.OverwriteOlderEntries = chkOverwrite.Checked;
 			_mapping.AutoSyncCategoryWithFolder = chkFolder.Checked;
 			return _mapping;
 		}

@@ -454,7 +454,6 @@ namespace torralia.core
                     return;
                 }
 
-#if HAVE_frmTaskDavFeedMapping
 				frmTaskDavFeedMapping frm = new frmTaskDavFeedMapping(_outlookService.Instance, null, m_settings);
 				// A cancelled dialog adds nothing. Passing null as the row makes the update method
 				// append a new row.
@@ -462,7 +461,6 @@ namespace torralia.core
 				{
                     UpdateTaskListItem(frm.GetFeedMapping(), null, taskFeedListDav);
                 }
-#endif
 			}
 			if (sender == button104)
 			{
@@ -473,13 +471,11 @@ namespace torralia.core
                     MessageBox.Show("Feature only available in the registered version.");
                     return;
                 }
-#if HAVE_frmCalendarDavFeedMapping
 				frmCalendarDavFeedMapping frm = new frmCalendarDavFeedMapping(_outlookService.Instance, null, m_settings);
 				if (frm.ShowDialog(this) == DialogResult.OK)
 				{
 					UpdateCalendarListItem(frm.GetFeedMapping(), null, calendarFeedListDav);
 				}
-#endif
 			}
 			if (sender == button109)
 			{
@@ -490,13 +486,11 @@ namespace torralia.core
                     MessageBox.Show("Feature only available in the registered version.");
                     return;
                 }
-#if HAVE_frmContactDavFeedMapping
                 frmContactDavFeedMapping frm = new frmContactDavFeedMapping(_outlookService.Instance, null, m_settings);
                 if (frm.ShowDialog(this) == DialogResult.OK)
                 {
                     UpdateContactListItem(frm.GetContactFeedMapping(), null, contactFeedListDav);
                 }
-#endif
 			}
 			if (sender == button56)
 			{
@@ -506,13 +500,11 @@ namespace torralia.core
                     MessageBox.Show("Feature only available in the registered version.");
                     return;
                 }
-#if HAVE_frmPeopleFeedMapping
                 frmPeopleFeedMapping frm = new frmPeopleFeedMapping(_outlookService.Instance, null, m_settings);
                 if (frm.ShowDialog(this) == DialogResult.OK)
                 {
                     UpdateContactListItem(frm.GetContactFeedMapping(), null, peopleFeedList);
                 }
-#endif
 			}
 			if (sender == button5)
 			{
@@ -523,7 +515,6 @@ namespace torralia.core
                     return;
                 }
 
-#if HAVE_frmCalendarFeedMapping
 				// The wait cursor covers only the construction of the calendar dialog. It is set
 				// back to normal before ShowDialog, so the user does not get a busy cursor while
 				// working in the modal dialog.
@@ -536,7 +527,6 @@ namespace torralia.core
 				{
 					UpdateCalendarListItem(frm.GetFeedMapping(), null, feedList);
 				}
-#endif
 			}
             if (sender == button20)
 			{
@@ -547,13 +537,11 @@ namespace torralia.core
                     return;
                 }
 
-#if HAVE_frmTaskFeedMapping
                 frmTaskFeedMapping frm = new frmTaskFeedMapping(_outlookService.Instance, null, m_settings);
                 if (frm.ShowDialog(this) == DialogResult.OK)
                 {
                     UpdateTaskListItem(frm.GetTaskFeedMapping(), null, taskFeedList);
                 }
-#endif
 			}
 			if (sender == button32)
 			{
@@ -564,13 +552,11 @@ namespace torralia.core
                     MessageBox.Show("Feature only available in the registered version.");
                     return;
                 }
-#if HAVE_frmTaskToodleDoFeedMapping
                 frmTaskToodleDoFeedMapping frm = new frmTaskToodleDoFeedMapping(_outlookService.Instance, null, m_settings);
 				if (frm.ShowDialog(this) == DialogResult.OK)
 				{
 					UpdateTaskListItem(frm.GetTaskFeedMapping(), null, taskFeedListToodleDo);
 				}
-#endif
 			}
 			if (sender == button37)
 			{
@@ -581,13 +567,11 @@ namespace torralia.core
                     MessageBox.Show("Feature only available in the registered version.");
                     return;
                 }
-#if HAVE_frmNotesToodleDoFeedMapping
                 frmNotesToodleDoFeedMapping frm = new frmNotesToodleDoFeedMapping(_outlookService.Instance, null, m_settings);
 				if (frm.ShowDialog(this) == DialogResult.OK)
 				{
 					UpdateNotesListItem(frm.GetNotesFeedMapping(), null, notesFeedListToodleDo);
 				}
-#endif
 			}
 			if (sender == button25)
 			{
@@ -597,13 +581,11 @@ namespace torralia.core
                     MessageBox.Show("Feature only available in the registered version.");
                     return;
                 }
-#if HAVE_frmNotesFeedMapping
                 frmNotesFeedMapping frm = new frmNotesFeedMapping(_outlookService.Instance, null, m_settings);
                 if (frm.ShowDialog(this) == DialogResult.OK)
                 {
                     UpdateNotesListItem(frm.GetNotesFeedMapping(), null, notesFeedList);
                 }
-#endif
 			}
 			if (sender == button125)
 			{
@@ -614,13 +596,11 @@ namespace torralia.core
                     MessageBox.Show("Feature only available in the registered version.");
                     return;
                 }
-#if HAVE_frmNotesKeepFeedMapping
                 frmNotesKeepFeedMapping frm = new frmNotesKeepFeedMapping(_outlookService.Instance, null, m_settings);
                 if (frm.ShowDialog(this) == DialogResult.OK)
                 {
                     UpdateNotesListItem(frm.GetNotesFeedMapping(), null, notesFeedListGoogleKeep);
                 }
-#endif
 			}
 			if (sender == button86)
 			{
@@ -630,13 +610,11 @@ namespace torralia.core
                     MessageBox.Show("Feature only available in the registered version.");
                     return;
                 }
-#if HAVE_frmNotesGmailFeedMapping
                 frmNotesGmailFeedMapping frm = new frmNotesGmailFeedMapping(_outlookService.Instance, null, m_settings);
                 if (frm.ShowDialog(this) == DialogResult.OK)
                 {
                     UpdateNotesListItem(frm.GetNotesFeedMapping(), null, notesGmailFeedList);
                 }
-#endif
 			}
 			if (sender == button42)
 			{
@@ -647,13 +625,11 @@ namespace torralia.core
                     MessageBox.Show("Feature only available in the registered version.");
                     return;
                 }
-#if HAVE_frmNotesEvernoteFeedMapping
                 frmNotesEvernoteFeedMapping frm = new frmNotesEvernoteFeedMapping(_outlookService.Instance, null, m_settings);
                 if (frm.ShowDialog(this) == DialogResult.OK)
                 {
                     UpdateNotesListItem(frm.GetNotesFeedMapping(), null, notesFeedListEvernote);
                 }
-#endif
 			}
 			if (sender == button47)
 			{
@@ -664,13 +640,11 @@ namespace torralia.core
                     MessageBox.Show("Feature only available in the registered version.");
                     return;
                 }
-#if HAVE_frmNotesDropboxFeedMapping
                 frmNotesDropboxFeedMapping frm = new frmNotesDropboxFeedMapping(_outlookService.Instance, null, m_settings);
                 if (frm.ShowDialog(this) == DialogResult.OK)
                 {
                     UpdateNotesListItem(frm.GetNotesFeedMapping(), null, notesFeedListDropbox);
                 }
-#endif
 			}
 			if (sender == button52)
 			{
@@ -681,13 +655,11 @@ namespace torralia.core
                     MessageBox.Show("Feature only available in the registered version.");
                     return;
                 }
-#if HAVE_frmNotesSimplenoteFeedMapping
                 frmNotesSimplenoteFeedMapping frm = new frmNotesSimplenoteFeedMapping(_outlookService.Instance, null, m_settings);
                 if (frm.ShowDialog(this) == DialogResult.OK)
                 {
                     UpdateNotesListItem(frm.GetNotesFeedMapping(), null, notesFeedListSimplenote);
                 }
-#endif
 			}
 			if (sender == button67)
 			{
@@ -698,13 +670,11 @@ namespace torralia.core
                     MessageBox.Show("Feature only available in the registered version.");
                     return;
                 }
-#if HAVE_frmNotesPocketInformantFeedMapping
                 frmNotesPocketInformantFeedMapping frm = new frmNotesPocketInformantFeedMapping(_outlookService.Instance, null, m_settings);
                 if (frm.ShowDialog(this) == DialogResult.OK)
                 {
                     UpdateNotesListItem(frm.GetNotesFeedMapping(), null, notesFeedListPocketInformant);
                 }
-#endif
 			}
 			if (sender == button72)
 			{
@@ -715,13 +685,11 @@ namespace torralia.core
                     MessageBox.Show("Feature only available in the registered version.");
                     return;
                 }
-#if HAVE_frmTaskPocketInformantFeedMapping
                 frmTaskPocketInformantFeedMapping frm = new frmTaskPocketInformantFeedMapping(_outlookService.Instance, null, m_settings);
                 if (frm.ShowDialog(this) == DialogResult.OK)
                 {
                     UpdateTaskListItem(frm.GetTaskFeedMapping(), null, taskFeedListPocketInformant);
                 }
-#endif
 			}
 			if (sender == button77)
 			{
@@ -732,13 +700,11 @@ namespace torralia.core
                     MessageBox.Show("Feature only available in the registered version.");
                     return;
                 }
-#if HAVE_frmCalendarPocketInformantFeedMapping
                 frmCalendarPocketInformantFeedMapping frm = new frmCalendarPocketInformantFeedMapping(_outlookService.Instance, null, m_settings);
                 if (frm.ShowDialog(this) == DialogResult.OK)
                 {
                     UpdateCalendarListItem(frm.GetFeedMapping(), null, calendarFeedListPocketInformant);
                 }
-#endif
 			}
 			if (sender == button81)
 			{
@@ -749,13 +715,11 @@ namespace torralia.core
                     MessageBox.Show("Feature only available in the registered version.");
                     return;
                 }
-#if HAVE_frmTaskEvernoteFeedMapping
                 frmTaskEvernoteFeedMapping frm = new frmTaskEvernoteFeedMapping(_outlookService.Instance, null, m_settings);
                 if (frm.ShowDialog(this) == DialogResult.OK)
                 {
                     UpdateTaskListItem(frm.GetTaskFeedMapping(), null, taskFeedListEvernote);
                 }
-#endif
 			}
 			if (sender == button93)
 			{
@@ -766,13 +730,11 @@ namespace torralia.core
                     MessageBox.Show("Feature only available in the registered version.");
                     return;
                 }
-#if HAVE_frmTaskCalFeedMapping
                 frmTaskCalFeedMapping frm = new frmTaskCalFeedMapping(_outlookService.Instance, null, m_settings);
                 if (frm.ShowDialog(this) == DialogResult.OK)
                 {
                     UpdateTaskListItem(frm.GetTaskFeedMapping(), null, taskFeedListGoogleCal);
                 }
-#endif
 			}
 			if (sender == button120)
 			{
@@ -783,13 +745,11 @@ namespace torralia.core
                     MessageBox.Show("Feature only available in the registered version.");
                     return;
                 }
-#if HAVE_frmTaskTodoistFeedMapping
                 frmTaskTodoistFeedMapping frm = new frmTaskTodoistFeedMapping(_outlookService.Instance, null, m_settings);
                 if (frm.ShowDialog(this) == DialogResult.OK)
                 {
                     UpdateTaskListItem(frm.GetTaskFeedMapping(), null, taskFeedListTodoist);
                 }
-#endif
 			}
         }
 	}

@@ -287,166 +287,126 @@ namespace torralia.core
 			Microsoft.Office.Interop.Outlook._Application app = _outlookService.Instance;
 
 			// Each dialog edits the row's mapping; OK refreshes the row in place.
-#if HAVE_frmCalendarFeedMapping
 			if (list == feedList)
 			{
 				frmCalendarFeedMapping frm = new frmCalendarFeedMapping(app, m_settings, (CalendarFeedMapping)lvi.Tag);
 				if (frm.ShowDialog(this) == DialogResult.OK)
 					UpdateCalendarListItem(frm.GetFeedMapping(), lvi, list);
 			}
-#endif
-#if HAVE_frmCalendarPocketInformantFeedMapping
 			if (list == calendarFeedListPocketInformant)
 			{
 				frmCalendarPocketInformantFeedMapping frm = new frmCalendarPocketInformantFeedMapping(app, (CalendarFeedMapping)lvi.Tag, m_settings);
 				if (frm.ShowDialog(this) == DialogResult.OK)
 					UpdateCalendarListItem(frm.GetFeedMapping(), lvi, list);
 			}
-#endif
-#if HAVE_frmCalendarDavFeedMapping
 			if (list == calendarFeedListDav)
 			{
 				frmCalendarDavFeedMapping frm = new frmCalendarDavFeedMapping(app, (CalendarFeedMapping)lvi.Tag, m_settings);
 				if (frm.ShowDialog(this) == DialogResult.OK)
 					UpdateCalendarListItem(frm.GetFeedMapping(), lvi, list);
 			}
-#endif
-#if HAVE_frmPeopleFeedMapping
 			if (list == peopleFeedList)
 			{
 				frmPeopleFeedMapping frm = new frmPeopleFeedMapping(app, (ContactFeedMapping)lvi.Tag, m_settings);
 				if (frm.ShowDialog(this) == DialogResult.OK)
 					UpdateContactListItem(frm.GetContactFeedMapping(), lvi, list);
 			}
-#endif
-#if HAVE_frmContactDavFeedMapping
 			if (list == contactFeedListDav)
 			{
 				frmContactDavFeedMapping frm = new frmContactDavFeedMapping(app, (ContactFeedMapping)lvi.Tag, m_settings);
 				if (frm.ShowDialog(this) == DialogResult.OK)
 					UpdateContactListItem(frm.GetContactFeedMapping(), lvi, list);
 			}
-#endif
-#if HAVE_frmTaskFeedMapping
 			if (list == taskFeedList)
 			{
 				frmTaskFeedMapping frm = new frmTaskFeedMapping(app, (TaskFeedMapping)lvi.Tag, m_settings);
 				if (frm.ShowDialog(this) == DialogResult.OK)
 					UpdateTaskListItem(frm.GetTaskFeedMapping(), lvi, list);
 			}
-#endif
-#if HAVE_frmTaskCalFeedMapping
 			if (list == taskFeedListGoogleCal)
 			{
 				frmTaskCalFeedMapping frm = new frmTaskCalFeedMapping(app, (TaskFeedMapping)lvi.Tag, m_settings);
 				if (frm.ShowDialog(this) == DialogResult.OK)
 					UpdateTaskListItem(frm.GetTaskFeedMapping(), lvi, list);
 			}
-#endif
-#if HAVE_frmTaskDavFeedMapping
 			if (list == taskFeedListDav)
 			{
 				frmTaskDavFeedMapping frm = new frmTaskDavFeedMapping(app, (TaskFeedMapping)lvi.Tag, m_settings);
 				if (frm.ShowDialog(this) == DialogResult.OK)
 					UpdateTaskListItem(frm.GetFeedMapping(), lvi, list);
 			}
-#endif
-#if HAVE_frmTaskToodleDoFeedMapping
 			if (list == taskFeedListToodleDo)
 			{
 				frmTaskToodleDoFeedMapping frm = new frmTaskToodleDoFeedMapping(app, (TaskFeedMapping)lvi.Tag, m_settings);
 				if (frm.ShowDialog(this) == DialogResult.OK)
 					UpdateTaskListItem(frm.GetTaskFeedMapping(), lvi, list);
 			}
-#endif
-#if HAVE_frmTaskPocketInformantFeedMapping
 			if (list == taskFeedListPocketInformant)
 			{
 				frmTaskPocketInformantFeedMapping frm = new frmTaskPocketInformantFeedMapping(app, (TaskFeedMapping)lvi.Tag, m_settings);
 				if (frm.ShowDialog(this) == DialogResult.OK)
 					UpdateTaskListItem(frm.GetTaskFeedMapping(), lvi, list);
 			}
-#endif
-#if HAVE_frmTaskEvernoteFeedMapping
 			if (list == taskFeedListEvernote)
 			{
 				frmTaskEvernoteFeedMapping frm = new frmTaskEvernoteFeedMapping(app, (TaskFeedMapping)lvi.Tag, m_settings);
 				if (frm.ShowDialog(this) == DialogResult.OK)
 					UpdateTaskListItem(frm.GetTaskFeedMapping(), lvi, list);
 			}
-#endif
-#if HAVE_frmTaskTodoistFeedMapping
 			if (list == taskFeedListTodoist)
 			{
 				frmTaskTodoistFeedMapping frm = new frmTaskTodoistFeedMapping(app, (TaskFeedMapping)lvi.Tag, m_settings);
 				if (frm.ShowDialog(this) == DialogResult.OK)
 					UpdateTaskListItem(frm.GetTaskFeedMapping(), lvi, list);
 			}
-#endif
-#if HAVE_frmNotesFeedMapping
 			if (list == notesFeedList)
 			{
 				frmNotesFeedMapping frm = new frmNotesFeedMapping(app, (NotesFeedMapping)lvi.Tag, m_settings);
 				if (frm.ShowDialog(this) == DialogResult.OK)
 					UpdateNotesListItem(frm.GetNotesFeedMapping(), lvi, list);
 			}
-#endif
-#if HAVE_frmNotesToodleDoFeedMapping
 			if (list == notesFeedListToodleDo)
 			{
 				frmNotesToodleDoFeedMapping frm = new frmNotesToodleDoFeedMapping(app, (NotesFeedMapping)lvi.Tag, m_settings);
 				if (frm.ShowDialog(this) == DialogResult.OK)
 					UpdateNotesListItem(frm.GetNotesFeedMapping(), lvi, list);
 			}
-#endif
-#if HAVE_frmNotesEvernoteFeedMapping
 			if (list == notesFeedListEvernote)
 			{
 				frmNotesEvernoteFeedMapping frm = new frmNotesEvernoteFeedMapping(app, (NotesFeedMapping)lvi.Tag, m_settings);
 				if (frm.ShowDialog(this) == DialogResult.OK)
 					UpdateNotesListItem(frm.GetNotesFeedMapping(), lvi, list);
 			}
-#endif
-#if HAVE_frmNotesDropboxFeedMapping
 			if (list == notesFeedListDropbox)
 			{
 				frmNotesDropboxFeedMapping frm = new frmNotesDropboxFeedMapping(app, (NotesFeedMapping)lvi.Tag, m_settings);
 				if (frm.ShowDialog(this) == DialogResult.OK)
 					UpdateNotesListItem(frm.GetNotesFeedMapping(), lvi, list);
 			}
-#endif
-#if HAVE_frmNotesSimplenoteFeedMapping
 			if (list == notesFeedListSimplenote)
 			{
 				frmNotesSimplenoteFeedMapping frm = new frmNotesSimplenoteFeedMapping(app, (NotesFeedMapping)lvi.Tag, m_settings);
 				if (frm.ShowDialog(this) == DialogResult.OK)
 					UpdateNotesListItem(frm.GetNotesFeedMapping(), lvi, list);
 			}
-#endif
-#if HAVE_frmNotesPocketInformantFeedMapping
 			if (list == notesFeedListPocketInformant)
 			{
 				frmNotesPocketInformantFeedMapping frm = new frmNotesPocketInformantFeedMapping(app, (NotesFeedMapping)lvi.Tag, m_settings);
 				if (frm.ShowDialog(this) == DialogResult.OK)
 					UpdateNotesListItem(frm.GetNotesFeedMapping(), lvi, list);
 			}
-#endif
-#if HAVE_frmNotesGmailFeedMapping
 			if (list == notesGmailFeedList)
 			{
 				frmNotesGmailFeedMapping frm = new frmNotesGmailFeedMapping(app, (NotesFeedMapping)lvi.Tag, m_settings);
 				if (frm.ShowDialog(this) == DialogResult.OK)
 					UpdateNotesListItem(frm.GetNotesFeedMapping(), lvi, list);
 			}
-#endif
-#if HAVE_frmNotesKeepFeedMapping
 			if (list == notesFeedListGoogleKeep)
 			{
 				frmNotesKeepFeedMapping frm = new frmNotesKeepFeedMapping(app, (NotesFeedMapping)lvi.Tag, m_settings);
 				if (frm.ShowDialog(this) == DialogResult.OK)
 					UpdateNotesListItem(frm.GetNotesFeedMapping(), lvi, list);
 			}
-#endif
 		}
 
 		/// <summary>

@@ -1,65 +1,47 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.Net;
-using Microsoft.Office.Interop.Outlook;
+using System.Windows.Forms;
 using torralia.core.configuration;
+using Outlook = Microsoft.Office.Interop.Outlook;
 
 namespace torralia.core
 {
-    /// <summary>
-    /// Links an Outlook task folder to a CalDAV task list (a calendar taking VTODO). WebDavServer
-    /// holds the list's URL and GoogleFeedName its display name.
-    /// </summary>
-    public class frmTaskDavFeedMapping : frmDavFeedMapping
-    {
-        readonly TaskFeedMapping _feedMapping;
-        readonly System.Windows.Forms.CheckBox chkReminders, chkUserProps;
+	/// <summary>
+	/// Links an Outlook task folder to a CalDAV task list (a calendar taking VTODO). GoogleFeedPath
+	/// holds the server URL, WebDavServer the list's URL and GoogleFeedName its display name.
+	/// </summary>
+	public class frmTaskDavFeedMapping : frmServiceFeedMapping
+	{
+		private TaskFeedMapping _mapping;
+		private CheckBox chkReminders, chkUserProps;
 
-        public frmTaskDavFeedMapping(_Application outlook, TaskFeedMapping feedMapping, UserSettings settings)
-            : base(outlook, "CalDav Task Mapping", "Task list:")
-        {
-            _feedMapping = feedMapping ?? new TaskFeedMapping();
-            tbServer.Text = _feedMapping.GoogleFeedPath;
-            tbUsername.Text = _feedMapping.Username;
-            tbPassword.Text = _feedMapping.Password;
-            SetCollection(_feedMapping.WebDavServer, _feedMapping.GoogleFeedName);
-            SetFolder(_feedMapping.OutlookFolderId, _feedMapping.OutlookStoreId, OlDefaultFolders.olFolderTasks);
-            tbFeedName.Text = _feedMapping.FeedName;
-            chkToOutlook.Checked = _feedMapping.Sync2Outlook;
-            chkToServer.Checked = _feedMapping.Sync2Google;
-            chkAllowDeletes.Checked = _feedMapping.AllowDeletes;
-            chkConfirmDeletes.Checked = _feedMapping.ConfirmDeletes;
-            chkReminders = AddOption("Reminders", _feedMapping.SyncReminders);
-            chkUserProps = AddOption("User-defined fields", _feedMapping.SyncUserDefinedProps);
-        }
+		public frmTaskDavFeedMapping(Outlook._Application outlook, TaskFeedMapping mapping, UserSettings settings)
+			: base(outlook, settings, "CalDav Task Mapping", "CalDav", true, true, "Task list", Outlook.OlDefaultFolders.olFolderTasks)
+		{
+			_mapping = mapping ?? new TaskFeedMapping();
+			Exchange(false, _mapping);
+			txtServer.Text = _mapping.GoogleFeedPath;
+			SetRemote(_mapping.GoogleFeedName, _mapping.WebDavServer);
+			chkReminders = AddOption("Reminders", _mapping.SyncReminders);
+			chkUserProps = AddOption("User-defined fields", _mapping.SyncUserDefinedProps);
+		}
 
-        protected override Dictionary<string, string> ListCollections()
-        {
-            var client = new WebDavLib.CalDavClient(new WebDavEndpoint.Endpoint { uri = tbServer.Text.Trim(), credentials = new NetworkCredential(tbUsername.Text, tbPassword.Text) });
-            return client.GetCalendars("VTODO");
-        }
+		protected override IEnumerable<ListItem> ReadRemote(string user, string password)
+		{
+			var client = new WebDavLib.CalDavClient(new WebDavEndpoint.Endpoint { uri = txtServer.Text.Trim(), credentials = new NetworkCredential(user, password) });
+			return client.GetCalendars("VTODO").Select(x => new ListItem(x.Key, x.Value)).ToList();
+		}
 
-        protected override void Apply()
-        {
-            _feedMapping.GoogleFeedPath = tbServer.Text.Trim();
-            _feedMapping.Username = tbUsername.Text.Trim();
-            _feedMapping.Password = tbPassword.Text;
-            _feedMapping.WebDavServer = CollectionUrl;
-            _feedMapping.GoogleFeedName = CollectionName;
-            _feedMapping.GoogleAccountType = "CalDav";
-            _feedMapping.OutlookFolderId = _folder.EntryID;
-            _feedMapping.OutlookStoreId = _folder.StoreID;
-            _feedMapping.FeedName = tbFeedName.Text;
-            _feedMapping.Sync2Outlook = chkToOutlook.Checked;
-            _feedMapping.Sync2Google = chkToServer.Checked;
-            _feedMapping.AllowDeletes = chkAllowDeletes.Checked;
-            _feedMapping.ConfirmDeletes = chkConfirmDeletes.Checked;
-            _feedMapping.SyncReminders = chkReminders.Checked;
-            _feedMapping.SyncUserDefinedProps = chkUserProps.Checked;
-        }
-
-        public TaskFeedMapping GetFeedMapping()
-        {
-            return _feedMapping;
-        }
-    }
+		public TaskFeedMapping GetFeedMapping()
+		{
+			Exchange(true, _mapping);
+			_mapping.WebDavServer = _mapping.GoogleFeedPath;
+			_mapping.GoogleFeedPath = txtServer.Text.Trim();
+			_mapping.GoogleAccountType = "CalDav";
+			_mapping.SyncReminders = chkReminders.Checked;
+			_mapping.SyncUserDefinedProps = chkUserProps.Checked;
+			return _mapping;
+		}
+	}
 }

@@ -15,23 +15,15 @@ namespace torralia.core
 		private CheckBox chkBusiness, chkReminder, chkLink, chkNotebook, chkTags;
 
 		public frmTaskEvernoteFeedMapping(Outlook._Application outlook, TaskFeedMapping mapping, UserSettings settings)
-			: base(outlook, settings, "Evernote", true, "Notebook", Outlook.OlDefaultFolders.olFolderTasks)
+			: base(outlook, settings, "Evernote Mapping", "Evernote", false, true, "Notebook", Outlook.OlDefaultFolders.olFolderTasks)
 		{
 			_mapping = mapping ?? new TaskFeedMapping();
+			Exchange(false, _mapping);
 			chkBusiness = AddOption("Evernote Business account", _mapping.GoogleAccountType == "Business");
 			chkReminder = AddOption("The note's reminder is the task's reminder (else its due date)", _mapping.SyncTasksByReminderDateTime);
 			chkLink = AddOption("Add a link to the note in the task", _mapping.IncludeEvernoteLink);
 			chkNotebook = AddOption("Notebook as category", _mapping.AutoSyncCategoryWithFolder);
 			chkTags = AddOption("Tags as categories", _mapping.AutoSyncCategoryWithTags);
-			txtName.Text = _mapping.FeedName;
-			txtUser.Text = _mapping.Username;
-			txtPassword.Text = _mapping.Password;
-			chkToOutlook.Checked = _mapping.Sync2Outlook;
-			chkToService.Checked = _mapping.Sync2Google;
-			chkDeletes.Checked = _mapping.AllowDeletes;
-			chkConfirmDeletes.Checked = _mapping.ConfirmDeletes;
-			chkOverwrite.Checked = _mapping.OverwriteOlderEntries;
-			SetFolder(_mapping.OutlookFolderId, _mapping.OutlookStoreId);
 			if (mapping != null) SignIn(mapping.GoogleFeedPath);
 		}
 
@@ -48,19 +40,8 @@ namespace torralia.core
 
 		public TaskFeedMapping GetTaskFeedMapping()
 		{
-			_mapping.FeedName = txtName.Text;
-			_mapping.Username = txtUser.Text.Trim();
-			_mapping.Password = txtPassword.Text;
+			Exchange(true, _mapping);
 			_mapping.GoogleAccountType = chkBusiness.Checked ? "Business" : "";
-			_mapping.GoogleFeedName = Remote.ToString();
-			_mapping.GoogleFeedPath = Remote.StringValue;
-			_mapping.OutlookFolderId = _folder.EntryID;
-			_mapping.OutlookStoreId = _folder.StoreID;
-			_mapping.Sync2Outlook = chkToOutlook.Checked;
-			_mapping.Sync2Google = chkToService.Checked;
-			_mapping.AllowDeletes = chkDeletes.Checked;
-			_mapping.ConfirmDeletes = chkConfirmDeletes.Checked;
-			_mapping.OverwriteOlderEntries = chkOverwrite.Checked;
 			_mapping.SyncTasksByReminderDateTime = chkReminder.Checked;
 			_mapping.IncludeEvernoteLink = chkLink.Checked;
 			_mapping.AutoSyncCategoryWithFolder = chkNotebook.Checked;

@@ -15,19 +15,11 @@ namespace torralia.core
 		private CheckBox chkReminders;
 
 		public frmTaskPocketInformantFeedMapping(Outlook._Application outlook, TaskFeedMapping mapping, UserSettings settings)
-			: base(outlook, settings, "Pocket Informant", true, "Folder", Outlook.OlDefaultFolders.olFolderTasks)
+			: base(outlook, settings, "Pocket Informant Mapping", "Pocket Informant", false, true, "Folder", Outlook.OlDefaultFolders.olFolderTasks)
 		{
 			_mapping = mapping ?? new TaskFeedMapping();
-			txtName.Text = _mapping.FeedName;
-			txtUser.Text = _mapping.Username;
-			txtPassword.Text = _mapping.Password;
-			chkToOutlook.Checked = _mapping.Sync2Outlook;
-			chkToService.Checked = _mapping.Sync2Google;
-			chkDeletes.Checked = _mapping.AllowDeletes;
-			chkConfirmDeletes.Checked = _mapping.ConfirmDeletes;
-			chkOverwrite.Checked = _mapping.OverwriteOlderEntries;
+			Exchange(false, _mapping);
 			chkReminders = AddOption("Reminders", _mapping.SyncReminders);
-			SetFolder(_mapping.OutlookFolderId, _mapping.OutlookStoreId);
 			if (mapping != null) SignIn(mapping.GoogleFeedPath);
 		}
 
@@ -42,18 +34,7 @@ namespace torralia.core
 
 		public TaskFeedMapping GetTaskFeedMapping()
 		{
-			_mapping.FeedName = txtName.Text;
-			_mapping.Username = txtUser.Text.Trim();
-			_mapping.Password = txtPassword.Text;
-			_mapping.GoogleFeedName = Remote.ToString();
-			_mapping.GoogleFeedPath = Remote.StringValue;
-			_mapping.OutlookFolderId = _folder.EntryID;
-			_mapping.OutlookStoreId = _folder.StoreID;
-			_mapping.Sync2Outlook = chkToOutlook.Checked;
-			_mapping.Sync2Google = chkToService.Checked;
-			_mapping.AllowDeletes = chkDeletes.Checked;
-			_mapping.ConfirmDeletes = chkConfirmDeletes.Checked;
-			_mapping.OverwriteOlderEntries = chkOverwrite.Checked;
+			Exchange(true, _mapping);
 			_mapping.SyncReminders = chkReminders.Checked;
 			return _mapping;
 		}

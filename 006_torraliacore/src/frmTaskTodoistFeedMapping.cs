@@ -18,18 +18,11 @@ namespace torralia.core
 		private CheckBox chkReminders;
 
 		public frmTaskTodoistFeedMapping(Outlook._Application outlook, TaskFeedMapping mapping, UserSettings settings)
-			: base(outlook, settings, "Todoist", false, "Todoist project", Outlook.OlDefaultFolders.olFolderTasks)
+			: base(outlook, settings, "Todoist Mapping", "Todoist", false, false, "Todoist project", Outlook.OlDefaultFolders.olFolderTasks)
 		{
 			_mapping = mapping ?? new TaskFeedMapping();
-			txtName.Text = _mapping.FeedName;
-			txtUser.Text = _mapping.Username;
-			chkToOutlook.Checked = _mapping.Sync2Outlook;
-			chkToService.Checked = _mapping.Sync2Google;
-			chkDeletes.Checked = _mapping.AllowDeletes;
-			chkConfirmDeletes.Checked = _mapping.ConfirmDeletes;
-			chkOverwrite.Checked = _mapping.OverwriteOlderEntries;
+			Exchange(false, _mapping);
 			chkReminders = AddOption("Reminders", _mapping.SyncReminders);
-			SetFolder(_mapping.OutlookFolderId, _mapping.OutlookStoreId);
 			if (mapping != null) SignIn(mapping.GoogleFeedPath);
 		}
 
@@ -41,7 +34,7 @@ namespace torralia.core
 			using (var cache = new JsonObjectCache(Path.Combine(Controller.WorkingDir, @"Cache\Todoist", user), JsonObjectCache.CacheMode.Persistent, "cache"))
 			{
 				var service = new TodoistService(Controller.WorkingDir, new TodoistContext() { Username = user, Cache = cache },
-					_settings != null && _settings.USE_NATIVE_AUTH_BROWSER7 ? AuthMode.Native : AuthMode.Web) { Proxy = Controller.Proxy };
+					NativeAuth ? AuthMode.Native : AuthMode.Web) { Proxy = Controller.Proxy };
 				if (!service.IsAuthorized())
 					service.Authorize();
 				service.Sync();
@@ -51,17 +44,7 @@ namespace torralia.core
 
 		public TaskFeedMapping GetTaskFeedMapping()
 		{
-			_mapping.FeedName = txtName.Text;
-			_mapping.Username = txtUser.Text.Trim();
-			_mapping.GoogleFeedName = Remote.ToString();
-			_mapping.GoogleFeedPath = Remote.StringValue;
-			_mapping.OutlookFolderId = _folder.EntryID;
-			_mapping.OutlookStoreId = _folder.StoreID;
-			_mapping.Sync2Outlook = chkToOutlook.Checked;
-			_mapping.Sync2Google = chkToService.Checked;
-			_mapping.AllowDeletes = chkDeletes.Checked;
-			_mapping.ConfirmDeletes = chkConfirmDeletes.Checked;
-			_mapping.OverwriteOlderEntries = chkOverwrite.Checked;
+			Exchange(true, _mapping);
 			_mapping.SyncReminders = chkReminders.Checked;
 			return _mapping;
 		}

@@ -20,29 +20,22 @@ namespace torralia.core
 		private CheckBox chkFolder;
 
 		public frmTaskToodleDoFeedMapping(Outlook._Application outlook, TaskFeedMapping mapping, UserSettings settings)
-			: base(outlook, settings, "Toodledo", false, "Folder", Outlook.OlDefaultFolders.olFolderTasks)
+			: base(outlook, settings, "Toodledo Mapping", "Toodledo", false, false, "Folder", Outlook.OlDefaultFolders.olFolderTasks)
 		{
 			_mapping = mapping ?? new TaskFeedMapping();
+			Exchange(false, _mapping);
 			chkFolder = AddOption("Folder as category", _mapping.AutoSyncCategoryWithFolder);
-			txtName.Text = _mapping.FeedName;
-			txtUser.Text = _mapping.Username;
-			chkToOutlook.Checked = _mapping.Sync2Outlook;
-			chkToService.Checked = _mapping.Sync2Google;
-			chkDeletes.Checked = _mapping.AllowDeletes;
-			chkConfirmDeletes.Checked = _mapping.ConfirmDeletes;
-			chkOverwrite.Checked = _mapping.OverwriteOlderEntries;
-			SetFolder(_mapping.OutlookFolderId, _mapping.OutlookStoreId);
 			if (mapping != null) SignIn(mapping.GoogleFeedPath);
 		}
 
 		/// <summary>
 		/// The account's folders, through a service with the user's cache and kept sign-in.
 		/// </summary>
-		internal static List<ListItem> ReadFolders(string user, UserSettings settings)
+		internal static List<ListItem> ReadFolders(string user, bool nativeAuth)
 		{
 			var cache = new JsonObjectCache(Path.Combine(Controller.WorkingDir, "Cache", "Toodledo", user), JsonObjectCache.CacheMode.File, "cache");
 			var service = new ToodleDoService(Controller.WorkingDir, new ToodleDoContext { Username = user, Cache = cache },
-				settings != null && settings.USE_NATIVE_AUTH_BROWSER7 ? AuthMode.Native : AuthMode.InternetExplorer);
+				nativeAuth ? AuthMode.Native : AuthMode.InternetExplorer);
 			service.Proxy = Controller.Proxy;
 			service.Authorize();
 			service.RefreshCache();
@@ -51,23 +44,13 @@ namespace torralia.core
 
 		protected override IEnumerable<ListItem> ReadRemote(string user, string password)
 		{
-			return ReadFolders(user, _settings);
+			return ReadFolders(user, NativeAuth);
 		}
 
 		public TaskFeedMapping GetTaskFeedMapping()
 		{
-			_mapping.FeedName = txtName.Text;
-			_mapping.Username = txtUser.Text.Trim();
+			Exchange(true, _mapping);
 			_mapping.GoogleAccountType = "Toodledo";
-			_mapping.GoogleFeedName = Remote.ToString();
-			_mapping.GoogleFeedPath = Remote.StringValue;
-			_mapping.OutlookFolderId = _folder.EntryID;
-			_mapping.OutlookStoreId = _folder.StoreID;
-			_mapping.Sync2Outlook = chkToOutlook.Checked;
-			_mapping.Sync2Google = chkToService.Checked;
-			_mapping.AllowDeletes = chkDeletes.Checked;
-			_mapping.ConfirmDeletes = chkConfirmDeletes.Checked;
-			_mapping.OverwriteOlderEntries = chkOverwrite.Checked;
 			_mapping.AutoSyncCategoryWithFolder = chkFolder.Checked;
 			return _mapping;
 		}
