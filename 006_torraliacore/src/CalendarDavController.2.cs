@@ -1387,7 +1387,7 @@ namespace torralia.core
             }
 
             if (feedMapping.SyncParticipants && vEvent.Attendees != null && vEvent.Attendees.Any() &&
-                (newEntry || organizerChanged) && !IsEmailOrganizer)
+                (newEntry || organizerChanged) && !IsEmailOrganizer && apptItem.MAPIOBJECT != null)
             {
                 EventLogger.Trace("EventToAppointment() [SyncOrganizer]");
                 // The item must be saved before its MAPI object can take the direct property
@@ -1493,7 +1493,7 @@ namespace torralia.core
 
             if ((feedMapping.SyncParticipants && vEvent.Attendees != null && vEvent.Attendees.Any()) &&
                 (newEntry || organizerChanged) && IsEmailOrganizer &&
-                apptItem.MeetingStatus == OlMeetingStatus.olMeeting)
+                apptItem.MeetingStatus == OlMeetingStatus.olMeeting && apptItem.MAPIOBJECT != null)
             {
                 // The item is saved first so the named property and status can be written through
                 // MAPI. It is then reloaded by EntryID.

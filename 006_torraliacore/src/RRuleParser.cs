@@ -53,9 +53,9 @@ namespace torralia.core
                 
                 type = recurrence.RecurrenceType;
                 // For every type except the Nth forms, the type reported by RecurrencePattern is
-                // replaced by the value read through MAPI; config codes with no match keep the
-                // reported type.
-                if (type != Microsoft.Office.Interop.Outlook.OlRecurrenceType.olRecursMonthNth && type != Microsoft.Office.Interop.Outlook.OlRecurrenceType.olRecursYearNth)
+                // replaced by the value read through MAPI (where the item has a MAPI object); config
+                // codes with no match keep the reported type.
+                if (type != Microsoft.Office.Interop.Outlook.OlRecurrenceType.olRecursMonthNth && type != Microsoft.Office.Interop.Outlook.OlRecurrenceType.olRecursYearNth && taskItem.MAPIOBJECT != null)
                 {
                     Int16 config;
 

@@ -6,7 +6,7 @@ namespace System.Runtime.CompilerServices
     internal sealed class ModuleInitializerAttribute : Attribute { }
 }
 
-namespace torralia.Tests.GoogleNotes
+namespace torralia.Tests
 {
     /// <summary>
     /// Under Mono, in the runner's own AppDomain, the first HttpUtility.HtmlEncode/HtmlDecode looks its
