@@ -49,7 +49,7 @@ namespace Microsoft.Office.Interop.Outlook
 		public string Location { get { return S(); } set { P(value); } }
 		public OlBusyStatus BusyStatus { get { return G(OlBusyStatus.olBusy); } set { P(value); } }
 		public OlMeetingStatus MeetingStatus { get { return G<OlMeetingStatus>(); } set { P(value); } }
-		public OlResponseStatus ResponseStatus { get { return G<OlResponseStatus>(); } }
+		public OlResponseStatus ResponseStatus { get { return G(MeetingStatus == OlMeetingStatus.olMeeting ? OlResponseStatus.olResponseOrganized : OlResponseStatus.olResponseNone); } } // a meeting the user sets up is one they organize
 		public bool ResponseRequested { get { return G(true); } set { P(value); } }
 		public int ReminderMinutesBeforeStart { get { return G(15); } set { P(value); } }
 		public string Organizer { get { return S() ?? Application.Running.Session.CurrentUser.Name; } }

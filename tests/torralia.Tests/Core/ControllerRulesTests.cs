@@ -42,6 +42,14 @@ namespace torralia.Tests.Core
         }
 
         [Fact]
+        public void TimezoneTableMapsOutlookZonesToICalZonesAndBack()
+        {
+            Assert.Equal("Europe/Berlin", torralia.core.utility.TimeZoneMap.ToICalTimeZone("W. Europe Standard Time"));
+            Assert.Equal("Tokyo Standard Time", torralia.core.utility.TimeZoneMap.ToOutlookTimeZone("asia/tokyo"));
+            Assert.Null(torralia.core.utility.TimeZoneMap.ToICalTimeZone("No Such Standard Time"));
+        }
+
+        [Fact]
         public void UnregisteredPassStopsAfterAFixedItemCount_EachPassCountingFromZero()
         {
             Assert.False(Controller.IsRegistered());
