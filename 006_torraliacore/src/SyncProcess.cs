@@ -103,8 +103,11 @@ namespace torralia.core
 				if (tasks) SyncTasks();
 				if (notes) SyncNotes();
 
+				// Only the time is written back: an unregistered copy's controllers turn deletes off
+				// on the mappings for this run alone.
 				_settings.SYNCTASK_LASTSYNC = DateTime.Now;
-				_settings.Save();
+				var stored = new UserSettings(Controller.SettingsFile) { SYNCTASK_LASTSYNC = _settings.SYNCTASK_LASTSYNC };
+				stored.Save();
 				EventLogger.Trace("Sync ended{0}.", _abort ? " (aborted)" : "");
 			}
 			catch (Exception ex)

@@ -18,7 +18,22 @@ namespace Microsoft.Office.Interop.Outlook
 		private DateTime _patternStart, _patternEnd = StandInItem.None;
 		private int _occurrences;
 
-		[JsonProperty] public OlRecurrenceType RecurrenceType { get; set; } = OlRecurrenceType.olRecursWeekly;
+		private OlRecurrenceType _type = OlRecurrenceType.olRecursWeekly;
+
+		/// <summary>Setting it resets the day mask for daily (every day), and makes the owner recurring again
+		/// when its pattern was cleared after this object was read, as in Outlook.</summary>
+		[JsonProperty]
+		public OlRecurrenceType RecurrenceType
+		{
+			get { return _type; }
+			set
+			{
+				if (value != _type && value == OlRecurrenceType.olRecursDaily) DayOfWeekMask = 0;
+				_type = value;
+				if (Owner is _AppointmentItem a && a.Pattern == null) a.Pattern = this;
+				if (Owner is _TaskItem t && t.Pattern == null) t.Pattern = this;
+			}
+		}
 		[JsonProperty] public OlDaysOfWeek DayOfWeekMask { get; set; }
 		[JsonProperty] public int DayOfMonth { get; set; }
 		[JsonProperty] public int MonthOfYear { get; set; }

@@ -172,7 +172,7 @@ namespace Microsoft.Office.Interop.Outlook
 		public override OlObjectClass Class { get { return OlObjectClass.olTask; } }
 		public DateTime StartDate { get { return D(); } set { P(value); } }
 		public DateTime DueDate { get { return D(); } set { P(value); } }
-		public DateTime DateCompleted { get { return D(); } set { P(value); } }
+		public DateTime DateCompleted { get { return D(); } set { P(value); if (value != None && !Complete) Status = OlTaskStatus.olTaskComplete; else if (value == None && Complete) Status = OlTaskStatus.olTaskNotStarted; } } // a completion date marks the task complete, "none" undoes it
 
 		/// <summary>Complete, Status and PercentComplete follow each other as in Outlook.</summary>
 		public OlTaskStatus Status

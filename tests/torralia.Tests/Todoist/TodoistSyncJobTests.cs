@@ -43,8 +43,10 @@ namespace torralia.Tests.Todoist
                 untitled.Save();
 
                 var mapping = new TaskFeedMapping() { FeedName = "Todoist", Username = TodoistAccount.User, GoogleFeedPath = work.id, GoogleFeedName = work.name,
-                    OutlookFolderId = folder.EntryID, OutlookStoreId = folder.StoreID };
+                    OutlookFolderId = folder.EntryID, OutlookStoreId = folder.StoreID, AllowDeletes = true };
                 job.Sync(s => s.TaskMappingsTodoist.Add(mapping), tasks: true);
+                // The unregistered copy syncs without deletes, and the user's choice stays as saved.
+                Assert.True(new UserSettings(Controller.SettingsFile).TaskMappingsTodoist[0].AllowDeletes);
 
                 phone.Sync();
                 var items = phone.GetItems(work.id).ToList();
