@@ -215,10 +215,10 @@ namespace torralia.core
 
                     // Check to see if appt was moved within the calendar ...
                     PILocation location = _service.GetLocationForEntity(eventEntry.uid);
-				    // The event's own stamp is left as it is, but a newer location stamp is copied
-				    // onto it. IsModified then sees a difference and the event is synced again
-				    // even though only its location changed.
-				    if (location != null && syncEntry != null && !IsModified(syncEntry, eventEntry) && location.lastUpdated > eventEntry.lastUpdated)
+				    // A newer location stamp is copied onto the event, so a change of its location
+				    // alone syncs the event again. It is copied on every pass, so the stamp stored
+				    // then matches on the next one.
+				    if (location != null && syncEntry != null && location.lastUpdated > eventEntry.lastUpdated)
 				        eventEntry.lastUpdated = location.lastUpdated;
 
                     // An unchanged mapped event is dropped from entryIds. Whatever is still in

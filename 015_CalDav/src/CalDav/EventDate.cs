@@ -6,8 +6,8 @@ namespace CalDav
     /// <summary>
     /// A DTSTART/DTEND/RECURRENCE-ID/EXDATE value. Read: 'Z' gives a Utc date, a TZID or no zone
     /// gives Unspecified (wall time), VALUE=DATE an all-day date. Written: a Utc (or Local) date
-    /// without TZID as UTC with 'Z', a TZID as wall time under that zone, an all-day date as
-    /// VALUE=DATE.
+    /// without TZID as UTC with 'Z', a TZID as wall time under that zone (the TZID UTC as UTC with
+    /// 'Z', no TZID), an all-day date as VALUE=DATE.
     /// </summary>
     public class EventDate : IHasParameters
     {
@@ -27,7 +27,7 @@ namespace CalDav
             {
                 parameters["VALUE"] = "DATE";
             }
-            else if (Parameters != null && !string.IsNullOrEmpty(Parameters["TZID"]) && Date.HasValue && Date.Value.Kind != DateTimeKind.Utc)
+            else if (Parameters != null && !string.IsNullOrEmpty(Parameters["TZID"]) && Parameters["TZID"] != "UTC" && Date.HasValue && Date.Value.Kind != DateTimeKind.Utc)
             {
                 parameters["TZID"] = Parameters["TZID"];
             }
@@ -59,6 +59,10 @@ namespace CalDav
             if (GetParameters()["TZID"] != null)
             {
                 return Common.FormatDate(DateTime.SpecifyKind(Date.Value, DateTimeKind.Unspecified));
+            }
+            if (Parameters != null && Parameters["TZID"] == "UTC")
+            {
+                return Common.FormatDate(DateTime.SpecifyKind(Date.Value, DateTimeKind.Utc));
             }
             return Date.Value.Kind == DateTimeKind.Unspecified ? Common.FormatDate(Date.Value) : Common.FormatDate(Date.Value.ToUniversalTime());
         }

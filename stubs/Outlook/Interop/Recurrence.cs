@@ -89,6 +89,15 @@ namespace Microsoft.Office.Interop.Outlook
 
 		public Exceptions Exceptions { get { return new Exceptions(ExceptionList); } }
 
+		/// <summary>Back to a fresh pattern for the owner's start: an object read before ClearRecurrencePattern
+		/// keeps none of the old values, and setting its RecurrenceType makes the owner recurring again.</summary>
+		internal void Reset()
+		{
+			_patternStart = default(DateTime); _patternEnd = StandInItem.None; _occurrences = 0; _type = OlRecurrenceType.olRecursWeekly;
+			DayOfWeekMask = (OlDaysOfWeek)(1 << (int)OwnerStart.DayOfWeek); DayOfMonth = OwnerStart.Day; MonthOfYear = OwnerStart.Month;
+			Instance = 0; Interval = 1; Regenerate = false; NoEndDate = true; ExceptionList = new List<Exception>();
+		}
+
 		private DateTime OwnerStart
 		{
 			get

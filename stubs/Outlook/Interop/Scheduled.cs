@@ -88,7 +88,7 @@ namespace Microsoft.Office.Interop.Outlook
 			return Pattern;
 		}
 
-		public void ClearRecurrencePattern() { Pattern = null; }
+		public void ClearRecurrencePattern() { Pattern?.Reset(); Pattern = null; }
 
 		/// <summary>The answer to a meeting request; the response goes into ResponseStatus.</summary>
 		public object Respond(OlMeetingResponse Response, object fNoUI = null, object fAdditionalTextDialog = null)
@@ -218,7 +218,7 @@ namespace Microsoft.Office.Interop.Outlook
 			return Pattern;
 		}
 
-		public void ClearRecurrencePattern() { Pattern = null; }
+		public void ClearRecurrencePattern() { Pattern?.Reset(); Pattern = null; }
 
 		/// <summary>A recurring task leaves a completed copy and moves on to its next occurrence.</summary>
 		public void MarkComplete()

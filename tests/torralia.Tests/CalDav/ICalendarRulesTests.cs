@@ -37,7 +37,8 @@ namespace torralia.Tests.CalDav
         }
 
         // Written: a UTC start with 'Z' and no TZID, a zoned start as wall time under its TZID, an
-        // all-day start as a date; an all-day series gets its UNTIL as a date.
+        // all-day start as a date; an all-day series gets its UNTIL as a date. A wall time under the
+        // TZID UTC (as the sync gives a deleted occurrence) is written as UTC, never TZID=UTC with 'Z'.
         [Fact]
         public void WritesDatesByKindAndZone()
         {
@@ -47,6 +48,7 @@ namespace torralia.Tests.CalDav
             cal.AddItem(allDay);
             var utc = new Event { UID = "y", Start = new EventDate { Date = new DateTime(2025, 3, 10, 8, 0, 0, DateTimeKind.Utc) } };
             utc.Start.Parameters["TZID"] = "Europe/Berlin";
+            utc.ExceptionDate.Add(new EventDate { Date = new DateTime(2025, 3, 17, 8, 0, 0), Parameters = { { "TZID", "UTC" } } });
             cal.AddItem(utc);
             var zoned = new Event { UID = "z", Start = new EventDate { Date = new DateTime(2025, 3, 10, 9, 0, 0, DateTimeKind.Local) } };
             zoned.Start.Parameters["TZID"] = "Europe/Berlin";
@@ -56,6 +58,7 @@ namespace torralia.Tests.CalDav
             Assert.Contains("DTSTART;VALUE=DATE:20250310\r\n", text);
             Assert.Contains("RRULE:FREQ=DAILY;UNTIL=20250320\r\n", text);
             Assert.Contains("DTSTART:20250310T080000Z\r\n", text);
+            Assert.Contains("EXDATE:20250317T080000Z\r\n", text);
             Assert.Contains("DTSTART;TZID=Europe/Berlin:20250310T090000\r\n", text);
         }
 

@@ -142,6 +142,10 @@ namespace torralia.Tests.PocketInformant
                 phone.SessionEnd();
                 job.Sync(null, calendars: true);
                 Assert.Equal(new[] { "Lunch with Ann", "Review", "Standup" }, folder.Items.Cast<Outlook.AppointmentItem>().Select(x => x.Subject).OrderBy(x => x));
+                // A sync with nothing changed leaves the meeting (whose location has its own stamp) alone.
+                var reviewed = folder.Items.Cast<Outlook.AppointmentItem>().Single(x => x.Subject == "Review").LastModificationTime;
+                job.Sync(null, calendars: true);
+                Assert.Equal(reviewed, folder.Items.Cast<Outlook.AppointmentItem>().Single(x => x.Subject == "Review").LastModificationTime);
             }
         }
 
