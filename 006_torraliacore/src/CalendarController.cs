@@ -960,12 +960,12 @@ namespace torralia.core
 
             if (feedMapping.AssignCategores && feedMapping.Categories != null && feedMapping.Categories.Length > 0 && (newAppt || !feedMapping.AssignCategoresToNewItems))
             {
-                var categories = (apptItem.Categories ?? "").Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries).Select(x => x.Trim()).ToList();
-                foreach (var category in feedMapping.Categories.Where(x => !categories.Contains(x, StringComparer.OrdinalIgnoreCase)))
+                var categories = ParseUtil.SplitString(apptItem.Categories);
+                foreach (var category in feedMapping.Categories.Where(x => !ParseUtil.Contains(categories, x)))
                 {
                     categories.Add(category);
                 }
-                apptItem.Categories = string.Join(", ", categories);
+                apptItem.Categories = ParseUtil.JoinString(categories);
             }
 
             if (googleEvent.RecurringEventId == null && googleEvent.Recurrence != null)
@@ -973,7 +973,7 @@ namespace torralia.core
                 var rrule = googleEvent.Recurrence.FirstOrDefault(x => x.StartsWith("RRULE:"));
                 if (rrule != null)
                 {
-                    SetRecurrence(apptItem, rrule.Substring("RRULE:".Length), apptItem.Start, apptItem.End);
+                    new CalendarDavController(_outlook, null).SetAppointentRecurrence(apptItem, rrule.Substring("RRULE:".Length), apptItem.Start, apptItem.End);
                 }
             }
             else if (googleEvent.RecurringEventId == null && apptItem.IsRecurring)
@@ -982,82 +982,6 @@ namespace torralia.core
             }
 
             return response;
-        }
-
-        /// <summary>
-        /// Sets the item's recurrence from an RRULE (FREQ, INTERVAL, COUNT, UNTIL, BYDAY with
-        /// ordinals, BYSETPOS, BYMONTHDAY, BYMONTH), the reverse of CreateRRule.
-        /// </summary>
-        private void SetRecurrence(Outlook._AppointmentItem apptItem, string rrule, DateTime start, DateTime end)
-        {
-            var parts = GoogleLib.Service.CalendarService.ParseRRule(rrule);
-            Outlook.RecurrencePattern pattern = apptItem.GetRecurrencePattern();
-            int interval = parts["INTERVAL"] == null ? 1 : int.Parse(parts["INTERVAL"]);
-            var days = new Dictionary<string, Outlook.OlDaysOfWeek>
-            {
-                { "SU", Outlook.OlDaysOfWeek.olSunday }, { "MO", Outlook.OlDaysOfWeek.olMonday }, { "TU", Outlook.OlDaysOfWeek.olTuesday },
-                { "WE", Outlook.OlDaysOfWeek.olWednesday }, { "TH", Outlook.OlDaysOfWeek.olThursday }, { "FR", Outlook.OlDaysOfWeek.olFriday }, { "SA", Outlook.OlDaysOfWeek.olSaturday }
-            };
-            Outlook.OlDaysOfWeek mask = 0;
-            int instance = parts["BYSETPOS"] == null ? 0 : int.Parse(parts["BYSETPOS"]);
-            if (parts["BYDAY"] != null)
-            {
-                foreach (var day in parts["BYDAY"].Split(','))
-                {
-                    var m = Regex.Match(day, "^([+-]?[0-9]*)([A-Z]{2})$");
-                    if (!m.Success) continue;
-                    mask |= days[m.Groups[2].Value];
-                    if (m.Groups[1].Value.Length > 0) instance = int.Parse(m.Groups[1].Value);
-                }
-            }
-            switch (parts["FREQ"])
-            {
-                case "DAILY":
-                    pattern.RecurrenceType = Outlook.OlRecurrenceType.olRecursDaily;
-                    pattern.Interval = interval;
-                    break;
-                case "WEEKLY":
-                    pattern.RecurrenceType = Outlook.OlRecurrenceType.olRecursWeekly;
-                    pattern.Interval = interval;
-                    pattern.DayOfWeekMask = mask != 0 ? mask : days[start.DayOfWeek.ToString().Substring(0, 2).ToUpper()];
-                    break;
-                case "MONTHLY":
-                    pattern.RecurrenceType = mask != 0 ? Outlook.OlRecurrenceType.olRecursMonthNth : Outlook.OlRecurrenceType.olRecursMonthly;
-                    pattern.Interval = interval;
-                    break;
-                case "YEARLY":
-                    pattern.RecurrenceType = mask != 0 ? Outlook.OlRecurrenceType.olRecursYearNth : Outlook.OlRecurrenceType.olRecursYearly;
-                    pattern.Interval = interval * 12;
-                    pattern.MonthOfYear = parts["BYMONTH"] == null ? start.Month : int.Parse(parts["BYMONTH"]);
-                    break;
-                default:
-                    return;
-            }
-            if (mask != 0 && parts["FREQ"] != "WEEKLY")
-            {
-                pattern.DayOfWeekMask = mask;
-                // Outlook keeps "last" as instance 5.
-                pattern.Instance = instance < 0 ? 5 : Math.Max(instance, 1);
-            }
-            else if (parts["FREQ"] == "MONTHLY" || parts["FREQ"] == "YEARLY")
-            {
-                pattern.DayOfMonth = parts["BYMONTHDAY"] == null ? start.Day : int.Parse(parts["BYMONTHDAY"]);
-            }
-            pattern.PatternStartDate = start.Date;
-            pattern.StartTime = start;
-            pattern.EndTime = end;
-            if (parts["COUNT"] != null)
-            {
-                pattern.Occurrences = int.Parse(parts["COUNT"]);
-            }
-            else if (parts["UNTIL"] != null)
-            {
-                pattern.PatternEndDate = GoogleLib.Service.CalendarService.TextToDate(parts["UNTIL"]).Date;
-            }
-            else
-            {
-                pattern.NoEndDate = true;
-            }
         }
     }
 }

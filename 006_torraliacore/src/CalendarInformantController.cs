@@ -11,7 +11,7 @@ using ObjectCache;
 using Microsoft.Office.Interop.Outlook;
 using PocketInformantLib;
 using torralia.core.configuration;
-using torralia.core.utility;
+using torralia.core.Utility;
 using torralia.core.utility;
 using Exception = System.Exception;
 

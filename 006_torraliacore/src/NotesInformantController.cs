@@ -7,7 +7,7 @@ using System.Text;
 
 using torralia.core.configuration;
 using torralia.core.utility;
-using torralia.core.utility;
+using torralia.core.Utility;
 using Outlook = Microsoft.Office.Interop.Outlook;
 using PocketInformantLib;
 

@@ -488,7 +488,7 @@ namespace torralia.core
         private List<object> FindBySubject(MAPIFolder folder, string subject)
         {
             List<object> result = new List<object>();
-            foreach (object item in folder.Items.Restrict("[Subject] = '" + (subject ?? "").Trim().Replace("'", "''") + "'"))
+            foreach (object item in folder.Items.Restrict("[Subject] = " + Quote((subject ?? "").Trim())))
             {
                 result.Add(item);
             }
@@ -1140,19 +1140,8 @@ namespace torralia.core
                 return;
             }
 
-            Dictionary<string, string> parts = new Dictionary<string, string>();
-            foreach (string part in rrule.Replace("RRULE:", "").Trim().Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
-            {
-                string[] nameAndValue = part.Split('=');
-                if (nameAndValue.Length == 2 && !parts.ContainsKey(nameAndValue[0].ToUpper()))
-                {
-                    parts.Add(nameAndValue[0].ToUpper(), nameAndValue[1]);
-                }
-            }
-
-            string freq, byDay, value;
-            parts.TryGetValue("FREQ", out freq);
-            parts.TryGetValue("BYDAY", out byDay);
+            StringDictionary parts = CalendarDavController.ParseRRule(rrule.Replace("RRULE:", "").Trim());
+            string freq = parts["FREQ"], byDay = parts["BYDAY"];
 
             RecurrencePattern pattern = taskItem.GetRecurrencePattern();
             switch (freq)
@@ -1180,20 +1169,20 @@ namespace torralia.core
                 pattern.DayOfWeekMask = days;
             }
 
-            if (parts.TryGetValue("BYMONTHDAY", out value))
-                pattern.DayOfMonth = int.Parse(value);
-            if (parts.TryGetValue("BYMONTH", out value))
-                pattern.MonthOfYear = int.Parse(value);
-            if (parts.TryGetValue("INTERVAL", out value))
-                pattern.Interval = int.Parse(value);
+            if (parts["BYMONTHDAY"] != null)
+                pattern.DayOfMonth = int.Parse(parts["BYMONTHDAY"]);
+            if (parts["BYMONTH"] != null)
+                pattern.MonthOfYear = int.Parse(parts["BYMONTH"]);
+            if (parts["INTERVAL"] != null)
+                pattern.Interval = int.Parse(parts["INTERVAL"]);
 
-            if (parts.TryGetValue("COUNT", out value))
+            if (parts["COUNT"] != null)
             {
-                pattern.Occurrences = int.Parse(value);
+                pattern.Occurrences = int.Parse(parts["COUNT"]);
             }
-            else if (parts.TryGetValue("UNTIL", out value))
+            else if (parts["UNTIL"] != null)
             {
-                pattern.PatternEndDate = DateTime.ParseExact(value.Substring(0, 8), "yyyyMMdd", null);
+                pattern.PatternEndDate = DateTime.ParseExact(parts["UNTIL"].Substring(0, 8), "yyyyMMdd", null);
             }
             else
             {

@@ -124,21 +124,7 @@ namespace torralia.core
 		}
 
 		#region dispatch
-		// One branch per mapping list: the list a mapping sits in selects its controller
-		// (gaps-core.md §4). A branch comes in with its controller; a list whose controller is
-		// not in the build has no branch and is skipped. A branch looks like:
-		//
-		//   foreach (CalendarFeedMapping fm in Mappings(_settings.CalendarCalDavMapping))
-		//   {
-		//       var c = new CalendarDavController(_outlook.Instance, client);
-		//       c.OnStatus += OnStatus;
-		//       c.OnError += (Exception ex, CalendarFeedMapping f, string s, ref bool cancel) => OnError(ex, s, f.ContinueOnError3, ref cancel);
-		//       DateTime start, end;
-		//       GetRange(fm, out start, out end);
-		//       RunMapping(c, fm.Enabled, fm.PrimarySyncDirection,
-		//           fm.Sync2Outlook, () => c.UpdateOutlookEvents(start, end, _syncTable, fm, _settings),
-		//           fm.Sync2Google, () => c.UpdateServerEvents(start, end, _syncTable, fm, _settings));
-		//   }
+		// One branch per mapping list: the list a mapping sits in selects its controller.
 
 		/// <summary>
 		/// Signs a Google service in for the mapping's account, with the browser the settings choose
@@ -403,7 +389,7 @@ namespace torralia.core
 		/// <summary>
 		/// The CalDAV/CardDAV collection of a mapping and its account.
 		/// </summary>
-		private static WebDavEndpoint.Endpoint DavEndpoint(string uri, string username, string password)
+		internal static WebDavEndpoint.Endpoint DavEndpoint(string uri, string username, string password)
 		{
 			return new WebDavEndpoint.Endpoint { uri = uri, credentials = new System.Net.NetworkCredential(username, password) };
 		}

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Net;
 using System.Windows.Forms;
 using torralia.core.configuration;
 using Outlook = Microsoft.Office.Interop.Outlook;
@@ -29,7 +28,7 @@ namespace torralia.core
 
 		protected override IEnumerable<ListItem> ReadRemote(string user, string password)
 		{
-			var client = new WebDavLib.CardDavClient(null, new WebDavEndpoint.Endpoint { uri = txtServer.Text.Trim(), credentials = new NetworkCredential(user, password) });
+			var client = new WebDavLib.CardDavClient(null, SyncProcess.DavEndpoint(txtServer.Text.Trim(), user, password));
 			return client.GetAddressBooks().Select(x => new ListItem(x.DisplayName ?? x.Url.ToString(), x.Url.ToString())).ToList();
 		}
 

@@ -70,8 +70,6 @@ namespace PocketInformantLib
             {
                 kept.sessionID = session.sessionID;
                 kept.userID = session.userID;
-                kept.deviceID = session.deviceID;
-                kept.ver = session.ver;
                 session = kept;
             }
             this._context.Session = session;

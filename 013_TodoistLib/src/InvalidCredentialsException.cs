@@ -6,6 +6,6 @@ namespace TodoistLib
     /// </summary>
     public class InvalidCredentialsException : TodoistException
     {
-        public InvalidCredentialsException(string message) : base(message, "AUTH_INVALID_TOKEN") { }
+        public InvalidCredentialsException(string message) : base(message) { }
     }
 }

@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.Net;
 using System.Text;
-using System.Web;
 
 namespace TodoistLib
 {
@@ -32,23 +31,14 @@ namespace TodoistLib
             {
                 listen.Prefixes.Add(TodoistAccessKeys.REDIRECT);
                 listen.Start();
-                try
-                {
-                    Process.Start(authorizeUrl);
+                Process.Start(authorizeUrl);
 
-                    // GetContext blocks until the browser comes back to the redirect address.
-                    HttpListenerContext context = listen.GetContext();
-                    var query = context.Request.QueryString;
-                    context.Response.Close(Encoding.UTF8.GetBytes(ClosePageResponse), true);
+                // GetContext blocks until the browser comes back to the redirect address.
+                HttpListenerContext context = listen.GetContext();
+                var query = context.Request.QueryString;
+                context.Response.Close(Encoding.UTF8.GetBytes(ClosePageResponse), true);
 
-                    if (query["state"] != state)
-                        return null;
-                    return query["code"];
-                }
-                finally
-                {
-                    listen.Close();
-                }
+                return query["state"] == state ? query["code"] : null;
             }
         }
     }

@@ -11,15 +11,23 @@ namespace WunderlistLib
     /// </summary>
     class NativeServiceCodeReceiver : IWunderlistAuthenticator
     {
-        private const string LoopbackCallback = "http://localhost:8095/auth/";
+        internal const string LoopbackCallback = "http://localhost:8095/auth/";
         private const string ClosePageResponse =
             "<html><head><title>Authorization received</title></head><body>Authorization response received. Please close window.</body></html>";
+
+        /// <summary>
+        /// The authorize page, redirecting to LoopbackCallback with the given state.
+        /// </summary>
+        internal static string AuthorizeUrl(string state)
+        {
+            return string.Format("https://www.wunderlist.com/oauth/authorize?client_id={0}&redirect_uri={1}&state={2}",
+                WunderlistAccessKeys.CLIENT_ID, Uri.EscapeDataString(LoopbackCallback), state);
+        }
 
         public string GetAuth()
         {
             var state = Guid.NewGuid().ToString("N");
-            var authorizeUrl = string.Format("https://www.wunderlist.com/oauth/authorize?client_id={0}&redirect_uri={1}&state={2}",
-                WunderlistAccessKeys.CLIENT_ID, Uri.EscapeDataString(LoopbackCallback), state);
+            var authorizeUrl = AuthorizeUrl(state);
 
             using (var listener = new HttpListener())
             {

@@ -11,8 +11,6 @@ namespace WunderlistLib
     /// </summary>
     class WunderlistAuthWindow : IWunderlistAuthenticator
     {
-        private const string Callback = "http://localhost:8095/auth/";
-
         public string GetAuth()
         {
             string code = null;
@@ -22,13 +20,12 @@ namespace WunderlistLib
                 window.Controls.Add(browser);
                 browser.Navigating += (s, e) =>
                 {
-                    if (!e.Url.ToString().StartsWith(Callback, StringComparison.OrdinalIgnoreCase)) return;
+                    if (!e.Url.ToString().StartsWith(NativeServiceCodeReceiver.LoopbackCallback, StringComparison.OrdinalIgnoreCase)) return;
                     e.Cancel = true;
                     code = HttpUtility.ParseQueryString(e.Url.Query)["code"];
                     window.Close();
                 };
-                browser.Navigate(string.Format("https://www.wunderlist.com/oauth/authorize?client_id={0}&redirect_uri={1}&state=1",
-                    WunderlistAccessKeys.CLIENT_ID, Uri.EscapeDataString(Callback)));
+                browser.Navigate(NativeServiceCodeReceiver.AuthorizeUrl("1"));
                 window.ShowDialog();
             }
             return code;

@@ -21,7 +21,8 @@ namespace WunderlistLib
     }
 
     /// <summary>
-    /// A failed request, with the error type and the HTTP status of the reply.
+    /// A failed request, with the HTTP status of the reply. The error type callers pass is not
+    /// read back.
     /// </summary>
     public class WunderlistException : Exception
     {
@@ -33,11 +34,8 @@ namespace WunderlistLib
         public WunderlistException(string message, string type, HttpStatusCode statusCode)
             : base(message)
         {
-            Type = type;
             HttpStatusCode = statusCode;
         }
-
-        public string Type { get; private set; }
 
         public HttpStatusCode HttpStatusCode { get; private set; }
     }

@@ -31,10 +31,6 @@ namespace EvernoteLib
         /// <summary>Marks an Evernote Business account.</summary>
         public bool Business { get; set; }
 
-        public EverNoteService()
-        {
-        }
-
         /// <summary>
         /// One token file per user, e.g. "evernote.bob.tkn" under DataPath.
         /// </summary>

@@ -58,7 +58,6 @@ namespace Dropbox.Api.Users
 {
     public class FullAccount
     {
-        public string AccountId { get; set; }
         public string Email { get; set; }
     }
 
@@ -80,7 +79,7 @@ namespace Dropbox.Api.Users
             {
                 if (string.IsNullOrEmpty(_token) || !Directory.Exists(_root)) throw new AuthException("invalid_access_token/");
                 string emailFile = Path.Combine(_root, "email");
-                return new FullAccount { AccountId = "dbid:" + _token, Email = File.Exists(emailFile) ? File.ReadAllText(emailFile).Trim() : null };
+                return new FullAccount { Email = File.Exists(emailFile) ? File.ReadAllText(emailFile).Trim() : null };
             });
         }
     }
@@ -100,18 +99,12 @@ namespace Dropbox.Api.Files
     {
         public string Name { get; set; }
         public string PathDisplay { get; set; }
-        public string PathLower { get; set; }
         public virtual bool IsFile => false;
         public virtual bool IsFolder => false;
     }
 
     public class FileMetadata : Metadata
     {
-        public string Id { get; set; }
-        public DateTime ClientModified { get; set; }
-        public DateTime ServerModified { get; set; }
-        public string Rev { get; set; }
-        public ulong Size { get; set; }
         public override bool IsFile => true;
     }
 
@@ -123,13 +116,11 @@ namespace Dropbox.Api.Files
     public class ListFolderResult
     {
         public IList<Metadata> Entries { get; set; }
-        public string Cursor { get; set; }
-        public bool HasMore { get; set; }
     }
 
-    public class CreateFolderResult { public FolderMetadata Metadata { get; set; } }
-    public class DeleteResult { public Metadata Metadata { get; set; } }
-    public class RelocationResult { public Metadata Metadata { get; set; } }
+    public class CreateFolderResult { }
+    public class DeleteResult { }
+    public class RelocationResult { }
 
     public class WriteMode
     {
@@ -155,13 +146,10 @@ namespace Dropbox.Api.Files
     {
         private readonly byte[] _content;
 
-        internal DownloadResponse(FileMetadata response, byte[] content)
+        internal DownloadResponse(byte[] content)
         {
-            Response = response;
             _content = content;
         }
-
-        public FileMetadata Response { get; private set; }
 
         public Task<byte[]> GetContentAsByteArrayAsync() => Task.FromResult(_content);
     }
@@ -189,14 +177,8 @@ namespace Dropbox.Api.Files
             string relative = local.Substring(Path.Combine(_root, "files").Length).Replace(Path.DirectorySeparatorChar, '/');
             string display = "/" + relative.Trim('/');
             if (Directory.Exists(local))
-                return new FolderMetadata { Name = Path.GetFileName(local), PathDisplay = display, PathLower = display.ToLowerInvariant() };
-            var info = new FileInfo(local);
-            return new FileMetadata
-            {
-                Name = info.Name, PathDisplay = display, PathLower = display.ToLowerInvariant(), Id = "id:" + display.ToLowerInvariant(),
-                ClientModified = info.LastWriteTimeUtc, ServerModified = info.LastWriteTimeUtc,
-                Rev = info.LastWriteTimeUtc.Ticks.ToString("x"), Size = (ulong)info.Length
-            };
+                return new FolderMetadata { Name = Path.GetFileName(local), PathDisplay = display };
+            return new FileMetadata { Name = Path.GetFileName(local), PathDisplay = display };
         }
 
         private static bool Exists(string local) => File.Exists(local) || Directory.Exists(local);
@@ -210,7 +192,7 @@ namespace Dropbox.Api.Files
                 if (!Directory.Exists(local)) throw new DropboxException("path/not_found/");
                 var entries = Directory.EnumerateFileSystemEntries(local, "*", recursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly)
                     .OrderBy(e => e, StringComparer.Ordinal).Select(Describe).ToList();
-                return new ListFolderResult { Entries = entries, Cursor = entries.Count.ToString(), HasMore = false };
+                return new ListFolderResult { Entries = entries };
             });
         }
 
@@ -231,7 +213,7 @@ namespace Dropbox.Api.Files
                 string local = Local(path);
                 if (Exists(local)) throw new DropboxException("path/conflict/folder/");
                 Directory.CreateDirectory(local);
-                return new CreateFolderResult { Metadata = (FolderMetadata)Describe(local) };
+                return new CreateFolderResult();
             });
         }
 
@@ -241,9 +223,8 @@ namespace Dropbox.Api.Files
             {
                 string local = Local(path);
                 if (!Exists(local)) throw new DropboxException("path_lookup/not_found/");
-                var metadata = Describe(local);
                 if (Directory.Exists(local)) Directory.Delete(local, true); else File.Delete(local);
-                return new DeleteResult { Metadata = metadata };
+                return new DeleteResult();
             });
         }
 
@@ -256,7 +237,7 @@ namespace Dropbox.Api.Files
                 if (Exists(to)) throw new DropboxException("to/conflict/file/");
                 if (!Directory.Exists(Path.GetDirectoryName(to))) throw new DropboxException("to/not_found/");
                 if (Directory.Exists(from)) Directory.Move(from, to); else File.Move(from, to);
-                return new RelocationResult { Metadata = Describe(to) };
+                return new RelocationResult();
             });
         }
 
@@ -279,7 +260,7 @@ namespace Dropbox.Api.Files
             {
                 string local = Local(path);
                 if (!File.Exists(local)) throw new DropboxException("path/not_found/");
-                return new DownloadResponse((FileMetadata)Describe(local), File.ReadAllBytes(local));
+                return new DownloadResponse(File.ReadAllBytes(local));
             });
         }
     }

@@ -68,7 +68,7 @@ namespace Evernote.EDAM.UserStore
                 var account = StandInAccount.Load(username ?? "");
                 if (account == null) throw new EDAMUserException(EDAMErrorCode.INVALID_AUTH, "username");
                 if (account.Password != password) throw new EDAMUserException(EDAMErrorCode.INVALID_AUTH, "password");
-                return new AuthenticationResult { AuthenticationToken = account.Token, CurrentTime = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() };
+                return new AuthenticationResult { AuthenticationToken = account.Token };
             }
         }
     }
@@ -82,10 +82,6 @@ namespace Evernote.EDAM.NoteStore
         {
             public List<Notebook> listNotebooks(string authenticationToken)
                 => StandInAccount.Copy(StandInAccount.ByToken(authenticationToken).Notebooks);
-
-            public Notebook getNotebook(string authenticationToken, string guid)
-                => StandInAccount.Copy(StandInAccount.ByToken(authenticationToken).Notebooks.FirstOrDefault(n => n.Guid == guid)
-                   ?? throw new EDAMNotFoundException("Notebook.guid", guid));
 
             public Notebook createNotebook(string authenticationToken, Notebook notebook)
             {
@@ -114,7 +110,7 @@ namespace Evernote.EDAM.NoteStore
                     .OrderByDescending(n => n.Updated).ToList();
                 var page = found.Skip(offset).Take(maxNotes).Select(StandInAccount.Copy).ToList();
                 page.ForEach(n => n.Content = null);
-                return new NoteList { StartIndex = offset, TotalNotes = found.Count, Notes = page };
+                return new NoteList { TotalNotes = found.Count, Notes = page };
             }
 
             public Note getNote(string authenticationToken, string guid, bool withContent, bool withResourcesData, bool withResourcesRecognition, bool withResourcesAlternateData)

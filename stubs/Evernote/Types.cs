@@ -49,8 +49,7 @@ namespace Evernote.EDAM.Error
 {
     public enum EDAMErrorCode
     {
-        UNKNOWN = 1, BAD_DATA_FORMAT = 2, PERMISSION_DENIED = 3, INTERNAL_ERROR = 4, DATA_REQUIRED = 5,
-        LIMIT_REACHED = 6, QUOTA_REACHED = 7, INVALID_AUTH = 8, AUTH_EXPIRED = 9, DATA_CONFLICT = 10
+        BAD_DATA_FORMAT = 2, INVALID_AUTH = 8, DATA_CONFLICT = 10
     }
 
     public class EDAMUserException : System.Exception
@@ -58,23 +57,14 @@ namespace Evernote.EDAM.Error
         public EDAMUserException(EDAMErrorCode errorCode, string parameter) : base(errorCode + " " + parameter)
         {
             ErrorCode = errorCode;
-            Parameter = parameter;
         }
 
         public EDAMErrorCode ErrorCode { get; set; }
-        public string Parameter { get; set; }
     }
 
     public class EDAMNotFoundException : System.Exception
     {
-        public EDAMNotFoundException(string identifier, string key) : base(identifier + " " + key + " not found")
-        {
-            Identifier = identifier;
-            Key = key;
-        }
-
-        public string Identifier { get; set; }
-        public string Key { get; set; }
+        public EDAMNotFoundException(string identifier, string key) : base(identifier + " " + key + " not found") { }
     }
 }
 
@@ -89,7 +79,6 @@ namespace Evernote.EDAM.NoteStore
 
     public class NoteList
     {
-        public int StartIndex { get; set; }
         public int TotalNotes { get; set; }
         public List<Evernote.EDAM.Type.Note> Notes { get; set; } = new List<Evernote.EDAM.Type.Note>();
     }
@@ -100,6 +89,5 @@ namespace Evernote.EDAM.UserStore
     public class AuthenticationResult
     {
         public string AuthenticationToken { get; set; }
-        public long CurrentTime { get; set; }
     }
 }

@@ -22,7 +22,6 @@ namespace Google.Apis.Calendar.v3.Data
         [JsonProperty("summary")] public virtual string Summary { get; set; }
         [JsonProperty("description")] public virtual string Description { get; set; }
         [JsonProperty("location")] public virtual string Location { get; set; }
-        [JsonProperty("colorId")] public virtual string ColorId { get; set; }
         [JsonProperty("visibility")] public virtual string Visibility { get; set; }
         [JsonProperty("transparency")] public virtual string Transparency { get; set; }
         [JsonProperty("iCalUID")] public virtual string ICalUID { get; set; }
@@ -90,7 +89,6 @@ namespace Google.Apis.Calendar.v3.Data
         [JsonProperty("items")] public virtual IList<Event> Items { get; set; }
         [JsonProperty("nextPageToken")] public virtual string NextPageToken { get; set; }
         [JsonProperty("nextSyncToken")] public virtual string NextSyncToken { get; set; }
-        [JsonProperty("etag")] public virtual string ETag { get; set; }
     }
 
     public class CalendarListEntry
@@ -109,7 +107,6 @@ namespace Google.Apis.Calendar.v3.Data
     {
         [JsonProperty("items")] public virtual IList<CalendarListEntry> Items { get; set; }
         [JsonProperty("nextPageToken")] public virtual string NextPageToken { get; set; }
-        [JsonProperty("etag")] public virtual string ETag { get; set; }
     }
 
     public class Calendar
@@ -123,15 +120,12 @@ namespace Google.Apis.Calendar.v3.Data
     public class ColorDefinition
     {
         [JsonProperty("background")] public virtual string Background { get; set; }
-        [JsonProperty("foreground")] public virtual string Foreground { get; set; }
         public virtual string ETag { get; set; }
     }
 
     public class Colors
     {
         [JsonProperty("event")] public virtual IDictionary<string, ColorDefinition> Event__ { get; set; }
-        [JsonProperty("calendar")] public virtual IDictionary<string, ColorDefinition> Calendar { get; set; }
-        [JsonProperty("etag")] public virtual string ETag { get; set; }
     }
 }
 
@@ -190,14 +184,13 @@ namespace Google.Apis.Calendar.v3
             public ListRequest(IClientService service) : base(service, "list", "GET", "users/me/calendarList") { }
             public virtual bool? ShowHidden { get; set; }
             public virtual string PageToken { get; set; }
-            public virtual int? MaxResults { get; set; }
 
             protected override CalendarList Run(Account account)
             {
                 CalendarService.EnsurePrimary(account);
                 var all = account.Calendars.Values.Select(x => x.Item).Where(x => ShowHidden == true || x.Hidden != true).ToList();
-                var items = Store.Page(all, PageToken, MaxResults, out string next);
-                return new CalendarList { Items = items, NextPageToken = next, ETag = account.ETag(account.Seq) };
+                var items = Store.Page(all, PageToken, 100, out string next);
+                return new CalendarList { Items = items, NextPageToken = next };
             }
         }
 
@@ -297,8 +290,8 @@ namespace Google.Apis.Calendar.v3
             {
                 var colors = new Dictionary<string, ColorDefinition>();
                 for (int i = 0; i < EventColors.Length; i++)
-                    colors[(i + 1).ToString()] = new ColorDefinition { Background = EventColors[i], Foreground = "#1d1d1d" };
-                return new Data.Colors { Event__ = colors, Calendar = new Dictionary<string, ColorDefinition>() };
+                    colors[(i + 1).ToString()] = new ColorDefinition { Background = EventColors[i] };
+                return new Data.Colors { Event__ = colors };
             }
         }
     }
@@ -312,7 +305,6 @@ namespace Google.Apis.Calendar.v3
         public virtual InsertRequest Insert(Event body, string calendarId) => new InsertRequest(service, body, calendarId);
         public virtual ImportRequest Import(Event body, string calendarId) => new ImportRequest(service, body, calendarId);
         public virtual UpdateRequest Update(Event body, string calendarId, string eventId) => new UpdateRequest(service, body, calendarId, eventId);
-        public virtual PatchRequest Patch(Event body, string calendarId, string eventId) => new PatchRequest(service, body, calendarId, eventId);
         public virtual DeleteRequest Delete(string calendarId, string eventId) => new DeleteRequest(service, calendarId, eventId);
 
         /// <summary>Stores a new or changed event: stamps, etag and change number; an instance id
@@ -364,7 +356,6 @@ namespace Google.Apis.Calendar.v3
             public virtual bool? SingleEvents { get; set; }
             public virtual string SyncToken { get; set; }
             public virtual string PageToken { get; set; }
-            public virtual int? MaxResults { get; set; }
             public virtual Repeatable<EventTypesEnum> EventTypesList { get; set; }
             public virtual DateTimeOffset? UpdatedMinDateTimeOffset { get; set; }
 
@@ -398,8 +389,8 @@ namespace Google.Apis.Calendar.v3
                 }).ToList();
                 if (MaxAttendees != null)
                     all.Where(x => x.Attendees != null && x.Attendees.Count > MaxAttendees).ToList().ForEach(x => x.Attendees = x.Attendees.Take(MaxAttendees.Value).ToList());
-                var items = Store.Page(all, PageToken, MaxResults ?? 250, out string next);
-                return new Events { Items = items, NextPageToken = next, NextSyncToken = next == null ? account.Seq.ToString() : null, ETag = account.ETag(account.Seq) };
+                var items = Store.Page(all, PageToken, 250, out string next);
+                return new Events { Items = items, NextPageToken = next, NextSyncToken = next == null ? account.Seq.ToString() : null };
             }
         }
 

@@ -27,7 +27,6 @@ namespace Google.Apis.Drive.v2.Data
         [JsonProperty("mimeType")] public virtual string MimeType { get; set; }
         [JsonProperty("selfLink")] public virtual string SelfLink { get; set; }
         [JsonProperty("alternateLink")] public virtual string AlternateLink { get; set; }
-        [JsonProperty("fileSize")] public virtual long? FileSize { get; set; }
         [JsonProperty("parents")] public virtual IList<ParentReference> Parents { get; set; }
         [JsonProperty("labels")] public virtual LabelsData Labels { get; set; }
         [JsonProperty("createdDate")] public virtual string CreatedDateRaw { get; set; }
@@ -114,10 +113,7 @@ namespace Google.Apis.Drive.v2
             file.Labels = file.Labels ?? new File.LabelsData { Trashed = false };
             if (file.Parents == null || file.Parents.Count == 0) file.Parents = new List<ParentReference> { new ParentReference { Id = "root", IsRoot = true } };
             if (content != null)
-            {
                 account.Contents[file.Id] = content;
-                file.FileSize = file.MimeType == DocumentType ? (long?)null : Encoding.UTF8.GetByteCount(content);
-            }
             account.Files[file.Id] = new Rec<File> { Seq = seq, Item = file };
             return file;
         }
@@ -134,7 +130,6 @@ namespace Google.Apis.Drive.v2
             public ListRequest(IClientService service) : base(service, "list", "GET", "files") { }
             public virtual string Q { get; set; }
             public virtual string PageToken { get; set; }
-            public virtual int? MaxResults { get; set; }
 
             protected override FileList Run(Account account)
             {
@@ -161,7 +156,7 @@ namespace Google.Apis.Drive.v2
                         files = files.Where(f => op == "=" ? field(f) == value : op == "!=" ? field(f) != value : (field(f) ?? "").IndexOf(value, StringComparison.OrdinalIgnoreCase) >= 0);
                     }
                 }
-                var items = Store.Page(files.ToList(), PageToken, MaxResults ?? 100, out string next);
+                var items = Store.Page(files.ToList(), PageToken, 100, out string next);
                 return new FileList { Items = items, NextPageToken = next };
             }
         }
@@ -222,29 +217,24 @@ namespace Google.Apis.Drive.v2
             }
         }
 
-        public class InsertMediaUpload
+        /// <summary>An upload of a stream's text with the file's metadata, reported as the served upload classes report it.</summary>
+        public abstract class MediaUpload
         {
-            readonly IClientService service;
-            readonly File body;
             readonly Stream stream;
-            readonly string contentType;
-            public InsertMediaUpload(IClientService service, File body, Stream stream, string contentType) { this.service = service; this.body = body; this.stream = stream; this.contentType = contentType; }
-            /// <summary>Whether to convert the upload to a Google document.</summary>
-            public virtual bool? Convert { get; set; }
+            protected readonly IClientService service;
+            protected readonly File body;
+            protected readonly string contentType;
+            protected MediaUpload(IClientService service, File body, Stream stream, string contentType) { this.service = service; this.body = body; this.stream = stream; this.contentType = contentType; }
             public File ResponseBody { get; private set; }
+
+            protected abstract File Apply(Account account, string content);
 
             public IUploadProgress Upload()
             {
                 try
                 {
                     var content = Read(stream);
-                    ResponseBody = Store.Run(service, account =>
-                    {
-                        var file = Store.Clone(body);
-                        file.Id = null;
-                        file.MimeType = Convert == true && contentType == "text/plain" ? DocumentType : file.MimeType ?? contentType;
-                        return Save(account, file, content);
-                    });
+                    ResponseBody = Store.Run(service, account => Apply(account, content));
                     return new UploadProgress { Status = UploadStatus.Completed, BytesSent = Encoding.UTF8.GetByteCount(content) };
                 }
                 catch (Exception e)
@@ -254,39 +244,37 @@ namespace Google.Apis.Drive.v2
             }
         }
 
-        public class UpdateMediaUpload
+        public class InsertMediaUpload : MediaUpload
         {
-            readonly IClientService service;
-            readonly File body;
-            readonly string fileId;
-            readonly Stream stream;
-            readonly string contentType;
-            public UpdateMediaUpload(IClientService service, File body, string fileId, Stream stream, string contentType) { this.service = service; this.body = body; this.fileId = fileId; this.stream = stream; this.contentType = contentType; }
-            public virtual bool? NewRevision { get; set; }
-            public File ResponseBody { get; private set; }
+            public InsertMediaUpload(IClientService service, File body, Stream stream, string contentType) : base(service, body, stream, contentType) { }
+            /// <summary>Whether to convert the upload to a Google document.</summary>
+            public virtual bool? Convert { get; set; }
 
-            /// <summary>Replaces the metadata and content; a Google document stays one.</summary>
-            public IUploadProgress Upload()
+            protected override File Apply(Account account, string content)
             {
-                try
-                {
-                    var content = Read(stream);
-                    ResponseBody = Store.Run(service, account =>
-                    {
-                        var old = Find(account, fileId, service);
-                        var file = Store.Clone(body);
-                        file.Id = fileId;
-                        file.CreatedDateRaw = old.CreatedDateRaw;
-                        file.MimeType = old.MimeType == DocumentType ? DocumentType : file.MimeType ?? contentType;
-                        file.Parents = file.Parents ?? old.Parents;
-                        return Save(account, file, content);
-                    });
-                    return new UploadProgress { Status = UploadStatus.Completed, BytesSent = Encoding.UTF8.GetByteCount(content) };
-                }
-                catch (Exception e)
-                {
-                    return new UploadProgress { Status = UploadStatus.Failed, Exception = e };
-                }
+                var file = Store.Clone(body);
+                file.Id = null;
+                file.MimeType = Convert == true && contentType == "text/plain" ? DocumentType : file.MimeType ?? contentType;
+                return Save(account, file, content);
+            }
+        }
+
+        /// <summary>Replaces the metadata and content; a Google document stays one.</summary>
+        public class UpdateMediaUpload : MediaUpload
+        {
+            readonly string fileId;
+            public UpdateMediaUpload(IClientService service, File body, string fileId, Stream stream, string contentType) : base(service, body, stream, contentType) { this.fileId = fileId; }
+            public virtual bool? NewRevision { get; set; }
+
+            protected override File Apply(Account account, string content)
+            {
+                var old = Find(account, fileId, service);
+                var file = Store.Clone(body);
+                file.Id = fileId;
+                file.CreatedDateRaw = old.CreatedDateRaw;
+                file.MimeType = old.MimeType == DocumentType ? DocumentType : file.MimeType ?? contentType;
+                file.Parents = file.Parents ?? old.Parents;
+                return Save(account, file, content);
             }
         }
 

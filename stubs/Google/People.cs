@@ -270,7 +270,6 @@ namespace Google.Apis.PeopleService.v1.Data
         [JsonProperty("groupType")] public virtual string GroupType { get; set; }
         [JsonProperty("name")] public virtual string Name { get; set; }
         [JsonProperty("formattedName")] public virtual string FormattedName { get; set; }
-        [JsonProperty("memberResourceNames")] public virtual IList<string> MemberResourceNames { get; set; }
         [JsonProperty("memberCount")] public virtual int? MemberCount { get; set; }
     }
 
@@ -294,7 +293,6 @@ namespace Google.Apis.PeopleService.v1.Data
     {
         [JsonProperty("httpStatusCode")] public virtual int? HttpStatusCode { get; set; }
         [JsonProperty("person")] public virtual Person Person { get; set; }
-        [JsonProperty("requestedResourceName")] public virtual string RequestedResourceName { get; set; }
         [JsonProperty("status")] public virtual Status Status { get; set; }
     }
 
@@ -303,7 +301,6 @@ namespace Google.Apis.PeopleService.v1.Data
         [JsonProperty("connections")] public virtual IList<Person> Connections { get; set; }
         [JsonProperty("nextPageToken")] public virtual string NextPageToken { get; set; }
         [JsonProperty("nextSyncToken")] public virtual string NextSyncToken { get; set; }
-        [JsonProperty("totalItems")] public virtual int? TotalItems { get; set; }
     }
 
     public class ListOtherContactsResponse
@@ -325,19 +322,16 @@ namespace Google.Apis.PeopleService.v1.Data
         [JsonProperty("contactGroups")] public virtual IList<ContactGroup> ContactGroups { get; set; }
         [JsonProperty("nextPageToken")] public virtual string NextPageToken { get; set; }
         [JsonProperty("nextSyncToken")] public virtual string NextSyncToken { get; set; }
-        [JsonProperty("totalItems")] public virtual int? TotalItems { get; set; }
     }
 
     public class CreateContactGroupRequest
     {
         [JsonProperty("contactGroup")] public virtual ContactGroup ContactGroup { get; set; }
-        [JsonProperty("readGroupFields")] public virtual object ReadGroupFields { get; set; }
     }
 
     public class UpdateContactGroupRequest
     {
         [JsonProperty("contactGroup")] public virtual ContactGroup ContactGroup { get; set; }
-        [JsonProperty("updateGroupFields")] public virtual object UpdateGroupFields { get; set; }
     }
 
     public class ModifyContactGroupMembersRequest
@@ -346,11 +340,7 @@ namespace Google.Apis.PeopleService.v1.Data
         [JsonProperty("resourceNamesToRemove")] public virtual IList<string> ResourceNamesToRemove { get; set; }
     }
 
-    public class ModifyContactGroupMembersResponse
-    {
-        [JsonProperty("notFoundResourceNames")] public virtual IList<string> NotFoundResourceNames { get; set; }
-        [JsonProperty("canNotRemoveLastContactGroupResourceNames")] public virtual IList<string> CanNotRemoveLastContactGroupResourceNames { get; set; }
-    }
+    public class ModifyContactGroupMembersResponse { }
 
     public class ContactToCreate
     {
@@ -564,14 +554,13 @@ namespace Google.Apis.PeopleService.v1
                 public virtual bool? RequestSyncToken { get; set; }
                 public virtual string SyncToken { get; set; }
                 public virtual string PageToken { get; set; }
-                public virtual int? PageSize { get; set; }
 
                 protected override ListConnectionsResponse Run(Account account)
                 {
                     PeopleServiceService.EnsureGroups(account);
                     var all = PeopleServiceService.Changes(account, account.People, SyncToken, Service);
-                    var items = Store.Page(all, PageToken, PageSize ?? 100, out string next);
-                    return new ListConnectionsResponse { Connections = items, NextPageToken = next, TotalItems = all.Count, NextSyncToken = next == null && RequestSyncToken == true ? account.Seq.ToString() : null };
+                    var items = Store.Page(all, PageToken, 100, out string next);
+                    return new ListConnectionsResponse { Connections = items, NextPageToken = next, NextSyncToken = next == null && RequestSyncToken == true ? account.Seq.ToString() : null };
                 }
             }
         }
@@ -585,14 +574,13 @@ namespace Google.Apis.PeopleService.v1
             public virtual bool? RequestSyncToken { get; set; }
             public virtual string SyncToken { get; set; }
             public virtual string PageToken { get; set; }
-            public virtual int? PageSize { get; set; }
             public virtual SourcesEnum? Sources { get; set; }
             public virtual MergeSourcesEnum? MergeSources { get; set; }
 
             protected override ListDirectoryPeopleResponse Run(Account account)
             {
                 var all = PeopleServiceService.Changes(account, account.Directory, SyncToken, Service);
-                var items = Store.Page(all, PageToken, PageSize ?? 100, out string next);
+                var items = Store.Page(all, PageToken, 100, out string next);
                 return new ListDirectoryPeopleResponse { People = items, NextPageToken = next, NextSyncToken = next == null && RequestSyncToken == true ? account.Seq.ToString() : null };
             }
         }
@@ -659,9 +647,9 @@ namespace Google.Apis.PeopleService.v1
                 foreach (var kv in body.Contacts)
                 {
                     if (!account.People.TryGetValue(kv.Key, out var rec) || rec.Item.Metadata?.Deleted == true)
-                        result[kv.Key] = new PersonResponse { HttpStatusCode = 404, RequestedResourceName = kv.Key, Status = new Status { Code = 5, Message = "NOT_FOUND: Requested entity was not found." } };
+                        result[kv.Key] = new PersonResponse { HttpStatusCode = 404, Status = new Status { Code = 5, Message = "NOT_FOUND: Requested entity was not found." } };
                     else
-                        result[kv.Key] = new PersonResponse { HttpStatusCode = 200, RequestedResourceName = kv.Key, Status = new Status(), Person = PeopleServiceService.Save(account, Store.Clone(kv.Value), kv.Key) };
+                        result[kv.Key] = new PersonResponse { HttpStatusCode = 200, Status = new Status(), Person = PeopleServiceService.Save(account, Store.Clone(kv.Value), kv.Key) };
                 }
                 return new BatchUpdateContactsResponse { UpdateResult = result };
             }
@@ -732,12 +720,11 @@ namespace Google.Apis.PeopleService.v1
             public virtual bool? RequestSyncToken { get; set; }
             public virtual string SyncToken { get; set; }
             public virtual string PageToken { get; set; }
-            public virtual int? PageSize { get; set; }
 
             protected override ListOtherContactsResponse Run(Account account)
             {
                 var all = PeopleServiceService.Changes(account, account.OtherContacts, SyncToken, Service);
-                var items = Store.Page(all, PageToken, PageSize ?? 100, out string next);
+                var items = Store.Page(all, PageToken, 100, out string next);
                 return new ListOtherContactsResponse { OtherContacts = items, NextPageToken = next, NextSyncToken = next == null && RequestSyncToken == true ? account.Seq.ToString() : null };
             }
         }
@@ -786,7 +773,6 @@ namespace Google.Apis.PeopleService.v1
             public ListRequest(IClientService service) : base(service, "list", "GET", "v1/contactGroups") { }
             public virtual string SyncToken { get; set; }
             public virtual string PageToken { get; set; }
-            public virtual int? PageSize { get; set; }
 
             protected override ListContactGroupsResponse Run(Account account)
             {
@@ -796,8 +782,8 @@ namespace Google.Apis.PeopleService.v1
                 foreach (var group in all)
                     group.MemberCount = account.People.Values.Count(p => p.Item.Metadata?.Deleted != true && (group.ResourceName == "contactGroups/all" ||
                         (p.Item.Memberships?.Any(m => m.ContactGroupMembership?.ContactGroupResourceName == group.ResourceName) ?? false)));
-                var items = Store.Page(all, PageToken, PageSize ?? 30, out string next);
-                return new ListContactGroupsResponse { ContactGroups = items, NextPageToken = next, TotalItems = all.Count, NextSyncToken = next == null ? account.Seq.ToString() : null };
+                var items = Store.Page(all, PageToken, 30, out string next);
+                return new ListContactGroupsResponse { ContactGroups = items, NextPageToken = next, NextSyncToken = next == null ? account.Seq.ToString() : null };
             }
         }
 
@@ -833,7 +819,6 @@ namespace Google.Apis.PeopleService.v1
         {
             readonly string resourceName;
             public DeleteRequest(IClientService service, string resourceName) : base(service, "delete", "DELETE", "v1/{+resourceName}") { this.resourceName = resourceName; }
-            public virtual bool? DeleteContacts { get; set; }
 
             protected override Empty Run(Account account)
             {
@@ -844,10 +829,7 @@ namespace Google.Apis.PeopleService.v1
                 group.ETag = account.ETag(seq);
                 group.Metadata = new ContactGroupMetadata { Deleted = true, UpdateTimeDateTimeOffset = DateTimeOffset.UtcNow };
                 foreach (var rec in account.People.Values.Where(p => p.Item.Metadata?.Deleted != true && (p.Item.Memberships?.Any(m => m.ContactGroupMembership?.ContactGroupResourceName == resourceName) ?? false)).ToList())
-                {
-                    if (DeleteContacts == true) PeopleServiceService.Delete(account, rec.Item.ResourceName, Service);
-                    else PeopleServiceService.Save(account, rec.Item, rec.Item.ResourceName);
-                }
+                    PeopleServiceService.Save(account, rec.Item, rec.Item.ResourceName);
                 return new Empty();
             }
         }
@@ -868,10 +850,10 @@ namespace Google.Apis.PeopleService.v1
                 protected override ModifyContactGroupMembersResponse Run(Account account)
                 {
                     Find(account, resourceName, Service);
-                    var response = new ModifyContactGroupMembersResponse { NotFoundResourceNames = new List<string>() };
+                    var response = new ModifyContactGroupMembersResponse();
                     foreach (var name in (body.ResourceNamesToAdd ?? new List<string>()).Concat(body.ResourceNamesToRemove ?? new List<string>()))
                     {
-                        if (!account.People.TryGetValue(name, out var rec) || rec.Item.Metadata?.Deleted == true) { response.NotFoundResourceNames.Add(name); continue; }
+                        if (!account.People.TryGetValue(name, out var rec) || rec.Item.Metadata?.Deleted == true) continue;
                         var person = rec.Item;
                         person.Memberships = person.Memberships ?? new List<Membership>();
                         var member = person.Memberships.Any(m => m.ContactGroupMembership?.ContactGroupResourceName == resourceName);

@@ -136,11 +136,10 @@ namespace Google.Apis.StandIn
         }
 
         /// <summary>One page of a list; the page token is the offset.</summary>
-        public static List<T> Page<T>(List<T> all, string pageToken, int? size, out string nextPageToken)
+        public static List<T> Page<T>(List<T> all, string pageToken, int n, out string nextPageToken)
         {
             int offset = 0;
             int.TryParse(pageToken, out offset);
-            int n = size.GetValueOrDefault() > 0 ? size.Value : 100;
             nextPageToken = offset + n < all.Count ? (offset + n).ToString() : null;
             return all.Skip(offset).Take(n).ToList();
         }

@@ -23,7 +23,6 @@ namespace Google.Apis.Tasks.v1.Data
     {
         [JsonProperty("items")] public virtual IList<TaskList> Items { get; set; }
         [JsonProperty("nextPageToken")] public virtual string NextPageToken { get; set; }
-        [JsonProperty("etag")] public virtual string ETag { get; set; }
     }
 
     public class Task
@@ -46,7 +45,6 @@ namespace Google.Apis.Tasks.v1.Data
     {
         [JsonProperty("items")] public virtual IList<Task> Items { get; set; }
         [JsonProperty("nextPageToken")] public virtual string NextPageToken { get; set; }
-        [JsonProperty("etag")] public virtual string ETag { get; set; }
     }
 }
 
@@ -119,14 +117,13 @@ namespace Google.Apis.Tasks.v1
         {
             public ListRequest(IClientService service) : base(service, "list", "GET", "users/@me/lists") { }
             public virtual string PageToken { get; set; }
-            public virtual long? MaxResults { get; set; }
 
             protected override TaskLists Run(Account account)
             {
                 TasksService.EnsureDefault(account);
                 var all = account.TaskLists.Values.OrderBy(x => x.Seq).Select(x => x.Item).ToList();
-                var items = Store.Page(all, PageToken, (int?)MaxResults ?? 20, out string next);
-                return new TaskLists { Items = items, NextPageToken = next, ETag = account.ETag(account.Seq) };
+                var items = Store.Page(all, PageToken, 20, out string next);
+                return new TaskLists { Items = items, NextPageToken = next };
             }
         }
 
@@ -199,7 +196,6 @@ namespace Google.Apis.Tasks.v1
             public virtual bool? ShowCompleted { get; set; }
             public virtual string UpdatedMin { get; set; }
             public virtual string PageToken { get; set; }
-            public virtual long? MaxResults { get; set; }
 
             protected override Data.Tasks Run(Account account)
             {
@@ -212,8 +208,8 @@ namespace Google.Apis.Tasks.v1
                     var min = DateTime.Parse(UpdatedMin, null, System.Globalization.DateTimeStyles.AdjustToUniversal);
                     tasks = tasks.Where(x => DateTime.Parse(x.Updated, null, System.Globalization.DateTimeStyles.AdjustToUniversal) >= min);
                 }
-                var items = Store.Page(tasks.ToList(), PageToken, (int?)MaxResults ?? 20, out string next);
-                return new Data.Tasks { Items = items, NextPageToken = next, ETag = account.ETag(account.Seq) };
+                var items = Store.Page(tasks.ToList(), PageToken, 20, out string next);
+                return new Data.Tasks { Items = items, NextPageToken = next };
             }
         }
 

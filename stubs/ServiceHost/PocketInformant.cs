@@ -1,6 +1,6 @@
 // Stand-in for the Pocket Informant sync service as 010/011 PocketInformantLib's PIClient calls it,
 // under /pocketinformant/ (JSON, header X-Api-Key, session kept in the PISESSION cookie):
-//   POST session {username,password} -> session (sessionID, userID, deviceID, ver); 401 on a wrong password
+//   POST session {username,password} -> session (sessionID, userID); 401 on a wrong password
 //   GET session -> 200 while the session lives, else 401;  DELETE session -> ends it;  GET user -> the user
 //   GET <kind>?since=&deletedSince= -> {status, lastSeen, ids: uids deleted since, <kind>: items edited since}
 //   POST <kind> (insert), PUT <kind> (update), each stored by its uid; POST <kind>/delete [uids] -> {status, lastSeen, ids}
@@ -64,7 +64,7 @@ namespace ServiceHost
                 state.Sessions[sid] = user;
                 ctx.Response.SetCookie(new Cookie("PISESSION", sid, "/"));
                 Program.Save("pocketinformant", state);
-                Program.ReplyJson(ctx, new { uid = sid, lastUpdated = now, sessionID = sid, userID = (string)account.User["id"], deviceID = "torralia", ver = 1 });
+                Program.ReplyJson(ctx, new { uid = sid, lastUpdated = now, sessionID = sid, userID = (string)account.User["id"] });
                 return;
             }
 

@@ -81,7 +81,7 @@ namespace ServiceHost
             {
                 var tags = owner.Notes.Values.Where(n => !(bool?)n.D["deleted"] ?? true)
                     .SelectMany(n => n.D["tags"]?.ToObject<List<string>>() ?? new List<string>())
-                    .Distinct().Select(t => new { id = t, v = 1, d = new { name = t } });
+                    .Distinct().Select(t => new { id = t });
                 Program.ReplyJson(ctx, new { index = tags, mark = (string)null });
             }
             else if (parts.Length == 5 && parts[2] == "Note" && parts[3] == "i")

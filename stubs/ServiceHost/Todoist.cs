@@ -70,8 +70,7 @@ namespace ServiceHost
         {
             var acc = new Account();
             string inbox = (acc.NextId++).ToString();
-            acc.User = new JObject { ["id"] = (acc.NextId++).ToString(), ["email"] = "user@example.org", ["full_name"] = "Todoist user",
-                ["is_premium"] = true, ["inbox_project"] = long.Parse(inbox), ["timezone"] = "UTC" };
+            acc.User = new JObject { ["id"] = (acc.NextId++).ToString(), ["is_premium"] = true, ["inbox_project"] = long.Parse(inbox) };
             Store(acc, "project", new JObject { ["id"] = inbox, ["name"] = "Inbox", ["inbox_project"] = true, ["child_order"] = 0 });
             return acc;
         }
@@ -186,7 +185,6 @@ namespace ServiceHost
                     target["project_id"] = args["project_id"] ?? acc.User["inbox_project"].ToString();
                     break;
                 case "close":
-                case "complete":
                     target["checked"] = true;
                     target["completed_at"] = DateTime.UtcNow.ToString("o");
                     break;

@@ -6,7 +6,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using Outlook = Microsoft.Office.Interop.Outlook;
 
-namespace torralia.core.utility
+namespace torralia.core.Utility
 {
     /// <summary>
     /// Converts the HTML notes of the service to what Outlook items hold (plain text or RTF) and

@@ -1,5 +1,4 @@
 using Google.Apis.Auth.OAuth2;
-using Google.Apis.Auth.OAuth2.Flows;
 using Google.Apis.Auth.OAuth2.Responses;
 using Google.Apis.Drive.v2;
 using Google.Apis.Services;
@@ -42,16 +41,8 @@ namespace GoogleLib.Service
 			UserCredential credential;
 			try
 			{
-				var flow = new GoogleAuthorizationCodeFlow(new GoogleAuthorizationCodeFlow.Initializer
-				{
-					ClientSecrets = secrets,
-					Scopes = new[] { DriveService.Scope.Drive },
-					DataStore = _dataStore
-				});
-				var task = new AuthorizationCodeInstalledApp(flow, new NativeServiceCodeReceiver { Username = userName, AuthMode = AuthMode })
-					.AuthorizeAsync(userName + "@Google.Api.Drive", CancellationToken.None);
-				task.Wait();
-				credential = task.Result;
+				credential = TaskService.AuthorizeAsyncCore(secrets, new[] { DriveService.Scope.Drive }, userName,
+					userName + "@Google.Api.Drive", CancellationToken.None, AuthMode, _dataStore);
 				if (credential == null) return;
 			}
 			catch (AggregateException ex) { throw new AuthorizationFailed(ex.InnerExceptions[0].Message); }

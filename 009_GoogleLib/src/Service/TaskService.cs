@@ -131,7 +131,7 @@ namespace GoogleLib.Service
 		/// Runs the installed-app flow synchronously: email goes to the code receiver, and user is
 		/// the key for the stored token.
 		/// </summary>
-		private static UserCredential AuthorizeAsyncCore(ClientSecrets clientSecrets, IEnumerable<string> scopes, string email,
+		internal static UserCredential AuthorizeAsyncCore(ClientSecrets clientSecrets, IEnumerable<string> scopes, string email,
 						 string user, CancellationToken taskCancellationToken, AuthMode authMode,
 						 IDataStore dataStore = null)
 		{

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.IO;
 
@@ -16,12 +17,8 @@ namespace CalDav
 
         public void Deserialize(TextReader rdr, Serializer serializer)
         {
-            string line;
-            while ((line = rdr.ReadLine()) != null)
+            foreach (var (group, name, parameters, value) in Common.ReadLines(rdr))
             {
-                string group, name, value;
-                NameValueCollection parameters;
-                Common.ParseLine(line, out group, out name, out parameters, out value);
                 switch (name)
                 {
                     case "END": return;
@@ -33,6 +30,24 @@ namespace CalDav
                         Trigger.Deserialize(value, parameters);
                         break;
                 }
+            }
+        }
+
+        /// <summary>
+        /// A component nested in an event or to-do: a VALARM is read into alarms, any other is
+        /// skipped.
+        /// </summary>
+        internal static void ReadNested(TextReader rdr, Serializer serializer, string component, ICollection<Alarm> alarms)
+        {
+            if (string.Compare(component.Trim(), "VALARM", true) == 0)
+            {
+                var alarm = new Alarm();
+                alarm.Deserialize(rdr, serializer);
+                alarms.Add(alarm);
+            }
+            else
+            {
+                serializer.Skip(rdr);
             }
         }
 

@@ -51,12 +51,8 @@ namespace CalDav
 
         public void Deserialize(TextReader rdr, Serializer serializer)
         {
-            string line;
-            while ((line = rdr.ReadLine()) != null)
+            foreach (var (group, name, parameters, value) in Common.ReadLines(rdr))
             {
-                string group, name, value;
-                System.Collections.Specialized.NameValueCollection parameters;
-                Common.ParseLine(line, out group, out name, out parameters, out value);
                 if (name == "END")
                 {
                     return;

@@ -90,6 +90,58 @@ namespace CalDav
         }
 
         /// <summary>
+        /// The content lines a component reads, split as ParseLine does; the component stops at
+        /// its own END.
+        /// </summary>
+        public static IEnumerable<(string group, string name, NameValueCollection parameters, string value)> ReadLines(TextReader rdr)
+        {
+            string line;
+            while ((line = rdr.ReadLine()) != null)
+            {
+                string group, name, value;
+                NameValueCollection parameters;
+                ParseLine(line, out group, out name, out parameters, out value);
+                yield return (group, name, parameters, value);
+            }
+        }
+
+        /// <summary>
+        /// The BEGIN line and the UID, DTSTAMP and SEQUENCE lines an event or to-do starts with.
+        /// </summary>
+        internal static void WriteBegin(TextWriter wrtr, string component, ICalendarObject item)
+        {
+            WriteLine(wrtr, "BEGIN", null, component);
+            WriteLine(wrtr, "UID", null, item.UID);
+            WriteLine(wrtr, "DTSTAMP", null, FormatDate(DateTime.UtcNow));
+            if (item.Sequence.HasValue)
+            {
+                WriteLine(wrtr, "SEQUENCE", null, item.Sequence.Value.ToString());
+            }
+        }
+
+        /// <summary>
+        /// A CATEGORIES value: its escaped, comma-separated names.
+        /// </summary>
+        internal static void ReadCategories(string value, ICollection<string> categories)
+        {
+            foreach (var category in SplitEscaped(value, ','))
+            {
+                categories.Add(Decode(category));
+            }
+        }
+
+        /// <summary>
+        /// The CATEGORIES line of the non-empty names, if there are any.
+        /// </summary>
+        internal static void WriteCategories(TextWriter wrtr, ICollection<string> categories)
+        {
+            if (categories != null && categories.Any(x => !string.IsNullOrEmpty(x)))
+            {
+                WriteLine(wrtr, "CATEGORIES", null, string.Join(",", categories.Where(x => !string.IsNullOrEmpty(x)).Select(Encode)));
+            }
+        }
+
+        /// <summary>
         /// Formats parameters as ";K=V;K2=V2". Values holding ':', ';' or ',' are quoted. With
         /// skipEmpty, null or empty values are left out.
         /// </summary>

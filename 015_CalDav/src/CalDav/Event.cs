@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.IO;
-using System.Linq;
 
 namespace CalDav
 {
@@ -60,12 +59,8 @@ namespace CalDav
         public void Deserialize(TextReader rdr, Serializer serializer)
         {
             TimeSpan? duration = null;
-            string line;
-            while ((line = rdr.ReadLine()) != null)
+            foreach (var (group, name, parameters, value) in Common.ReadLines(rdr))
             {
-                string group, name, value;
-                NameValueCollection parameters;
-                Common.ParseLine(line, out group, out name, out parameters, out value);
                 switch (name)
                 {
                     case "END":
@@ -80,18 +75,7 @@ namespace CalDav
                         }
                         IsAllDay = Start != null && Start.IsAllDay;
                         return;
-                    case "BEGIN":
-                        if (string.Compare(value.Trim(), "VALARM", true) == 0)
-                        {
-                            var alarm = new Alarm();
-                            alarm.Deserialize(rdr, serializer);
-                            Alarms.Add(alarm);
-                        }
-                        else
-                        {
-                            serializer.Skip(rdr);
-                        }
-                        break;
+                    case "BEGIN": Alarm.ReadNested(rdr, serializer, value, Alarms); break;
                     case "UID": UID = value; break;
                     case "SEQUENCE": Sequence = int.Parse(value); break;
                     case "LAST-MODIFIED":
@@ -124,12 +108,7 @@ namespace CalDav
                     case "STATUS": Status = value; break;
                     case "TRANSP": Transparency = value; break;
                     case "COLOR": Color = value; break;
-                    case "CATEGORIES":
-                        foreach (var category in Common.SplitEscaped(value, ','))
-                        {
-                            Categories.Add(Common.Decode(category));
-                        }
-                        break;
+                    case "CATEGORIES": Common.ReadCategories(value, Categories); break;
                     case "ORGANIZER":
                         Organizer = new Contact();
                         Organizer.Deserialize(value, parameters);
@@ -169,13 +148,7 @@ namespace CalDav
 
         public void Serialize(TextWriter wrtr)
         {
-            Common.WriteLine(wrtr, "BEGIN", null, "VEVENT");
-            Common.WriteLine(wrtr, "UID", null, UID);
-            Common.WriteLine(wrtr, "DTSTAMP", null, Common.FormatDate(DateTime.UtcNow));
-            if (Sequence.HasValue)
-            {
-                Common.WriteLine(wrtr, "SEQUENCE", null, Sequence.Value.ToString());
-            }
+            Common.WriteBegin(wrtr, "VEVENT", this);
             WriteDate(wrtr, "DTSTART", Start);
             WriteDate(wrtr, "DTEND", End);
             WriteDate(wrtr, "RECURRENCE-ID", RecurrenceId);
@@ -201,10 +174,7 @@ namespace CalDav
             WriteText(wrtr, "STATUS", Status);
             WriteText(wrtr, "TRANSP", Transparency);
             WriteText(wrtr, "COLOR", Color);
-            if (Categories != null && Categories.Any(x => !string.IsNullOrEmpty(x)))
-            {
-                Common.WriteLine(wrtr, "CATEGORIES", null, string.Join(",", Categories.Where(x => !string.IsNullOrEmpty(x)).Select(Common.Encode)));
-            }
+            Common.WriteCategories(wrtr, Categories);
             if (_urlFromText != null && Url != null)
             {
                 Common.WriteLine(wrtr, "URL", null, Url.ToString());

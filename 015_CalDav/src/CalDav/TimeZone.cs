@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
 
@@ -37,12 +36,8 @@ namespace CalDav
         {
             string tzid = null, location = null;
             TimeZoneDetail detail = null;
-            string line;
-            while ((line = rdr.ReadLine()) != null)
+            foreach (var (group, name, parameters, value) in Common.ReadLines(rdr))
             {
-                string group, name, value;
-                NameValueCollection parameters;
-                Common.ParseLine(line, out group, out name, out parameters, out value);
                 switch (name)
                 {
                     case "BEGIN":

@@ -47,28 +47,13 @@ namespace CalDav
 
         public void Deserialize(TextReader rdr, Serializer serializer)
         {
-            string line;
-            while ((line = rdr.ReadLine()) != null)
+            foreach (var (group, name, parameters, value) in Common.ReadLines(rdr))
             {
-                string group, name, value;
-                NameValueCollection parameters;
-                Common.ParseLine(line, out group, out name, out parameters, out value);
                 switch (name)
                 {
                     case "END":
                         return;
-                    case "BEGIN":
-                        if (string.Compare(value.Trim(), "VALARM", true) == 0)
-                        {
-                            var alarm = new Alarm();
-                            alarm.Deserialize(rdr, serializer);
-                            Alarm.Add(alarm);
-                        }
-                        else
-                        {
-                            serializer.Skip(rdr);
-                        }
-                        break;
+                    case "BEGIN": CalDav.Alarm.ReadNested(rdr, serializer, value, Alarm); break;
                     case "UID": UID = value; break;
                     case "SEQUENCE": Sequence = int.Parse(value); break;
                     case "LAST-MODIFIED": LastModified = ReadDate(value); break;
@@ -83,12 +68,7 @@ namespace CalDav
                         Statuses status;
                         Status = Enum.TryParse(value.Trim().Replace('-', '_'), true, out status) ? status : (Statuses?)null;
                         break;
-                    case "CATEGORIES":
-                        foreach (var category in Common.SplitEscaped(value, ','))
-                        {
-                            Categories.Add(Common.Decode(category));
-                        }
-                        break;
+                    case "CATEGORIES": Common.ReadCategories(value, Categories); break;
                     case "RRULE":
                         Recurrence = new Recurrence();
                         Recurrence.Deserialize(value, parameters);
@@ -114,13 +94,7 @@ namespace CalDav
 
         public void Serialize(TextWriter wrtr)
         {
-            Common.WriteLine(wrtr, "BEGIN", null, "VTODO");
-            Common.WriteLine(wrtr, "UID", null, UID);
-            Common.WriteLine(wrtr, "DTSTAMP", null, Common.FormatDate(DateTime.UtcNow));
-            if (Sequence.HasValue)
-            {
-                Common.WriteLine(wrtr, "SEQUENCE", null, Sequence.Value.ToString());
-            }
+            Common.WriteBegin(wrtr, "VTODO", this);
             Event.WriteText(wrtr, "SUMMARY", Summary);
             Event.WriteText(wrtr, "DESCRIPTION", Description);
             WriteDate(wrtr, "DTSTART", Start);
@@ -138,10 +112,7 @@ namespace CalDav
             {
                 Common.WriteLine(wrtr, "STATUS", null, Status.Value.ToString().Replace('_', '-'));
             }
-            if (Categories != null && Categories.Any(x => !string.IsNullOrEmpty(x)))
-            {
-                Common.WriteLine(wrtr, "CATEGORIES", null, string.Join(",", Categories.Where(x => !string.IsNullOrEmpty(x)).Select(Common.Encode)));
-            }
+            Common.WriteCategories(wrtr, Categories);
             if (Recurrence != null)
             {
                 Common.WriteLine(wrtr, "RRULE", null, Recurrence.ToString(Due.HasValue && Due.Value.TimeOfDay == TimeSpan.Zero));

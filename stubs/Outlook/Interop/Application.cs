@@ -24,7 +24,6 @@ namespace Microsoft.Office.Interop.Outlook
 		internal List<COMAddIn> AddIns = new List<COMAddIn>();
 		internal Dictionary<COMAddIn, IDTExtensibility2> Instances = new Dictionary<COMAddIn, IDTExtensibility2>();
 		internal List<Explorer> ExplorerList = new List<Explorer>();
-		internal ExplorersEvents_NewExplorerEventHandler NewExplorer;
 		internal bool Quitting;
 	}
 
@@ -61,7 +60,6 @@ namespace Microsoft.Office.Interop.Outlook
 
 		public NameSpace GetNamespace(string Type) { return H.Namespace; }
 		public Explorer ActiveExplorer() { return H.ExplorerList.LastOrDefault(); }
-		public object CreateItem(OlItemType ItemType) { return H.Namespace.GetDefaultFolder(ItemType == OlItemType.olContactItem || ItemType == OlItemType.olDistributionListItem ? OlDefaultFolders.olFolderContacts : ItemType == OlItemType.olAppointmentItem ? OlDefaultFolders.olFolderCalendar : ItemType == OlItemType.olTaskItem ? OlDefaultFolders.olFolderTasks : ItemType == OlItemType.olNoteItem ? OlDefaultFolders.olFolderNotes : OlDefaultFolders.olFolderDrafts).Items.Add(ItemType); }
 
 		/// <summary>Outlook shutting down: explorers close, add-ins get OnBeginShutdown and OnDisconnection, the store is written.</summary>
 		public void Quit()
@@ -190,8 +188,6 @@ namespace Microsoft.Office.Interop.Outlook
 			}
 		}
 
-		public void Logon(object Profile = null, object Password = null, object ShowDialog = null, object NewSession = null) { }
-		public void Logoff() { }
 	}
 
 	public class NameSpace : _NameSpace
@@ -213,14 +209,8 @@ namespace Microsoft.Office.Interop.Outlook
 		private readonly List<Explorer> _owner;
 		internal _Explorer(List<Explorer> owner) { _owner = owner; CommandBars = new CommandBars(); }
 		public Application Application { get { return Application.Running; } }
-		public NameSpace Session { get { return Application.Running.Session; } }
 		public CommandBars CommandBars { get; private set; }
-		public string Caption { get { return "Outlook"; } }
-		public MAPIFolder CurrentFolder { get { return Application.Running.Session.GetDefaultFolder(OlDefaultFolders.olFolderInbox); } }
-		protected abstract void RaiseActivate();
 		protected abstract void RaiseClose();
-
-		public void Activate() { RaiseActivate(); }
 
 		/// <summary>Closes the window: it leaves Explorers, then Close is raised (so the last one sees a count of 0).</summary>
 		public void Close()
@@ -233,11 +223,10 @@ namespace Microsoft.Office.Interop.Outlook
 	public class Explorer : _Explorer, ExplorerEvents_10_Event
 	{
 		internal Explorer(List<Explorer> owner) : base(owner) { }
-		private event ExplorerEvents_10_ActivateEventHandler _activate;
 		private event ExplorerEvents_10_CloseEventHandler _close;
-		event ExplorerEvents_10_ActivateEventHandler ExplorerEvents_10_Event.Activate { add { _activate += value; } remove { _activate -= value; } }
+		/// <summary>The stand-in's one window never changes focus, so Activate is never raised.</summary>
+		event ExplorerEvents_10_ActivateEventHandler ExplorerEvents_10_Event.Activate { add { } remove { } }
 		event ExplorerEvents_10_CloseEventHandler ExplorerEvents_10_Event.Close { add { _close += value; } remove { _close -= value; } }
-		protected override void RaiseActivate() { _activate?.Invoke(); }
 		protected override void RaiseClose() { _close?.Invoke(); }
 	}
 
@@ -253,16 +242,6 @@ namespace Microsoft.Office.Interop.Outlook
 		internal readonly Host H;
 		internal _Explorers(Host host) { H = host; }
 		public int Count { get { return H.ExplorerList.Count; } }
-		public Explorer this[object Index] { get { return H.ExplorerList[Convert.ToInt32(Index) - 1]; } }
-
-		/// <summary>Opens another explorer window and raises NewExplorer.</summary>
-		public Explorer Add(object Folder, object DisplayMode = null)
-		{
-			var e = new Explorer(H.ExplorerList);
-			H.ExplorerList.Add(e);
-			H.NewExplorer?.Invoke(e);
-			return e;
-		}
 
 		public IEnumerator GetEnumerator() { return H.ExplorerList.ToList().GetEnumerator(); }
 	}
@@ -270,6 +249,7 @@ namespace Microsoft.Office.Interop.Outlook
 	public class Explorers : _Explorers, ExplorersEvents_Event
 	{
 		internal Explorers(Host host) : base(host) { }
-		public event ExplorersEvents_NewExplorerEventHandler NewExplorer { add { H.NewExplorer += value; } remove { H.NewExplorer -= value; } }
+		/// <summary>No window opens after the first, so NewExplorer is never raised.</summary>
+		public event ExplorersEvents_NewExplorerEventHandler NewExplorer { add { } remove { } }
 	}
 }

@@ -90,7 +90,7 @@ namespace Microsoft.Office.Interop.Outlook
 		public OlDownloadState DownloadState { get { return OlDownloadState.olFullItem; } }
 		public OlRemoteStatus MarkForDownload { get { return G<OlRemoteStatus>(); } set { P(value); } }
 		public int OutlookInternalVersion { get { return 160000; } }
-		public string OutlookVersion { get { return Application.StandInVersion.Substring(0, 4); } }
+		public string OutlookVersion { get { return Application.Running.Version.Substring(0, 4); } }
 		public int Size { get { return JsonConvert.SerializeObject(this).Length; } }
 		public bool Saved { get; internal set; }
 		public abstract OlObjectClass Class { get; }

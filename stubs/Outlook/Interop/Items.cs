@@ -15,8 +15,7 @@ namespace Microsoft.Office.Interop.Outlook
 		private string[] _sortBy;
 		private bool _descending;
 		private List<StandInItem> _view;
-		private int _version = -1, _cursor;
-		private Func<StandInItem, bool> _find;
+		private int _version = -1;
 
 		internal _Items(MAPIFolder folder, Func<StandInItem, bool> filter) { _folder = folder; _filter = filter; }
 
@@ -104,28 +103,10 @@ namespace Microsoft.Office.Interop.Outlook
 			return items;
 		}
 
-		public object Find(string Filter)
-		{
-			_find = Outlook.Filter.Parse(Filter);
-			_cursor = 0;
-			return FindNext();
-		}
+		public object Find(string Filter) { return View.FirstOrDefault(Outlook.Filter.Parse(Filter)); }
 
-		public object FindNext()
-		{
-			List<StandInItem> view = View;
-			while (_find != null && _cursor < view.Count)
-			{
-				StandInItem item = view[_cursor++];
-				if (_find(item)) return item;
-			}
-			return null;
-		}
-
-		public object GetFirst() { _cursor = 0; return GetNext(); }
-		public object GetNext() { return _cursor < View.Count ? View[_cursor++] : null; }
-		public object GetLast() { _cursor = View.Count; return View.Count > 0 ? View[View.Count - 1] : null; }
-		public object GetPrevious() { return _cursor > 1 ? View[--_cursor - 1] : null; }
+		public object GetFirst() { return View.FirstOrDefault(); }
+		public object GetLast() { return View.LastOrDefault(); }
 
 		public void Remove(int Index) { ((StandInItem)this[Index]).Delete(); }
 

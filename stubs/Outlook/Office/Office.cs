@@ -97,8 +97,6 @@ namespace Microsoft.Office.Core
 		internal CommandBarControls Owner;
 		public string Caption { get; set; }
 		public string Tag { get; set; }
-		public string TooltipText { get; set; }
-		public bool BeginGroup { get; set; }
 		public bool Visible { get; set; } = true;
 		public bool Enabled { get; set; } = true;
 		public void Delete(object Temporary) { Owner?.List.Remove(this); }
@@ -114,7 +112,6 @@ namespace Microsoft.Office.Core
 	public class _CommandBarButton : CommandBarControl
 	{
 		public MsoButtonStyle Style { get; set; }
-		public int FaceId { get; set; }
 		public stdole.IPictureDisp Picture { get; set; }
 		public stdole.IPictureDisp Mask { get; set; }
 	}

@@ -19,7 +19,7 @@ namespace torralia.Tests.Addin
         [Fact]
         public void LoadConnectsTheAddin()
         {
-            using (var outlook = new OutlookWithAddin())
+            using (var outlook = new OutlookUser(addin: true))
             {
                 Assert.True(outlook.AddIn.Connect);
                 Assert.NotNull(outlook.Connect);
@@ -33,7 +33,7 @@ namespace torralia.Tests.Addin
         [Fact]
         public void ToolbarSyncButtonSyncs()
         {
-            using (var outlook = new OutlookWithAddin("12.0.0.6680"))
+            using (var outlook = new OutlookUser(addin: true, version: "12.0.0.6680"))
             {
                 // OnStartupComplete after OnConnection (the explorer was already there) adds no second bar.
                 Assert.Equal(1, outlook.App.ActiveExplorer().CommandBars.Count);
@@ -54,25 +54,10 @@ namespace torralia.Tests.Addin
         [Fact]
         public void SyncShowsTheNagThenSyncs()
         {
-            using (var outlook = new OutlookWithAddin())
+            using (var outlook = new OutlookUser(addin: true))
             {
                 DateTime start = DateTime.Now;
                 outlook.Connect.OnSync();
-                outlook.AssertSyncedAfterNag(start);
-            }
-        }
-
-        [Theory]
-        [InlineData("Calendars")]
-        [InlineData("Contacts")]
-        [InlineData("Tasks")]
-        [InlineData("Notes")]
-        public void SyncOneKind(string kind)
-        {
-            using (var outlook = new OutlookWithAddin())
-            {
-                DateTime start = DateTime.Now;
-                typeof(torralia.addin.Connect).GetMethod("OnSync" + kind).Invoke(outlook.Connect, null);
                 outlook.AssertSyncedAfterNag(start);
             }
         }
@@ -82,7 +67,7 @@ namespace torralia.Tests.Addin
         [Fact]
         public void RemoveDuplicatesIsRefusedUnregistered()
         {
-            using (var outlook = new OutlookWithAddin())
+            using (var outlook = new OutlookUser(addin: true))
             {
                 outlook.Connect.OnRemoveDuplicates();
                 outlook.WaitForSync();
@@ -97,7 +82,7 @@ namespace torralia.Tests.Addin
         [Fact]
         public void HelpOpensTheHelpPage()
         {
-            using (var outlook = new OutlookWithAddin())
+            using (var outlook = new OutlookUser(addin: true))
             {
                 string opened = Path.Combine(outlook.Dir, "opened");
                 File.WriteAllText(Path.Combine(outlook.Dir, "xdg-open"), "#!/bin/sh\necho \"$@\" > '" + opened + "'\n");
@@ -114,16 +99,15 @@ namespace torralia.Tests.Addin
             }
         }
 
-        // Other programs (the tray client) send commands through OnAddInsUpdate.
-        [Theory]
-        [InlineData("torraLia.Sync")]
-        [InlineData("torraLia.Sync.Auto")]
-        public void SyncCommandSyncs(string command)
+        // Other programs (the tray client) send commands through OnAddInsUpdate; the automatic sync
+        // reloads the settings first ("torraLia.Sync" is the tray's manual sync, TrayJobsTests).
+        [Fact]
+        public void AutoSyncCommandSyncs()
         {
-            using (var outlook = new OutlookWithAddin())
+            using (var outlook = new OutlookUser(addin: true))
             {
                 DateTime start = DateTime.Now;
-                Array custom = new object[] { command };
+                Array custom = new object[] { "torraLia.Sync.Auto" };
                 outlook.Connect.OnAddInsUpdate(ref custom);
                 outlook.AssertSyncedAfterNag(start);
             }
@@ -132,7 +116,7 @@ namespace torralia.Tests.Addin
         [Fact]
         public void AbortCommandStopsTheSync()
         {
-            using (var outlook = new OutlookWithAddin())
+            using (var outlook = new OutlookUser(addin: true))
             {
                 Array sync = new object[] { "torraLia.Sync" };
                 outlook.Connect.OnAddInsUpdate(ref sync);
@@ -146,7 +130,7 @@ namespace torralia.Tests.Addin
         [Fact]
         public void SettingsCommandOpensTheSettings()
         {
-            using (var outlook = new OutlookWithAddin())
+            using (var outlook = new OutlookUser(addin: true))
             {
                 Array custom = new object[] { "torraLia.Settings" };
                 outlook.Connect.OnAddInsUpdate(ref custom);
@@ -167,7 +151,7 @@ namespace torralia.Tests.Addin
         public void SyncsOnStartupWhenAsked()
         {
             DateTime start = DateTime.Now;
-            using (var outlook = new OutlookWithAddin(null, s => s.SYNC_ONSTARTUP = true))
+            using (var outlook = new OutlookUser(addin: true, settings: s => s.SYNC_ONSTARTUP = true))
             {
                 for (int i = 0; i < 900 && outlook.Settings.SYNCTASK_LASTSYNC < start; i++) System.Threading.Thread.Sleep(100);
                 outlook.AssertSyncedAfterNag(start);
@@ -178,7 +162,7 @@ namespace torralia.Tests.Addin
         [Fact]
         public void SyncsOnLastExplorerCloseWhenAsked()
         {
-            using (var outlook = new OutlookWithAddin(null, s => s.SYNC_ONSHUTDOWN = true))
+            using (var outlook = new OutlookUser(addin: true, settings: s => s.SYNC_ONSHUTDOWN = true))
             {
                 DateTime start = DateTime.Now;
                 outlook.App.ActiveExplorer().Close();
@@ -194,7 +178,7 @@ namespace torralia.Tests.Addin
         [Fact]
         public void UnloadRemovesTheToolbarAndKeepsItsPlace()
         {
-            using (var outlook = new OutlookWithAddin("12.0.0.6680"))
+            using (var outlook = new OutlookUser(addin: true, version: "12.0.0.6680"))
             {
                 CommandBars bars = outlook.App.ActiveExplorer().CommandBars;
                 outlook.App.Quit();

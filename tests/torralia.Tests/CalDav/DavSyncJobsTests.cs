@@ -6,7 +6,6 @@ using CalDav;
 using Microsoft.Office.Interop.Outlook;
 using torralia.core;
 using torralia.core.configuration;
-using torralia.Tests.Addin;
 using WebDavLib;
 using Xunit;
 
@@ -28,33 +27,12 @@ namespace torralia.Tests.CalDav
             return url;
         }
 
-        /// <summary>
-        /// Stores the mapping as the settings dialog does and starts Outlook again, so the add-in
-        /// reads it; then runs the add-in's sync of one kind (after the nag).
-        /// </summary>
-        static void Sync(OutlookWithAddin outlook, Action<UserSettings> map, Action<torralia.addin.Connect> sync)
-        {
-            if (map != null)
-            {
-                UserSettings settings = outlook.Settings;
-                map(settings);
-                settings.Save();
-                outlook.App.Quit();
-                outlook.App = new Application();
-                outlook.AddIn = outlook.App.COMAddIns.Cast<Microsoft.Office.Core.COMAddIn>().First(a => a.ProgId == "torraLia.Connect");
-                outlook.Connect = (torralia.addin.Connect)outlook.AddIn.Object;
-            }
-            DateTime start = DateTime.Now;
-            sync(outlook.Connect);
-            outlook.AssertSyncedAfterNag(start);
-        }
-
         [Fact]
         public void CalendarJobCarriesAppointmentsBothWays()
         {
             var url = NewCollection("MKCALENDAR", null);
             var client = new CalDavClient(new WebDavEndpoint.Endpoint { uri = url, credentials = new NetworkCredential("alice", "secret") });
-            using (var outlook = new OutlookWithAddin())
+            using (var outlook = new OutlookUser(addin: true))
             {
                 MAPIFolder folder = outlook.App.Session.GetDefaultFolder(OlDefaultFolders.olFolderCalendar);
                 var allDay = (AppointmentItem)folder.Items.Add(OlItemType.olAppointmentItem);
@@ -73,7 +51,7 @@ namespace torralia.Tests.CalDav
                 weekly.Save();
                 weekly.GetRecurrencePattern().GetOccurrence(weekly.Start.AddDays(7)).Delete();
 
-                Sync(outlook, s => s.CalendarCalDavMapping.Add(new CalendarFeedMapping { WebDavServer = url, Username = "alice", Password = "secret", OutlookFolderId = folder.EntryID, OutlookStoreId = folder.StoreID, PrimarySyncDirection = SyncDirection.Google2Outlook }),
+                outlook.Sync(s => s.CalendarCalDavMapping.Add(new CalendarFeedMapping { WebDavServer = url, Username = "alice", Password = "secret", OutlookFolderId = folder.EntryID, OutlookStoreId = folder.StoreID, PrimarySyncDirection = SyncDirection.Google2Outlook }),
                      c => c.OnSyncCalendars());
 
                 var elements = client.GetEventElements(new Uri(url));
@@ -91,7 +69,7 @@ namespace torralia.Tests.CalDav
                 var calendar = client.GetCalendar(events[serverAllDay]);
                 calendar.Events.Single().Summary = "Outing, moved";
                 client.Save(new Uri(url), calendar, events[serverAllDay].eTag);
-                Sync(outlook, null, c => c.OnSyncCalendars());
+                outlook.Sync(null, c => c.OnSyncCalendars());
                 Assert.Equal("Outing, moved", ((AppointmentItem)outlook.App.Session.GetItemFromID(allDay.EntryID)).Subject);
             }
         }
@@ -102,7 +80,7 @@ namespace torralia.Tests.CalDav
             var url = NewCollection("MKCALENDAR", "<C:mkcalendar xmlns:D=\"DAV:\" xmlns:C=\"urn:ietf:params:xml:ns:caldav\"><D:set><D:prop>" +
                                                   "<C:supported-calendar-component-set><C:comp name=\"VTODO\"/></C:supported-calendar-component-set></D:prop></D:set></C:mkcalendar>");
             var client = new CalDavClient(new WebDavEndpoint.Endpoint { uri = url, credentials = new NetworkCredential("alice", "secret") });
-            using (var outlook = new OutlookWithAddin())
+            using (var outlook = new OutlookUser(addin: true))
             {
                 MAPIFolder folder = outlook.App.Session.GetDefaultFolder(OlDefaultFolders.olFolderTasks);
                 var done = (TaskItem)folder.Items.Add(OlItemType.olTaskItem);
@@ -116,7 +94,7 @@ namespace torralia.Tests.CalDav
                 remind.ReminderTime = DateTime.Today.AddDays(1).AddHours(9);
                 remind.Save();
 
-                Sync(outlook, s => s.TaskCalDavMapping.Add(new TaskFeedMapping { WebDavServer = url, Username = "alice", Password = "secret", OutlookFolderId = folder.EntryID, OutlookStoreId = folder.StoreID }),
+                outlook.Sync(s => s.TaskCalDavMapping.Add(new TaskFeedMapping { WebDavServer = url, Username = "alice", Password = "secret", OutlookFolderId = folder.EntryID, OutlookStoreId = folder.StoreID }),
                      c => c.OnSyncTasks());
 
                 var elements = client.GetEventElements(new Uri(url));
@@ -129,7 +107,7 @@ namespace torralia.Tests.CalDav
                 var calendar = client.GetCalendar(todos[serverRemind]);
                 calendar.ToDos.Single().Summary = "Call back soon";
                 client.Save(new Uri(url), calendar, todos[serverRemind].eTag);
-                Sync(outlook, null, c => c.OnSyncTasks());
+                outlook.Sync(null, c => c.OnSyncTasks());
                 Assert.Equal("Call back soon", ((TaskItem)outlook.App.Session.GetItemFromID(remind.EntryID)).Subject);
             }
         }
@@ -139,7 +117,7 @@ namespace torralia.Tests.CalDav
         {
             var url = NewCollection("MKCOL", "<D:mkcol xmlns:D=\"DAV:\" xmlns:C=\"urn:ietf:params:xml:ns:carddav\"><D:set><D:prop>" +
                                              "<D:resourcetype><D:collection/><C:addressbook/></D:resourcetype></D:prop></D:set></D:mkcol>");
-            using (var outlook = new OutlookWithAddin())
+            using (var outlook = new OutlookUser(addin: true))
             {
                 MAPIFolder folder = outlook.App.Session.GetDefaultFolder(OlDefaultFolders.olFolderContacts);
                 var contact = (ContactItem)folder.Items.Add(OlItemType.olContactItem);
@@ -156,7 +134,7 @@ namespace torralia.Tests.CalDav
                 contact.AddPicture(photo);
                 contact.Save();
 
-                Sync(outlook, s => s.ContactCardDavMapping.Add(new ContactFeedMapping { ContactGroupPath = url, Username = "alice", Password = "secret", OutlookFolderId = folder.EntryID, OutlookStoreId = folder.StoreID }),
+                outlook.Sync(s => s.ContactCardDavMapping.Add(new ContactFeedMapping { ContactGroupPath = url, Username = "alice", Password = "secret", OutlookFolderId = folder.EntryID, OutlookStoreId = folder.StoreID }),
                      c => c.OnSyncContacts());
 
                 var reader = new WebDavClientReader(url);
@@ -171,7 +149,7 @@ namespace torralia.Tests.CalDav
 
                 card.Title = "Engineer";
                 reader.Put(card);
-                Sync(outlook, null, c => c.OnSyncContacts());
+                outlook.Sync(null, c => c.OnSyncContacts());
                 Assert.Equal("Engineer", ((ContactItem)outlook.App.Session.GetItemFromID(contact.EntryID)).JobTitle);
             }
         }

@@ -13,7 +13,7 @@ namespace torralia.Tests.Core
         [Fact]
         public void SettingsAndMappingsSurviveSaveAndLoad_AndLoadDropsUnsavedEdits()
         {
-            using (new TrayUser())
+            using (new OutlookUser(outlook: false))
             {
                 var s = new UserSettings(Controller.SettingsFile);
                 s.ENABLE_LOG = true;
@@ -43,7 +43,7 @@ namespace torralia.Tests.Core
         [Fact]
         public void UnreadableSettingsFileGivesTheDefaults()
         {
-            using (new TrayUser())
+            using (new OutlookUser(outlook: false))
             {
                 File.WriteAllText(Controller.SettingsFile, "not xml");
                 var s = new UserSettings(Controller.SettingsFile);
@@ -56,7 +56,7 @@ namespace torralia.Tests.Core
         [Fact]
         public void TraySettingsLiveOutsideTheSettingsFile()
         {
-            using (new TrayUser())
+            using (new OutlookUser(outlook: false))
             {
                 var t = TrayClientSettings.Get();
                 Assert.False(t.AutoSync);
@@ -75,7 +75,7 @@ namespace torralia.Tests.Core
         [Fact]
         public void BackupThenRestoreBringsBackSettingsAndTraySettings()
         {
-            using (var user = new TrayUser())
+            using (var user = new OutlookUser(outlook: false))
             {
                 var s = new UserSettings(Controller.SettingsFile);
                 s.NotesMappingKeep.Add(new NotesFeedMapping { FeedName = "keep" });
@@ -98,7 +98,7 @@ namespace torralia.Tests.Core
         [Fact]
         public void RestoreOfADatFileReplacesTheSettings_AndOfAnythingElseChangesNothing()
         {
-            using (var user = new TrayUser())
+            using (var user = new OutlookUser(outlook: false))
             {
                 var other = new UserSettings(Path.Combine(user.Dir, "other.dat"));
                 other.SYNCTASK_INTERVAL = 7;

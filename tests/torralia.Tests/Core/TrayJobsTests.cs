@@ -3,7 +3,6 @@ using System.Reflection;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using torralia.core;
-using torralia.Tests.Addin;
 using torralia.TrayClient;
 using Xunit;
 
@@ -35,7 +34,7 @@ namespace torralia.Tests.Core
         [Fact]
         public void TrayStartsAndItsTooltipShowsTheLastSync()
         {
-            using (new TrayUser())
+            using (new OutlookUser(outlook: false))
             {
                 var s = new UserSettings(Controller.SettingsFile);
                 s.SYNCTASK_LASTSYNC = new DateTime(2026, 1, 2, 3, 4, 5);
@@ -52,7 +51,7 @@ namespace torralia.Tests.Core
         [Fact]
         public void AutoSyncFlipsTheTraySwitch()
         {
-            using (new TrayUser())
+            using (new OutlookUser(outlook: false))
             using (var tray = StartTray())
             {
                 Call(tray, "OnMenuAutoSync", null, EventArgs.Empty);
@@ -66,7 +65,7 @@ namespace torralia.Tests.Core
         [Fact]
         public void SyncProfileIsStored_DefaultAsNone()
         {
-            using (new TrayUser())
+            using (new OutlookUser(outlook: false))
             using (var tray = StartTray())
             {
                 Call(tray, "OnMenuProfileClick", new MenuItem("Work"), EventArgs.Empty);
@@ -80,7 +79,7 @@ namespace torralia.Tests.Core
         public void AutoStartTogglesTheRunEntry()
         {
             const string run = @"Software\Microsoft\Windows\CurrentVersion\Run";
-            using (new TrayUser())
+            using (new OutlookUser(outlook: false))
             using (var tray = StartTray())
             using (RegistryKey key = Registry.CurrentUser.CreateSubKey(run))
             {
@@ -103,7 +102,7 @@ namespace torralia.Tests.Core
         [Fact]
         public void SyncAsksTheAddInInOutlook_WhichSyncsAfterTheNag()
         {
-            using (var outlook = new OutlookWithAddin())
+            using (var outlook = new OutlookUser(addin: true))
             using (var tray = StartTray())
             {
                 DateTime since = DateTime.Now;
@@ -116,7 +115,7 @@ namespace torralia.Tests.Core
         public void RepairRegistersTheAddInWithOutlook()
         {
             const string addins = @"Software\Microsoft\Office\Outlook\Addins";
-            using (var outlook = new OutlookWithAddin())
+            using (var outlook = new OutlookUser(addin: true))
             using (var tray = StartTray())
             {
                 try

@@ -3,8 +3,6 @@ using System.Linq;
 using EvernoteLib;
 using Microsoft.Office.Interop.Outlook;
 using torralia.core.configuration;
-using torralia.Tests.Addin;
-using torralia.Tests.SimpleNote;
 using Xunit;
 
 namespace torralia.Tests.Evernote
@@ -21,7 +19,7 @@ namespace torralia.Tests.Evernote
         public void TaskJobCarriesTasksBothWays()
         {
             var account = new EvernoteAccount();
-            using (var outlook = new OutlookWithAddin())
+            using (var outlook = new OutlookUser(addin: true))
             {
                 MAPIFolder folder = outlook.App.Session.GetDefaultFolder(OlDefaultFolders.olFolderTasks);
                 var rent = (TaskItem)folder.Items.Add(OlItemType.olTaskItem);

@@ -13,6 +13,7 @@ using TaskList = Google.Apis.Tasks.v1.Data.TaskList;
 
 namespace torralia.Tests.Google
 {
+    [Collection("Outlook stand-in")]
     public class GoogleLibTests
     {
         static Event NewEvent(string summary, DateTime start, bool allDay, CalendarService svc)

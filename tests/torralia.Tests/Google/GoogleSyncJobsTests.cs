@@ -24,13 +24,14 @@ namespace torralia.Tests.Google
         [Fact]
         public void CalendarEventsComeIntoOutlook()
         {
-            using (var user = new GoogleSyncUser())
+            using (var user = new OutlookUser())
+            using (var account = new GoogleAccount())
             {
                 string calendarId;
                 var day = DateTime.Today.AddDays(3);
-                using (var google = CalendarService.CreateInstance(user.Dir, user.User))
+                using (var google = CalendarService.CreateInstance(user.Dir, account.User))
                 {
-                    google.Initialize(user.User);
+                    google.Initialize(account.User);
                     calendarId = google.GetCalendarList().Single().Id;
                     google.InsertEvent(new List<Event>
                     {
@@ -40,15 +41,14 @@ namespace torralia.Tests.Google
                     }, calendarId);
                 }
                 var folder = user.Folder(Outlook.OlDefaultFolders.olFolderCalendar);
-                user.Settings.FeedMappings.Add(new CalendarFeedMapping
+
+                user.Sync(s => s.FeedMappings.Add(new CalendarFeedMapping
                 {
-                    Username = user.User, GoogleFeedPath = calendarId, GoogleFeedName = user.User, OutlookFolderId = folder.EntryID, OutlookStoreId = folder.StoreID,
+                    Username = account.User, GoogleFeedPath = calendarId, GoogleFeedName = account.User, OutlookFolderId = folder.EntryID, OutlookStoreId = folder.StoreID,
                     Sync2Google = false, UseDefSyncRange = false, SyncUseAllItems = true,
                     EnableKeywordFilter = true, KeywordAction = KeywordAction.Exclude,
                     KeywordConditions = new List<KeywordCondition> { new KeywordCondition { FieldName = "subject", ConditionType = KeywordConditionType.contains, Value = "lunch" } }
-                });
-
-                user.Sync(calendars: true);
+                }), calendars: true);
 
                 var appts = Items<Outlook._AppointmentItem>(folder);
                 Assert.Equal(new[] { "Holiday", "Standup" }, appts.Select(x => x.Subject).OrderBy(x => x).ToArray());
@@ -58,9 +58,9 @@ namespace torralia.Tests.Google
                 Assert.Equal(day.AddDays(1), holiday.End);
                 Assert.Equal(day.AddHours(9), appts.Single(x => x.Subject == "Standup").Start);
 
-                using (var google = CalendarService.CreateInstance(user.Dir, user.User))
+                using (var google = CalendarService.CreateInstance(user.Dir, account.User))
                 {
-                    google.Initialize(user.User);
+                    google.Initialize(account.User);
                     google.RefreshCache();
                     System.Threading.Thread.Sleep(1100);
                     var standup = google.GetEvents(calendarId).Single(x => x.Summary == "Standup");
@@ -75,7 +75,7 @@ namespace torralia.Tests.Google
             }
         }
 
-        static Outlook._TaskItem NewTask(GoogleSyncUser user, string subject, DateTime? due, string categories = null)
+        static Outlook._TaskItem NewTask(OutlookUser user, string subject, DateTime? due, string categories = null)
         {
             var task = (Outlook._TaskItem)user.Folder(Outlook.OlDefaultFolders.olFolderTasks).Items.Add(Outlook.OlItemType.olTaskItem);
             task.Subject = subject;
@@ -90,32 +90,32 @@ namespace torralia.Tests.Google
         [Fact]
         public void TasksGoToAndFromGoogleTasks()
         {
-            using (var user = new GoogleSyncUser())
+            using (var user = new OutlookUser())
+            using (var account = new GoogleAccount())
             {
                 var day = DateTime.Today.AddDays(2);
                 string listId;
-                using (var google = TaskService.CreateInstance(user.Dir, user.User))
+                using (var google = TaskService.CreateInstance(user.Dir, account.User))
                 {
-                    google.Initialize(user.User);
+                    google.Initialize(account.User);
                     listId = google.GetTaskLists().Single().Id;
                     google.InsertTask(new List<GTask> { new GTask { Title = "Buy milk", Parent = listId, Due = day.ToString("yyyy-MM-dd'T'00:00:00.000'Z'") } });
                 }
                 NewTask(user, "Call bank", day.AddDays(1));
                 NewTask(user, "Secret", null, "Private");
                 var folder = user.Folder(Outlook.OlDefaultFolders.olFolderTasks);
-                user.Settings.TaskMappings.Add(new TaskFeedMapping
-                {
-                    Username = user.User, GoogleFeedPath = listId, GoogleFeedName = "My Tasks", OutlookFolderId = folder.EntryID, OutlookStoreId = folder.StoreID,
-                    RestrictByCategory = true, Categories = new[] { "Private" }
-                });
 
-                user.Sync(tasks: true);
+                user.Sync(s => s.TaskMappings.Add(new TaskFeedMapping
+                {
+                    Username = account.User, GoogleFeedPath = listId, GoogleFeedName = "My Tasks", OutlookFolderId = folder.EntryID, OutlookStoreId = folder.StoreID,
+                    RestrictByCategory = true, Categories = new[] { "Private" }
+                }), tasks: true);
 
                 Assert.Equal(new[] { "Buy milk", "Call bank", "Secret" }, Items<Outlook._TaskItem>(folder).Select(x => x.Subject).OrderBy(x => x).ToArray());
                 Assert.Equal(day, Items<Outlook._TaskItem>(folder).Single(x => x.Subject == "Buy milk").DueDate);
-                using (var google = TaskService.CreateInstance(user.Dir, user.User))
+                using (var google = TaskService.CreateInstance(user.Dir, account.User))
                 {
-                    google.Initialize(user.User);
+                    google.Initialize(account.User);
                     google.RefreshCache();
                     var tasks = google.GetTasks(listId);
                     Assert.Equal(new[] { "Buy milk", "Call bank" }, tasks.Select(x => x.Title).OrderBy(x => x).ToArray());
@@ -129,9 +129,9 @@ namespace torralia.Tests.Google
                 milk.Save();
                 user.Sync(tasks: true);
 
-                using (var google = TaskService.CreateInstance(user.Dir, user.User))
+                using (var google = TaskService.CreateInstance(user.Dir, account.User))
                 {
-                    google.Initialize(user.User);
+                    google.Initialize(account.User);
                     google.RefreshCache();
                     Assert.Equal("completed", google.GetTasks(listId).Single(x => x.Title == "Buy milk").Status);
                 }
@@ -144,33 +144,33 @@ namespace torralia.Tests.Google
         [Fact]
         public void TasksGoToAndFromAGoogleCalendar()
         {
-            using (var user = new GoogleSyncUser())
+            using (var user = new OutlookUser())
+            using (var account = new GoogleAccount())
             {
                 var day = DateTime.Today.AddDays(2);
                 string calendarId;
-                using (var google = CalendarService.CreateInstance(user.Dir, user.User))
+                using (var google = CalendarService.CreateInstance(user.Dir, account.User))
                 {
-                    google.Initialize(user.User);
+                    google.Initialize(account.User);
                     calendarId = google.GetCalendarList().Single().Id;
                     google.InsertEvent(new List<Event> { new Event { Summary = "Gym", Start = google.ToDate(day, true), End = google.ToDate(day.AddDays(1), true) } }, calendarId);
                 }
                 NewTask(user, "Dentist", day.AddDays(1));
                 NewTask(user, "Secret", day, "Private");
                 var folder = user.Folder(Outlook.OlDefaultFolders.olFolderTasks);
-                user.Settings.TaskMappingGoogleCal.Add(new TaskFeedMapping
-                {
-                    Username = user.User, GoogleFeedPath = calendarId, GoogleFeedName = user.User, OutlookFolderId = folder.EntryID, OutlookStoreId = folder.StoreID,
-                    SyncTasksByDueDateOnly = true, RestrictByCategory = true, Categories = new[] { "Private" }
-                });
 
-                user.Sync(tasks: true);
+                user.Sync(s => s.TaskMappingGoogleCal.Add(new TaskFeedMapping
+                {
+                    Username = account.User, GoogleFeedPath = calendarId, GoogleFeedName = account.User, OutlookFolderId = folder.EntryID, OutlookStoreId = folder.StoreID,
+                    SyncTasksByDueDateOnly = true, RestrictByCategory = true, Categories = new[] { "Private" }
+                }), tasks: true);
 
                 var tasks = Items<Outlook._TaskItem>(folder);
                 Assert.Equal(new[] { "Dentist", "Gym", "Secret" }, tasks.Select(x => x.Subject).OrderBy(x => x).ToArray());
                 Assert.Equal(day, tasks.Single(x => x.Subject == "Gym").DueDate);
-                using (var google = CalendarService.CreateInstance(user.Dir, user.User))
+                using (var google = CalendarService.CreateInstance(user.Dir, account.User))
                 {
-                    google.Initialize(user.User);
+                    google.Initialize(account.User);
                     google.RefreshCache();
                     var events = google.GetEvents(calendarId);
                     Assert.Equal(2, events.Count);
@@ -193,11 +193,12 @@ namespace torralia.Tests.Google
         [Fact]
         public void ContactsGoToAndFromGoogleContacts()
         {
-            using (var user = new GoogleSyncUser())
+            using (var user = new OutlookUser())
+            using (var account = new GoogleAccount())
             {
-                using (var google = PersonService.CreateInstance(user.Dir, user.User))
+                using (var google = PersonService.CreateInstance(user.Dir, account.User))
                 {
-                    google.Initialize(user.User);
+                    google.Initialize(account.User);
                     google.Sync();
                     google.Insert(new List<Person> { new Person { Names = new List<Name> { new Name { GivenName = "Ann", FamilyName = "Lee" } }, EmailAddresses = new List<EmailAddress> { new EmailAddress { Value = "ann@example.com", Type = "home" } } } }, null).ToList();
                 }
@@ -216,20 +217,19 @@ namespace torralia.Tests.Google
                 team.DLName = "Team";
                 team.AddMember(user.App.Session.CreateRecipient("bob@example.com"));
                 team.Save();
-                user.Settings.PeopleMappings.Add(new ContactFeedMapping
-                {
-                    Username = user.User, ContactGroupPath = "contactGroups/myContacts", ContactGroupName = "My Contacts", OutlookFolderId = folder.EntryID, OutlookStoreId = folder.StoreID,
-                    SyncDistLists = true, SyncDistListsAll = true, RestrictByCategory = true, Categories = new[] { "Private" }
-                });
 
-                user.Sync(contacts: true);
+                user.Sync(s => s.PeopleMappings.Add(new ContactFeedMapping
+                {
+                    Username = account.User, ContactGroupPath = "contactGroups/myContacts", ContactGroupName = "My Contacts", OutlookFolderId = folder.EntryID, OutlookStoreId = folder.StoreID,
+                    SyncDistLists = true, SyncDistListsAll = true, RestrictByCategory = true, Categories = new[] { "Private" }
+                }), contacts: true);
 
                 var contacts = Items<Outlook._ContactItem>(folder);
                 Assert.Equal(new[] { "Ann Lee", "Bob Stone", "Eve Hidden" }, contacts.Select(x => x.FullName).OrderBy(x => x).ToArray());
                 Assert.Equal("ann@example.com", contacts.Single(x => x.FullName == "Ann Lee").Email1Address);
-                using (var google = PersonService.CreateInstance(user.Dir, user.User))
+                using (var google = PersonService.CreateInstance(user.Dir, account.User))
                 {
-                    google.Initialize(user.User);
+                    google.Initialize(account.User);
                     google.Sync();
                     var people = google.GetContacts().ToList();
                     Assert.Equal(new[] { "Ann Lee", "Bob Stone" }, people.Select(x => x.Names[0].DisplayName).OrderBy(x => x).ToArray());
@@ -254,10 +254,11 @@ namespace torralia.Tests.Google
         [Fact]
         public void NotesGoToAndFromDriveDocuments()
         {
-            using (var user = new GoogleSyncUser())
+            using (var user = new OutlookUser())
+            using (var account = new GoogleAccount())
             {
                 var drive = new DocumentService();
-                drive.Initialize(user.User);
+                drive.Initialize(account.User);
                 var path = System.IO.Path.Combine(user.Dir, "ideas.txt");
                 System.IO.File.WriteAllText(path, "Ideas\nwrite more tests");
                 drive.InsertFile("Ideas", "", "", "text/plain", path, true);
@@ -269,13 +270,12 @@ namespace torralia.Tests.Google
                     if (note[1] != null) item.Categories = note[1];
                     item.Save();
                 }
-                user.Settings.NoteMappings.Add(new NotesFeedMapping
-                {
-                    Username = user.User, DocumentFolderUri = "", DocumentFolderName = "My Drive", OutlookFolderId = folder.EntryID, OutlookStoreId = folder.StoreID,
-                    RestrictByCategory = true, Categories = new[] { "Private" }
-                });
 
-                user.Sync(notes: true);
+                user.Sync(s => s.NoteMappings.Add(new NotesFeedMapping
+                {
+                    Username = account.User, DocumentFolderUri = "", DocumentFolderName = "My Drive", OutlookFolderId = folder.EntryID, OutlookStoreId = folder.StoreID,
+                    RestrictByCategory = true, Categories = new[] { "Private" }
+                }), notes: true);
 
                 Assert.Equal(new[] { "Diary", "Ideas", "Shopping" }, Items<Outlook._NoteItem>(folder).Select(x => x.Subject).OrderBy(x => x).ToArray());
                 Assert.Equal("Ideas\nwrite more tests", Items<Outlook._NoteItem>(folder).Single(x => x.Subject == "Ideas").Body.Replace("\r\n", "\n"));
@@ -301,25 +301,25 @@ namespace torralia.Tests.Google
         [Fact]
         public void RecurringEventBecomesAnOutlookSeries()
         {
-            using (var user = new GoogleSyncUser())
+            using (var user = new OutlookUser())
+            using (var account = new GoogleAccount())
             {
                 var monday = DateTime.Today.AddDays(7 + ((int)DayOfWeek.Monday - (int)DateTime.Today.DayOfWeek + 7) % 7).AddHours(8);
                 string calendarId;
                 Event series;
-                using (var google = CalendarService.CreateInstance(user.Dir, user.User))
+                using (var google = CalendarService.CreateInstance(user.Dir, account.User))
                 {
-                    google.Initialize(user.User);
+                    google.Initialize(account.User);
                     calendarId = google.GetCalendarList().Single().Id;
                     series = google.InsertEvent(new List<Event> { new Event { Summary = "Swim", Start = google.ToDate(monday, false), End = google.ToDate(monday.AddHours(1), false),
                         Recurrence = new List<string> { "RRULE:FREQ=WEEKLY;BYDAY=MO,WE;COUNT=4" } } }, calendarId).Single().Item;
                 }
                 var folder = user.Folder(Outlook.OlDefaultFolders.olFolderCalendar);
-                user.Settings.FeedMappings.Add(new CalendarFeedMapping
+                user.Sync(s => s.FeedMappings.Add(new CalendarFeedMapping
                 {
-                    Username = user.User, GoogleFeedPath = calendarId, OutlookFolderId = folder.EntryID, OutlookStoreId = folder.StoreID,
+                    Username = account.User, GoogleFeedPath = calendarId, OutlookFolderId = folder.EntryID, OutlookStoreId = folder.StoreID,
                     Sync2Google = false, UseDefSyncRange = false, SyncUseAllItems = true
-                });
-                user.Sync(calendars: true);
+                }), calendars: true);
 
                 var appt = Items<Outlook._AppointmentItem>(folder).Single();
                 Assert.True(appt.IsRecurring);
@@ -329,9 +329,9 @@ namespace torralia.Tests.Google
                 Assert.Equal(4, pattern.Occurrences);
                 Assert.Equal(monday, pattern.GetOccurrence(monday.AddDays(2)).Start.AddDays(-2));
 
-                using (var google = CalendarService.CreateInstance(user.Dir, user.User))
+                using (var google = CalendarService.CreateInstance(user.Dir, account.User))
                 {
-                    google.Initialize(user.User);
+                    google.Initialize(account.User);
                     var wednesday = monday.AddDays(2);
                     var cancelled = new Event { Id = series.Id + "_" + wednesday.ToUniversalTime().ToString("yyyyMMdd'T'HHmmss'Z'"), Status = "cancelled",
                         Summary = "Swim", Start = google.ToDate(wednesday, false), End = google.ToDate(wednesday.AddHours(1), false) };
@@ -349,27 +349,27 @@ namespace torralia.Tests.Google
         [Fact]
         public void ConflictGoesToTheNewerSide()
         {
-            using (var user = new GoogleSyncUser())
+            using (var user = new OutlookUser())
+            using (var account = new GoogleAccount())
             {
                 var folder = user.Folder(Outlook.OlDefaultFolders.olFolderTasks);
                 NewTask(user, "Report", DateTime.Today.AddDays(1));
                 string listId;
-                using (var google = TaskService.CreateInstance(user.Dir, user.User))
+                using (var google = TaskService.CreateInstance(user.Dir, account.User))
                 {
-                    google.Initialize(user.User);
+                    google.Initialize(account.User);
                     listId = google.GetTaskLists().Single().Id;
                 }
-                user.Settings.TaskMappings.Add(new TaskFeedMapping { Username = user.User, GoogleFeedPath = listId, OutlookFolderId = folder.EntryID, OutlookStoreId = folder.StoreID });
-                user.Sync(tasks: true);
+                user.Sync(s => s.TaskMappings.Add(new TaskFeedMapping { Username = account.User, GoogleFeedPath = listId, OutlookFolderId = folder.EntryID, OutlookStoreId = folder.StoreID }), tasks: true);
 
                 System.Threading.Thread.Sleep(1100);
                 var task = Items<Outlook._TaskItem>(folder).Single();
                 task.Subject = "Report (Outlook)";
                 task.Save();
                 System.Threading.Thread.Sleep(1100);
-                using (var google = TaskService.CreateInstance(user.Dir, user.User))
+                using (var google = TaskService.CreateInstance(user.Dir, account.User))
                 {
-                    google.Initialize(user.User);
+                    google.Initialize(account.User);
                     google.RefreshCache();
                     var gtask = google.GetTasks(listId).Single();
                     gtask.Title = "Report (Google)";
@@ -378,9 +378,9 @@ namespace torralia.Tests.Google
                 user.Sync(tasks: true);
 
                 Assert.Equal("Report (Google)", Items<Outlook._TaskItem>(folder).Single().Subject);
-                using (var google = TaskService.CreateInstance(user.Dir, user.User))
+                using (var google = TaskService.CreateInstance(user.Dir, account.User))
                 {
-                    google.Initialize(user.User);
+                    google.Initialize(account.User);
                     google.RefreshCache();
                     Assert.Equal("Report (Google)", google.GetTasks(listId).Single().Title);
                 }

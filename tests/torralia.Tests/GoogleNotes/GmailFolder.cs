@@ -5,6 +5,8 @@ using GoogleLib.GmailNotes;
 using MailKit;
 using MailKit.Net.Imap;
 using MimeKit;
+using torralia.core.configuration;
+using Outlook = Microsoft.Office.Interop.Outlook;
 
 namespace torralia.Tests.GoogleNotes
 {
@@ -27,8 +29,13 @@ namespace torralia.Tests.GoogleNotes
             _folder = _client.GetFolder(_client.PersonalNamespaces[0]).Create(Name, true);
         }
 
-        public string Server => new GmailNotesService().Server;
-        public int Port => new GmailNotesService().Port;
+        /// <summary>The mapping of an Outlook notes folder to this folder, as the settings dialog stores it.</summary>
+        public NotesFeedMapping Mapping(Outlook.MAPIFolder notes)
+        {
+            var defaults = new GmailNotesService();
+            return new NotesFeedMapping() { FeedName = "Gmail", Username = User, Password = Password, GoogleNotesSource = NotesFeedMapping.NotesSource.GMail,
+                IMAPServer = defaults.Server, IMAPPort = defaults.Port, DocumentFolderUri = Name, DocumentFolderName = Name, OutlookFolderId = notes.EntryID, OutlookStoreId = notes.StoreID };
+        }
 
         public List<MimeMessage> Messages()
         {

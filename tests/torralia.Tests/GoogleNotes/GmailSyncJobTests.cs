@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Threading;
 using torralia.core.configuration;
-using torralia.Tests.Todoist;
 using Xunit;
 using Outlook = Microsoft.Office.Interop.Outlook;
 
@@ -17,7 +16,7 @@ namespace torralia.Tests.GoogleNotes
         [Fact]
         public void OutlookNotesGoToGmailAndMessagesComeBack()
         {
-            using (var job = new SyncJob())
+            using (var job = new OutlookUser())
             using (var gmail = new GmailFolder())
             {
                 var folder = job.Folder(Outlook.OlDefaultFolders.olFolderNotes);
@@ -29,9 +28,8 @@ namespace torralia.Tests.GoogleNotes
                     note.Save();
                 }
 
-                var mapping = new NotesFeedMapping() { FeedName = "Gmail", Username = GmailFolder.User, Password = GmailFolder.Password, GoogleNotesSource = NotesFeedMapping.NotesSource.GMail,
-                    IMAPServer = gmail.Server, IMAPPort = gmail.Port, DocumentFolderUri = gmail.Name, DocumentFolderName = gmail.Name,
-                    OnlySyncUncategorizedItems = true, OutlookFolderId = folder.EntryID, OutlookStoreId = folder.StoreID };
+                var mapping = gmail.Mapping(folder);
+                mapping.OnlySyncUncategorizedItems = true;
                 job.Sync(s => s.NotesMappingGmail.Add(mapping), notes: true);
 
                 var messages = gmail.Messages();

@@ -7,7 +7,6 @@ using GoogleLib.Models.Keep;
 using Newtonsoft.Json.Linq;
 using torralia.core;
 using torralia.core.configuration;
-using torralia.Tests.Todoist;
 using Xunit;
 using Outlook = Microsoft.Office.Interop.Outlook;
 
@@ -21,16 +20,15 @@ namespace torralia.Tests.GoogleNotes
         [Fact]
         public void GmailUpdateKeepsTheNewMessageId()
         {
-            using (var job = new SyncJob())
+            using (var job = new OutlookUser())
             using (var gmail = new GmailFolder())
             {
                 var folder = job.Folder(Outlook.OlDefaultFolders.olFolderNotes);
                 var note = (Outlook.NoteItem)folder.Items.Add(Outlook.OlItemType.olNoteItem);
                 note.Body = "Plans\r\nweekend";
                 note.Save();
-                var mapping = new NotesFeedMapping() { FeedName = "Gmail", Username = GmailFolder.User, Password = GmailFolder.Password, GoogleNotesSource = NotesFeedMapping.NotesSource.GMail,
-                    IMAPServer = gmail.Server, IMAPPort = gmail.Port, DocumentFolderUri = gmail.Name, DocumentFolderName = gmail.Name, Sync2Outlook = false,
-                    OutlookFolderId = folder.EntryID, OutlookStoreId = folder.StoreID };
+                var mapping = gmail.Mapping(folder);
+                mapping.Sync2Outlook = false;
                 job.Sync(s => s.NotesMappingGmail.Add(mapping), notes: true);
 
                 Thread.Sleep(1100);

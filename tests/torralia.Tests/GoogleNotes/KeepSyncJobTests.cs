@@ -5,7 +5,6 @@ using GoogleLib.Models.Keep;
 using GoogleLib.Service;
 using torralia.core;
 using torralia.core.configuration;
-using torralia.Tests.Todoist;
 using Xunit;
 using Outlook = Microsoft.Office.Interop.Outlook;
 
@@ -30,7 +29,7 @@ namespace torralia.Tests.GoogleNotes
         [Fact]
         public void OutlookNotesGoToKeepAndKeepChangesComeBack()
         {
-            using (var job = new SyncJob())
+            using (var job = new OutlookUser())
             {
                 string user = "k" + Guid.NewGuid().ToString("N").Substring(0, 10) + "@example.com";
                 var folder = job.Folder(Outlook.OlDefaultFolders.olFolderNotes);

@@ -1,6 +1,5 @@
 using System;
 using torralia.core;
-using torralia.Tests.Addin;
 using Xunit;
 using Outlook = Microsoft.Office.Interop.Outlook;
 
@@ -12,7 +11,7 @@ namespace torralia.Tests.OutlookRules
     [Collection("Outlook stand-in")]
     public class OutlookServiceRulesTests
     {
-        static Outlook.MAPIFolder Default(OutlookWithAddin outlook, Outlook.OlDefaultFolders kind)
+        static Outlook.MAPIFolder Default(OutlookUser outlook, Outlook.OlDefaultFolders kind)
         {
             return outlook.App.Session.GetDefaultFolder(kind);
         }
@@ -22,7 +21,7 @@ namespace torralia.Tests.OutlookRules
         [Fact]
         public void ItemsOutsideTheMappedFolderCountAsMissing()
         {
-            using (var outlook = new OutlookWithAddin())
+            using (var outlook = new OutlookUser(addin: true))
             {
                 var service = new OutlookService(outlook.App);
                 var contacts = Default(outlook, Outlook.OlDefaultFolders.olFolderContacts);
@@ -45,7 +44,7 @@ namespace torralia.Tests.OutlookRules
         [Fact]
         public void OccurrenceIdsFindTheOccurrenceUntilItIsDeleted()
         {
-            using (var outlook = new OutlookWithAddin())
+            using (var outlook = new OutlookUser(addin: true))
             {
                 var service = new OutlookService(outlook.App);
                 var calendar = Default(outlook, Outlook.OlDefaultFolders.olFolderCalendar);
@@ -78,7 +77,7 @@ namespace torralia.Tests.OutlookRules
         [Fact]
         public void CategoryFilterMatchesWholeCategoriesIgnoringCase()
         {
-            using (var outlook = new OutlookWithAddin())
+            using (var outlook = new OutlookUser(addin: true))
             {
                 var service = new OutlookService(outlook.App);
                 Assert.True(service.ContainsFilteredCategory("Work, Home", new[] { "home" }));
@@ -92,7 +91,7 @@ namespace torralia.Tests.OutlookRules
         [Fact]
         public void MappedTaskFieldsAreWrittenByNameAndClearedWhenEmpty()
         {
-            using (var outlook = new OutlookWithAddin())
+            using (var outlook = new OutlookUser(addin: true))
             {
                 var service = new OutlookService(outlook.App);
                 var tasks = Default(outlook, Outlook.OlDefaultFolders.olFolderTasks);

@@ -1,4 +1,4 @@
-using torralia.core.utility;
+using torralia.core.Utility;
 using Xunit;
 
 namespace torralia.Tests.PocketInformant

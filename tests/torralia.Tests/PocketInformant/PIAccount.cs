@@ -22,5 +22,14 @@ namespace torralia.Tests.PocketInformant
             context.Cache = new JsonObjectCache(Path.Combine(Dir, device), JsonObjectCache.CacheMode.JsonCache, "cache");
             return new PIService(context);
         }
+
+        /// <summary>A device signed in, its cache filled.</summary>
+        public PIService SignIn(string device)
+        {
+            var service = Open(device);
+            service.Authenticate(false);
+            service.RefreshCache(true, true, true);
+            return service;
+        }
     }
 }

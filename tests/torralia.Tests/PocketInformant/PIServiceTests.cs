@@ -10,21 +10,13 @@ namespace torralia.Tests.PocketInformant
     {
         static readonly DateTime May7 = new DateTime(2030, 5, 7, 9, 0, 0, DateTimeKind.Utc); // a Tuesday
 
-        static PIService SignIn(PIAccount account, string device)
-        {
-            var service = account.Open(device);
-            service.Authenticate(false);
-            service.RefreshCache(true, true, true);
-            return service;
-        }
-
         // Tasks, events (one recurring, one with attendees) and notes go to the server; a second
         // device reads them all, edits a task, and the first device picks the edit up.
         [Fact]
         public void ItemsReachTheServerAndEditsComeBack()
         {
             var account = new PIAccount();
-            var desktop = SignIn(account, "desktop");
+            var desktop = account.SignIn("desktop");
             var home = desktop.createFolder("Home");
             var rent = new PITask() { title = "Pay rent", project = home.uid, DueDate = May7, priority = PIPriorityEnum.High, Reminder = new PIAlarm() { relativeTrigger = 900 } };
             desktop.Insert(new[] { rent, new PITask() { title = "File taxes", project = home.uid, complete = 100 } });
@@ -37,7 +29,7 @@ namespace torralia.Tests.PocketInformant
             desktop.Update(new[] { review });
             desktop.Insert(new[] { new PINote() { title = "Recipe", note = "flour, water", folder = home.uid }, new PINote() { title = "Ideas", folder = home.uid } });
 
-            var laptop = SignIn(account, "laptop");
+            var laptop = account.SignIn("laptop");
             Assert.Equal(new[] { "File taxes", "Pay rent" }, laptop.GetTasks(home.uid).Select(x => x.title).OrderBy(x => x));
             var seen = laptop.GetTask(rent.uid);
             Assert.Equal(May7, seen.DueDate.ToUniversalTime());
@@ -66,7 +58,7 @@ namespace torralia.Tests.PocketInformant
         public void AWrongPasswordIsInvalidCredentials()
         {
             var account = new PIAccount();
-            SignIn(account, "desktop").SessionEnd();
+            account.SignIn("desktop").SessionEnd();
             var intruder = account.Open("other", "guess");
             Assert.Throws<PocketInformantInvalidCredException>(() => intruder.Authenticate(false));
             Assert.Throws<PocketInformantInvalidCredException>(() => intruder.RefreshCache(true, true, true));
@@ -76,7 +68,7 @@ namespace torralia.Tests.PocketInformant
         [Fact]
         public void ATasksReminderIsKeptAsItsAlarm()
         {
-            var desktop = SignIn(new PIAccount(), "desktop");
+            var desktop = new PIAccount().SignIn("desktop");
             var task = new PITask() { title = "Call mum", Reminder = new PIAlarm() { relativeTrigger = 600 } };
             desktop.Insert(new[] { task });
             Assert.Equal(TimeSpan.FromMinutes(10), desktop.GetAlarmsForEntity(task.uid).Single().TimeSpanBefore);
@@ -100,7 +92,7 @@ namespace torralia.Tests.PocketInformant
         [Fact]
         public void OccurrencesFollowTheRuleAndItsExceptions()
         {
-            var desktop = SignIn(new PIAccount(), "desktop");
+            var desktop = new PIAccount().SignIn("desktop");
             var weekly = new PIEvent() { title = "Standup", StartDateUTC = May7, EndDateUTC = May7.AddMinutes(15),
                 recurrence = new PIRecurrence() { creationTz = "UTC", type = PIRecurrenceRuleEnum.Weekly, interval = 1, daysOfWeek = new[] { 3, 5 }, count = 4 } };
             var daily = new PIEvent() { title = "Walk", StartDateUTC = May7, EndDateUTC = May7.AddHours(1),

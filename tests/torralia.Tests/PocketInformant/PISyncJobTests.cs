@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using PocketInformantLib;
 using torralia.core.configuration;
-using torralia.Tests.Todoist;
 using Xunit;
 using Outlook = Microsoft.Office.Interop.Outlook;
 
@@ -11,12 +10,18 @@ namespace torralia.Tests.PocketInformant
     [Collection("Outlook stand-in")]
     public class PISyncJobTests
     {
-        static PIService Phone(PIAccount account)
+        /// <summary>Outlook's task "Pay rent" (due, high), mapped with the password given to a new Pocket Informant folder "Home".</summary>
+        static TaskFeedMapping PayRent(OutlookUser job, PIAccount account, PIService phone, string password)
         {
-            var phone = account.Open("phone");
-            phone.Authenticate(false);
-            phone.RefreshCache(true, true, true);
-            return phone;
+            var home = phone.createFolder("Home");
+            var folder = job.Folder(Outlook.OlDefaultFolders.olFolderTasks);
+            var rent = (Outlook.TaskItem)folder.Items.Add("IPM.Task");
+            rent.Subject = "Pay rent";
+            rent.DueDate = new DateTime(2030, 5, 1);
+            rent.Importance = Outlook.OlImportance.olImportanceHigh;
+            rent.Save();
+            return new TaskFeedMapping() { FeedName = "PI", Username = account.User, Password = password, GoogleFeedPath = home.uid, GoogleFeedName = home.title,
+                OutlookFolderId = folder.EntryID, OutlookStoreId = folder.StoreID };
         }
 
         // Outlook tasks (one due, one completed) go to a Pocket Informant folder; a task edited there
@@ -24,28 +29,20 @@ namespace torralia.Tests.PocketInformant
         [Fact]
         public void TasksGoToTheServerAndEditsComeBack()
         {
-            using (var job = new SyncJob())
+            using (var job = new OutlookUser())
             {
                 var account = new PIAccount();
-                var phone = Phone(account);
-                var home = phone.createFolder("Home");
+                var phone = account.SignIn("phone");
+                var mapping = PayRent(job, account, phone, PIAccount.Password);
                 var folder = job.Folder(Outlook.OlDefaultFolders.olFolderTasks);
-                var rent = (Outlook.TaskItem)folder.Items.Add("IPM.Task");
-                rent.Subject = "Pay rent";
-                rent.DueDate = new DateTime(2030, 5, 1);
-                rent.Importance = Outlook.OlImportance.olImportanceHigh;
-                rent.Save();
                 var taxes = (Outlook.TaskItem)folder.Items.Add("IPM.Task");
                 taxes.Subject = "File taxes";
                 taxes.Save();
                 taxes.MarkComplete();
-
-                var mapping = new TaskFeedMapping() { FeedName = "PI", Username = account.User, Password = PIAccount.Password, GoogleFeedPath = home.uid, GoogleFeedName = home.title,
-                    OutlookFolderId = folder.EntryID, OutlookStoreId = folder.StoreID };
                 job.Sync(s => s.TaskMappingsPocketInformant.Add(mapping), tasks: true);
 
                 phone.RefreshCache(false, true, false);
-                var tasks = phone.GetTasks(home.uid);
+                var tasks = phone.GetTasks(mapping.GoogleFeedPath);
                 Assert.Equal(new[] { "File taxes", "Pay rent" }, tasks.Select(x => x.title).OrderBy(x => x));
                 var sent = tasks.Single(x => x.title == "Pay rent");
                 Assert.Equal(new DateTime(2030, 5, 1), sent.DueDate.Date);
@@ -65,23 +62,16 @@ namespace torralia.Tests.PocketInformant
         [Fact]
         public void AWrongPasswordSyncsNothing()
         {
-            using (var job = new SyncJob())
+            using (var job = new OutlookUser())
             {
                 var account = new PIAccount();
-                var phone = Phone(account);
-                var home = phone.createFolder("Home");
-                var folder = job.Folder(Outlook.OlDefaultFolders.olFolderTasks);
-                var rent = (Outlook.TaskItem)folder.Items.Add("IPM.Task");
-                rent.Subject = "Pay rent";
-                rent.Save();
-
-                var mapping = new TaskFeedMapping() { FeedName = "PI", Username = account.User, Password = "guess", GoogleFeedPath = home.uid,
-                    OutlookFolderId = folder.EntryID, OutlookStoreId = folder.StoreID };
+                var phone = account.SignIn("phone");
+                var mapping = PayRent(job, account, phone, "guess");
                 job.Sync(s => s.TaskMappingsPocketInformant.Add(mapping), tasks: true);
 
                 phone.RefreshCache(false, true, false);
-                Assert.Empty(phone.GetTasks(home.uid));
-                Assert.Single(folder.Items.Cast<Outlook.TaskItem>());
+                Assert.Empty(phone.GetTasks(mapping.GoogleFeedPath));
+                Assert.Single(job.Folder(Outlook.OlDefaultFolders.olFolderTasks).Items.Cast<Outlook.TaskItem>());
             }
         }
 
@@ -90,10 +80,10 @@ namespace torralia.Tests.PocketInformant
         [Fact]
         public void EventsGoToTheServerAndEditsComeBack()
         {
-            using (var job = new SyncJob())
+            using (var job = new OutlookUser())
             {
                 var account = new PIAccount();
-                var phone = Phone(account);
+                var phone = account.SignIn("phone");
                 var calendar = phone.getCalendars(true).Single();
                 var folder = job.Folder(Outlook.OlDefaultFolders.olFolderCalendar);
                 var day = DateTime.Today.AddDays(7);
@@ -153,10 +143,10 @@ namespace torralia.Tests.PocketInformant
         [Fact]
         public void NotesGoToTheServerAndEditsComeBack()
         {
-            using (var job = new SyncJob())
+            using (var job = new OutlookUser())
             {
                 var account = new PIAccount();
-                var phone = Phone(account);
+                var phone = account.SignIn("phone");
                 var home = phone.createFolder("Home");
                 var folder = job.Folder(Outlook.OlDefaultFolders.olFolderNotes);
                 foreach (var body in new[] { "Recipe\nflour, water", "Ideas\nsail round the world" })

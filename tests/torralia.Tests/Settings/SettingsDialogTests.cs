@@ -12,7 +12,7 @@ namespace torralia.Tests.Settings
 {
     // The settings dialog (needs a display: CI starts Xvfb). Handlers are reached the way the
     // buttons reach them, with the page's own button as sender.
-    [Collection("SettingsDialog")]
+    [Collection("Outlook stand-in")]
     public class SettingsDialogTests
     {
         private const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
@@ -107,68 +107,74 @@ namespace torralia.Tests.Settings
         [Fact]
         public void ListButtonsEditTheMappingsAndRemoveDropsSyncRowsOnOK()
         {
-            UserSettings settings = new UserSettings();
-            settings.TaskMappingsTodoist.AddRange(new[] { Task("a"), Task("b"), Task("c") });
-            SyncTable syncTable = new SyncTable(Controller.SyncTableFile);
-            string removedFeed = settings.TaskMappingsTodoist[1].FeedId, keptFeed = settings.TaskMappingsTodoist[0].FeedId;
-            foreach (string feed in new[] { removedFeed, keptFeed })
-                syncTable.Set(new SyncEntry { FEEDID = feed, OUTLOOK_ENTRYID = "o-" + feed, GOOGLE_ENTRYID = "g-" + feed });
+            // A new user's sync table.
+            using (new OutlookUser(outlook: false))
+            {
+                UserSettings settings = new UserSettings();
+                settings.TaskMappingsTodoist.AddRange(new[] { Task("a"), Task("b"), Task("c") });
+                SyncTable syncTable = new SyncTable(Controller.SyncTableFile);
+                string removedFeed = settings.TaskMappingsTodoist[1].FeedId, keptFeed = settings.TaskMappingsTodoist[0].FeedId;
+                foreach (string feed in new[] { removedFeed, keptFeed })
+                    syncTable.Set(new SyncEntry { FEEDID = feed, OUTLOOK_ENTRYID = "o-" + feed, GOOGLE_ENTRYID = "g-" + feed });
 
-            frmSettingsEx form = Open(settings);
-            ListView list = Field<ListView>(form, "taskFeedListTodoist");
-            Func<string> order = () => string.Join("", settings.TaskMappingsTodoist.ConvertAll(m => m.FeedName));
-            Action save = () => typeof(frmSettingsEx).GetMethod("UpdateData", Private).Invoke(form, new object[] { true });
+                frmSettingsEx form = Open(settings);
+                ListView list = Field<ListView>(form, "taskFeedListTodoist");
+                Func<string> order = () => string.Join("", settings.TaskMappingsTodoist.ConvertAll(m => m.FeedName));
+                Action save = () => typeof(frmSettingsEx).GetMethod("UpdateData", Private).Invoke(form, new object[] { true });
 
-            Action<int> select = i => { list.SelectedItems.Clear(); list.Items[i].Selected = true; };
-            select(2);
-            Assert.Single(list.SelectedItems);
-            Click(form, "OnMoveItemUp", "button119");
-            save();
-            Assert.Equal("acb", order());
-            Click(form, "OnMoveItemUp", "button119");
-            Click(form, "OnMoveItemUp", "button119");
-            save();
-            Assert.Equal("cab", order());
-            Click(form, "OnMoveItemDown", "button118");
-            Click(form, "OnMoveItemDown", "button118");
-            Click(form, "OnMoveItemDown", "button118");
-            save();
-            Assert.Equal("abc", order());
+                Action<int> select = i => { list.SelectedItems.Clear(); list.Items[i].Selected = true; };
+                select(2);
+                Assert.Single(list.SelectedItems);
+                Click(form, "OnMoveItemUp", "button119");
+                save();
+                Assert.Equal("acb", order());
+                Click(form, "OnMoveItemUp", "button119");
+                Click(form, "OnMoveItemUp", "button119");
+                save();
+                Assert.Equal("cab", order());
+                Click(form, "OnMoveItemDown", "button118");
+                Click(form, "OnMoveItemDown", "button118");
+                Click(form, "OnMoveItemDown", "button118");
+                save();
+                Assert.Equal("abc", order());
 
-            list.Items[0].Checked = false;
-            Assert.False(settings.TaskMappingsTodoist[0].Enabled);
-            Assert.Equal("No", list.Items[0].Text);
+                list.Items[0].Checked = false;
+                Assert.False(settings.TaskMappingsTodoist[0].Enabled);
+                Assert.Equal("No", list.Items[0].Text);
 
-            select(1);
-            Click(form, "OnRemoveFeed", "button122");
-            Assert.Equal(2, list.Items.Count);
-            Assert.True(list.Items[1].Selected);
-            Assert.Single(syncTable.GetSyncEntries(removedFeed));
+                select(1);
+                Click(form, "OnRemoveFeed", "button122");
+                Assert.Equal(2, list.Items.Count);
+                Assert.True(list.Items[1].Selected);
+                Assert.Single(syncTable.GetSyncEntries(removedFeed));
 
-            form.DialogResult = DialogResult.OK;
-            form.Close();
-            Assert.Equal("ac", order());
-            Assert.Empty(syncTable.GetSyncEntries(removedFeed));
-            Assert.Single(syncTable.GetSyncEntries(keptFeed));
-            syncTable.RemoveByFeedId(keptFeed);
+                form.DialogResult = DialogResult.OK;
+                form.Close();
+                Assert.Equal("ac", order());
+                Assert.Empty(syncTable.GetSyncEntries(removedFeed));
+                Assert.Single(syncTable.GetSyncEntries(keptFeed));
+            }
         }
 
         // Cancel keeps the removed feed's sync rows.
         [Fact]
         public void CancelKeepsTheSyncRowsOfARemovedMapping()
         {
-            UserSettings settings = new UserSettings();
-            settings.TaskMappingsTodoist.Add(Task("a"));
-            SyncTable syncTable = new SyncTable(Controller.SyncTableFile);
-            string feed = settings.TaskMappingsTodoist[0].FeedId;
-            syncTable.Set(new SyncEntry { FEEDID = feed, OUTLOOK_ENTRYID = "o-" + feed, GOOGLE_ENTRYID = "g-" + feed });
+            // A new user's sync table.
+            using (new OutlookUser(outlook: false))
+            {
+                UserSettings settings = new UserSettings();
+                settings.TaskMappingsTodoist.Add(Task("a"));
+                SyncTable syncTable = new SyncTable(Controller.SyncTableFile);
+                string feed = settings.TaskMappingsTodoist[0].FeedId;
+                syncTable.Set(new SyncEntry { FEEDID = feed, OUTLOOK_ENTRYID = "o-" + feed, GOOGLE_ENTRYID = "g-" + feed });
 
-            frmSettingsEx form = Open(settings);
-            Click(form, "OnRemoveFeed", "button122");
-            form.DialogResult = DialogResult.Cancel;
-            form.Close();
-            Assert.Single(syncTable.GetSyncEntries(feed));
-            syncTable.RemoveByFeedId(feed);
+                frmSettingsEx form = Open(settings);
+                Click(form, "OnRemoveFeed", "button122");
+                form.DialogResult = DialogResult.Cancel;
+                form.Close();
+                Assert.Single(syncTable.GetSyncEntries(feed));
+            }
         }
 
         // An unregistered copy is told "registered version only" and gets no second mapping.

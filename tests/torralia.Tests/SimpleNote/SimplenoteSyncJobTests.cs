@@ -4,7 +4,6 @@ using System.Linq;
 using Microsoft.Office.Interop.Outlook;
 using torralia.core;
 using torralia.core.configuration;
-using torralia.Tests.Addin;
 using Xunit;
 
 namespace torralia.Tests.SimpleNote
@@ -22,7 +21,7 @@ namespace torralia.Tests.SimpleNote
         {
             string user = SimplenoteAccount.Create("secret");
             var phone = SimplenoteAccount.Open(Path.Combine(Path.GetTempPath(), "torralia-tests", "simplenote-" + Guid.NewGuid().ToString("N")), user, "secret");
-            using (var outlook = new OutlookWithAddin())
+            using (var outlook = new OutlookUser(addin: true))
             {
                 MAPIFolder folder = outlook.App.Session.GetDefaultFolder(OlDefaultFolders.olFolderNotes);
                 var groceries = (NoteItem)folder.Items.Add(OlItemType.olNoteItem);

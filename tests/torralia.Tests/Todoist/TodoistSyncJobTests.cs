@@ -17,7 +17,7 @@ namespace torralia.Tests.Todoist
         [Fact]
         public void OutlookTasksGoToTodoistAndServerChangesComeBack()
         {
-            using (var job = new SyncJob())
+            using (var job = new OutlookUser())
             {
                 var account = new TodoistAccount(Controller.WorkingDir);
                 var phone = account.Open("phone");

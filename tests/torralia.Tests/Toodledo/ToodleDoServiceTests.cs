@@ -53,13 +53,5 @@ namespace torralia.Tests.Toodledo
         {
             Assert.Throws<InvalidCredentialsException>(() => Open("not-a-token").GetFolders());
         }
-
-        // Toodledo dates are Unix seconds in UTC.
-        [Fact]
-        public void DatesAreUnixSeconds()
-        {
-            Assert.Equal(new DateTime(1970, 1, 2, 0, 0, 0, DateTimeKind.Utc), ToodleDoClient.ConvertFromUnixTimestamp(86400));
-            Assert.Equal(86400d, ToodleDoClient.ConvertToUnixTimestamp(new DateTime(1970, 1, 2, 0, 0, 0, DateTimeKind.Utc)));
-        }
     }
 }

@@ -8,23 +8,26 @@ using Microsoft.Office.Core;
 using Newtonsoft.Json;
 using torralia.addin;
 using torralia.core;
+using torralia.core.configuration;
 using Xunit;
 using Outlook = Microsoft.Office.Interop.Outlook;
 
-namespace torralia.Tests.Addin
+namespace torralia.Tests
 {
-    // The Outlook stand-in is one per process, and the add-in's files follow the environment: these
+    // The Outlook stand-in is one per process, and the program's files follow the environment: these
     // tests run alone.
     [CollectionDefinition("Outlook stand-in", DisableParallelization = true)]
     public class OutlookStandInCollection { }
 
     /// <summary>
-    /// A new user's Outlook with the add-in registered, started as the host starts it (its own store
-    /// and settings folder); every window that opens is noted and closed, as a user would.
+    /// A new user: own torraLia folder (Controller.WorkingDir follows XDG_CONFIG_HOME under Mono) and
+    /// own Outlook store, removed afterwards. With outlook, Outlook (the stand-in)
+    /// is started; with addin, the add-in is registered and started as the host starts it, and every
+    /// window that opens is noted and closed, as a user would.
     /// </summary>
-    public sealed class OutlookWithAddin : IDisposable
+    public sealed class OutlookUser : IDisposable
     {
-        public readonly string Dir = Path.Combine(Path.GetTempPath(), "torralia-tests", "addin-" + Guid.NewGuid().ToString("N"));
+        public readonly string Dir = Path.Combine(Path.GetTempPath(), "torralia-tests", "user-" + Guid.NewGuid().ToString("N"));
         public readonly List<string> Windows = new List<string>();
         public Outlook.Application App;
         public COMAddIn AddIn;
@@ -33,28 +36,34 @@ namespace torralia.Tests.Addin
         private volatile bool _watching = true;
         private readonly Thread _watcher;
 
-        public OutlookWithAddin(string version = null, Action<UserSettings> settings = null)
+        public OutlookUser(bool outlook = true, bool addin = false, string version = null, Action<UserSettings> settings = null)
         {
             Directory.CreateDirectory(Dir);
             SetEnv("OUTLOOK_STANDIN_STORE", Path.Combine(Dir, "store.json"));
             SetEnv("XDG_CONFIG_HOME", Path.Combine(Dir, "config"));
-            File.WriteAllText(Path.Combine(Dir, "store.json"), JsonConvert.SerializeObject(new { AddIns = new[] { "torraLia.Connect" }, Version = version ?? "16.0.0.4266" }));
+            File.WriteAllText(Path.Combine(Dir, "store.json"), JsonConvert.SerializeObject(new { CurrentUser = "me@example.org", AddIns = addin ? new[] { "torraLia.Connect" } : new string[0], Version = version ?? "16.0.0.4266" }));
 
             // The add-in names its files after the profile it finds ("Outlook" in the stand-in).
-            Controller.ProfileName = "Outlook";
+            Controller.ProfileName = addin ? "Outlook" : null;
             if (settings != null)
             {
-                UserSettings s = new UserSettings(Controller.SettingsFile);
+                UserSettings s = Settings;
                 settings(s);
                 s.Save();
             }
+            if (addin)
+            {
+                _watcher = new Thread(Watch) { IsBackground = true };
+                _watcher.Start();
+            }
+            if (outlook) Start();
+        }
 
-            _watcher = new Thread(Watch) { IsBackground = true };
-            _watcher.Start();
-
+        private void Start()
+        {
             App = new Outlook.Application();
-            AddIn = App.COMAddIns.Cast<COMAddIn>().First(a => a.ProgId == "torraLia.Connect");
-            Connect = AddIn.Object as Connect;
+            AddIn = App.COMAddIns.Cast<COMAddIn>().FirstOrDefault(a => a.ProgId == "torraLia.Connect");
+            Connect = AddIn?.Object as Connect;
         }
 
         public void SetEnv(string name, string value)
@@ -89,6 +98,48 @@ namespace torralia.Tests.Addin
             get { return new UserSettings(Controller.SettingsFile); }
         }
 
+        public Outlook.MAPIFolder Folder(Outlook.OlDefaultFolders kind)
+        {
+            return App.Session.GetDefaultFolder(kind);
+        }
+
+        /// <summary>Adds mappings to the user's settings and runs one sync of the kinds asked for to its end, as the add-in does.</summary>
+        public void Sync(Action<UserSettings> mappings = null, bool contacts = false, bool calendars = false, bool notes = false, bool tasks = false)
+        {
+            var settings = Settings;
+            if (mappings != null)
+            {
+                mappings(settings);
+                settings.Save();
+            }
+            using (var sync = new SyncProcess(new OutlookAccessor() { Instance = App }, settings, new SyncTable(Controller.SyncTableFile), false))
+            {
+                sync.Syncronize(false, contacts, calendars, notes, tasks, false, true);
+                for (int i = 0; i < 600 && sync.IsRunning; i++)
+                    Thread.Sleep(100);
+                Assert.False(sync.IsRunning);
+            }
+        }
+
+        /// <summary>
+        /// Stores the mapping as the settings dialog does and starts Outlook again, so the add-in
+        /// reads it; then runs the add-in's sync of one kind (after the nag).
+        /// </summary>
+        public void Sync(Action<UserSettings> map, Action<Connect> sync)
+        {
+            if (map != null)
+            {
+                UserSettings settings = Settings;
+                map(settings);
+                settings.Save();
+                App.Quit();
+                Start();
+            }
+            DateTime start = DateTime.Now;
+            sync(Connect);
+            AssertSyncedAfterNag(start);
+        }
+
         /// <summary>Waits for the add-in's sync to end (and for the windows it opened to be seen).</summary>
         public void WaitForSync(int seconds = 60)
         {
@@ -117,12 +168,12 @@ namespace torralia.Tests.Addin
         {
             try
             {
-                App.Quit();
+                App?.Quit();
             }
             finally
             {
                 _watching = false;
-                _watcher.Join();
+                _watcher?.Join();
                 Controller.ProfileName = null;
                 foreach (var env in _oldEnv) Environment.SetEnvironmentVariable(env.Key, env.Value);
                 try { Directory.Delete(Dir, true); } catch (IOException) { }
