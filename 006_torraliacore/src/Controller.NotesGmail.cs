@@ -392,7 +392,7 @@ namespace torralia.core
 
          noteItem.Body = message.Body;
 
-         if (noteItem.Body != null)
+         if (noteItem.Body != null && message.IsBodyHtml)
          {
             string text = noteItem.Body;
             // Marks each paragraph end with a vertical-tab entity before the tags are stripped, so

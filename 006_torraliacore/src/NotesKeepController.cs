@@ -539,11 +539,11 @@ namespace torralia.core
 			// Get existing item or create new items.
 			GKListItem listItem = _keepService.GetOrCreateListItems(gkNote.id);
 			// The Outlook body starts with the subject, so that many characters are cut from its
-			// front. For example, subject "Shopping" (8 characters) and body "Shopping\nmilk" give
-			// "\nmilk".
+			// front, and the line breaks after it too. For example, subject "Shopping" and body
+			// "Shopping\nmilk" give "milk".
 			int subjectLength = noteItem.Subject?.Length ?? 0;
 			// Update Listtemp with note content from outlook (minus subject).
-			listItem.text = noteItem.Body?.Substring(subjectLength) ?? "";
+			listItem.text = noteItem.Body?.Substring(subjectLength).TrimStart('\r', '\n') ?? "";
 			// Update Listtemp into note listitems.
 			_keepService.AddNote(listItem);
 			return gkNote;

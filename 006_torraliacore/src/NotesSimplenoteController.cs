@@ -1025,7 +1025,7 @@ namespace torralia.core
                     }
 
                     if (string.IsNullOrEmpty(GetNoteTitle(noteEntry)) == false &&
-                        noteItem.Subject.ToLower().StartsWith(GetNoteTitle(noteEntry).ToLower().Trim()))
+                        noteItem.Subject.ToLower().Trim() == GetNoteTitle(noteEntry).ToLower().Trim())
                     {
                         return noteItem;
                     }

@@ -973,8 +973,8 @@ namespace torralia.core
 
         /// <summary>
         /// Candidate tasks are matched by title, then must have the same reminder state and time as
-        /// the note. A task already linked in the sync table is skipped, so one task never pairs
-        /// with two notes.
+        /// the note, or, when the note's reminder is the due date, the same due day. A task already
+        /// linked in the sync table is skipped, so one task never pairs with two notes.
         /// </summary>
         private TaskItemEx FindOutlookTask(Microsoft.Office.Interop.Outlook.MAPIFolder folder, Evernote.EDAM.Type.Note noteEntry, TaskFeedMapping feedMapping, SyncTable syncTable)
         {
@@ -986,7 +986,7 @@ namespace torralia.core
                 // without a reminder is matched through the first clause of the condition instead.
                 DateTime reminderDate = !bHasReminder ? new DateTime(4501, 1, 1) : EvernoteLib.EverNoteService.ConvertFromUnixTimestamp((double)noteEntry.Attributes.ReminderTime).ToLocalTime();
 
-                if ((!bHasReminder && !task.ReminderSet) || task.ReminderTime == reminderDate)
+                if (feedMapping.SyncTasksByReminderDateTime ? ((!bHasReminder && !task.ReminderSet) || task.ReminderTime == reminderDate) : task.DueDate.Date == reminderDate.Date)
                 {
                     if (syncTable.FindByOutlookGoogleID(task.EntryID, feedMapping.GoogleFeedPath, folder.EntryID, feedMapping.FeedId) == null)
                     {
@@ -1035,10 +1035,9 @@ namespace torralia.core
            GetEvernoteModifiedDate(entry).ToString("s"),
             taskItem.LastModificationTime.ToString("s")
             ));
-            // Compares the UTC form of the Outlook time with the note's time, which
-            // GetEvernoteModifiedDate has converted to local time. If the two times are equal,
-            // this and IsEvernoteNoteNewer both return false.
-            return taskItem.LastModificationTime.ToUniversalTime() > GetEvernoteModifiedDate(entry);
+            // Compares the UTC forms of the Outlook time and the note's time. If the two times are
+            // equal, this and IsEvernoteNoteNewer both return false.
+            return taskItem.LastModificationTime.ToUniversalTime() > GetEvernoteModifiedDate(entry).ToUniversalTime();
         }
 
 
@@ -1048,7 +1047,7 @@ namespace torralia.core
            GetEvernoteModifiedDate(entry).ToString("s"),
             taskItem.LastModificationTime.ToString("s")
             ));
-            return taskItem.LastModificationTime.ToUniversalTime() < GetEvernoteModifiedDate(entry);
+            return taskItem.LastModificationTime.ToUniversalTime() < GetEvernoteModifiedDate(entry).ToUniversalTime();
         }
 
 
@@ -1174,9 +1173,7 @@ namespace torralia.core
 
             if (entry.Attributes != null && entry.Attributes.ReminderTime != 0)
             {
-                // Evernote's Created value is passed here without ToLocalTime, unlike the reminder
-                // fields in this method.
-                taskItem.StartDate = EvernoteLib.EverNoteService.ConvertFromUnixTimestamp((double)entry.Created);
+                taskItem.StartDate = EvernoteLib.EverNoteService.ConvertFromUnixTimestamp((double)entry.Created).ToLocalTime();
             }
             else
             {
@@ -1235,10 +1232,9 @@ namespace torralia.core
 
             body = taskItem.Body ?? "";
             body = utility.ParseUtil.StripSpecialChars(body);
-            // Singleline lets the dot match newlines, so everything from the first EN-LINK marker
-            // to the end of the body is dropped. Any text the user typed below the link line is
-            // lost too.
-            body = Regex.Replace(body, "EN-LINK:.*", "", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+            // Only the EN-LINK line (with the line break before it) is dropped; text the user typed
+            // below it stays.
+            body = Regex.Replace(body, "(\r?\n)?EN-LINK:[^\r\n]*", "", RegexOptions.IgnoreCase);
 
             // Splitting on carriage return and then removing line feeds handles both CRLF and CR
             // line endings. Each source line becomes one div, and blank lines become the

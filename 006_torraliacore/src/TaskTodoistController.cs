@@ -181,7 +181,7 @@ namespace torralia.core {
                         {
                            // Complete on both sides with completed tasks excluded: the pairing is
                            // dropped instead of syncing.
-                           if ((taskEntry.CompletionDate.HasValue) && olItem.Complete)
+                           if ((taskEntry.CompletionDate.HasValue || taskEntry._checked == true) && olItem.Complete)
                             {
                                 syncTable.RemoveEntry(syncEntry);
                                 syncList.Remove(syncEntry.ID);
@@ -191,7 +191,7 @@ namespace torralia.core {
 
                         if (syncEntry == null)
                         {
-                            if (taskEntry.CompletionDate.HasValue) continue;
+                            if (taskEntry.CompletionDate.HasValue || taskEntry._checked == true) continue;
                         }
                     }
 
@@ -634,7 +634,7 @@ namespace torralia.core {
                     {
                         if (syncEntry != null && item != null)
                         {
-                            if (item.CompletionDate.HasValue)
+                            if (item.CompletionDate.HasValue || item._checked == true)
                             {
                                 syncTable.RemoveEntry(syncEntry);
                                 syncList.Remove(syncEntry.ID);
@@ -800,8 +800,8 @@ namespace torralia.core {
                     var existingReminders = new List<TodoistReminder>();
 
                     // Items that bring their own reminders have them bound to the item id with a
-                    // new sync_id. Items without any have their server reminders collected here
-                    // for deletion.
+                    // new sync_id. When reminders are synced, items without any have their server
+                    // reminders collected here for deletion.
                     foreach (var existingItem in subset) {
                         if (existingItem.Reminders != null && existingItem.Reminders.Any()) {
                             foreach (var existingReminder in existingItem.Reminders) {
@@ -809,7 +809,7 @@ namespace torralia.core {
                                 existingReminder.sync_id = Guid.NewGuid().ToString();
                             }
                         }
-                        else {
+                        else if (feedMapping.SyncReminders) {
                             // remove any reminders that don't currently match the desired set
                             existingReminders.AddRange(this._service.GetReminders(existingItem.id));
                         }
@@ -1284,9 +1284,9 @@ namespace torralia.core {
             entry.project_id = feedMapping.GoogleFeedPath;
             entry.description = ParseUtil.CleanupNotes(ParseUtil.StripSpecialChars(taskItem.Body));
 
-            // An entry that already has priority 3 keeps it. Outlook has no matching level, so
-            // overwriting it from Importance would lose that value.
-            if (entry.priority != 3) {
+            // An entry that already has priority 3 keeps it while Outlook shows Normal. Outlook has
+            // no matching level, so overwriting it from Normal would lose that value.
+            if (entry.priority != 3 || taskItem.Importance != Outlook.OlImportance.olImportanceNormal) {
                 if (taskItem.Importance == Outlook.OlImportance.olImportanceNormal) {
                     entry.priority = 1;
                 }
@@ -1433,11 +1433,11 @@ namespace torralia.core {
                 }
             }
 
-            // With this option the due date comes from the reminder time in UTC and replaces the
-            // date set above. A year-4501 reminder time means no due date.
+            // With this option the due date and time come from the reminder time in UTC and
+            // replace the date set above. A year-4501 reminder time means no due date.
             if (feedMapping.SyncTasksByReminderDateTime)
             {
-                entry.DueDate = taskItem.ReminderTime.Year == 4501 ? null : (DateTime?)taskItem.ReminderTime.ToUniversalTime();
+                entry.DueDateTime = taskItem.ReminderTime.Year == 4501 ? null : (DateTime?)taskItem.ReminderTime.ToUniversalTime();
             }
 
             return entry;

@@ -1,7 +1,8 @@
 // Stand-in for Simperium (auth.simperium.com / api.simperium.com), the store behind SimpleNote, as
-// 012 SharpnoteRepository calls it: login (authorize), account create, the Note bucket's index,
-// one note's get/save/delete, and the Tag index (the tags of the stored notes).
-// Paths: /simperium/1/<app>/{authorize/,create/,Note/index,Note/i/<id>,Tag/index}. State: simperium.json.
+// 012 SharpnoteRepository calls it: login (authorize; the first sign-in of a name opens its account
+// with that password), the Note bucket's index, one note's get/save/delete, and the Tag index (the
+// tags of the stored notes).
+// Paths: /simperium/1/<app>/{authorize/,Note/index,Note/i/<id>,Tag/index}. State: simperium.json.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -41,17 +42,14 @@ namespace ServiceHost
             string call = parts[2];
             string method = ctx.Request.HttpMethod;
 
-            if (call == "authorize" || call == "create")
+            if (call == "authorize")
             {
                 var body = JObject.Parse(Program.ReadBody(ctx));
                 string user = (string)body["username"], password = (string)body["password"];
-                Account account;
-                if (call == "create")
-                {
-                    if (state.Users.ContainsKey(user)) { Program.Reply(ctx, 409, "text/plain", "user exists"); return; }
+                if (string.IsNullOrEmpty(user)) { Program.Reply(ctx, 401, "text/plain", "invalid password"); return; }
+                if (!state.Users.TryGetValue(user, out Account account))
                     state.Users[user] = account = new Account { Password = password };
-                }
-                else if (!state.Users.TryGetValue(user, out account) || account.Password != password)
+                if (account.Password != password)
                 {
                     Program.Reply(ctx, 401, "text/plain", "invalid password");
                     return;

@@ -49,7 +49,7 @@ namespace torralia.Tests.GoogleNotes
                 {
                     var notes = phone.GetNotes().ToList();
                     Assert.Equal(new[] { "Groceries", "Meeting" }, notes.Select(x => x.title).OrderBy(x => x));
-                    Assert.Equal("\r\nmilk, eggs", phone.GetListItems(notes.Single(x => x.title == "Groceries").id).Single().text);
+                    Assert.Equal("milk, eggs", phone.GetListItems(notes.Single(x => x.title == "Groceries").id).Single().text);
 
                     var meeting = phone.GetListItems(notes.Single(x => x.title == "Meeting").id).Single();
                     meeting.text = "agenda, minutes";

@@ -23,13 +23,13 @@ namespace torralia.Tests.SimpleNote
                 settings[setting.Name] = setting.Value.ValueXml.InnerText;
         }
 
-        /// <summary>Signs a new user up; the stand-in's account call sits beside the login address.</summary>
+        /// <summary>Signs a new user up: the first sign-in of a name opens its account.</summary>
         public static string Create(string password)
         {
             string user = "user" + Guid.NewGuid().ToString("N") + "@example.org";
             string login = Settings.Settings.Get("LoginPath").Value.ValueXml.InnerText;
             using (var wc = new WebClient())
-                wc.UploadString(login.Replace("/authorize/", "/create/"), "{\"username\":\"" + user + "\",\"password\":\"" + password + "\"}");
+                wc.UploadString(login, "{\"username\":\"" + user + "\",\"password\":\"" + password + "\"}");
             return user;
         }
 
