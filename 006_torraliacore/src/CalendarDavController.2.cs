@@ -1052,8 +1052,7 @@ namespace torralia.core
                     apptItem.EndTimeZone = apptItem.Application.TimeZones[tz0];
                     if (!vEvent.Recurrences.Any())
                     {
-                        // The end is converted using the start time zone, not the end time zone.
-                        var sTimeZone = TimeZoneInfo.FindSystemTimeZoneById(apptItem.StartTimeZone.ID);
+                        var sTimeZone = TimeZoneInfo.FindSystemTimeZoneById(apptItem.EndTimeZone.ID);
                         apptItem.End = (vEvent.End.Date.Value.Kind != DateTimeKind.Unspecified)
                                            ? vEvent.End.Date.Value.ToLocalTime()
                                            : TimeZoneInfo.ConvertTimeToUtc(vEvent.End.Date.Value, sTimeZone).ToLocalTime();
@@ -2087,7 +2086,7 @@ namespace torralia.core
                     {
                         if (ed.Date.HasValue)
                         {
-                            var d = (vEvent.IsAllDay) ? ed.Date.Value : ed.Date.Value;
+                            var d = (ed.Date.Value.Kind == DateTimeKind.Utc) ? ed.Date.Value.ToLocalTime() : ed.Date.Value;
                         
                             var exception = recurrencePattern.GetOccurrence(d);
                             exception.Delete();
@@ -2106,10 +2105,10 @@ namespace torralia.core
                         if (ex.RecurrenceId != null && ex.RecurrenceId.Date.HasValue) 
                         {
                             var d = ex.RecurrenceId.Date.Value;
-                            if (!vEvent.IsAllDay)
+                            if (d.Kind == DateTimeKind.Utc)
                             {
-                                // Timed RECURRENCE-IDs are moved to local time to match how
-                                // Outlook keys its occurrences.
+                                // UTC RECURRENCE-IDs are moved to local time to match how
+                                // Outlook keys its occurrences; wall times keep their clock time.
                                 d = d.ToLocalTime();
                             }
 
@@ -2398,7 +2397,7 @@ namespace torralia.core
 
              // The yearly interval is converted to months: INTERVAL=2 becomes 24. Intervals of 11
              // or more are not applied.
-             if (recurrencePattern.RecurrenceType == OlRecurrenceType.olRecursYearly &&
+             if ((recurrencePattern.RecurrenceType == OlRecurrenceType.olRecursYearly || recurrencePattern.RecurrenceType == OlRecurrenceType.olRecursYearNth) &&
                  parts["INTERVAL"] != null && int.Parse(parts["INTERVAL"]) > 0 &&
                  int.Parse(parts["INTERVAL"]) < 11)
              {
@@ -2670,11 +2669,11 @@ namespace torralia.core
 
                  #region Don't sync entries that haven't been accepted.
 
-                 // An unchanged item is only removed from the delete candidates here. It is not
-                 // skipped.
+                 // An unchanged item is removed from the delete candidates and skipped.
                  if (syncEntry != null && !IsModified(syncEntry, apptItem))
                  {
                      mySyncEntries.Remove(syncEntry);
+                     continue;
                  }
                  else if (feedMapping.OnlySyncAcceptedMeetings &&
                      apptItem.MeetingStatus != OlMeetingStatus.olNonMeeting &&

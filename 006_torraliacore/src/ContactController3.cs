@@ -408,7 +408,7 @@ namespace torralia.core
 					}
 					else
 					{
-						bool newGroupEntry = syncEntry.GOOGLE_ENTRYID == null;
+						bool newGroupEntry = syncEntry.ID == -1;
 
 						// set the reference
 						syncEntry.GOOGLE_ENTRYID = syncResult._person.ResourceName;
@@ -1407,7 +1407,7 @@ namespace torralia.core
 							syncEntry.GOOGLE_LASTUPDATE = lastModified ?? DateTime.UtcNow;
 							syncEntry.GOOGLE_SOURCE = feedMapping.ContactGroupPath;
 							syncEntry.GOOGLE_ENTRY_NAME = distItem.DLName;
-							syncEntry.EXTERNAL_SYNC_TAG = groupEntry.Metadata != null ? groupEntry.Metadata.ETag : groupEntry.ResourceName;
+							syncEntry.EXTERNAL_SYNC_TAG = groupEntry.ETag;
 							syncEntry.OUTLOOK_ENTRYID = distItem.EntryID;
 							syncEntry.OUTLOOK_FOLDERID = olFolder.EntryID;
 							syncEntry.OUTLOOK_LASTUPDATE = distItem.LastModificationTime.ToUniversalTime();

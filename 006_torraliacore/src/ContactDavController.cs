@@ -460,9 +460,6 @@ namespace torralia.core
       // the list is rebuilt.
       var cardPhoneNumbers = new List<CardDav.Card.PhoneNumber>(vCard.PhoneNumbers.Cast<CardDav.Card.PhoneNumber>());
 
-      // Find any existing work/voice item first. If it exists, we need to make sure all items are marked accordingly
-      var workVoice = GetCardPhone(cardPhoneNumbers, CardDav.Card.PhoneNumberType_enum.WorkVoice, 0, CardDav.Card.PhoneNumberType_enum.Voice) != null;
-
       // The card's original preferred number. Its type is reused below when Outlook's primary
       // number matches none of the numbers written.
       var primaryPhone = cardPhoneNumbers.FirstOrDefault(x => (x.NumberType & CardDav.Card.PhoneNumberType_enum.Pref) == CardDav.Card.PhoneNumberType_enum.Pref);
@@ -471,10 +468,8 @@ namespace torralia.core
 
       if (!string.IsNullOrEmpty(contactItem.MobileTelephoneNumber))
       {
-        // When the card already had a work/voice number, the mobile number keeps that marker as
-        // well. Reading it back then still finds it as a mobile number through the WorkVoice|Cell
-        // lookup.
-        vCard.PhoneNumbers.Add((workVoice ? CardDav.Card.PhoneNumberType_enum.WorkVoice : 0) | CardDav.Card.PhoneNumberType_enum.Cell | CardDav.Card.PhoneNumberType_enum.Voice, ParseUtil.FormatPhoneNumber(contactItem.MobileTelephoneNumber));
+        // The mobile number carries no Work marker, so the Work lookup never takes it.
+        vCard.PhoneNumbers.Add(CardDav.Card.PhoneNumberType_enum.Cell | CardDav.Card.PhoneNumberType_enum.Voice, ParseUtil.FormatPhoneNumber(contactItem.MobileTelephoneNumber));
       }
       if (!string.IsNullOrEmpty(contactItem.CarTelephoneNumber))
       {
@@ -715,8 +710,7 @@ namespace torralia.core
       contactItem.CarTelephoneNumber = GetCardPhone(cardPhoneNumbers, CardDav.Card.PhoneNumberType_enum.Car);
       contactItem.RadioTelephoneNumber = GetCardPhone(cardPhoneNumbers, CardDav.Card.PhoneNumberType_enum.Radio);
       contactItem.MobileTelephoneNumber = GetCardPhone(cardPhoneNumbers, CardDav.Card.PhoneNumberType_enum.Cell);
-      // Mobile numbers written while workVoice was set carry WorkVoice|Cell and are found here
-      // when no plain Cell match exists.
+      // Mobile numbers that carry WorkVoice|Cell are found here when no plain Cell match exists.
       if ( string.IsNullOrEmpty(contactItem.MobileTelephoneNumber) ) contactItem.MobileTelephoneNumber = GetCardPhone(cardPhoneNumbers,CardDav.Card.PhoneNumberType_enum.WorkVoice | CardDav.Card.PhoneNumberType_enum.Cell);
       contactItem.ISDNNumber = GetCardPhone(cardPhoneNumbers, CardDav.Card.PhoneNumberType_enum.ISDN);
       contactItem.PagerNumber = GetCardPhone(cardPhoneNumbers, CardDav.Card.PhoneNumberType_enum.Pager);

@@ -318,8 +318,12 @@ namespace torralia.core
                         rrule += ";UNTIL=" + torralia.core.Convert.DateToText(end_date, torralia.core.DateFormats.DateTimeUTC);
                     }
                     
-                    // The yearly form takes no INTERVAL; month and day come directly from the
-                    // pattern.
+                    // Interval is read in months, as in the yearly Nth form; month and day come
+                    // directly from the pattern.
+                    if (recurrence.Interval > 12)
+                    {
+                        rrule += ";INTERVAL=" + (recurrence.Interval / 12).ToString();
+                    }
                     rrule += ";BYMONTH=" + recurrence.MonthOfYear.ToString();
                     rrule += ";BYMONTHDAY=" + recurrence.DayOfMonth.ToString();
                 }

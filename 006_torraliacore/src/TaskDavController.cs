@@ -457,12 +457,11 @@ namespace torralia.core
                 taskItem.PercentComplete = int.Parse(todo.PercentComplete);
             taskItem.Categories = ParseUtil.JoinString(todo.Categories);
 
-            // Only priority 1 maps to High and only 9 to Low, while the reverse mapping writes 3
-            // and 7. So a High task sent up as 3 comes back down as Normal.
-            if (todo.Priority == 1)
+            // Priority 1-4 maps to High and 6-9 to Low (the reverse mapping writes 3 and 7).
+            if (todo.Priority >= 1 && todo.Priority <= 4)
                 taskItem.Importance = OlImportance.olImportanceHigh;
             else
-            if (todo.Priority == 9)
+            if (todo.Priority >= 6 && todo.Priority <= 9)
                 taskItem.Importance = OlImportance.olImportanceLow;
             else
                 taskItem.Importance = OlImportance.olImportanceNormal;
@@ -888,10 +887,9 @@ namespace torralia.core
                         var todo = vEvent.ToDos.FirstOrDefault();
                         if ((todo.Recurrence != null) != recurring) continue;
 
-                        // Outlook's date is compared at midnight against the server's full value,
-                        // so a server due date with a time of day never matches.
-                        var checkDateDue = (dueDate.Date == (todo.Due.HasValue ? todo.Due.Value : new DateTime(4501, 1, 1)));
-                        var checkDateStart = (startDate.Date == (todo.Start.HasValue ? todo.Start.Value : new DateTime(4501, 1, 1)));
+                        // The dates are compared without their time of day, as in FindOutlookTask.
+                        var checkDateDue = (dueDate.Date == (todo.Due.HasValue ? todo.Due.Value.Date : new DateTime(4501, 1, 1)));
+                        var checkDateStart = (startDate.Date == (todo.Start.HasValue ? todo.Start.Value.Date : new DateTime(4501, 1, 1)));
 
                         todo.Summary = (todo.Summary != null) ? todo.Summary : "";
                         subject = (subject != null) ? subject : "";

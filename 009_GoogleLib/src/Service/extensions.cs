@@ -27,9 +27,8 @@ namespace GoogleLib.Service
                 }
 
                 // A null offset makes the cast to DateTime throw, so a source with no update time
-                // falls to the catch and yields MinValue. DateTime keeps the offset's clock time,
-                // not converted to UTC.
-                return (DateTime)(dto == null ? (DateTime?)null : dto.Value.DateTime);
+                // falls to the catch and yields MinValue. The time is given in UTC.
+                return (DateTime)(dto == null ? (DateTime?)null : dto.Value.UtcDateTime);
             }
             catch
             {

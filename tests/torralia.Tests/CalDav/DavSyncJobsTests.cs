@@ -19,7 +19,7 @@ namespace torralia.Tests.CalDav
     [Collection("Outlook stand-in")]
     public class DavSyncJobsTests
     {
-        static string NewCollection(string method, string body)
+        internal static string NewCollection(string method, string body)
         {
             var url = "http://127.0.0.1/alice/" + Guid.NewGuid().ToString("N") + "/";
             var client = new CalDavClient(new WebDavEndpoint.Endpoint { uri = url, credentials = new NetworkCredential("alice", "secret") });
