@@ -1045,7 +1045,7 @@ namespace torralia.core
 
 									eventExceptionEntry.startDateTz = apptItem.AllDayEvent ? "" : startTimeZoneInfo.BaseUtcOffset.TotalSeconds.ToString() + "|" +
                                             TimeZoneMap.ToICalTimeZone(_outlookService.GetApptStartTimeZoneId(apptItem)) + "|";
-									eventExceptionEntry.endDateTz = apptItem.AllDayEvent ? "" : startTimeZoneInfo.BaseUtcOffset.TotalSeconds.ToString() + "|" +
+									eventExceptionEntry.endDateTz = apptItem.AllDayEvent ? "" : endTimeZoneInfo.BaseUtcOffset.TotalSeconds.ToString() + "|" +
                                             TimeZoneMap.ToICalTimeZone(_outlookService.GetApptEndTimeZoneId(apptItem)) + "|";
 								}
 								else
@@ -1626,7 +1626,7 @@ namespace torralia.core
             eventEntry.note = eventEntry.note ?? "";
 			bool rtfDone = false;
 			// The note is sent as RTF only when it is HTML and the conversion succeeds. Otherwise
-			// simple HTML markup is turned into plain text line breaks.
+			// div and br tags become line breaks, other tags are removed and entities decoded.
 			if (feedMapping.SyncRichText && !string.IsNullOrEmpty(eventEntry.note) && _outlookService.SupportsRTF())
 			{
 				if (HtmlToText.isHtml(eventEntry.note))
@@ -1645,7 +1645,8 @@ namespace torralia.core
 				eventEntry.note = eventEntry.note.Replace("<div><br></div>", "\r\n");
 				eventEntry.note = eventEntry.note.Replace("<br>", "\r\n");
 				eventEntry.note = eventEntry.note.Replace("<div>", "\r\n");
-				apptItem.Body = eventEntry.note;
+				eventEntry.note = System.Text.RegularExpressions.Regex.Replace(eventEntry.note, "<.*?>", string.Empty);
+				apptItem.Body = ParseUtil.DecodeHtml(eventEntry.note);
 			}
 
             // Workaround for Outlook/CDO behavior which doesn't consider a 1440 event
@@ -1831,6 +1832,7 @@ namespace torralia.core
 				if (rPattern.RecurrenceType == OlRecurrenceType.olRecursDaily ||
 					rPattern.RecurrenceType == OlRecurrenceType.olRecursWeekly ||
 					rPattern.RecurrenceType == OlRecurrenceType.olRecursMonthly ||
+					rPattern.RecurrenceType == OlRecurrenceType.olRecursMonthNth ||
 					rPattern.Regenerate)
 				{
 					if (rPattern.RecurrenceType == OlRecurrenceType.olRecursMonthly &&
@@ -2509,7 +2511,7 @@ namespace torralia.core
 			{
 				// The first result that is not yet mapped is returned. A result with no unmapped
 				// match gives null.
-				return results.FirstOrDefault(piEvent => syncTable.FindByGoogleID(piEvent.uid, feedMapping.FeedId) == null);
+				return results.FirstOrDefault(piEvent => syncTable.FindByGoogleID(feedMapping.FeedId, piEvent.uid) == null);
 			}
 			return null;
 		}
@@ -2694,7 +2696,6 @@ namespace torralia.core
 	                        if (apptItem != null)
 	                        {
 	                            syncEntry.OUTLOOK_LASTUPDATE = apptItem.LastModificationTime.ToUniversalTime();
-	                            syncEntry.OUTLOOK_ENTRYID = apptItem.EntryID;
 	                        }
 	                        syncTable.Set(syncEntry, true);
 	                        apptItem = null;

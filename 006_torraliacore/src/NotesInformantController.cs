@@ -1154,8 +1154,9 @@ namespace torralia.core
             entry.title = noteItem.Subject;
             entry.note = "";
 
-            // Each line becomes a div, and a line that was only a carriage return becomes an empty
-            // line. Example: "a\r\n\r\nb" gives three divs, the middle one a break.
+            // Each line becomes a div of its HTML-encoded text without its carriage return, and a
+            // line that was only a carriage return becomes an empty line. Example: "a\r\n\r\nb"
+            // gives three divs, the middle one a break.
             foreach (string body in noteItem.Body.Split('\n'))
             {
                 if (body == "\r")
@@ -1164,7 +1165,7 @@ namespace torralia.core
                 }
                 else
                 {
-                    entry.note += "<div>" + body + "</div>";
+                    entry.note += "<div>" + System.Net.WebUtility.HtmlEncode(body.TrimEnd('\r')) + "</div>";
                 }
             }
 

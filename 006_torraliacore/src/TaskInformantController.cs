@@ -1003,9 +1003,8 @@ namespace torralia.core
         }
         if (entry.recurrence.daysOfWeek != null)
         {
-          // The mask starts from the pattern's current value and bits are only ORed in, so
-          // weekdays already set on an existing Outlook task are never cleared here.
-          OlDaysOfWeek olDaysOfWeek = recurrencePattern.DayOfWeekMask;
+          // The mask starts from no days, so weekdays no longer in the service task are cleared.
+          OlDaysOfWeek olDaysOfWeek = 0;
           // The service numbers weekdays 1 = Sunday to 7 = Saturday. DayOfWeekToPIDayOfWeek
           // performs the reverse mapping.
           if (((IEnumerable<int>)entry.recurrence.daysOfWeek).Contains<int>(1))
@@ -1109,10 +1108,10 @@ namespace torralia.core
       {
         if (alarmsForEntity != null && alarmsForEntity.Count > 0)
         {
-          // A relative alarm is mapped to the due date minus its offset and one extra minute. For
-          // example, a 15-minute alarm on a 10:00 due time becomes a reminder at 09:44.
+          // A relative alarm is mapped to the due date minus its offset. For example, a 15-minute
+          // alarm on a 10:00 due time becomes a reminder at 09:45.
           if (alarmsForEntity[0].ReminderType == PIAlarm.ReminderTypeEnum.PIAlarmRelativeMinutesBefore)
-            taskItem.ReminderTime = entry.DueDate.Subtract(alarmsForEntity[0].TimeSpanBefore.Add(TimeSpan.FromMinutes(1.0)));
+            taskItem.ReminderTime = entry.DueDate.Subtract(alarmsForEntity[0].TimeSpanBefore);
           else
             taskItem.ReminderTime = alarmsForEntity[0].TriggerDate.ToLocalTime();
           taskItem.ReminderSet = true;
@@ -1419,7 +1418,7 @@ namespace torralia.core
         {
           entry.Reminder = new PIAlarm()
           {
-            relativeTrigger = 1
+            relativeTrigger = 0
           };
           List<PIAlarm> forEntity = _service.GetAlarmsForEntity(entry.uid);
           if (forEntity != null && forEntity.Count > 0)
@@ -1427,7 +1426,7 @@ namespace torralia.core
           // An existing alarm is reused when present, so its identity stays the same. The trigger
           // is set from Outlook's reminder time.
           entry.Reminder.TriggerDate = taskItem.ReminderTime.ToUniversalTime();
-          entry.Reminder.relativeTrigger = 1;
+          entry.Reminder.relativeTrigger = 0;
         }
         else
           entry.Reminder = (PIAlarm) null;

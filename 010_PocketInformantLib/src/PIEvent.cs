@@ -88,7 +88,7 @@ namespace PocketInformantLib
                 // Unlike PITask, a missing event date reads as year 1, not 4501. Check for year 1
                 // when testing "no date".
                 if (String.IsNullOrEmpty(this.startDate)) return new DateTime(1, 1, 1);
-                return DateTime.Parse(this.startDate);
+                return DateTime.Parse(this.startDate, null, System.Globalization.DateTimeStyles.RoundtripKind);
             }
             set
             {
@@ -112,7 +112,7 @@ namespace PocketInformantLib
             get
             {
                 if (String.IsNullOrEmpty(this.endDate)) return new DateTime(1, 1, 1);
-                return DateTime.Parse(this.endDate);
+                return DateTime.Parse(this.endDate, null, System.Globalization.DateTimeStyles.RoundtripKind);
             }
             set
             {

@@ -337,7 +337,7 @@ namespace PocketInformantLib
             foreach (var x in ret)
             {
                 var loc = GetLocationForEntity(x.uid);
-                if (string.IsNullOrEmpty(x.location) && loc != null)
+                if (x.location == "" && loc != null)
                 {
                     this._client.Delete<PILocation>(loc);
                 }
@@ -414,9 +414,8 @@ namespace PocketInformantLib
                         ret.Add(task);
                     }
                     var loc = locs.FirstOrDefault(x => String.Compare(x.item, task.uid, true) == 0);
-                    // Sets location to the location record's uid, not its title. The item match
-                    // ignores case.
-                    task.location = loc != null ? loc.uid : null;
+                    // Sets location to the location record's title. The item match ignores case.
+                    task.location = loc != null ? loc.title : null;
                 }
             }
 
@@ -691,6 +690,8 @@ namespace PocketInformantLib
            
             foreach (var x in values)
             {
+                x.Attendees.ForEach(a => a.parentEvent = x.uid);
+                this._client.Insert<PIAttendee>(x.Attendees);
                 var alarms = GetAlarmsForEntity(x.uid);
                 if (x.Reminder == null && alarms.Count > 0)
                 {
@@ -758,9 +759,9 @@ namespace PocketInformantLib
                     ev.Attendees.Remove(a);
                     });
 
-                // Sends only attendees that do not compare equal to a stored instance, so
-                // unchanged stored entries are not resent.
-                List<PIAttendee> updateAttendees = ev.Attendees.Where(x => !attendees.Contains(x)).ToList();
+                // Each attendee is sent under the uid of the stored attendee with its email.
+                ev.Attendees.ForEach(x => x.uid = attendees.FirstOrDefault(a => a.email == x.email)?.uid ?? x.uid);
+                List<PIAttendee> updateAttendees = ev.Attendees.ToList();
 
                 this._client.Update<PIAttendee>(updateAttendees);
 
