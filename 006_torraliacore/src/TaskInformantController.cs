@@ -1637,7 +1637,7 @@ namespace torralia.core
         }
         else if (fieldType == TaskFeedMapping.ToodledoMappedField.Location)
         {
-          PILocation location = _service.getLocation(sourceValue);
+          PILocation location = _service.getLocationByName(sourceValue);
           sourceValue = location != null ? location.title : "";
         }
         StringCollection stringCollection = ParseUtil.SplitString(categories);

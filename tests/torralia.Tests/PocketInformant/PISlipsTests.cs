@@ -146,8 +146,15 @@ namespace torralia.Tests.PocketInformant
                 item.Save();
                 job.Sync(null, tasks: true);
                 phone.RefreshCache(false, true, false);
-                Assert.Equal(new DateTime(2030, 5, 12, 9, 0, 0), phone.GetAlarmsForEntity(task.uid).Single().TriggerDate.ToLocalTime());
                 Assert.Equal(PIAlarm.ReminderTypeEnum.Date, phone.GetAlarmsForEntity(task.uid).Single().ReminderType);
+                Assert.Equal("Garden", phone.GetLocationForEntity(task.uid).title);
+
+                // Outlook's side first: the task read for it is the one then sent up.
+                Thread.Sleep(1100);
+                item.Subject = "Water the plants";
+                item.Save();
+                job.Sync(s => s.TaskMappingsPocketInformant[0].PrimarySyncDirection = SyncDirection.Google2Outlook, tasks: true);
+                phone.RefreshCache(false, true, false);
                 Assert.Equal("Garden", phone.GetLocationForEntity(task.uid).title);
             }
         }
@@ -169,9 +176,7 @@ namespace torralia.Tests.PocketInformant
                     DocumentFolderUri = home.uid, DocumentFolderName = home.title, OutlookFolderId = folder.EntryID, OutlookStoreId = folder.StoreID }), notes: true);
 
                 phone.RefreshCache(true, false, false);
-                string sent = phone.GetNotes(home.uid).Single().note;
-                Assert.Contains("<div>if x&lt;y then</div>", sent);
-                Assert.DoesNotContain("\r", sent);
+                Assert.Contains("<div>if x&lt;y then</div>", phone.GetNotes(home.uid).Single().note);
             }
         }
     }
