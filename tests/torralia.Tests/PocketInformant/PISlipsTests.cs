@@ -80,7 +80,7 @@ namespace torralia.Tests.PocketInformant
         }
 
         // A new meeting reaches the service with its attendees; the organizer's next edit sends
-        // them under their stored uids rather than adding them again.
+        // them under their stored uids rather than adding them again; a changed status is sent.
         [Fact]
         public void AMeetingsAttendeesGoUpOnceWithIt()
         {
@@ -108,6 +108,11 @@ namespace torralia.Tests.PocketInformant
                 review.Save();
                 job.Sync(null, calendars: true);
                 Assert.Equal(new[] { "ann@example.org", "bob@example.org" }, attendees());
+
+                var sent = phone.GetEvents(calendar.uid).Single();
+                sent.Attendees.Single(x => x.email == "bob@example.org").status = PIAttendeeStatusEnum.CONFIRMED;
+                phone.Update(new[] { sent });
+                Assert.Equal(PIAttendeeStatusEnum.CONFIRMED, account.SignIn("laptop").GetEvents(calendar.uid).Single().Attendees.Single(x => x.email == "bob@example.org").status);
             }
         }
 

@@ -113,8 +113,8 @@ namespace torralia.Tests.PocketInformant
                     // The stand-in does not mark the user's own meeting as organized (olResponseOrganized).
                     OnlySyncAcceptedMeetings = false };
                 job.Sync(s => s.CalendarMappingsPocketInformant.Add(mapping), calendars: true);
-                // A new event goes up without its attendees; they follow with its next update (made a
-                // second later: changes are told by their modification time).
+                // The meeting is edited once more (a second later: changes are told by their
+                // modification time); its attendees stay as they were.
                 System.Threading.Thread.Sleep(1100);
                 review.Location = "Room 1";
                 review.Save();
