@@ -100,15 +100,13 @@ namespace torralia.core
             // settings.
             if (_calendarService.GetCalendarList(false).FirstOrDefault(x => x.Id == feedMapping.GoogleFeedPath) == null)
             {
-                CalendarListEntry calendarEntry = _calendarService.GetCalendarList(false).FirstOrDefault(x => string.Compare(x.Summary, feedMapping.GoogleFeedName, true) == 0);
+                CalendarListEntry calendarEntry = _calendarService.GetCalendarList(false).FirstOrDefault(x => string.Compare(string.Format("{0} ({1})", x.Summary, x.AccessRole), feedMapping.GoogleFeedName, true) == 0);
                 if (calendarEntry == null)
                 {
                     throw new Exception("The selected Google calendar you are syncing with is no longer valid. Please update your torraLia Google calendar sync mapping and reselect the Google calendar you want to sync with.");
                 }
 
-                // The saved name takes the form "Summary (AccessRole)". The name lookup above
-                // compares against the whole stored name, so a name saved this way matches a later
-                // summary only if that summary holds the same text.
+                // The saved name takes the form "Summary (AccessRole)", as the mapping dialog saves it.
                 feedMapping.GoogleFeedName = string.Format("{0} ({1})", calendarEntry.Summary, calendarEntry.AccessRole);
                 feedMapping.GoogleFeedPath = calendarEntry.Id;
                 userSettings.Save();

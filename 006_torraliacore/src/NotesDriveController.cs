@@ -200,7 +200,7 @@ namespace torralia.core
                                 // time, so IsModified returns false for this file next time and
                                 // the same conflict is not raised again. SkipOver stores nothing
                                 // and the conflict comes back on the next sync.
-                                syncEntry.GOOGLE_LASTUPDATE = fileEntry.ModifiedDateDateTimeOffset.Value.DateTime.ToUniversalTime();
+                                syncEntry.GOOGLE_LASTUPDATE = fileEntry.ModifiedDateDateTimeOffset.Value.UtcDateTime;
 
                                 syncTable.Set(syncEntry, true);
                             }
@@ -245,7 +245,7 @@ namespace torralia.core
                     syncEntry.GOOGLE_SOURCE     = feedMapping.DocumentFolderUri;
                     // Storing the Drive time and ETag read at this point makes the next IsModified
                     // check return false for this file.
-                    syncEntry.GOOGLE_LASTUPDATE = fileEntry.ModifiedDateDateTimeOffset.Value.DateTime.ToUniversalTime();
+                    syncEntry.GOOGLE_LASTUPDATE = fileEntry.ModifiedDateDateTimeOffset.Value.UtcDateTime;
                     syncEntry.OUTLOOK_FOLDERID  = outlookFolder.EntryID;
                     syncEntry.FEEDID            = feedMapping.FeedId;
 
@@ -630,7 +630,7 @@ namespace torralia.core
                     syncEntry.GOOGLE_ENTRYURI   = file.SelfLink;
                     syncEntry.GOOGLE_SOURCE     = feedMapping.DocumentFolderUri;
                     syncEntry.EXTERNAL_SYNC_TAG = file.ETag;
-                    syncEntry.GOOGLE_LASTUPDATE = file.ModifiedDateDateTimeOffset.Value.DateTime.ToUniversalTime();
+                    syncEntry.GOOGLE_LASTUPDATE = file.ModifiedDateDateTimeOffset.Value.UtcDateTime;
                     syncEntry.OUTLOOK_ENTRYID   = outlookItem.EntryID;
                     syncEntry.OUTLOOK_LASTUPDATE= outlookItem.LastModificationTime.ToUniversalTime();
                     syncEntry.OUTLOOK_FOLDERID  = outlookFolder.EntryID;
@@ -815,7 +815,7 @@ namespace torralia.core
             // Lifted comparison: if the Drive file has no modified date the right side is null and
             // the result is false, so a dated-less file never counts as newer and the Outlook side
             // is kept.
-            return noteItem.LastModificationTime.ToUniversalTime() < entry.ModifiedDateDateTimeOffset?.DateTime.ToUniversalTime();
+            return noteItem.LastModificationTime.ToUniversalTime() < entry.ModifiedDateDateTimeOffset?.UtcDateTime;
         }
 
         private _NoteItem FindOutlookNote(MAPIFolder folder, Google.Apis.Drive.v2.Data.File fileEntry, NotesFeedMapping feedMapping, SyncTable syncTable)
@@ -842,7 +842,7 @@ namespace torralia.core
 
             // Falls back to the creation date when no modified date is present; if neither is set,
             // .Value throws.
-            DateTime current    = file.ModifiedDateDateTimeOffset?.DateTime.ToUniversalTime() ?? file.CreatedDateDateTimeOffset.Value.DateTime.ToUniversalTime();
+            DateTime current    = file.ModifiedDateDateTimeOffset?.UtcDateTime ?? file.CreatedDateDateTimeOffset.Value.UtcDateTime;
 
             EventLogger.Trace("IsModified() => LastSync [{0}/{2}] CurrentSync [{1}/{3}]", lastSync.ToString("s"), current.ToString("s"), syncEntry.EXTERNAL_SYNC_TAG, file.ETag); ;
 
@@ -926,7 +926,7 @@ namespace torralia.core
 
             // Same lifted comparison as IsGoogleEntryNewer: with no Drive modified date the result
             // is false, so the collision is resolved by skipping the Outlook change.
-            return noteItem.LastModificationTime.ToUniversalTime() > entry.ModifiedDateDateTimeOffset?.DateTime.ToUniversalTime();
+            return noteItem.LastModificationTime.ToUniversalTime() > entry.ModifiedDateDateTimeOffset?.UtcDateTime;
         }
 
         #endregion

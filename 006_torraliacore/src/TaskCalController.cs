@@ -244,7 +244,7 @@ namespace torralia.core
                             if (resolution == ConflictResolve.KeepOther && syncEntry != null)
                             {
                                 // Throws if the event has no Updated time.
-                                syncEntry.GOOGLE_LASTUPDATE = (eventEntry.UpdatedDateTimeOffset?.DateTime.ToUniversalTime()).Value;
+                                syncEntry.GOOGLE_LASTUPDATE = (eventEntry.UpdatedDateTimeOffset?.UtcDateTime).Value;
                                 syncTable.Set(syncEntry, true);
                             }
                             if (syncEntry != null)
@@ -288,7 +288,7 @@ namespace torralia.core
                     syncEntry.GOOGLE_SOURCE = feedMapping.GoogleFeedPath;
                     // Throws if the event has no Updated time. Everything after WriteOutlookTask
                     // runs inside this try, so an error is sent to OnError.
-                    syncEntry.GOOGLE_LASTUPDATE = (eventEntry.UpdatedDateTimeOffset?.DateTime.ToUniversalTime()).Value;
+                    syncEntry.GOOGLE_LASTUPDATE = (eventEntry.UpdatedDateTimeOffset?.UtcDateTime).Value;
                     syncEntry.OUTLOOK_FOLDERID = targetFolder.EntryID;
                     syncEntry.FEEDID = feedMapping.FeedId;
                     syncEntry.EXTERNAL_SYNC_TAG = eventEntry.ETag;
@@ -504,13 +504,12 @@ namespace torralia.core
                     continue;
                 }
 
-                // The two filter blocks below only log and do not skip. Only the block with
-                // neither date option set skips undated tasks.
                 if (feedMapping.SyncTasksByReminderDateTime && !taskItem.ReminderSet)
                 {
                     if (taskItem.StartDate.Year == 4501 && taskItem.DueDate.Year == 4501)
                     {
                         EventLogger.Trace("Skipping event without due/start date or reminder.");
+                        continue;
                     }
                 }
 
@@ -519,6 +518,7 @@ namespace torralia.core
                     if (taskItem.DueDate.Year == 4501)
                     {
                         EventLogger.Trace("Skipping event without due date.");
+                        continue;
                     }
                 }
 
@@ -758,7 +758,7 @@ namespace torralia.core
                         {
                             findSource.GOOGLE_ENTRYID = result.Item.Id;
                             // Throws if the returned event has no Updated time.
-                            findSource.GOOGLE_LASTUPDATE = (result.Item.UpdatedDateTimeOffset?.DateTime.ToUniversalTime()).Value;
+                            findSource.GOOGLE_LASTUPDATE = (result.Item.UpdatedDateTimeOffset?.UtcDateTime).Value;
                             findSource.EXTERNAL_SYNC_TAG = result.Item.ETag;
                             syncTable.Set(findSource, true);
                         }
@@ -791,7 +791,7 @@ namespace torralia.core
                         if (findSource != null )
                         {
                             findSource.GOOGLE_ENTRYID = result.Item.Id;
-                            findSource.GOOGLE_LASTUPDATE = (result.Item.UpdatedDateTimeOffset?.DateTime.ToUniversalTime()).Value;
+                            findSource.GOOGLE_LASTUPDATE = (result.Item.UpdatedDateTimeOffset?.UtcDateTime).Value;
                             findSource.EXTERNAL_SYNC_TAG = result.Item.ETag;
                             syncTable.Set(findSource, true);
                         }
@@ -1124,7 +1124,7 @@ namespace torralia.core
                 desc = ParseUtil.RemoveEntry(desc, "BillingInformation:");
             }
 
-            taskItem.Body = desc;
+            taskItem.Body = HttpUtility.HtmlDecode(desc);
 
             // For new tasks the mapping's default priority overrides any importance read from the
             // event.
@@ -1193,8 +1193,7 @@ namespace torralia.core
             }
             else if (feedMapping.SyncTasksByDueDateOnly)
             {
-                // An undated task gives year 4501 here; only SyncOutlookDueDateWithGoogleEndDate
-                // guards against it.
+                // An undated task never gets here: the Outlook to Google pass skips it.
                 googleEvent.Start.Date = taskItem.DueDate.ToString("yyyy-MM-dd");
                 googleEvent.End.Date = taskItem.DueDate.AddDays(1).ToString("yyyy-MM-dd");
             }
@@ -1279,8 +1278,7 @@ namespace torralia.core
                 }
             }
 
-            // The task body is HTML-encoded after the property block; WriteOutlookTask does not
-            // decode it.
+            // The task body is HTML-encoded after the property block; WriteOutlookTask decodes it.
             body += HttpUtility.HtmlEncode(ParseUtil.StripSpecialChars(taskItem.Body));
 
             googleEvent.Description = body;
@@ -1466,7 +1464,7 @@ namespace torralia.core
             EventLogger.Trace("IsOutlookEntryNewer() => Google [{0}] Outlook [{1}]", entry.UpdatedDateTimeOffset?.DateTime.ToString("s"), taskItem.LastModificationTime.ToString("s"));
 
             // An event with no Updated time never counts as newer, on either side.
-            DateTime? atomTime = entry.UpdatedDateTimeOffset?.DateTime.ToUniversalTime();
+            DateTime? atomTime = entry.UpdatedDateTimeOffset?.UtcDateTime;
             if (atomTime == null)
                 return false;
             return taskItem.LastModificationTime.ToUniversalTime() > atomTime.Value;
@@ -1476,7 +1474,7 @@ namespace torralia.core
         {
             EventLogger.Trace("IsGoogleEntryNewer() => Google [{0}] Outlook [{1}]", entry.UpdatedDateTimeOffset?.DateTime.ToString("s"), taskItem.LastModificationTime.ToString("s"));
 
-            DateTime? atomTime = entry.UpdatedDateTimeOffset?.DateTime.ToUniversalTime();
+            DateTime? atomTime = entry.UpdatedDateTimeOffset?.UtcDateTime;
             if (atomTime == null)
                 return false;
             return taskItem.LastModificationTime.ToUniversalTime() < atomTime.Value;
@@ -1492,7 +1490,7 @@ namespace torralia.core
                 return false;
 
             var previous_time = syncEntry.GOOGLE_LASTUPDATE;
-            var current_time = (evnt.UpdatedDateTimeOffset?.DateTime.ToUniversalTime()).Value;
+            var current_time = (evnt.UpdatedDateTimeOffset?.UtcDateTime).Value;
             
             EventLogger.Trace("IsModified(Google) => LastSync [{0} / {2}] CurrentSync [{1} / {3}]", previous_time.ToString("s"), current_time.ToString("s"), syncEntry.EXTERNAL_SYNC_TAG, evnt.ETag);
 

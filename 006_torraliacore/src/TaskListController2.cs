@@ -174,9 +174,9 @@ namespace torralia.core
                                     continue;
                                 }
                             }
-                            else if (syncEntry == null && taskItem != null)
+                            else if (syncEntry == null)
                             {
-                                if (taskItem.Complete && !feedMapping.MoveCompletedTasksToFolder)
+                                if (taskEntry.Completed != null && !feedMapping.MoveCompletedTasksToFolder)
                                 {
                                     EventLogger.Trace("Skipping Entry - Item marked as completed.");
 
@@ -1025,7 +1025,7 @@ namespace torralia.core
                     {
                         // DateTime.Parse, bool.Parse, Enum.Parse and int.Parse throw on bad tag
                         // text. The caller then reports it through OnError.
-                        taskItem.ReminderTime = DateTime.Parse(m.Groups[1].Value);
+                        taskItem.ReminderTime = DateTime.Parse(m.Groups[1].Value, null, DateTimeStyles.AssumeUniversal);
                     }
                     m = Regex.Match(notes, @"\[X-REMINDER-SET\:(.*)\]");
                     if (m.Success)
@@ -1149,7 +1149,7 @@ namespace torralia.core
 
             // The existing Google time of day is kept, so a date-only Outlook value can be
             // combined with it below.
-            TimeSpan? taskTime = task.Due != null ? (TimeSpan?)(GL.TaskService.ParseDate(task.Due).TimeOfDay) : null;
+            TimeSpan? taskTime = task.Due != null ? (TimeSpan?)(GL.TaskService.ParseDate(task.Due).ToUniversalTime().TimeOfDay) : null;
 
             task.Title = ParseUtil.StripLineBreaks(taskItem.Subject);
             task.Due = null;
@@ -1178,9 +1178,8 @@ namespace torralia.core
            
             if (task.Due != null && taskTime != null)
             {
-                // This adds the old time of day to the new date. If the new date already carries a
-                // time, the two times add up.
-                task.Due = GL.TaskService.ParseDate(task.Due).Add(taskTime.Value).ToString("yyyy-MM-dd\\THH\\:mm\\:ss.fff\\Z");
+                // This adds the old UTC time of day to the new date, which is read as UTC midnight.
+                task.Due = GL.TaskService.ParseDate(task.Due).ToUniversalTime().Add(taskTime.Value).ToString("yyyy-MM-dd\\THH\\:mm\\:ss.fff\\Z");
             }
 
             // The status is reset to needsAction above, so any non-complete Outlook status reopens

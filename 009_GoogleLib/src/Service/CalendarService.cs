@@ -776,7 +776,7 @@ namespace GoogleLib.Service {
 				batch.Queue<Event>(delete,
 					(content, error, i, message) => {
 						results.Add(new SyncResult<Event>() {
-							Item = events[i],
+							Item = entry,
 							Error = error,
 							Message = message.StatusCode.ToString(),
 							Index = i,
@@ -784,7 +784,7 @@ namespace GoogleLib.Service {
 						});
 						// 404 and 410 mean the event is already gone on the server, so it is
 						// dropped from the cache as well.
-						if(error == null || error.Code == 404 || error.Code == 410 || error.Code == 200) _cache.RemoveObject<Event>(events[i].Id, calendarId);
+						if(error == null || error.Code == 404 || error.Code == 410 || error.Code == 200) _cache.RemoveObject<Event>(entry.Id, calendarId);
 					});
 				count++;
 				if(count == 50) {
@@ -811,9 +811,9 @@ namespace GoogleLib.Service {
 						.Where(x => {
 							if((x.Start == null) || (x.Status == "cancelled")) return false;
 							var dateMatch = GetEventDate(x.Start) == startDate;
-							// Private entries match on date and exception state alone, and a title
-							// is only compared in the sense that either side is empty.
-							var titleMatch = string.IsNullOrEmpty(x.Summary) || string.IsNullOrEmpty(title);
+							// Private entries match on date and exception state, and on a title that
+							// is the same or left empty.
+							var titleMatch = string.IsNullOrEmpty(x.Summary) || x.Summary == title;
 							var exceptionMatch = isException == (x.RecurringEventId != null);
 							return dateMatch && titleMatch && exceptionMatch;
 						}).ToList();

@@ -14,7 +14,7 @@ namespace torralia.Tests.Google
     [Collection("Outlook stand-in")]
     public class GoogleSyncJobsTests
     {
-        static List<T> Items<T>(Outlook.MAPIFolder folder)
+        internal static List<T> Items<T>(Outlook.MAPIFolder folder)
         {
             return folder.Items.Cast<object>().OfType<T>().ToList();
         }
@@ -75,7 +75,7 @@ namespace torralia.Tests.Google
             }
         }
 
-        static Outlook._TaskItem NewTask(OutlookUser user, string subject, DateTime? due, string categories = null)
+        internal static Outlook._TaskItem NewTask(OutlookUser user, string subject, DateTime? due, string categories = null)
         {
             var task = (Outlook._TaskItem)user.Folder(Outlook.OlDefaultFolders.olFolderTasks).Items.Add(Outlook.OlItemType.olTaskItem);
             task.Subject = subject;
