@@ -23,6 +23,7 @@ namespace torralia.core
 		private volatile bool _running;
 		private IController _controller;
 		private Thread _thread;
+		private frmSyncStatus _status;
 		private System.Windows.Forms.Timer _timer;
 
 		public event SyncEndedHandler SyncEnded;
@@ -87,16 +88,18 @@ namespace torralia.core
 			_abort = false;
 			_running = true;
 			Controller.SetSyncRunning(true);
-			_thread = new Thread(() => Run(contacts, calendars, notes, tasks));
+			_thread = new Thread(() => Run(showDialog, allowMinimize && _settings.SYNCTASK_MINPROG, contacts, calendars, notes, tasks));
 			_thread.IsBackground = true;
 			_thread.SetApartmentState(ApartmentState.STA);
 			_thread.Start();
 		}
 
-		private void Run(bool contacts, bool calendars, bool notes, bool tasks)
+		private void Run(bool showDialog, bool minimized, bool contacts, bool calendars, bool notes, bool tasks)
 		{
 			try
 			{
+				// The status window and the error dialogs belong to this thread, which runs the mappings.
+				if (showDialog) (_status = new frmSyncStatus(minimized)).Show();
 				EventLogger.Trace("Sync started.");
 				if (calendars) SyncCalendars();
 				if (contacts) SyncContacts();
@@ -116,6 +119,8 @@ namespace torralia.core
 			}
 			finally
 			{
+				if (_status != null) _status.Dispose();
+				_status = null;
 				_controller = null;
 				_running = false;
 				Controller.SetSyncRunning(false);
@@ -426,7 +431,7 @@ namespace torralia.core
 
 		/// <summary>
 		/// Runs both directions of one enabled mapping, the primary direction first. A failure is
-		/// logged and the next mapping runs.
+		/// logged and shown, and the next mapping runs.
 		/// </summary>
 		private void RunMapping(IController controller, bool enabled, SyncDirection primary, bool toOutlook, Action outlookPass, bool toService, Action servicePass)
 		{
@@ -447,7 +452,7 @@ namespace torralia.core
 			}
 			catch (Exception ex)
 			{
-				EventLogger.TraceError("Sync mapping failed.", ex);
+				ShowError("Sync mapping failed.", ex);
 			}
 			finally
 			{
@@ -483,6 +488,7 @@ namespace torralia.core
 		private void OnStatus(string statusMessage, string activeEvent, long index, long total)
 		{
 			EventLogger.Trace("{0} {1} ({2}/{3})", statusMessage, activeEvent, index, total);
+			if (_status != null) _status.SetStatus(statusMessage, activeEvent, index, total);
 		}
 
 		/// <summary>
@@ -490,8 +496,21 @@ namespace torralia.core
 		/// </summary>
 		private void OnError(Exception ex, string subject, bool continueOnError, ref bool cancel)
 		{
-			EventLogger.TraceError("Sync error [" + subject + "]", ex);
+			ShowError("Sync error [" + subject + "]", ex);
 			cancel = !continueOnError;
+		}
+
+		/// <summary>
+		/// Logs the error and shows it; the dialog closes itself after ERRORDLG_TIMEOUT seconds when
+		/// ERRORDLG_AUTOCLOSE is on.
+		/// </summary>
+		private void ShowError(string message, Exception ex)
+		{
+			EventLogger.TraceError(message, ex);
+			using (var dialog = new frmError(message, ex, _settings.ERRORDLG_AUTOCLOSE ? _settings.ERRORDLG_TIMEOUT : -1))
+			{
+				dialog.ShowDialog();
+			}
 		}
 
 		#endregion

@@ -67,7 +67,8 @@ namespace torralia.Tests.PocketInformant
                 var account = new PIAccount();
                 var phone = account.SignIn("phone");
                 var mapping = PayRent(job, account, phone, "guess");
-                job.Sync(s => s.TaskMappingsPocketInformant.Add(mapping), tasks: true);
+                // The error dialog closes itself, as the user may set it to.
+                job.Sync(s => { s.TaskMappingsPocketInformant.Add(mapping); s.ERRORDLG_AUTOCLOSE = true; s.ERRORDLG_TIMEOUT = 1; }, tasks: true);
 
                 phone.RefreshCache(false, true, false);
                 Assert.Empty(phone.GetTasks(mapping.GoogleFeedPath));
