@@ -298,7 +298,7 @@ namespace torralia.TrayClient
             Process[] procs = Process.GetProcessesByName("torraLia");
             if ( procs != null )
             {
-                if (procs.Count( x => !string.IsNullOrEmpty(x.StartInfo.Arguments) ) > 1)
+                if (procs.Length > 1)
                 {
                     return;
                 }
@@ -838,7 +838,7 @@ namespace torralia.TrayClient
 				    if ( ( DateTime.Now - _lastRefresh ).TotalSeconds > 5 )
 				    {
 					    TrayClientSettings.TraySettings trayService = TrayClientSettings.Get();
-					    m_syncProcess.Enabled = trayService.AutoSync;
+					    m_syncProcess.Enabled = m_backgroundSyncMode && trayService.AutoSync;
 					    _lastRefresh = DateTime.Now;
 				    }
 
@@ -975,7 +975,7 @@ namespace torralia.TrayClient
         {
 			EventLogger.Trace("ExportSettings");			
 			SaveFileDialog fileDlg = new SaveFileDialog();
-			fileDlg.FileName  = "torraLiaSettings_" + DateTime.Now.ToString("yyyy-MM-dd-hh-mm-ss") + ".tar";
+			fileDlg.FileName  = "torraLiaSettings_" + DateTime.Now.ToString("yyyy-MM-dd-HH-mm-ss") + ".tar";
 			fileDlg.Filter = "torraLia Settings (*.tar)|*.tar" ;
 			fileDlg.FilterIndex = 1 ; 
 			fileDlg.Title = "torraLia - Backup Settings" ;

@@ -443,8 +443,10 @@ namespace torralia.addin
 				// The tray auto-sync flag lives outside the settings file, so it is copied in
 				// before the dialog and written back only on OK.
 				m_settings.SYNC_FROM_TRAY = traySettings.AutoSync;
+				// The dialog's own object: a sync started meanwhile replaces m_settings.
+				UserSettings settings = m_settings;
 
-                m_frmSettings = new frmSettingsEx(ref m_settings, this.applicationObject);
+                m_frmSettings = new frmSettingsEx(ref settings, this.applicationObject);
 				m_frmSettings.FormClosed += delegate(object sender, System.Windows.Forms.FormClosedEventArgs e)
 				{
                     // The form may already have been cleared, so the handler does nothing then.
@@ -452,14 +454,14 @@ namespace torralia.addin
 
                     System.Windows.Forms.Form dlg = (System.Windows.Forms.Form)sender;
 					if (dlg.DialogResult == DialogResult.OK) {
-						m_settings.Save();
-						m_syncProcess.Settings = m_settings;
-                        traySettings.AutoSync = m_settings.SYNC_FROM_TRAY;
+						settings.Save();
+						m_syncProcess.Settings = settings;
+                        traySettings.AutoSync = settings.SYNC_FROM_TRAY;
                         TrayClientSettings.Set(traySettings);
  					} else { 					
 						// Cancel reloads from file to discard edits the dialog made to the shared
 						// settings object.
-						m_settings.Load();
+						settings.Load();
 					}
                     m_frmSettings = null;
                 };

@@ -141,13 +141,14 @@ namespace torralia.addin
 				//Outlook key's off the masking of the bitmap.  Anything that is 
 				//non-transparent is used to mask the bitmap.  Anything that is Magenta or equal 
 				//to the color in 0,0 is masked out, so make it white here...
+				Color corner = b.GetPixel(0,0);
 				for (int x = 0; x < b.Width; x++) 
 				{
 					for (int y = 0; y < b.Height; y++)
 					{
 						// Pixels that are magenta or match the top-left pixel become white and
 						// everything else black, producing the mask Outlook uses for transparency.
-						if ((b.GetPixel(x,y) == Color.FromArgb(255,255,0,255)) || (b.GetPixel(x,y) == b.GetPixel(0,0)))
+						if ((b.GetPixel(x,y) == Color.FromArgb(255,255,0,255)) || (b.GetPixel(x,y) == corner))
 						{
 							b.SetPixel(x,y,Color.White);
 						}

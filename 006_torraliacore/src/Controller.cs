@@ -251,7 +251,7 @@ namespace torralia.core
 
 		private static IEnumerable<string> SettingsFiles()
 		{
-			return Directory.GetFiles(WorkingDir, "*.dat").Concat(Directory.GetFiles(WorkingDir, TrayClientSettings.FILE_NAME));
+			return Directory.GetFiles(WorkingDir, "settings*.dat").Concat(Directory.GetFiles(WorkingDir, TrayClientSettings.FILE_NAME));
 		}
 
 		/// <summary>

@@ -84,6 +84,13 @@ namespace torralia.core
         /// </summary>
         public static string BusyStatus(this GoogleIcal.Event evt)
         {
+            // Tentative is tested first: Google sends only opaque, transparent or no transparency.
+            // This spelling is correct here, while the mail client label for the same state is
+            // "tenative", so the two never match as text.
+            if (evt.Status == "tentative")
+            {
+                return "tentative";
+            }
             switch (evt.Transparency)
             {
                 case "transparent":
@@ -91,16 +98,6 @@ namespace torralia.core
                 case "opaque":
                 case null:
                     return "busy";
-                // Tentative is only reported when transparency is some other value; an opaque or
-                // missing one still gives "busy".
-                default:
-                    // This spelling is correct here, while the mail client label for the same
-                    // state is "tenative", so the two never match as text.
-                    if (evt.Status == "tentative")
-                    {
-                        return "tentative";
-                    }
-                    break;
             }
 
             return null;

@@ -68,7 +68,7 @@ namespace torralia.core
 			row("Outlook folder", txtFolder, btnFolder);
 			options.Controls.AddRange(new Control[] { chkToOutlook, chkToService, chkDeletes, chkConfirmDeletes, chkOverwrite });
 			row("Options", options, null);
-			var ok = new Button { Text = "OK", DialogResult = DialogResult.OK };
+			var ok = new Button { Text = "OK" };
 			var cancel = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel };
 			var buttons = new FlowLayoutPanel { FlowDirection = FlowDirection.RightToLeft, Dock = DockStyle.Fill, AutoSize = true };
 			buttons.Controls.Add(cancel);
@@ -91,8 +91,8 @@ namespace torralia.core
 				if (Remote == null && !Uri.IsWellFormedUriString(RemoteValue, UriKind.Absolute) || _folder == null)
 				{
 					MessageBox.Show(this, "Sign in, then choose what to sync and the Outlook folder.", Text);
-					DialogResult = DialogResult.None;
 				}
+				else DialogResult = DialogResult.OK;
 			};
 			if (_outlook != null)
 			{

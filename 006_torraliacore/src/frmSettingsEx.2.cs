@@ -34,6 +34,9 @@ namespace torralia.core
 			notesFeedListEvernote.Items.Clear();
 			taskFeedListTodoist.Items.Clear();
 			notesFeedListGoogleKeep.Items.Clear();
+			taskFeedListDav.Items.Clear();
+			notesFeedListSimplenote.Items.Clear();
+			taskFeedListToDo.Items.Clear();
 
 			// A null mapping collection is skipped and leaves its list empty. Each non-empty list
 			// gets its first row selected, so there is a current item from the start.

@@ -476,7 +476,7 @@ namespace torralia.core
 		private void OnExportSettings(object sender, EventArgs e)
 		{
 			SaveFileDialog fileDlg = new SaveFileDialog();
-			fileDlg.FileName = "torraLiaSettings_" + DateTime.Now.ToString("yyyy-MM-dd-hh-mm-ss") + ".tar";
+			fileDlg.FileName = "torraLiaSettings_" + DateTime.Now.ToString("yyyy-MM-dd-HH-mm-ss") + ".tar";
 			fileDlg.Filter = "torraLia Settings (*.tar)|*.tar";
 			fileDlg.FilterIndex = 1;
 			fileDlg.Title = "torraLia - Backup Settings";
@@ -590,10 +590,10 @@ namespace torralia.core
 		private void OnVerifyProxySettings(object sender, EventArgs e)
 		{
 			UpdateData(true);
-			Controller.InitProxy(m_settings);
 			Cursor = Cursors.WaitCursor;
 			try
 			{
+				Controller.InitProxy(m_settings);
 				HttpWebRequest request = (HttpWebRequest)WebRequest.Create(txtTestConnectionURI.Text);
 				request.Proxy = Controller.Proxy;
 				request.Timeout = 30000;

@@ -141,9 +141,7 @@ namespace torralia.core.configuration {
                     command.Parameters.AddWithValue("@ID",syncEntry.ID);
                     command.Parameters.AddWithValue("@GOOGLE_ENTRYURI",syncEntry.GOOGLE_ENTRYURI);
                     command.Parameters.AddWithValue("@OUTLOOK_ENTRYSTART",syncEntry.OUTLOOK_ENTRYSTART.Ticks);
-                    // Quotes are doubled even though the value is bound as a parameter, so the
-                    // stored name keeps the doubled quotes and ToSyncEntry does not undo that.
-                    command.Parameters.AddWithValue("@GOOGLE_ENTRY_NAME",syncEntry.GOOGLE_ENTRY_NAME.Replace("'","''"));
+                    command.Parameters.AddWithValue("@GOOGLE_ENTRY_NAME",syncEntry.GOOGLE_ENTRY_NAME);
                     command.Parameters.AddWithValue("@EXTERNAL_SYNC_TAG",syncEntry.EXTERNAL_SYNC_TAG);
                     // The affected row count is not checked, so an update that matches nothing
                     // passes silently.
@@ -188,7 +186,7 @@ namespace torralia.core.configuration {
                     command.Parameters.AddWithValue("@FEEDID",syncEntry.FEEDID);
                     command.Parameters.AddWithValue("@GOOGLE_ENTRYURI",syncEntry.GOOGLE_ENTRYURI);
                     command.Parameters.AddWithValue("@OUTLOOK_ENTRYSTART",syncEntry.OUTLOOK_ENTRYSTART.Ticks);
-                    command.Parameters.AddWithValue("@GOOGLE_ENTRY_NAME",syncEntry.GOOGLE_ENTRY_NAME.Replace("'","''"));
+                    command.Parameters.AddWithValue("@GOOGLE_ENTRY_NAME",syncEntry.GOOGLE_ENTRY_NAME);
                     command.Parameters.AddWithValue("@EXTERNAL_SYNC_TAG",syncEntry.EXTERNAL_SYNC_TAG);
                     int rows=command.ExecuteNonQuery();
                 }

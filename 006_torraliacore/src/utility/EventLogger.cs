@@ -11,7 +11,6 @@ namespace torralia.core.utility
 	public class EventLogger
 	{
 		public static string _lastSource = null;
-		public static StackTrace _st = null;
 		public static bool _debug = false;
 
         public static bool Debug
@@ -68,14 +67,11 @@ namespace torralia.core.utility
 
 		private static void _Trace(string level, string message)
 		{
-			// The stack trace is captured once and cached in a static field, so every later call
-			// reports the frame from that first capture.
-			if (_st == null)
-			{
-				_st = new StackTrace(1);
-			}
-
-			StackFrame sf = _st.GetFrame(0);
+			// The stack trace is taken on each call; the logger's own frames are skipped.
+			StackTrace st = new StackTrace(1);
+			StackFrame sf = st.GetFrame(0);
+			for (int i = 1; i < st.FrameCount && sf.GetMethod().ReflectedType == typeof(EventLogger); i++)
+				sf = st.GetFrame(i);
 
 			Type type = sf.GetMethod().ReflectedType;
 

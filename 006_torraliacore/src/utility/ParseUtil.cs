@@ -75,9 +75,9 @@ namespace torralia.core.utility
                 return string.Empty;
             }
 
-            // Runs of three line breaks are deleted outright rather than collapsed, so "a\n\n\nb"
-            // becomes "ab".
-            var output = text.Replace("\r\n\r\n\r\n", "").Replace("\n\n\n", "").Trim(NewLineChars);
+            // Runs of three or more line breaks collapse to one blank line, so "a\n\n\nb" becomes
+            // "a\n\nb".
+            var output = Regex.Replace(Regex.Replace(text, @"(\r\n){3,}", "\r\n\r\n"), @"\n{3,}", "\n\n").Trim(NewLineChars);
             return CleanupNotes(output);
         }	
         
@@ -143,9 +143,9 @@ namespace torralia.core.utility
                 {
                     uri = uri.Substring(0, uri.Length - 1);
                 }
-                // Replaces the pattern "url <url>" with the bare url; the slash-trimmed uri above
-                // is not used in the search text.
-                result = result.Replace(string.Format("{1} {0}", match.Groups[0].Value, match.Groups[2].Value), match.Groups[1].Value);
+                // Replaces the pattern "url <url>" with the bare url; the shown url may lack the
+                // scheme or the trailing slash.
+                result = Regex.Replace(result, @"(http[s]?://)?" + Regex.Escape(uri) + "/? " + Regex.Escape(match.Groups[0].Value), m => match.Groups[1].Value);
             }
 
             return result;
@@ -438,11 +438,12 @@ namespace torralia.core.utility
 			throw new Exception("Invalid date format: [" + dateTime + "]");
 		}
         /// <summary>
-        /// Every "x" is treated as an extension marker and replaced before any stripping happens.
+        /// Every "x" is treated as an extension marker; the stripping keeps it and it is replaced
+        /// afterwards, so the prefix is not stripped.
         /// </summary>
         public static string FormatPhoneNumber(string phone, bool stripFormatting=false, bool removeWhiteSpace=false, string extensionPrefix=null)
         {
-            if (!string.IsNullOrEmpty(extensionPrefix))
+            if (!stripFormatting && !string.IsNullOrEmpty(extensionPrefix))
             {
                 phone = phone.Replace("x", extensionPrefix);
             }
@@ -471,14 +472,15 @@ namespace torralia.core.utility
                 var isCharNumber = Char.IsNumber(phone[i]);
                 var isPlusSign = phone[i] == '+';
                 var isCharWhiteSPace = (!removeWhiteSpace && phone[i] == ' ');
+                var isExtension = phone[i] == 'x' && !string.IsNullOrEmpty(extensionPrefix);
 
-                if (isCharNumber || isPlusSign || isCharWhiteSPace)
+                if (isCharNumber || isPlusSign || isCharWhiteSPace || isExtension)
                 {
                     returnValue.Append(phone[i]);
                 }
             }
 
-            return returnValue.ToString();
+            return returnValue.ToString().Replace("x", extensionPrefix);
         }
 	}
 }
