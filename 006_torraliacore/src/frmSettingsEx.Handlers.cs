@@ -492,8 +492,6 @@ namespace torralia.core
 					new frmError("Error backing up settings. ", ex).ShowDialog();
 				}
 			}
-			// The button's DialogResult would otherwise close the dialog.
-			DialogResult = DialogResult.None;
 		}
 
 		private void OnImportSettings(object sender, EventArgs e)
@@ -520,7 +518,6 @@ namespace torralia.core
 					new frmError("Error restoring settings. ", ex).ShowDialog();
 				}
 			}
-			DialogResult = DialogResult.None;
 		}
 
 		/// <summary>The interval, kinds and time frame apply only with automatic sync on.</summary>
