@@ -457,7 +457,8 @@ namespace torralia.TrayClient
 
             m_backgroundSyncMode = true;
             mnuAutoSync.Enabled = false;
-            OutlookAccessor.ProfileName = null;
+            // Outlook is started in the profile chosen under Sync Profile, whose files are used.
+            OutlookAccessor.ProfileName = Controller.ProfileName = traySettings.ProfileName;
 
             // determine outlook profile loaded
             string defaultOutlookProfileName = OutlookService.GetOutlookDefaultProfileName();

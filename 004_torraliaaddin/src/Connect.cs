@@ -16,7 +16,7 @@ namespace torralia.addin
 	// this class is required to expose.
 	//
 	[GuidAttribute("372473D0-6DAD-4BD8-87A4-C6C7E7CDD984"), ProgId("torraLia.Connect")]
-	public partial class Connect : Object, Extensibility.IDTExtensibility2, IRibbonEventHandler, IOutlookAccessor
+	public partial class Connect : Object, Extensibility.IDTExtensibility2, Microsoft.Office.Core.IRibbonExtensibility, IRibbonEventHandler, IOutlookAccessor
 	{
 		private System.Collections.ArrayList m_toolBars;
 		private SyncTable m_syncTable;
@@ -542,6 +542,38 @@ namespace torralia.addin
 		}
 
 		#region Ribbon
+
+		/// <summary>
+		/// Outlook 2010 and later ask for the ribbon of each kind of window; the add-in's tab is on
+		/// the explorer's ribbon only.
+		/// </summary>
+		public string GetCustomUI(string RibbonID)
+		{
+			if (RibbonID != "Microsoft.Outlook.Explorer")
+				return null;
+			using (System.IO.StreamReader reader = new System.IO.StreamReader(GetType().Assembly.GetManifestResourceStream("torralia.addin.Ribbon.xml")))
+			{
+				return reader.ReadToEnd();
+			}
+		}
+
+		/// <summary>
+		/// The onAction callback of every ribbon button; the button's id names the command.
+		/// </summary>
+		public void OnRibbonAction(Microsoft.Office.Core.IRibbonControl control)
+		{
+			switch (control.Id)
+			{
+				case "Sync": OnSync(); break;
+				case "Settings": OnSettings(); break;
+				case "SyncCalendars": OnSyncCalendars(); break;
+				case "SyncContacts": OnSyncContacts(); break;
+				case "SyncTasks": OnSyncTasks(); break;
+				case "SyncNotes": OnSyncNotes(); break;
+				case "RemoveDuplicates": OnRemoveDuplicates(); break;
+				case "Help": OnHelp(); break;
+			}
+		}
 
 		public void OnSync()
 		{

@@ -9,7 +9,7 @@ namespace torralia.core
 {
 	/// <summary>
 	/// The tray client's handle on Outlook. Reading Instance starts Outlook (or attaches to the
-	/// running one) when no reference is held; setting it to null releases the reference.
+	/// running one) in ProfileName when no reference is held; setting it to null releases the reference.
 	/// </summary>
 	public class OutlookAccessor : IOutlookAccessor
 	{
@@ -31,6 +31,7 @@ namespace torralia.core
 					try
 					{
 						_instance = new Application();
+						_instance.Session.Logon(ProfileName, System.Reflection.Missing.Value, false, false);
 					}
 					catch (Exception ex)
 					{

@@ -1,8 +1,9 @@
 // Outlook host example: does what Outlook does for its add-in, no more. It starts the Outlook
 // stand-in with the add-in registered in its store (the add-in assembly beside this program, found
-// by its ProgId), fires the add-in's own command named on the command line, waits while that
-// command runs (a sync, or the windows it opened), and shuts Outlook down, which closes the
-// explorer and calls OnBeginShutdown and OnDisconnection.
+// by its ProgId), clicks the add-in's button named on the command line where Outlook shows it (the
+// ribbon from version 14 on, the toolbar before), waits while that command runs (a sync, or the
+// windows it opened), and shuts Outlook down, which closes the explorer and calls OnBeginShutdown
+// and OnDisconnection.
 using System;
 using System.IO;
 using System.Linq;
@@ -16,17 +17,17 @@ namespace OutlookHost
 {
 	static class Program
 	{
-		/// <summary>Command word: the add-in's ribbon/toolbar handler it fires.</summary>
+		/// <summary>Command word: the label of the add-in's ribbon/toolbar button it clicks.</summary>
 		static readonly string[][] Commands =
 		{
-			new[] { "sync", "OnSync" },
-			new[] { "sync-calendars", "OnSyncCalendars" },
-			new[] { "sync-contacts", "OnSyncContacts" },
-			new[] { "sync-tasks", "OnSyncTasks" },
-			new[] { "sync-notes", "OnSyncNotes" },
-			new[] { "settings", "OnSettings" },
-			new[] { "dupes", "OnRemoveDuplicates" },
-			new[] { "help", "OnHelp" },
+			new[] { "sync", "Sync" },
+			new[] { "sync-calendars", "Sync Calendars" },
+			new[] { "sync-contacts", "Sync Contacts" },
+			new[] { "sync-tasks", "Sync Tasks" },
+			new[] { "sync-notes", "Sync Notes" },
+			new[] { "settings", "Settings" },
+			new[] { "dupes", "Remove Duplicates" },
+			new[] { "help", "Help" },
 			// Outlook's own part: another program's command through OnAddInsUpdate ("command torraLia.Sync"),
 			// the user closing the last window, and Outlook left running a while after it started.
 			new[] { "command", null },
@@ -77,8 +78,10 @@ namespace OutlookHost
 				outlook.ActiveExplorer().Close();
 			else if (word == "start")
 				for (int i = 0; i < 650; i++) { System.Windows.Forms.Application.DoEvents(); Thread.Sleep(100); } // a startup sync comes a minute after start
+			else if (int.Parse(outlook.Version.Split('.')[0]) > 13)
+				outlook.ActiveExplorer().Ribbon.First(b => b.Label == command[1]).Execute();
 			else
-				addIn.Object.GetType().GetMethod(command[1]).Invoke(addIn.Object, null);
+				ToolbarButton(outlook.ActiveExplorer().CommandBars["torraLia"].Controls, command[1]).Execute();
 
 			// Outlook keeps running while the command's work goes on: a sync, or windows it opened.
 			while (System.Windows.Forms.Application.OpenForms.Count > 0 || SyncRunning())
@@ -89,6 +92,12 @@ namespace OutlookHost
 
 			outlook.Quit();
 			return 0;
+		}
+
+		/// <summary>The toolbar's button of that caption, on the bar or in its menu.</summary>
+		static CommandBarButton ToolbarButton(CommandBarControls controls, string caption)
+		{
+			return controls.Cast<CommandBarControl>().Select(c => c is CommandBarPopup menu ? ToolbarButton(menu.Controls, caption) : c as CommandBarButton).FirstOrDefault(b => b?.Caption == caption);
 		}
 
 		static bool SyncRunning()

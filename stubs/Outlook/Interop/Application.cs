@@ -1,9 +1,10 @@
 // Stand-in for the Outlook interop: the application. `new Application()` starts Outlook in this
-// process (or attaches to the one already started): it loads the store, opens an explorer and
-// connects the COM add-ins registered in the store ("AddIns": ProgIds) or, as Outlook does, under
-// the Outlook Addins registry key with LoadBehavior 3, found by their ProgId attribute among the
-// assemblies beside the stand-in and the program. Quit closes the explorer,
-// disconnects the add-ins and writes the store.
+// process (or attaches to the one already started): it loads the store and opens an explorer. Its
+// session opens at NameSpace.Logon or the first use of its explorers or add-ins; then it connects
+// the COM add-ins registered in the store ("AddIns": ProgIds) or, as Outlook does, under the Outlook
+// Addins registry key with LoadBehavior 3, found by their ProgId attribute among the assemblies
+// beside the stand-in and the program, and from version 14 on shows the buttons of their ribbon
+// XML in the explorer. Quit closes the explorer, disconnects the add-ins and writes the store.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -11,6 +12,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
+using System.Xml.Linq;
 using Extensibility;
 using Microsoft.Office.Core;
 
@@ -47,7 +49,6 @@ namespace Microsoft.Office.Interop.Outlook
 			H = new Host { Store = Store.Load(Store.DefaultPath) };
 			H.Namespace = new NameSpace(H.Store);
 			H.ExplorerList.Add(new Explorer(H.ExplorerList));
-			ConnectAddIns();
 		}
 
 		public string Name { get { return "Outlook"; } }
@@ -55,11 +56,41 @@ namespace Microsoft.Office.Interop.Outlook
 		public NameSpace Session { get { return H.Namespace; } }
 		public Application Application { get { return (Application)this; } }
 		public TimeZones TimeZones { get { return new TimeZones(); } }
-		public Explorers Explorers { get { return new Explorers(H); } }
-		public COMAddIns COMAddIns { get { return new COMAddIns(H.AddIns); } }
+		public Explorers Explorers { get { return new Explorers(Open()); } }
+		public COMAddIns COMAddIns { get { return new COMAddIns(Open().AddIns); } }
 
 		public NameSpace GetNamespace(string Type) { return H.Namespace; }
-		public Explorer ActiveExplorer() { return H.ExplorerList.LastOrDefault(); }
+		public Explorer ActiveExplorer() { return Open().ExplorerList.LastOrDefault(); }
+
+		/// <summary>Outlook used before any Logon opens the default profile's session.</summary>
+		private Host Open()
+		{
+			if (H.Namespace.Profile == null) LogOn(null);
+			return H;
+		}
+
+		/// <summary>
+		/// Opens the session in the profile named (none: the default profile), one listed under
+		/// Outlook's profile keys, and loads the add-ins. Outlook runs one profile: asked for another
+		/// while its session is open, it shuts down and starts again in that one.
+		/// </summary>
+		internal void LogOn(string profile)
+		{
+			if (string.IsNullOrEmpty(profile)) profile = Store.DefaultProfile();
+			else if (!Store.IsListed(profile)) throw new COMException("The profile " + profile + " is not listed.", unchecked((int)0x8004010F));
+			if (string.Equals(profile, H.Namespace.Profile, StringComparison.OrdinalIgnoreCase)) return;
+			if (H.Namespace.Profile != null)
+			{
+				Quit();
+				_running = (Application)this;
+				H.Quitting = false;
+				H.AddIns.Clear();
+				H.Instances.Clear();
+				H.ExplorerList.Add(new Explorer(H.ExplorerList));
+			}
+			H.Namespace.Profile = profile;
+			ConnectAddIns();
+		}
 
 		/// <summary>Outlook shutting down: explorers close, add-ins get OnBeginShutdown and OnDisconnection, the store is written.</summary>
 		public void Quit()
@@ -105,6 +136,8 @@ namespace Microsoft.Office.Interop.Outlook
 					H.Instances[addIn] = instance;
 					Array custom = new object[0];
 					instance.OnConnection(this, ext_ConnectMode.ext_cm_Startup, addIn, ref custom);
+					if (instance is IRibbonExtensibility ribbon && int.TryParse(Version.Split('.')[0], out int major) && major > 13)
+						ShowRibbon(instance, ribbon.GetCustomUI("Microsoft.Outlook.Explorer"));
 					instance.OnStartupComplete(ref custom);
 				}
 				catch (System.Exception ex)
@@ -113,6 +146,15 @@ namespace Microsoft.Office.Interop.Outlook
 					Console.Error.WriteLine("Outlook stand-in: add-in " + progId + " failed to start: " + ex);
 				}
 			}
+		}
+
+		/// <summary>The explorers show the buttons of the add-in's ribbon XML (none when it gives no XML).</summary>
+		private void ShowRibbon(object addIn, string xml)
+		{
+			if (string.IsNullOrEmpty(xml)) return;
+			foreach (XElement b in XDocument.Parse(xml).Descendants().Where(e => e.Name.LocalName == "button"))
+				foreach (Explorer e in H.ExplorerList)
+					e.Ribbon.Add(new RibbonButton(addIn, (string)b.Attribute("id"), (string)b.Attribute("label"), (string)b.Attribute("onAction")));
 		}
 
 		private static readonly string InteropName = typeof(IDTExtensibility2).Assembly.GetName().Name;
@@ -156,14 +198,18 @@ namespace Microsoft.Office.Interop.Outlook
 	public abstract class _NameSpace
 	{
 		internal Store Store;
+		internal string Profile;
 		public string Type { get { return "MAPI"; } }
 		public NameSpace Session { get { return (NameSpace)this; } }
 		public Application Application { get { return Application.Running; } }
-		public string CurrentProfileName { get { return Store.ProfileName; } }
+		public string CurrentProfileName { get { return Profile ?? Store.ProfileName; } }
 		public Recipient CurrentUser { get { return new Recipient { Name = Store.CurrentUser, Address = Store.CurrentUser, Resolved = true }; } }
 		public Categories Categories { get { return new Categories(Store.Categories); } }
 		public Folders Folders { get { return new Folders(Store.Root); } }
 		public object MAPIOBJECT { get { return null; } }
+
+		/// <summary>Opens Outlook's session in the profile named (null or Missing: the default); nothing changes when it is open in that profile.</summary>
+		public void Logon(object Profile = null, object Password = null, object ShowDialog = null, object NewSession = null) { Application.Running.LogOn(Profile as string); }
 
 		/// <summary>Throws "The message you specified cannot be found." for an unknown id.</summary>
 		public object GetItemFromID(string EntryIDItem, object EntryIDStore = null) { return Store.GetItem(EntryIDItem); }
@@ -210,6 +256,8 @@ namespace Microsoft.Office.Interop.Outlook
 		internal _Explorer(List<Explorer> owner) { _owner = owner; CommandBars = new CommandBars(); }
 		public Application Application { get { return Application.Running; } }
 		public CommandBars CommandBars { get; private set; }
+		/// <summary>Stand-in only: the buttons of the add-ins' ribbons in this window.</summary>
+		public List<RibbonButton> Ribbon { get; } = new List<RibbonButton>();
 		protected abstract void RaiseClose();
 
 		/// <summary>Closes the window: it leaves Explorers, then Close is raised (so the last one sees a count of 0).</summary>

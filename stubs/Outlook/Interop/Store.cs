@@ -1,5 +1,5 @@
-// Stand-in for the Outlook interop: the message store (one profile, one store) with its folders and
-// items, loaded from and written to the JSON file named by OUTLOOK_STANDIN_STORE.
+// Stand-in for the Outlook interop: the message store (one store, which every profile opens) with its
+// folders and items, loaded from and written to the JSON file named by OUTLOOK_STANDIN_STORE.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -60,10 +60,27 @@ namespace Microsoft.Office.Interop.Outlook
 				if (!store.Root.FolderList.Any(f => f.Name == d.Key))
 					store.Root.FolderList.Add(new MAPIFolder { Name = d.Key, DefaultItemType = d.Value });
 			store.Link(store.Root, null);
-			// Outlook's first start leaves its profile as the default MAPI profile.
-			using (var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows NT\CurrentVersion\Windows Messaging Subsystem\Profiles"))
+			// Outlook's first start lists its profile and leaves it as the default MAPI profile.
+			using (var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(ProfileKeys[2]))
+			{
+				key.CreateSubKey(store.ProfileName).Dispose();
 				if (key.GetValue("DefaultProfile") == null) key.SetValue("DefaultProfile", store.ProfileName);
+			}
 			return store;
+		}
+
+		/// <summary>Where Outlook lists its profiles, a subkey each: Outlook 2016, 2013, and MAPI's key (which holds DefaultProfile).</summary>
+		internal static readonly string[] ProfileKeys = { @"Software\Microsoft\Office\16.0\Outlook\Profiles", @"Software\Microsoft\Office\15.0\Outlook\Profiles", @"Software\Microsoft\Windows NT\CurrentVersion\Windows Messaging Subsystem\Profiles" };
+
+		internal static bool IsListed(string profile)
+		{
+			return ProfileKeys.Any(k => { using (var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(k + "\\" + profile)) return key != null; });
+		}
+
+		internal string DefaultProfile()
+		{
+			using (var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(ProfileKeys[2]))
+				return key?.GetValue("DefaultProfile") as string ?? ProfileName;
 		}
 
 		private void Link(MAPIFolder folder, MAPIFolder parent)

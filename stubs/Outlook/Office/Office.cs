@@ -1,5 +1,5 @@
-// Stand-in for the Office core interop (Microsoft.Office.Core): the COM add-in list of the host and
-// the command bars an add-in puts in an explorer window.
+// Stand-in for the Office core interop (Microsoft.Office.Core): the COM add-in list of the host,
+// the command bars an add-in puts in an explorer window and the ribbon it hands the host.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -125,6 +125,37 @@ namespace Microsoft.Office.Core
 		{
 			bool cancel = false;
 			Click?.Invoke(this, ref cancel);
+		}
+	}
+
+	/// <summary>What Office asks an add-in for its ribbon: the ribbon XML for the window named by RibbonID.</summary>
+	public interface IRibbonExtensibility
+	{
+		string GetCustomUI(string RibbonID);
+	}
+
+	/// <summary>The ribbon control an onAction callback is called for.</summary>
+	public interface IRibbonControl
+	{
+		string Id { get; }
+	}
+
+	/// <summary>
+	/// Stand-in only: a button of an add-in's ribbon XML as the explorer shows it. Execute is what a
+	/// user's click does: Office calls the add-in's onAction callback, found by its name.
+	/// </summary>
+	public class RibbonButton : IRibbonControl
+	{
+		private readonly object _callbacks;
+		public string Id { get; }
+		public string Label { get; }
+		public string OnAction { get; }
+
+		public RibbonButton(object callbacks, string id, string label, string onAction) { _callbacks = callbacks; Id = id; Label = label; OnAction = onAction; }
+
+		public void Execute()
+		{
+			_callbacks.GetType().GetMethod(OnAction, new[] { typeof(IRibbonControl) }).Invoke(_callbacks, new object[] { this });
 		}
 	}
 }
