@@ -164,6 +164,21 @@ namespace torralia.Tests
             Assert.True(Settings.SYNCTASK_LASTSYNC >= since.AddSeconds(-1), "no sync ended after " + since);
         }
 
+        /// <summary>Runs a test in another local zone: Mono reads TZ again once its cached zone is cleared;
+        /// only for the collection that runs alone.</summary>
+        public static void InZone(string zone, Action test)
+        {
+            string old = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", zone);
+            TimeZoneInfo.ClearCachedData();
+            try { test(); }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", old);
+                TimeZoneInfo.ClearCachedData();
+            }
+        }
+
         public void Dispose()
         {
             try

@@ -58,10 +58,7 @@ namespace torralia.Tests.CalDav
         [Fact]
         public void CalendarKeepsServerEditsZonesAndYears()
         {
-            string tz = Environment.GetEnvironmentVariable("TZ");
-            Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
-            TimeZoneInfo.ClearCachedData();
-            try
+            OutlookUser.InZone("Asia/Tokyo", () =>
             {
                 OnServer("MKCALENDAR", null, (url, client) =>
                 {
@@ -103,12 +100,7 @@ namespace torralia.Tests.CalDav
                         Assert.Equal(new object[] { Outlook.OlRecurrenceType.olRecursYearNth, 24 }, new object[] { years.RecurrenceType, years.Interval });
                     }
                 });
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("TZ", tz);
-                TimeZoneInfo.ClearCachedData();
-            }
+            });
         }
 
         // A server to-do due at a time of day pairs with the Outlook task due that day (no copy is

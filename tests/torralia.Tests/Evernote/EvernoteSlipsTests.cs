@@ -18,10 +18,7 @@ namespace torralia.Tests.Evernote
         [Fact]
         public void TasksPairByDueDayKeepTextBelowTheLinkAndTheLaterEditWins()
         {
-            string tz = Environment.GetEnvironmentVariable("TZ");
-            Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
-            TimeZoneInfo.ClearCachedData();
-            try
+            OutlookUser.InZone("Asia/Tokyo", () =>
             {
                 var account = new EvernoteAccount();
                 var phone = account.Open();
@@ -57,12 +54,7 @@ namespace torralia.Tests.Evernote
                     job.Sync(null, tasks: true);
                     Assert.Equal("Plan trip (Outlook)", phone.GetNote(note.Guid).Title);
                 }
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("TZ", tz);
-                TimeZoneInfo.ClearCachedData();
-            }
+            });
         }
     }
 }

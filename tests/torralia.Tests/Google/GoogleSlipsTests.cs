@@ -16,25 +16,12 @@ namespace torralia.Tests.Google
     [Collection("Outlook stand-in")]
     public class GoogleSlipsTests
     {
-        static void InZone(string zone, Action test)
-        {
-            string old = Environment.GetEnvironmentVariable("TZ");
-            Environment.SetEnvironmentVariable("TZ", zone);
-            TimeZoneInfo.ClearCachedData();
-            try { test(); }
-            finally
-            {
-                Environment.SetEnvironmentVariable("TZ", old);
-                TimeZoneInfo.ClearCachedData();
-            }
-        }
-
         // Tasks as events of a Google calendar, east of UTC: a task with no due date stays out; a body with
         // "&" comes back as written; an event edited in Google after the task was edited in Outlook wins.
         [Fact]
         public void TasksAsEventsSkipUndatedKeepTheBodyAndLetTheNewerEditWin()
         {
-            InZone("Asia/Tokyo", () =>
+            OutlookUser.InZone("Asia/Tokyo", () =>
             {
                 using (var user = new OutlookUser())
                 using (var account = new GoogleAccount())
@@ -83,7 +70,7 @@ namespace torralia.Tests.Google
         [Fact]
         public void TaskListSkipsCompletedKeepsReminderAndDueDay()
         {
-            InZone("Pacific/Kiritimati", () =>
+            OutlookUser.InZone("Pacific/Kiritimati", () =>
             {
                 using (var user = new OutlookUser())
                 using (var account = new GoogleAccount())
@@ -175,7 +162,7 @@ namespace torralia.Tests.Google
         [Fact]
         public void DriveNoteEditedLaterInDriveWins()
         {
-            InZone("Asia/Tokyo", () =>
+            OutlookUser.InZone("Asia/Tokyo", () =>
             {
                 using (var user = new OutlookUser())
                 using (var account = new GoogleAccount())
