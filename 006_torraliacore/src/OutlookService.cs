@@ -1173,8 +1173,9 @@ namespace torralia.core
                 pattern.DayOfMonth = int.Parse(parts["BYMONTHDAY"]);
             if (parts["BYMONTH"] != null)
                 pattern.MonthOfYear = int.Parse(parts["BYMONTH"]);
+            // Outlook keeps a yearly interval in months: INTERVAL=2 becomes 24, as RRuleParser reads it.
             if (parts["INTERVAL"] != null)
-                pattern.Interval = int.Parse(parts["INTERVAL"]);
+                pattern.Interval = int.Parse(parts["INTERVAL"]) * (freq == "YEARLY" ? 12 : 1);
 
             if (parts["COUNT"] != null)
             {

@@ -105,7 +105,7 @@ namespace torralia.Tests.CalDav
 
         // A server to-do due at a time of day pairs with the Outlook task due that day (no copy is
         // made); High and Low go up as 3 and 7 and come back so after a server edit; a task every
-        // second year goes up as INTERVAL=2.
+        // second year goes up as INTERVAL=2 and comes back so.
         [Fact]
         public void TasksPairByDayKeepImportanceAndYears()
         {
@@ -142,7 +142,9 @@ namespace torralia.Tests.CalDav
                     outlook.Sync(tasks: true);
 
                     Assert.Equal(Outlook.OlImportance.olImportanceLow, ((Outlook._TaskItem)outlook.App.Session.GetItemFromID(rent.EntryID)).Importance);
-                    Assert.Equal(Outlook.OlImportance.olImportanceHigh, ((Outlook._TaskItem)outlook.App.Session.GetItemFromID(review.EntryID)).Importance);
+                    var reviewBack = (Outlook._TaskItem)outlook.App.Session.GetItemFromID(review.EntryID);
+                    Assert.Equal(Outlook.OlImportance.olImportanceHigh, reviewBack.Importance);
+                    Assert.Equal(24, reviewBack.GetRecurrencePattern().Interval);
                 }
             });
         }
