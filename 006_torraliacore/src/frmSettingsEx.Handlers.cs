@@ -508,7 +508,7 @@ namespace torralia.core
 				try
 				{
 					Controller.ImportApplicationSettings(fileDlg.FileName);
-					// The restored file is read back so the dialog shows, and OK keeps, its values.
+					// The restored file is read back, so the OK the button closes with keeps its values.
 					m_settings.Load();
 					m_removedFeeds.Clear();
 					UpdateData(false);

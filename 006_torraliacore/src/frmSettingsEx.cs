@@ -727,6 +727,7 @@ namespace torralia.core
          // button28
          button28.Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
          button28.AutoSizeMode = AutoSizeMode.GrowAndShrink;
+         button28.DialogResult = System.Windows.Forms.DialogResult.OK;
          button28.FlatStyle = FlatStyle.System;
          button28.Location = new System.Drawing.Point(109, 541);
          button28.Name = "button28";
@@ -738,6 +739,7 @@ namespace torralia.core
          // button29
          button29.Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
          button29.AutoSizeMode = AutoSizeMode.GrowAndShrink;
+         button29.DialogResult = System.Windows.Forms.DialogResult.OK;
          button29.FlatStyle = FlatStyle.System;
          button29.Location = new System.Drawing.Point(12, 541);
          button29.Name = "button29";
