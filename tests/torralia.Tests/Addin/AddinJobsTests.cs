@@ -49,15 +49,19 @@ namespace torralia.Tests.Addin
             }
         }
 
-        // Sync (ribbon): the nag of the unregistered copy first, then every kind; with no mapping the
-        // sync ends cleanly and records its time.
+        // Outlook 2010 and later show the ribbon the add-in gives (GetCustomUI), with the toolbar's
+        // commands. Its Sync (the onAction callback): the nag of the unregistered copy first, then
+        // every kind; with no mapping the sync ends cleanly and records its time.
         [Fact]
-        public void SyncShowsTheNagThenSyncs()
+        public void RibbonSyncButtonShowsTheNagThenSyncs()
         {
             using (var outlook = new OutlookUser(addin: true))
             {
+                var ribbon = outlook.App.ActiveExplorer().Ribbon;
+                Assert.Equal(new[] { "Sync", "Settings", "Sync Calendars", "Sync Contacts", "Sync Tasks", "Sync Notes", "Remove Duplicates", "Help" }, ribbon.Select(b => b.Label));
+
                 DateTime start = DateTime.Now;
-                outlook.Connect.OnSync();
+                ribbon.First(b => b.Label == "Sync").Execute();
                 outlook.AssertSyncedAfterNag(start);
             }
         }

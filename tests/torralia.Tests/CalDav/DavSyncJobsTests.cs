@@ -34,7 +34,7 @@ namespace torralia.Tests.CalDav
             var client = new CalDavClient(new WebDavEndpoint.Endpoint { uri = url, credentials = new NetworkCredential("alice", "secret") });
             using (var outlook = new OutlookUser(addin: true))
             {
-                MAPIFolder folder = outlook.App.Session.GetDefaultFolder(OlDefaultFolders.olFolderCalendar);
+                MAPIFolder folder = outlook.Folder(OlDefaultFolders.olFolderCalendar);
                 var allDay = (AppointmentItem)folder.Items.Add(OlItemType.olAppointmentItem);
                 allDay.Subject = "Outing; all day";
                 allDay.AllDayEvent = true;
@@ -82,7 +82,7 @@ namespace torralia.Tests.CalDav
             var client = new CalDavClient(new WebDavEndpoint.Endpoint { uri = url, credentials = new NetworkCredential("alice", "secret") });
             using (var outlook = new OutlookUser(addin: true))
             {
-                MAPIFolder folder = outlook.App.Session.GetDefaultFolder(OlDefaultFolders.olFolderTasks);
+                MAPIFolder folder = outlook.Folder(OlDefaultFolders.olFolderTasks);
                 var done = (TaskItem)folder.Items.Add(OlItemType.olTaskItem);
                 done.Subject = "File the report";
                 done.Complete = true;
@@ -119,7 +119,7 @@ namespace torralia.Tests.CalDav
                                              "<D:resourcetype><D:collection/><C:addressbook/></D:resourcetype></D:prop></D:set></D:mkcol>");
             using (var outlook = new OutlookUser(addin: true))
             {
-                MAPIFolder folder = outlook.App.Session.GetDefaultFolder(OlDefaultFolders.olFolderContacts);
+                MAPIFolder folder = outlook.Folder(OlDefaultFolders.olFolderContacts);
                 var contact = (ContactItem)folder.Items.Add(OlItemType.olContactItem);
                 contact.FirstName = "Ann";
                 contact.LastName = "Lee";

@@ -11,6 +11,7 @@ using torralia.core.configuration;
 using torralia.core.utility;
 using torralia.TrayClient;
 using Xunit;
+using static torralia.Tests.Core.TrayJobsTests;
 using GoogleIcal = Google.Apis.Calendar.v3.Data;
 
 namespace torralia.Tests.Core
@@ -85,13 +86,11 @@ namespace torralia.Tests.Core
                 string name = null;
                 try
                 {
-                    using (var tray = new frmMain())
+                    using (var tray = StartTray())
                     {
-                        typeof(frmMain).GetMethod("InitApp", Private).Invoke(tray, null);
                         typeof(frmMain).GetField("_lastRefresh", Private).SetValue(tray, DateTime.MinValue);
-                        typeof(frmMain).GetMethod("OnTrayIconAnimTimer", Private).Invoke(tray, new object[] { null, EventArgs.Empty });
-                        object sync = typeof(frmMain).GetField("m_syncProcess", Private).GetValue(tray);
-                        Assert.False((bool)typeof(SyncProcess).GetField("_enabled", Private).GetValue(sync));
+                        Call(tray, "OnTrayIconAnimTimer", null, EventArgs.Empty);
+                        Assert.False((bool)typeof(SyncProcess).GetField("_enabled", Private).GetValue(Field<SyncProcess>(tray, "m_syncProcess")));
 
                         // The file name box of the Backup dialog.
                         Func<Control, string> find = null;
@@ -105,7 +104,7 @@ namespace torralia.Tests.Core
                             dialog.Close();
                         };
                         timer.Start();
-                        typeof(frmMain).GetMethod("OnExportAppSettings", Private).Invoke(tray, new object[] { null, EventArgs.Empty });
+                        Call(tray, "OnExportAppSettings", null, EventArgs.Empty);
                         timer.Stop();
                     }
                 }

@@ -1,10 +1,12 @@
 using System;
+using System.IO;
 using System.Reflection;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using torralia.core;
 using torralia.TrayClient;
 using Xunit;
+using Outlook = Microsoft.Office.Interop.Outlook;
 
 namespace torralia.Tests.Core
 {
@@ -14,17 +16,17 @@ namespace torralia.Tests.Core
     [Collection("Outlook stand-in")]
     public class TrayJobsTests
     {
-        private static object Call(frmMain tray, string method, params object[] args)
+        internal static object Call(frmMain tray, string method, params object[] args)
         {
             return typeof(frmMain).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(tray, args);
         }
 
-        private static T Field<T>(frmMain tray, string name)
+        internal static T Field<T>(frmMain tray, string name)
         {
             return (T)typeof(frmMain).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(tray);
         }
 
-        private static frmMain StartTray()
+        internal static frmMain StartTray()
         {
             var tray = new frmMain();
             Call(tray, "InitApp");
@@ -108,6 +110,37 @@ namespace torralia.Tests.Core
                 DateTime since = DateTime.Now;
                 Call(tray, "OnSyncManual", null, EventArgs.Empty);
                 outlook.AssertSyncedAfterNag(since);
+            }
+        }
+
+        // The profile chosen under Sync Profile: the tray's Sync starts Outlook in it, and the
+        // add-in's sync writes that profile's settings and sync table.
+        [Fact]
+        public void TraySyncRunsInTheChosenProfile()
+        {
+            const string work = @"Software\Microsoft\Windows NT\CurrentVersion\Windows Messaging Subsystem\Profiles\Work";
+            using (var outlook = new OutlookUser(outlook: false, addin: true))
+            {
+                Registry.CurrentUser.CreateSubKey(work).Dispose();
+                try
+                {
+                    TrayClientSettings.Set(new TrayClientSettings.TraySettings { ProfileName = "Work" });
+                    DateTime since = DateTime.Now;
+                    using (var tray = StartTray())
+                    {
+                        Call(tray, "OnSyncManual", null, EventArgs.Empty);
+                        outlook.App = new Outlook.Application();
+
+                        Assert.Equal("Work", outlook.App.Session.CurrentProfileName);
+                        outlook.AssertSyncedAfterNag(since);
+                        Assert.Equal(Path.Combine(Controller.WorkingDir, "settings.Work.dat"), Controller.SettingsFile);
+                        Assert.True(File.Exists(Path.Combine(Controller.WorkingDir, "synctable.Work.db")));
+                    }
+                }
+                finally
+                {
+                    Registry.CurrentUser.DeleteSubKey(work);
+                }
             }
         }
 

@@ -21,7 +21,7 @@ namespace torralia.Tests.Evernote
             var account = new EvernoteAccount();
             using (var outlook = new OutlookUser(addin: true))
             {
-                MAPIFolder folder = outlook.App.Session.GetDefaultFolder(OlDefaultFolders.olFolderTasks);
+                MAPIFolder folder = outlook.Folder(OlDefaultFolders.olFolderTasks);
                 var rent = (TaskItem)folder.Items.Add(OlItemType.olTaskItem);
                 rent.Subject = "Pay rent";
                 rent.Body = "Bank transfer\r\nto Mr. O'Brien";

@@ -12,7 +12,8 @@ namespace torralia.Tests.GoogleNotes
     {
         // A new user maps the Outlook notes folder to a Gmail folder, uncategorized notes only: two
         // notes become messages (the categorized one is skipped); a note edited in Outlook replaces its
-        // message, and a message written on the phone comes into Outlook (one with no subject does not).
+        // message, and a message written on the phone comes into Outlook as written (one with no
+        // subject does not).
         [Fact]
         public void OutlookNotesGoToGmailAndMessagesComeBack()
         {
@@ -42,7 +43,7 @@ namespace torralia.Tests.GoogleNotes
                 var ideas = folder.Items.Cast<Outlook.NoteItem>().Single(x => x.Subject == "Ideas");
                 ideas.Body = "Ideas\r\na garden shed";
                 ideas.Save();
-                gmail.Append("Recipe", "flour, water");
+                gmail.Append("Recipe", "flour <rye> &amp; water");
                 gmail.Append("", "no subject");
                 job.Sync(null, notes: true);
 
@@ -52,7 +53,7 @@ namespace torralia.Tests.GoogleNotes
                 Assert.Equal("Ideas\na garden shed", edited.TextBody.Replace("\r\n", "\n").Trim());
                 Assert.NotEqual(ideasId, edited.MessageId);
                 var bodies = folder.Items.Cast<Outlook.NoteItem>().Select(x => x.Body.Replace("\r\n", "\n")).OrderBy(x => x).ToList();
-                Assert.Equal(new[] { "Diary\ndear diary", "Ideas\na garden shed", "Recipe\nflour, water", "Shopping\nbread" }, bodies);
+                Assert.Equal(new[] { "Diary\ndear diary", "Ideas\na garden shed", "Recipe\nflour <rye> &amp; water", "Shopping\nbread" }, bodies);
             }
         }
     }

@@ -11,20 +11,15 @@ namespace torralia.Tests.OutlookRules
     [Collection("Outlook stand-in")]
     public class OutlookServiceRulesTests
     {
-        static Outlook.MAPIFolder Default(OutlookUser outlook, Outlook.OlDefaultFolders kind)
-        {
-            return outlook.App.Session.GetDefaultFolder(kind);
-        }
-
         // A paired item that the user moved to another folder, or deleted, is no longer the
         // mapping's item: the controllers then treat it as gone.
         [Fact]
         public void ItemsOutsideTheMappedFolderCountAsMissing()
         {
-            using (var outlook = new OutlookUser(addin: true))
+            using (var outlook = new OutlookUser())
             {
                 var service = new OutlookService(outlook.App);
-                var contacts = Default(outlook, Outlook.OlDefaultFolders.olFolderContacts);
+                var contacts = outlook.Folder(Outlook.OlDefaultFolders.olFolderContacts);
                 var contact = service.CreateOutlookContact(contacts);
                 contact.FullName = "Ann Lee";
                 service.SaveOutlookContact(contact);
@@ -44,10 +39,10 @@ namespace torralia.Tests.OutlookRules
         [Fact]
         public void OccurrenceIdsFindTheOccurrenceUntilItIsDeleted()
         {
-            using (var outlook = new OutlookUser(addin: true))
+            using (var outlook = new OutlookUser())
             {
                 var service = new OutlookService(outlook.App);
-                var calendar = Default(outlook, Outlook.OlDefaultFolders.olFolderCalendar);
+                var calendar = outlook.Folder(Outlook.OlDefaultFolders.olFolderCalendar);
                 var master = service.CreateOutlookAppointment(calendar);
                 master.Subject = "Weekly";
                 master.Start = DateTime.Today.AddHours(9);
@@ -77,7 +72,7 @@ namespace torralia.Tests.OutlookRules
         [Fact]
         public void CategoryFilterMatchesWholeCategoriesIgnoringCase()
         {
-            using (var outlook = new OutlookUser(addin: true))
+            using (var outlook = new OutlookUser())
             {
                 var service = new OutlookService(outlook.App);
                 Assert.True(service.ContainsFilteredCategory("Work, Home", new[] { "home" }));
@@ -91,10 +86,10 @@ namespace torralia.Tests.OutlookRules
         [Fact]
         public void MappedTaskFieldsAreWrittenByNameAndClearedWhenEmpty()
         {
-            using (var outlook = new OutlookUser(addin: true))
+            using (var outlook = new OutlookUser())
             {
                 var service = new OutlookService(outlook.App);
-                var tasks = Default(outlook, Outlook.OlDefaultFolders.olFolderTasks);
+                var tasks = outlook.Folder(Outlook.OlDefaultFolders.olFolderTasks);
                 var task = service.CreateOutlookTask(tasks);
                 task.Subject = "Call Bob";
                 task = service.SaveOutlookTask(task, tasks);

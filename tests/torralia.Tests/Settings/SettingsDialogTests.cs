@@ -17,14 +17,19 @@ namespace torralia.Tests.Settings
     {
         private const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
 
-        private static T Field<T>(frmSettingsEx form, string name)
+        internal static T Field<T>(object form, string name)
         {
-            return (T)typeof(frmSettingsEx).GetField(name, Private).GetValue(form);
+            return (T)form.GetType().GetField(name, Private).GetValue(form);
         }
 
-        private static void Click(frmSettingsEx form, string handler, string button)
+        internal static void Call(frmSettingsEx form, string method, params object[] args)
         {
-            typeof(frmSettingsEx).GetMethod(handler, Private).Invoke(form, new object[] { Field<object>(form, button), EventArgs.Empty });
+            typeof(frmSettingsEx).GetMethod(method, Private).Invoke(form, args);
+        }
+
+        internal static void Click(frmSettingsEx form, string handler, string button)
+        {
+            Call(form, handler, Field<object>(form, button), EventArgs.Empty);
         }
 
         private static string Xml(UserSettings settings)

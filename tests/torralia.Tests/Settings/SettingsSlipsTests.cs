@@ -1,10 +1,10 @@
 using System;
 using System.Linq;
-using System.Reflection;
 using System.Windows.Forms;
 using torralia.core;
 using torralia.core.configuration;
 using Xunit;
+using static torralia.Tests.Settings.SettingsDialogTests;
 
 namespace torralia.Tests.Settings
 {
@@ -12,18 +12,6 @@ namespace torralia.Tests.Settings
     [Collection("Outlook stand-in")]
     public class SettingsSlipsTests
     {
-        private const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
-
-        private static object Field(object form, string name)
-        {
-            return form.GetType().GetField(name, Private).GetValue(form);
-        }
-
-        private static void Call(frmSettingsEx form, string method, params object[] args)
-        {
-            typeof(frmSettingsEx).GetMethod(method, Private).Invoke(form, args);
-        }
-
         // Runs show while a timer does each step in turn (a tick does not nest in Mono: a step that
         // waits posts its work), the way a user answers the windows that open; true for each step
         // whose window was there.
@@ -61,11 +49,11 @@ namespace torralia.Tests.Settings
             {
                 Call(form, "UpdateData", false);
                 foreach (string list in new[] { "taskFeedListDav", "notesFeedListSimplenote", "taskFeedListToDo" })
-                    Assert.Single(((ListView)Field(form, list)).Items);
+                    Assert.Single(Field<ListView>(form, list).Items);
 
-                ((RadioButton)Field(form, "cbxUseProxy")).Checked = true;
-                ((TextBox)Field(form, "txtProxyHost")).Text = "";
-                Assert.Equal(new[] { true }, Steps(() => Call(form, "OnVerifyProxySettings", Field(form, "button9"), EventArgs.Empty), () => CloseMessage(form)));
+                Field<RadioButton>(form, "cbxUseProxy").Checked = true;
+                Field<TextBox>(form, "txtProxyHost").Text = "";
+                Assert.Equal(new[] { true }, Steps(() => Click(form, "OnVerifyProxySettings", "button9"), () => CloseMessage(form)));
             }
             finally
             {
@@ -86,10 +74,10 @@ namespace torralia.Tests.Settings
             using (var outlook = new OutlookUser(addin: true))
             {
                 outlook.Connect.DoSettings();
-                frmSettingsEx form = (frmSettingsEx)Field(outlook.Connect, "m_frmSettings");
-                ((CheckBox)Field(form, "cbSyncOnStartup")).Checked = true;
+                frmSettingsEx form = Field<frmSettingsEx>(outlook.Connect, "m_frmSettings");
+                Field<CheckBox>(form, "cbSyncOnStartup").Checked = true;
                 outlook.Connect.InitApp();
-                Call(form, "OnOK", Field(form, "button6"), EventArgs.Empty);
+                Click(form, "OnOK", "button6");
                 Assert.True(outlook.Settings.SYNC_ONSTARTUP);
             }
         }

@@ -23,7 +23,7 @@ namespace torralia.Tests.SimpleNote
             var phone = SimplenoteAccount.Open(Path.Combine(Path.GetTempPath(), "torralia-tests", "simplenote-" + Guid.NewGuid().ToString("N")), user, "secret");
             using (var outlook = new OutlookUser(addin: true))
             {
-                MAPIFolder folder = outlook.App.Session.GetDefaultFolder(OlDefaultFolders.olFolderNotes);
+                MAPIFolder folder = outlook.Folder(OlDefaultFolders.olFolderNotes);
                 var groceries = (NoteItem)folder.Items.Add(OlItemType.olNoteItem);
                 groceries.Body = "Groceries\r\nmilk, eggs";
                 groceries.Categories = "Home";
