@@ -72,8 +72,6 @@ namespace Google.Apis.PeopleService.v1.Data
     public class FieldMetadata
     {
         [JsonProperty("primary")] public virtual bool? Primary { get; set; }
-        [JsonProperty("sourcePrimary")] public virtual bool? SourcePrimary { get; set; }
-        [JsonProperty("verified")] public virtual bool? Verified { get; set; }
         [JsonProperty("source")] public virtual Source Source { get; set; }
     }
 
@@ -89,8 +87,6 @@ namespace Google.Apis.PeopleService.v1.Data
     {
         [JsonProperty("metadata")] public virtual FieldMetadata Metadata { get; set; }
         [JsonProperty("displayName")] public virtual string DisplayName { get; set; }
-        [JsonProperty("displayNameLastFirst")] public virtual string DisplayNameLastFirst { get; set; }
-        [JsonProperty("unstructuredName")] public virtual string UnstructuredName { get; set; }
         [JsonProperty("givenName")] public virtual string GivenName { get; set; }
         [JsonProperty("familyName")] public virtual string FamilyName { get; set; }
         [JsonProperty("middleName")] public virtual string MiddleName { get; set; }
@@ -98,8 +94,6 @@ namespace Google.Apis.PeopleService.v1.Data
         [JsonProperty("honorificSuffix")] public virtual string HonorificSuffix { get; set; }
         [JsonProperty("phoneticGivenName")] public virtual string PhoneticGivenName { get; set; }
         [JsonProperty("phoneticFamilyName")] public virtual string PhoneticFamilyName { get; set; }
-        [JsonProperty("phoneticMiddleName")] public virtual string PhoneticMiddleName { get; set; }
-        [JsonProperty("phoneticFullName")] public virtual string PhoneticFullName { get; set; }
     }
 
     public class EmailAddress
@@ -115,7 +109,6 @@ namespace Google.Apis.PeopleService.v1.Data
     {
         [JsonProperty("metadata")] public virtual FieldMetadata Metadata { get; set; }
         [JsonProperty("value")] public virtual string Value { get; set; }
-        [JsonProperty("canonicalForm")] public virtual string CanonicalForm { get; set; }
         [JsonProperty("type")] public virtual string Type { get; set; }
         [JsonProperty("formattedType")] public virtual string FormattedType { get; set; }
     }
@@ -133,7 +126,6 @@ namespace Google.Apis.PeopleService.v1.Data
         [JsonProperty("region")] public virtual string Region { get; set; }
         [JsonProperty("postalCode")] public virtual string PostalCode { get; set; }
         [JsonProperty("country")] public virtual string Country { get; set; }
-        [JsonProperty("countryCode")] public virtual string CountryCode { get; set; }
     }
 
     public class Organization
@@ -145,11 +137,8 @@ namespace Google.Apis.PeopleService.v1.Data
         [JsonProperty("phoneticName")] public virtual string PhoneticName { get; set; }
         [JsonProperty("department")] public virtual string Department { get; set; }
         [JsonProperty("title")] public virtual string Title { get; set; }
-        [JsonProperty("jobDescription")] public virtual string JobDescription { get; set; }
-        [JsonProperty("symbol")] public virtual string Symbol { get; set; }
         [JsonProperty("domain")] public virtual string Domain { get; set; }
         [JsonProperty("location")] public virtual string Location { get; set; }
-        [JsonProperty("costCenter")] public virtual string CostCenter { get; set; }
         [JsonProperty("current")] public virtual bool? Current { get; set; }
     }
 
@@ -177,7 +166,6 @@ namespace Google.Apis.PeopleService.v1.Data
 
     public class ContactGroupMembership
     {
-        [JsonProperty("contactGroupId")] public virtual string ContactGroupId { get; set; }
         [JsonProperty("contactGroupResourceName")] public virtual string ContactGroupResourceName { get; set; }
         public virtual string ETag { get; set; }
     }
@@ -194,7 +182,6 @@ namespace Google.Apis.PeopleService.v1.Data
         [JsonProperty("type")] public virtual string Type { get; set; }
         [JsonProperty("formattedType")] public virtual string FormattedType { get; set; }
         [JsonProperty("protocol")] public virtual string Protocol { get; set; }
-        [JsonProperty("formattedProtocol")] public virtual string FormattedProtocol { get; set; }
     }
 
     public class Relation
@@ -216,20 +203,17 @@ namespace Google.Apis.PeopleService.v1.Data
     {
         [JsonProperty("metadata")] public virtual FieldMetadata Metadata { get; set; }
         [JsonProperty("url")] public virtual string Url { get; set; }
-        [JsonProperty("default")] public virtual bool? Default__ { get; set; }
     }
 
     public class CoverPhoto
     {
         [JsonProperty("metadata")] public virtual FieldMetadata Metadata { get; set; }
         [JsonProperty("url")] public virtual string Url { get; set; }
-        [JsonProperty("default")] public virtual bool? Default__ { get; set; }
     }
 
     public class AgeRangeType
     {
         [JsonProperty("metadata")] public virtual FieldMetadata Metadata { get; set; }
-        [JsonProperty("ageRange")] public virtual string AgeRange { get; set; }
     }
 
     /// <summary>The person fields that hold one value (and maybe a type).</summary>
@@ -480,8 +464,7 @@ namespace Google.Apis.PeopleService.v1
                 foreach (var name in person.Names)
                 {
                     var parts = new[] { name.HonorificPrefix, name.GivenName, name.MiddleName, name.FamilyName, name.HonorificSuffix }.Where(x => !string.IsNullOrEmpty(x));
-                    name.DisplayName = parts.Any() ? string.Join(" ", parts) : name.UnstructuredName;
-                    name.DisplayNameLastFirst = string.Join(", ", new[] { name.FamilyName, name.GivenName }.Where(x => !string.IsNullOrEmpty(x)));
+                    name.DisplayName = parts.Any() ? string.Join(" ", parts) : null;
                 }
             // Every field value carries its metadata as the API reports it: its source, the first one primary.
             var json = Newtonsoft.Json.Linq.JObject.FromObject(person);
@@ -499,8 +482,7 @@ namespace Google.Apis.PeopleService.v1
             var memberships = (person.Memberships ?? new List<Membership>()).Where(x => x.ContactGroupMembership?.ContactGroupResourceName != null).ToList();
             memberships.RemoveAll(x => !account.Groups.ContainsKey(x.ContactGroupMembership.ContactGroupResourceName) || account.Groups[x.ContactGroupMembership.ContactGroupResourceName].Item.Metadata?.Deleted == true);
             if (!memberships.Any(x => x.ContactGroupMembership.ContactGroupResourceName == "contactGroups/myContacts"))
-                memberships.Add(new Membership { ContactGroupMembership = new ContactGroupMembership { ContactGroupId = "myContacts", ContactGroupResourceName = "contactGroups/myContacts" } });
-            memberships.ForEach(x => x.ContactGroupMembership.ContactGroupId = x.ContactGroupMembership.ContactGroupResourceName.Substring("contactGroups/".Length));
+                memberships.Add(new Membership { ContactGroupMembership = new ContactGroupMembership { ContactGroupResourceName = "contactGroups/myContacts" } });
             person.Memberships = memberships;
             account.People[person.ResourceName] = new Rec<Person> { Seq = seq, Item = person };
             return person;

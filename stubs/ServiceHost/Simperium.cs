@@ -58,7 +58,7 @@ namespace ServiceHost
                 string issued = Guid.NewGuid().ToString("N");
                 account.Tokens.Add(issued);
                 Program.Save("simperium", state);
-                Program.ReplyJson(ctx, new { access_token = issued, username = user, userid = user });
+                Program.ReplyJson(ctx, new { access_token = issued });
                 return;
             }
 
@@ -73,14 +73,14 @@ namespace ServiceHost
                 var all = owner.Notes.OrderBy(n => n.Key, StringComparer.Ordinal).ToList();
                 var page = all.Skip(start).Take(limit).Select(n => new { id = n.Key, v = n.Value.V, d = n.Value.D }).ToList();
                 string mark = start + page.Count < all.Count ? (start + page.Count).ToString() : null;
-                Program.ReplyJson(ctx, new { index = page, mark, current = all.Sum(n => n.Value.V).ToString() });
+                Program.ReplyJson(ctx, new { index = page, mark });
             }
             else if (parts.Length == 4 && parts[2] == "Tag" && parts[3] == "index")
             {
                 var tags = owner.Notes.Values.Where(n => !(bool?)n.D["deleted"] ?? true)
                     .SelectMany(n => n.D["tags"]?.ToObject<List<string>>() ?? new List<string>())
                     .Distinct().Select(t => new { id = t });
-                Program.ReplyJson(ctx, new { index = tags, mark = (string)null });
+                Program.ReplyJson(ctx, new { index = tags });
             }
             else if (parts.Length == 5 && parts[2] == "Note" && parts[3] == "i")
             {

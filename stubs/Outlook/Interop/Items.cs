@@ -105,7 +105,6 @@ namespace Microsoft.Office.Interop.Outlook
 
 		public object Find(string Filter) { return View.FirstOrDefault(Outlook.Filter.Parse(Filter)); }
 
-		public object GetFirst() { return View.FirstOrDefault(); }
 		public object GetLast() { return View.LastOrDefault(); }
 
 		public void Remove(int Index) { ((StandInItem)this[Index]).Delete(); }

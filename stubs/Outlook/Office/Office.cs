@@ -147,15 +147,15 @@ namespace Microsoft.Office.Core
 	public class RibbonButton : IRibbonControl
 	{
 		private readonly object _callbacks;
+		private readonly string _onAction;
 		public string Id { get; }
 		public string Label { get; }
-		public string OnAction { get; }
 
-		public RibbonButton(object callbacks, string id, string label, string onAction) { _callbacks = callbacks; Id = id; Label = label; OnAction = onAction; }
+		public RibbonButton(object callbacks, string id, string label, string onAction) { _callbacks = callbacks; Id = id; Label = label; _onAction = onAction; }
 
 		public void Execute()
 		{
-			_callbacks.GetType().GetMethod(OnAction, new[] { typeof(IRibbonControl) }).Invoke(_callbacks, new object[] { this });
+			_callbacks.GetType().GetMethod(_onAction, new[] { typeof(IRibbonControl) }).Invoke(_callbacks, new object[] { this });
 		}
 	}
 }
