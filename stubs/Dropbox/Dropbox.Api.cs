@@ -56,10 +56,7 @@ namespace Dropbox.Api
 
 namespace Dropbox.Api.Users
 {
-    public class FullAccount
-    {
-        public string Email { get; set; }
-    }
+    public class FullAccount { }
 
     public class UsersUserRoutes
     {
@@ -72,14 +69,13 @@ namespace Dropbox.Api.Users
             _token = token;
         }
 
-        /// <summary>The account of the token; its e-mail is kept in the account folder's "email" file.</summary>
+        /// <summary>The account of the token.</summary>
         public Task<FullAccount> GetCurrentAccountAsync()
         {
             return Task.Run(() =>
             {
                 if (string.IsNullOrEmpty(_token) || !Directory.Exists(_root)) throw new AuthException("invalid_access_token/");
-                string emailFile = Path.Combine(_root, "email");
-                return new FullAccount { Email = File.Exists(emailFile) ? File.ReadAllText(emailFile).Trim() : null };
+                return new FullAccount();
             });
         }
     }

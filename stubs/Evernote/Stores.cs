@@ -153,7 +153,6 @@ namespace Evernote.EDAM.NoteStore
                 var account = StandInAccount.ByToken(authenticationToken);
                 var note = Find(account, guid);
                 note.Active = false;
-                note.Deleted = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
                 note.UpdateSequenceNum = ++account.UpdateCount;
                 account.Save();
                 return note.UpdateSequenceNum;

@@ -20,7 +20,6 @@ namespace Evernote.EDAM.Type
         /// <summary>Milliseconds since the Unix epoch (UTC).</summary>
         public long Created { get; set; }
         public long Updated { get; set; }
-        public long Deleted { get; set; }
         public bool Active { get; set; } = true;
         public int UpdateSequenceNum { get; set; }
         public string NotebookGuid { get; set; }

@@ -57,7 +57,6 @@ namespace Google.Apis.PeopleService.v1.Data
     {
         [JsonProperty("sources")] public virtual IList<Source> Sources { get; set; }
         [JsonProperty("deleted")] public virtual bool? Deleted { get; set; }
-        [JsonProperty("objectType")] public virtual string ObjectType { get; set; }
     }
 
     public class Source
@@ -121,7 +120,6 @@ namespace Google.Apis.PeopleService.v1.Data
         [JsonProperty("formattedType")] public virtual string FormattedType { get; set; }
         [JsonProperty("poBox")] public virtual string PoBox { get; set; }
         [JsonProperty("streetAddress")] public virtual string StreetAddress { get; set; }
-        [JsonProperty("extendedAddress")] public virtual string ExtendedAddress { get; set; }
         [JsonProperty("city")] public virtual string City { get; set; }
         [JsonProperty("region")] public virtual string Region { get; set; }
         [JsonProperty("postalCode")] public virtual string PostalCode { get; set; }
@@ -137,7 +135,6 @@ namespace Google.Apis.PeopleService.v1.Data
         [JsonProperty("phoneticName")] public virtual string PhoneticName { get; set; }
         [JsonProperty("department")] public virtual string Department { get; set; }
         [JsonProperty("title")] public virtual string Title { get; set; }
-        [JsonProperty("domain")] public virtual string Domain { get; set; }
         [JsonProperty("location")] public virtual string Location { get; set; }
         [JsonProperty("current")] public virtual bool? Current { get; set; }
     }
@@ -254,7 +251,6 @@ namespace Google.Apis.PeopleService.v1.Data
         [JsonProperty("groupType")] public virtual string GroupType { get; set; }
         [JsonProperty("name")] public virtual string Name { get; set; }
         [JsonProperty("formattedName")] public virtual string FormattedName { get; set; }
-        [JsonProperty("memberCount")] public virtual int? MemberCount { get; set; }
     }
 
     public class ContactGroupMetadata
@@ -457,7 +453,6 @@ namespace Google.Apis.PeopleService.v1
             person.Photos = old?.Item.Photos;
             person.Metadata = new PersonMetadata
             {
-                ObjectType = "PERSON",
                 Sources = new List<Source> { new Source { Type = "CONTACT", Id = id, ETag = account.ETag(seq), UpdateTimeDateTimeOffset = DateTimeOffset.UtcNow } }
             };
             if (person.Names != null)
@@ -761,9 +756,6 @@ namespace Google.Apis.PeopleService.v1
                 PeopleServiceService.EnsureGroups(account);
                 long since = SyncToken == null ? -1 : Store.ParseToken(account, SyncToken, () => PeopleServiceService.Expired(Service));
                 var all = account.Groups.Values.Where(x => SyncToken == null ? x.Item.Metadata?.Deleted != true : x.Seq > since).OrderBy(x => x.Seq).Select(x => x.Item).ToList();
-                foreach (var group in all)
-                    group.MemberCount = account.People.Values.Count(p => p.Item.Metadata?.Deleted != true && (group.ResourceName == "contactGroups/all" ||
-                        (p.Item.Memberships?.Any(m => m.ContactGroupMembership?.ContactGroupResourceName == group.ResourceName) ?? false)));
                 var items = Store.Page(all, PageToken, 30, out string next);
                 return new ListContactGroupsResponse { ContactGroups = items, NextPageToken = next, NextSyncToken = next == null ? account.Seq.ToString() : null };
             }

@@ -131,7 +131,6 @@ namespace Microsoft.Office.Interop.Outlook
 				{
 					var instance = (IDTExtensibility2)Activator.CreateInstance(type);
 					addIn.ProgId = type.GetCustomAttributes(typeof(ProgIdAttribute), false).Cast<ProgIdAttribute>().First().Value;
-					addIn.Description = type.FullName;
 					addIn.Connect = true;
 					H.Instances[addIn] = instance;
 					Array custom = new object[0];

@@ -16,8 +16,6 @@ namespace Microsoft.Office.Core
 	public class COMAddIn
 	{
 		public string ProgId { get; set; }
-		public string Description { get; set; }
-		public string Guid { get; set; }
 		public bool Connect { get; set; }
 		public object Object { get; set; }
 	}
@@ -96,9 +94,7 @@ namespace Microsoft.Office.Core
 	{
 		internal CommandBarControls Owner;
 		public string Caption { get; set; }
-		public string Tag { get; set; }
 		public bool Visible { get; set; } = true;
-		public bool Enabled { get; set; } = true;
 		public void Delete(object Temporary) { Owner?.List.Remove(this); }
 	}
 
