@@ -36,7 +36,6 @@ namespace Google.Apis.Tasks.v1.Data
         [JsonProperty("completed")] public virtual string Completed { get; set; }
         [JsonProperty("updated")] public virtual string Updated { get; set; }
         [JsonProperty("parent")] public virtual string Parent { get; set; }
-        [JsonProperty("position")] public virtual string Position { get; set; }
         [JsonProperty("deleted")] public virtual bool? Deleted { get; set; }
         [JsonProperty("hidden")] public virtual bool? Hidden { get; set; }
     }
@@ -97,7 +96,6 @@ namespace Google.Apis.Tasks.v1
             else if (item.Completed == null) item.Completed = Store.Now();
             item.Updated = Store.Now();
             item.ETag = account.ETag(seq);
-            item.Position = item.Position ?? seq.ToString("D20");
             tasks[item.Id] = new Rec<Task> { Seq = seq, Item = item };
             return item;
         }
@@ -241,7 +239,6 @@ namespace Google.Apis.Tasks.v1
                 if (task == null || !tasks.TryGetValue(task, out var old)) throw Error(HttpStatusCode.NotFound, "Not Found");
                 var item = Store.Clone(body);
                 item.Id = task;
-                item.Position = old.Item.Position;
                 return TasksService.Save(account, tasks, item);
             }
         }

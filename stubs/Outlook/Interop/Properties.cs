@@ -174,7 +174,6 @@ namespace Microsoft.Office.Interop.Outlook
 		[JsonProperty] public string FileName { get; internal set; }
 		[JsonProperty] public OlAttachmentType Type { get; internal set; } = OlAttachmentType.olByValue;
 		[JsonProperty] internal byte[] Data;
-		public string DisplayName { get { return FileName; } }
 		public int Size { get { return Data == null ? 0 : Data.Length; } }
 		public void SaveAsFile(string Path) { System.IO.File.WriteAllBytes(Path, Data ?? new byte[0]); }
 		public void Delete() { Owner.Remove(this); }
@@ -273,7 +272,6 @@ namespace Microsoft.Office.Interop.Outlook
 	{
 		/// <summary>By Windows ID; an unknown zone throws as in Outlook.</summary>
 		public TimeZone this[object Index] { get { TimeZoneConverter.TZConvert.GetTimeZoneInfo(Index.ToString()); return new TimeZone(Index.ToString()); } }
-		public TimeZone CurrentTimeZone { get { return new TimeZone(TimeZone.Local); } }
 		public int Count { get { return TimeZoneConverter.TZConvert.KnownWindowsTimeZoneIds.Count; } }
 		public IEnumerator GetEnumerator() { return TimeZoneConverter.TZConvert.KnownWindowsTimeZoneIds.Select(z => new TimeZone(z)).ToList().GetEnumerator(); }
 	}
@@ -303,12 +301,6 @@ namespace Microsoft.Office.Interop.Outlook
 		private readonly StandInItem _item;
 		internal PropertyAccessor(StandInItem item) { _item = item; }
 		public void SetProperty(string SchemaName, object Value) { _item.Props[SchemaName] = Value == null ? JValue.CreateNull() : JToken.FromObject(Value); }
-
-		public object GetProperty(string SchemaName)
-		{
-			if (!_item.Props.TryGetValue(SchemaName, out JToken t)) throw new System.Runtime.InteropServices.COMException("The property \"" + SchemaName + "\" is unknown or cannot be found.");
-			return t.Type == JTokenType.String && SchemaName.EndsWith("0102") ? t.ToObject<byte[]>() : t.ToObject<object>();
-		}
 	}
 	public class Links : IEnumerable { public int Count { get { return 0; } } public IEnumerator GetEnumerator() { yield break; } }
 	public class Actions : IEnumerable { public int Count { get { return 0; } } public IEnumerator GetEnumerator() { yield break; } }

@@ -233,7 +233,6 @@ namespace Microsoft.Office.Interop.Outlook
 		public string StoreID { get { return Store.StoreID; } }
 		public string FolderPath { get { return ParentFolder == null ? "\\\\" + Name : ParentFolder.FolderPath + "\\" + Name; } }
 		public string FullFolderPath { get { return FolderPath; } }
-		public string Description { get; set; }
 		public Items Items { get { return new Items(this); } }
 		public Folders Folders { get { return new Folders(this); } }
 		public object Parent { get { return (object)ParentFolder ?? Application.Running.Session; } }
