@@ -82,7 +82,7 @@ namespace DropBoxLib.Auth
             var state = Guid.NewGuid().ToString("N");
             var authorizeUri = DropboxOAuth2Helper.GetAuthorizeUri(
                 OAuthResponseType.Code, TodoistAccessKeys.CLIENT_ID, new Uri(TodoistAccessKeys.REDIRECT), state,
-                tokenAccessType: TokenAccessType.Online);
+                tokenAccessType: TokenAccessType.Offline);
            
              var qs=    new NameValueCollection();
 
