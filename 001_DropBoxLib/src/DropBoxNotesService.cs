@@ -107,7 +107,7 @@ namespace DropBoxLib
                     _token = null;
                 }
             }
-            if (_token == null)
+            if (reauthorize || _token == null)
             {
                 // Any stale cache is removed before signing in again, so a failed sign-in leaves
                 // no old token behind.
@@ -157,6 +157,7 @@ namespace DropBoxLib
                 }
                 catch
                 {
+                    throw;
                 }
             }
 
@@ -205,7 +206,15 @@ namespace DropBoxLib
 
                     if (includeSubfolders)
                     {
-                        dir.AddRange(getFolders(item.PathDisplay, true));
+                        var subFolders = getFolders(item.PathDisplay, true);
+                        if (subFolders.Count == 0)
+                        {
+                            dir.Add(item.PathDisplay);
+                        }
+                        else
+                        {
+                            dir.AddRange(subFolders);
+                        }
                     }
                     else
                     {
