@@ -188,17 +188,17 @@ namespace SybeZo
         [XmlIgnore, JsonIgnore]
         public int ProjectSort
         {
-            // An empty or null project_sort reads as 0. Convert.ToInt16 throws on text above 32767
-            // or below -32768, even though the property is an int.
-            get { return string.IsNullOrEmpty(project_sort) ? 0 : Convert.ToInt16(project_sort); }
+            // An empty or null project_sort reads as 0. Convert.ToInt32 throws on text outside
+            // the int range.
+            get { return string.IsNullOrEmpty(project_sort) ? 0 : Convert.ToInt32(project_sort); }
             set { project_sort = value.ToString(); }
         }
 
         [XmlIgnore, JsonIgnore]
         public int NextSort
         {
-            // Same rules as ProjectSort: empty gives 0, and values outside the Int16 range throw.
-            get { return string.IsNullOrEmpty(next_sort) ? 0 : Convert.ToInt16(next_sort); }
+            // Same rules as ProjectSort: empty gives 0, and values outside the Int32 range throw.
+            get { return string.IsNullOrEmpty(next_sort) ? 0 : Convert.ToInt32(next_sort); }
             set { next_sort = value.ToString(); }
         }
 
