@@ -437,7 +437,17 @@ namespace torralia.addin
 
 			this.InitApp();
 
-			using(System.Threading.Mutex mut = new System.Threading.Mutex(true, "torraLia.Settings.Mutex"))
+			// Held while the dialog is open (it is modeless), so the tray's settings cannot be
+			// edited at the same time; released when the dialog closes.
+			bool ownsMutex;
+			System.Threading.Mutex mut = new System.Threading.Mutex(true, "torraLia.Settings.Mutex", out ownsMutex);
+			if (!ownsMutex)
+			{
+				mut.Dispose();
+				System.Windows.Forms.MessageBox.Show("The settings are already open in another window.", Application.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Information);
+				return;
+			}
+			try
 			{
                 var traySettings = TrayClientSettings.Get();
 				// The tray auto-sync flag lives outside the settings file, so it is copied in
@@ -449,6 +459,8 @@ namespace torralia.addin
                 m_frmSettings = new frmSettingsEx(ref settings, this.applicationObject);
 				m_frmSettings.FormClosed += delegate(object sender, System.Windows.Forms.FormClosedEventArgs e)
 				{
+					mut.ReleaseMutex();
+					mut.Dispose();
                     // The form may already have been cleared, so the handler does nothing then.
                     if (m_frmSettings == null) return;
 
@@ -467,7 +479,13 @@ namespace torralia.addin
                 };
 
 				m_frmSettings.Show();
-			}			
+			}
+			catch
+			{
+				mut.ReleaseMutex();
+				mut.Dispose();
+				throw;
+			}
 		}
 
 
