@@ -84,7 +84,8 @@ namespace System.Runtime.Caching
         // This is read before Open, since opening creates the file and would hide that it was
         // missing.
         bool setUp = !CacheExists();
-        Directory.CreateDirectory( CacheDir );
+        if( !string.IsNullOrEmpty( CacheDir ) )
+          Directory.CreateDirectory( CacheDir );
 
         var connectionString = new SQLiteConnectionStringBuilder
         {
@@ -188,13 +189,12 @@ namespace System.Runtime.Caching
         SqliteCachePayload payload = new SqliteCachePayload( dataTable.Rows[0]["CacheValue"] );
         CacheItemPolicy policy = new CacheItemPolicy();
         payload.Policy = new SerializableCacheItemPolicy( policy );
-        // The row keeps only ticks, so the offset is rebuilt as zero. AbsoluteExpiration is
-        // written as DateTimeOffset.Ticks in SetDb.
-        payload.Policy.AbsoluteExpiration = new DateTimeOffset( (long) dataTable.Rows[0]["AbsoluteExpiration"], new TimeSpan() );
-        // This is assigned after AbsoluteExpiration. A positive sliding span makes the setter
-        // replace the stored absolute time with now plus the span, so a sliding item gets a fresh
-        // window on every read.
+        // This is assigned before AbsoluteExpiration. A positive sliding span makes the setter
+        // replace the absolute time with now plus the span, so the stored time is set afterwards.
         payload.Policy.SlidingExpiration = new TimeSpan( (long) dataTable.Rows[0]["SlidingExpiration"] );
+        // The row keeps only ticks, so the offset is rebuilt as zero. AbsoluteExpiration is
+        // written as DateTimeOffset.UtcTicks in SetDb.
+        payload.Policy.AbsoluteExpiration = new DateTimeOffset( (long) dataTable.Rows[0]["AbsoluteExpiration"], new TimeSpan() );
         return payload;
       }
     }
@@ -244,7 +244,7 @@ namespace System.Runtime.Caching
           // this value.
           var param4 = new SQLiteParameter( "ItemAdded", DbType.Int64 ); param4.Value = DateTime.Now.Ticks;
           var param5 = new SQLiteParameter( "SlidingExpiration", DbType.Int64 ); param5.Value = payload.Policy.SlidingExpiration.Ticks;
-          var param6 = new SQLiteParameter( "AbsoluteExpiration", DbType.Int64 ); param6.Value = payload.Policy.AbsoluteExpiration.Ticks;
+          var param6 = new SQLiteParameter( "AbsoluteExpiration", DbType.Int64 ); param6.Value = payload.Policy.AbsoluteExpiration.UtcTicks;
 
           command.Parameters.Add( param );
           command.Parameters.Add( param2 );
@@ -289,6 +289,7 @@ namespace System.Runtime.Caching
     /// <param name="binder">The binder to use when deserializing.</param>
     public SqliteCache( string cacheFile, SerializationBinder binder )
     {
+      DefaultPolicy = new CacheItemPolicy();
       CacheFile = cacheFile;
       _binder = binder;
     }
