@@ -112,7 +112,8 @@ namespace System.Runtime.Caching
             var exists = !CacheExists();
 
             // Creates any missing folders on the path and does nothing when they already exist.
-            Directory.CreateDirectory(CacheDir);
+            if (!string.IsNullOrEmpty(CacheDir))
+                Directory.CreateDirectory(CacheDir);
             // WAL journal with synchronous off means SQLite does not wait for writes to reach
             // disk, so the latest commits can be lost on power failure. A file that fails the
             // quick_check below is deleted and rebuilt.
@@ -254,13 +255,13 @@ namespace System.Runtime.Caching
 
                 var __policy = new CacheItemPolicy();
 
-                // Initializer order matters here. AbsoluteExpiration is set first, then the
-                // SlidingExpiration setter replaces it with now plus the span whenever that span
-                // is positive.
+                // Initializer order matters here. SlidingExpiration is set first, because its
+                // setter replaces AbsoluteExpiration with now plus the span whenever that span
+                // is positive; the stored AbsoluteExpiration is assigned after it.
                 __payload.Policy = new SerializableCacheItemPolicy(__policy)
                 {
-                    AbsoluteExpiration = new DateTimeOffset((long)__dt.Rows[0]["AbsoluteExpiration"], new TimeSpan(0)),
-                    SlidingExpiration = new TimeSpan((long)__dt.Rows[0]["SlidingExpiration"])
+                    SlidingExpiration = new TimeSpan((long)__dt.Rows[0]["SlidingExpiration"]),
+                    AbsoluteExpiration = new DateTimeOffset((long)__dt.Rows[0]["AbsoluteExpiration"], new TimeSpan(0))
                 };
 
                 return __payload;
@@ -341,7 +342,7 @@ namespace System.Runtime.Caching
                     // last write time. A sliding refresh in Get counts as a write too.
                     SQLiteParameter paramAdded = new SQLiteParameter("ItemAdded", DbType.Int64) { Value = DateTime.Now.Ticks };
                     SQLiteParameter paramSlidingExpiration = new SQLiteParameter("SlidingExpiration", DbType.Int64) { Value = payload.Policy.SlidingExpiration.Ticks };
-                    SQLiteParameter paramAbsoluteExpiration = new SQLiteParameter("AbsoluteExpiration", DbType.Int64) { Value = payload.Policy.AbsoluteExpiration.Ticks };
+                    SQLiteParameter paramAbsoluteExpiration = new SQLiteParameter("AbsoluteExpiration", DbType.Int64) { Value = payload.Policy.AbsoluteExpiration.UtcTicks };
 
                     command.Parameters.Add(paramKey);
                     command.Parameters.Add(paramValue);
@@ -404,6 +405,7 @@ namespace System.Runtime.Caching
         {
             CacheFile = cacheFile;
             _binder = binder;
+            DefaultPolicy = new CacheItemPolicy();
         }
 
         #endregion
