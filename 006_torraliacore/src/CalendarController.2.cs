@@ -508,9 +508,9 @@ namespace torralia.core
               instance = -1;
             }
 
-            // Only a positive instance is placed in front of each day. A last-of-month instance of
-            // -1 lists plain days and selects with BYSETPOS=-1.
-            if (instance > 0)
+            // Only a positive instance on a mask other than the full weekday or weekend set is
+            // placed in front of each day. Otherwise plain days are listed and BYSETPOS selects.
+            if (instance > 0 && apptRecur.DayOfWeekMask != weekdayMask && apptRecur.DayOfWeekMask != weekendMask)
             {
               if ((apptRecur.DayOfWeekMask & Microsoft.Office.Interop.Outlook.OlDaysOfWeek.olSunday) > 0)
               {
