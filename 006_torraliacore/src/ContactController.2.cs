@@ -273,6 +273,7 @@ namespace torralia.core
                             OnStatusEvent("Updating Google Contact ...", outlookContactEntry.FullName, syncCount, outlookFolder.Items.Count);
                         }
 
+                        bool bPushed = false;
                         try
                         {
                             // Try avoiding duplication [with the same name] by checking if the entry already exist but
@@ -441,6 +442,7 @@ namespace torralia.core
                             {
                                 _googleContactsAll[Path.GetFileName(googleContactEntry.Id.Uri.Content)] = googleContactEntry;
                             }
+                            bPushed = true;
                         }
                         catch (Exception ex)
                         {
@@ -496,10 +498,11 @@ namespace torralia.core
                         }
 
 
-                        // A sync record is written only once Google has assigned an Id. Both
+                        // A sync record is written only once the push succeeded and Google has
+                        // assigned an Id. Both
                         // timestamps are stored in UTC so the next run's IsModified check compares
                         // like with like.
-                        if (googleContactEntry.Id.Uri != null)
+                        if (bPushed && googleContactEntry.Id.Uri != null)
                         {
                             syncedOutlookEntry.GOOGLE_ENTRYID = Path.GetFileName(googleContactEntry.Id.Uri.Content);
                             syncedOutlookEntry.GOOGLE_ENTRYURI = googleContactEntry.Id.Uri.ToString();
