@@ -268,7 +268,7 @@ namespace torralia.core
             string filter = "";
             if (feedMapping.UseFileAsName)
             {
-                string fileas = GetContactFullname(contactEntry).Trim();
+                string fileas = (GetContactFullname(contactEntry) ?? "").Trim();
                 // Newlines in the online title are converted to CRLF before comparing with FileAs.
                 fileas = fileas.Replace("\n", "\r\n");
                 fileas = fileas.Replace("\"", "\"\"");
