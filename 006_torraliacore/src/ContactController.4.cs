@@ -569,7 +569,10 @@ namespace torralia.core
 					{
 						// means it has no year, so use the current one
 						s1 = DateTime.Now.Year.ToString() + s1.Substring(1);
-						date = DateTime.Parse(s1).Date;
+						// 29 February does not exist in a non-leap year; take it from a leap year and move it to this year (28 February)
+						if (!DateTime.TryParse(s1, out date))
+							date = DateTime.Parse("2000" + s1.Substring(4)).AddYears(DateTime.Now.Year - 2000);
+						date = date.Date;
 					}
 					else date = DateTime.ParseExact(s1, "yyyy-MM-dd", CultureInfo.InvariantCulture).Date;
 				}
