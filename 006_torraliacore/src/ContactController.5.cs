@@ -741,7 +741,7 @@ namespace torralia.core
                                     if (!String.IsNullOrEmpty(contact.HomeAddressPostOfficeBox))
                                             addr.Pobox = contact.HomeAddressPostOfficeBox;
 
-                                    if (!String.IsNullOrEmpty(contact.HomeAddressStreet))
+                                    if (!String.IsNullOrEmpty(contact.HomeAddressCountry))
                                         addr.Country = contact.HomeAddressCountry;
                                 }
 
@@ -769,7 +769,7 @@ namespace torralia.core
                                     if (!String.IsNullOrEmpty(contact.BusinessAddressPostOfficeBox))
                                         addr.Pobox = contact.BusinessAddressPostOfficeBox;
 
-                                    if (!String.IsNullOrEmpty(contact.BusinessAddressStreet))
+                                    if (!String.IsNullOrEmpty(contact.BusinessAddressCountry))
                                         addr.Country = contact.BusinessAddressCountry;
                                 }
 
@@ -797,7 +797,7 @@ namespace torralia.core
                                     if (!String.IsNullOrEmpty(contact.OtherAddressPostOfficeBox))
                                         addr.Pobox = contact.OtherAddressPostOfficeBox;
 
-                                    if (!String.IsNullOrEmpty(contact.OtherAddressStreet))
+                                    if (!String.IsNullOrEmpty(contact.OtherAddressCountry))
                                         addr.Country = contact.OtherAddressCountry;
                                 }
                             }
