@@ -238,6 +238,11 @@ namespace torralia.core
                     bmp.Save(filePath, System.Drawing.Imaging.ImageFormat.Jpeg);
                 }
 
+                if (File.Exists(tempPath))
+                {
+                    File.Delete(tempPath);
+                }
+
                 return true;
             }
             else
