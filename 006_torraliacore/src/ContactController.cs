@@ -581,6 +581,7 @@ namespace torralia.core
                                     {
                                         return false;
                                     }
+                                    continue;
                                 }
 
                                 //--------------------------------------------------
