@@ -2716,7 +2716,7 @@ namespace torralia.core
 			#endregion
 			#region Sync the Web Site
 			contactItem.WebPage = "";
-            if (googleContact.Urls.Any())
+            if (googleContact.Urls.Any() && !googleContact.Urls.Any(x => String.Compare(x.Type, feedMapping.DefWebsiteType, true) == 0 || x.Metadata.Primary == true))
 			{
                 contactItem.WebPage = googleContact.Urls.First().Value;
 			}
