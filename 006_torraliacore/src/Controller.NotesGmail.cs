@@ -599,6 +599,7 @@ namespace torralia.core
                               if (entry != null)
                               {
                                  deleteNotes.Add(existingNote);
+                                 syncEntries.Remove(entry);
                               }
 
                               EventLogger.Trace("Skipping Entry - Excluded based on category filter.");
@@ -612,6 +613,7 @@ namespace torralia.core
                               if (entry != null)
                               {
                                  deleteNotes.Add(existingNote);
+                                 syncEntries.Remove(entry);
                               }
 
                               EventLogger.Trace("Skipping Entry - Excluded based on restricted filter.");
@@ -721,6 +723,10 @@ namespace torralia.core
                         {
                            syncEntries.Remove(entry);
                         }
+                     }
+                     else if (entry != null)
+                     {
+                        syncEntries.Remove(entry);
                      }
                   }
                }
