@@ -31,12 +31,9 @@ namespace torralia.core
         /// <returns>String</returns>
         public static string TextToString(string s)
         {
-            // Unescapes in the reverse order of StringToText so that "\\" is collapsed last. An
-            // escaped backslash followed by 'n' ("\\n") is still read as a newline here.
-            s = s.Replace("\\n", "\r\n");
-            s = s.Replace("\\,", ",");
-            s = s.Replace("\\;", ";");
-            s = s.Replace("\\\\", "\\");
+            // Unescapes in a single pass so that an escaped backslash followed by 'n' ("\\n")
+            // is read as a backslash and 'n', not as a newline.
+            s = System.Text.RegularExpressions.Regex.Replace(s, @"\\([n,;\\])", m => m.Groups[1].Value == "n" ? "\r\n" : m.Groups[1].Value);
 
             return s;
         }
