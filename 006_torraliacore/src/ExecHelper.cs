@@ -33,7 +33,12 @@ namespace torralia.core{
 
                     // The wait grows with each retry. With the default 3000 ms the waits are 3000,
                     // 6000, then 18000 ms.
-                    intervalMs = intervalMs + (intervalMs*i);
+                    if (i >= retryCount - 1)
+                    {
+                        break;
+                    }
+
+                    intervalMs = (int)Math.Min(int.MaxValue, (long)intervalMs + ((long)intervalMs * i));
                     Thread.Sleep(TimeSpan.FromMilliseconds(intervalMs));
                 }
             }
