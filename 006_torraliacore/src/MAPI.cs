@@ -167,7 +167,9 @@ namespace torralia.core
             {
                 EventLogger.Trace(String.Format("GetMessageProperty([{0:X}])", propertyTag));
                 StringBuilder buffer = new StringBuilder(5000);
-                GetMessageProperty(Marshal.GetIUnknownForObject(mapiObject), propertyTag, buffer, 1024);
+                IntPtr unknown = Marshal.GetIUnknownForObject(mapiObject);
+                try { GetMessageProperty(unknown, propertyTag, buffer, 1024); }
+                finally { Marshal.Release(unknown); }
                 return buffer.ToString();
             }
             catch (Exception mne)
@@ -537,6 +539,13 @@ namespace torralia.core
                 {
                     return DateTime.FromFileTimeUtc(structProp.Value).ToString();
                 }
+
+                //PT_LONG and PT_I8 values are returned as numbers
+                uint propType = structProp.ulPropTag & 0xFFFF;
+                if (propType == 0x0003)
+                    return ((int)structProp.Value).ToString();
+                if (propType == 0x0014)
+                    return structProp.Value.ToString();
 
                 // Any other type is read as a pointer to an ANSI string inside the MAPI buffer. It
                 // has to be copied here, before finally frees that buffer.
