@@ -535,7 +535,7 @@ namespace torralia.core
                     if ( containsFilter == false && feedMapping.FilterByCategory == true )
                     {
                         // Check and remove...
-                        if ( syncEntry != null )
+                        if ( syncEntry != null && file != null )
                         {
                             deleteNotes.Add(file);
                         }
@@ -549,7 +549,7 @@ namespace torralia.core
                     else if (containsFilter == true && feedMapping.RestrictByCategory == true)
                     {
                         // Check and remove...
-                        if (syncEntry != null)
+                        if (syncEntry != null && file != null)
                         {
                             deleteNotes.Add(file);
                         }
