@@ -900,7 +900,7 @@ namespace torralia.core
             // Modified is a nullable offset date, so a note with no Modified value throws here.
             // The result is UTC so it can be compared with Outlook times converted by
             // ToUniversalTime.
-            return noteEntry.Modified.Value.DateTime.ToUniversalTime();
+            return noteEntry.Modified.Value.UtcDateTime;
         }
 
         private bool IsModified(SyncEntry syncEntry, Sharpnote.Note noteEntry)
