@@ -883,6 +883,7 @@ namespace torralia.core {
 					//
 					if (feedMapping.Sync2Google && syncEntry != null && taskEntry == null && entry != null )
 					{
+						bNoAction = true;
                         if ( !feedMapping.OverwriteOlderEntries || feedMapping.PrimarySyncDirection != Controller.SyncDirection.Outlook_2_Pocket_Informant )
 						{
 							if ( OnCollision != null ) {
@@ -1043,7 +1044,15 @@ namespace torralia.core {
 				        // The update result is matched back through the sync entry for its uid.
 				        // The Outlook time stored is the one read after the push.
 				        SyncEntry syncEntry = syncTable.FindByGoogleID(feedMapping.FeedId, result.uid, feedMapping.GoogleFeedPath, folder.EntryID);
+						if ( syncEntry == null )
+						{
+							continue;
+						}
 						olTask = GetOutlookTask(m_context.Outlook, feedMapping, syncEntry.OUTLOOK_ENTRYID);
+						if ( olTask == null )
+						{
+							continue;
+						}
 				        syncEntry.GOOGLE_ENTRYID = result.uid;
 				        syncEntry.GOOGLE_ENTRYURI = result.uid;
 				        syncEntry.GOOGLE_SOURCE = feedMapping.GoogleFeedPath;
@@ -2016,7 +2025,7 @@ namespace torralia.core {
                     {
                         // A relative alarm is set one extra minute earlier. Example: due 10:00
                         // with a 15-minute alarm gives a reminder at 9:44.
-                        taskItem.ReminderTime = entry.DueDate.Subtract(alarms[0].TimeSpanBefore.Add(TimeSpan.FromMinutes(1)));
+                        taskItem.ReminderTime = (!entry.dueDateHasTime ? entry.DueDate.Date : entry.DueDate.ToLocalTime()).Subtract(alarms[0].TimeSpanBefore.Add(TimeSpan.FromMinutes(1)));
                     }
                     else
                     {
@@ -2698,7 +2707,7 @@ namespace torralia.core {
 
             // Splits a leading code such as "A1:" off the subject into fcPriority. "A1: Call"
             // gives "A1" and " Call", with the space kept.
-            Match match = Regex.Match(entry.title, @"([A-z][0-9])\s*:(.*)");
+            Match match = Regex.Match(entry.title, @"^([A-z][0-9])\s*:(.*)");
             if (match.Success)
             {
                 entry.fcPriority = match.Groups[1].Value;
