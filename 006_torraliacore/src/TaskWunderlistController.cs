@@ -621,8 +621,8 @@ namespace torralia.core
 
             if (recurrence_type == "month")
             {
-                // Remote monthly repeats map to the Nth-weekday form of monthly recurrence.
-                recurrence.RecurrenceType = Microsoft.Office.Interop.Outlook.OlRecurrenceType.olRecursMonthNth;
+                // Remote monthly repeats map to the same-date form of monthly recurrence.
+                recurrence.RecurrenceType = Microsoft.Office.Interop.Outlook.OlRecurrenceType.olRecursMonthly;
                 recurrence.Interval = recurrence_count.Value;
             }
 
