@@ -97,9 +97,9 @@ namespace torralia.core.Windows.Controls
 		{
 			base.OnRemoveComplete(index, value);
 			
-			// The index is adjusted only if the removed page was the current one. It then moves to
-			// the next page, or to the last page if the removed one was at the end; an empty list
-			// leaves -1.
+			// The index is adjusted if the removed page was the current one or lay before it. For the
+			// current page it moves to the next page, or to the last page if the removed one was at
+			// the end; an empty list leaves -1. For an earlier page it drops by one.
 			if ((vParent.PageIndex == index))
 			{
 				if (index < InnerList.Count)
@@ -110,6 +110,10 @@ namespace torralia.core.Windows.Controls
 				{
 					vParent.PageIndex = (InnerList.Count - 1);
 				}
+			}
+			else if (index < vParent.PageIndex)
+			{
+				vParent.PageIndex = vParent.PageIndex - 1;
 			}
 		}
 	}
