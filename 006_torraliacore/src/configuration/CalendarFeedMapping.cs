@@ -282,6 +282,7 @@ namespace torralia.core.configuration
             this.SyncPrivateAppointments = feedMapping.SyncPrivateAppointments;
             this.SyncPublicAppointments = feedMapping.SyncPublicAppointments;
             this.FlagAsPrivate = feedMapping.FlagAsPrivate;
+            this.ContinueOnError3 = feedMapping.ContinueOnError3;
             this.OnlySyncAcceptedMeetings = feedMapping.OnlySyncAcceptedMeetings;
             this.OverwriteOlderEntries = feedMapping.OverwriteOlderEntries;
             this.UseDefSyncRange = feedMapping.UseDefSyncRange;
