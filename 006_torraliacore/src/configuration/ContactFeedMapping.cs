@@ -243,6 +243,9 @@ namespace torralia.core.configuration
         public ContactFeedMapping(ContactFeedMapping feedMapping)
         {
             this.UseCustomSyncFieldMapping = feedMapping.UseCustomSyncFieldMapping;
+            this.ContinueOnError3 = feedMapping.ContinueOnError3;
+            this.MapCompanyNameToFullname = feedMapping.MapCompanyNameToFullname;
+            this.IgnoreGroupSystemPrefix = feedMapping.IgnoreGroupSystemPrefix;
             this.RootAddressBookName = feedMapping.RootAddressBookName;
             this.RootAddressBook = feedMapping.RootAddressBook;
 
