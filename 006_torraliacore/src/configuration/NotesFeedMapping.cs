@@ -109,6 +109,7 @@ namespace torralia.core.configuration
         public NotesFeedMapping(NotesFeedMapping feedMapping)
         {
             this.PinNotes = feedMapping.PinNotes;
+            this.ContinueOnError3 = feedMapping.ContinueOnError3;
             this.AllowTagColorUpdates = feedMapping.AllowTagColorUpdates;
 
             this.AutoSyncCategoryCustomMap = feedMapping.AutoSyncCategoryCustomMap;
@@ -152,6 +153,9 @@ namespace torralia.core.configuration
             this.Password = feedMapping.Password;
 
             this.Username = feedMapping.Username;
+
+            this.Token = feedMapping.Token;
+            this.TokenSecret = feedMapping.TokenSecret;
 
             this.OutlookFolderId = feedMapping.OutlookFolderId;
 
