@@ -285,6 +285,7 @@ namespace torralia.core.configuration
 		/// </summary>
 		/// <param name="feedMapping"></param>
 		public TaskFeedMapping(TaskFeedMapping feedMapping)
+			: this()
 		{
 			//refresh all new values
 			if (feedMapping.FieldMapping.Length != 0)
@@ -294,10 +295,10 @@ namespace torralia.core.configuration
 				this.FieldMapping = feedMapping.FieldMapping;
 			}
 
-			// Fields not assigned in this constructor keep their declaration initializers rather
-			// than the source's values, for example SyncUserDefinedProps defaults and
-			// ContinueOnError3.
+			// Fields not assigned in this constructor keep the default constructor's values rather
+			// than the source's values.
 			this.SyncUserDefinedProps = feedMapping.SyncUserDefinedProps;
+			this.ContinueOnError3 = feedMapping.ContinueOnError3;
 			this.ConflictResolution = feedMapping.ConflictResolution;
 			this.SyncSubTasks = feedMapping.SyncSubTasks;
 			this.OnlySyncHavingReminder = feedMapping.OnlySyncHavingReminder;
