@@ -21,9 +21,8 @@ namespace torralia.core
         {
             EventQuery query = new EventQuery();
             query.Uri = calendarPath;
-            // The timestamp has no offset, so the server reads it in its own default zone and not
-            // as UTC.
-            query.ExtraParameters = "updated-min=" + modifiedSince.ToString("yyyy-MM-dd\"T\"HH:mm:ss");
+            // The timestamp is converted to UTC and marked with Z, so the server reads it as UTC.
+            query.ExtraParameters = "updated-min=" + modifiedSince.ToUniversalTime().ToString("yyyy-MM-dd\"T\"HH:mm:ss\"Z\"");
             EventFeed feed = service.Query(query);
 
             // Any entry updated since the given time counts as a change, deleted ones included.
@@ -39,7 +38,7 @@ namespace torralia.core
         public AtomEntryCollection GetGoogleCalendarList(bool useSsl)
         {
             FeedQuery query = new FeedQuery();
-            string defaultCalendarListUri = "http://www.google.com/calendar/feeds/default";
+            string defaultCalendarListUri = (useSsl ? "https" : "http") + "://www.google.com/calendar/feeds/default";
             query.Uri = new Uri(defaultCalendarListUri);
             AtomFeed feed = m_context.GoogleCalendar.Query(query);
             
@@ -649,7 +648,7 @@ namespace torralia.core
         {
             EventQuery q = new EventQuery();
             q.NumberToRetrieve = 250;
-            q.Uri = new Uri("http://www.google.com/calendar/feeds/default/private/full");
+            q.Uri = new Uri("https://www.google.com/calendar/feeds/default/private/full");
             q.StartTime = System.DateTime.Now.AddDays(-1);
             q.EndTime = System.DateTime.Now.AddDays(1);
             if (m_context.GoogleCalendar.Query(q) == null)
