@@ -227,9 +227,9 @@ namespace torralia.core.services.Rentevo
 			{
 				if (String.IsNullOrEmpty(project_sort))
 					return 0;
-				// Convert.ToInt16 throws OverflowException beyond the Int16 range (-32768 to
-				// 32767) and FormatException on non-numeric text, though the property is an int.
-				return Convert.ToInt16(project_sort);
+				// Convert.ToInt32 throws OverflowException beyond the Int32 range and
+				// FormatException on non-numeric text.
+				return Convert.ToInt32(project_sort);
 			}
 			set
 			{
@@ -244,8 +244,8 @@ namespace torralia.core.services.Rentevo
 			{
 				if (String.IsNullOrEmpty(next_sort))
 					return 0;
-				// Same Int16 range and parse rule as ProjectSort; empty or null reads as 0.
-				return Convert.ToInt16(next_sort);
+				// Same Int32 range and parse rule as ProjectSort; empty or null reads as 0.
+				return Convert.ToInt32(next_sort);
 			}
 			set
 			{
