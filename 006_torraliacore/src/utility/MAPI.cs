@@ -172,11 +172,12 @@ namespace torralia.core.utility
                 // The StringBuilder is created with a capacity of 5000, but only 1024 is passed as
                 // the size to the native call, so the native side sees a limit of 1024.
                 var buffer = new StringBuilder(5000);
-                // GetIUnknownForObject adds a COM reference, and nothing in this method releases
-                // it.
+                // GetIUnknownForObject adds a COM reference, which is released after the native
+                // call.
                 var message = Marshal.GetIUnknownForObject(mapiObject);
 
-                GetMessageProperty(message, propertyTag, buffer, 1024);
+                try { GetMessageProperty(message, propertyTag, buffer, 1024); }
+                finally { Marshal.Release(message); }
 
                 
                 return buffer.ToString();
@@ -502,9 +503,8 @@ namespace torralia.core.utility
 
                 prop = (SPropValue)Marshal.PtrToStructure(pProp, typeof(SPropValue));
 
-                // These tests check bits, not the exact type code. The 0x40 bit is set in 0x0040,
-                // the time type. The 0x0b test also matches any type that contains those bits, for
-                // example 0x001E, which has 0x02 and 0x08 but lacks 0x01. Because of this, the
+                // The first test checks a bit, not the exact type code. The 0x40 bit is set in 0x0040,
+                // the time type. The later tests compare the whole type code. Because of this, the
                 // order of the checks decides which interpretation wins.
                 if ((prop.ulPropTag & 0x40) == 0x40)
                 {
@@ -513,11 +513,23 @@ namespace torralia.core.utility
                     value = DateTime.FromFileTimeUtc(prop.Value).ToString();
                 }
                 else
-                    if((prop.ulPropTag & 0x0b) == 0x0b)
+                    if((prop.ulPropTag & 0xFFFF) == 0x0b)
                 {
                     // Only exactly 1 maps to "True". Any other value, including other nonzero
                     // values, gives "False".
                     value = (prop.Value == 1) ? "True" : "False";
+                }
+                else if ((prop.ulPropTag & 0xFFFF) == 0x03)
+                {
+                    value = ((int)prop.Value).ToString();
+                }
+                else if ((prop.ulPropTag & 0xFFFF) == 0x14)
+                {
+                    value = prop.Value.ToString();
+                }
+                else if ((prop.ulPropTag & 0xFFFF) == 0x1F)
+                {
+                    value = Marshal.PtrToStringUni(new IntPtr(prop.Value));
                 }
                 else
                 {
