@@ -162,11 +162,11 @@ namespace torralia.core.utility
     public static DateTime GetUniversalTime(string timeZoneId, DateTime dateTime)
     {
       var timeZoneInfo = GetTimeZoneInfo(timeZoneId);
-      // Takes off the base offset first, then the DST delta when the result counts as daylight
-      // time on this machine's local zone, not the target zone.
+      // Takes off the base offset first, then the DST delta when the given time counts as daylight
+      // time in the target zone.
       var universalTime = dateTime.Subtract(timeZoneInfo.BaseUtcOffset);
 
-      if (universalTime.IsDaylightSavingTime())
+      if (timeZoneInfo.IsDaylightSavingTime(DateTime.SpecifyKind(dateTime, DateTimeKind.Unspecified)))
       {
         universalTime = universalTime.Subtract(GetTimeZoneDSTOffset(timeZoneInfo.Id, dateTime.Year));
       }
