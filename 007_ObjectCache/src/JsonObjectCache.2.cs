@@ -255,7 +255,7 @@ namespace ObjectCache
         public object this[string key] { 
             set {
                 if (_sqlCache != null)
-                    _sqlCache.Set(key, value, _fileCache.DefaultPolicy, _sqlCache.DefaultRegion);
+                    _sqlCache.Set(key, value, _sqlCache.DefaultPolicy, _sqlCache.DefaultRegion);
                 else
                     _fileCache.Set(key, value, _fileCache.DefaultPolicy, _fileCache.DefaultRegion);
             }
