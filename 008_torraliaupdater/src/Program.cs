@@ -82,11 +82,11 @@ namespace torralia.updater
             var tempPath = Path.GetTempPath();
             var local = Path.Combine(tempPath, fileName);
             
-            if (!File.Exists(local))
-            {
-                var wc = new WebClient { UseDefaultCredentials = true };
-                wc.DownloadFile(location, local);
-            }
+            if (File.Exists(local))
+                File.Delete(local);
+
+            var wc = new WebClient { UseDefaultCredentials = true };
+            wc.DownloadFile(location, local);
 
             _installer = local;
         }
