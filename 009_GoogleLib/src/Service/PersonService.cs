@@ -460,7 +460,7 @@ namespace GoogleLib.Service
     public ContactGroup GetContactGroup(string groupName)
     {
       if (string.IsNullOrEmpty(groupName))
-        groupName = "contactGroups/all";
+        groupName = "all";
       return GetContactGroups().FirstOrDefault(x => string.Compare(x.Name, groupName, true) == 0 || string.Compare(x.FormattedName, groupName, true) == 0);
     }
 
@@ -1139,8 +1139,8 @@ namespace GoogleLib.Service
         else avatarPhoto = person.Photos.FirstOrDefault(x => x.Metadata.Source.Type == "PROFILE");
         if (avatarPhoto != null)
         {
-          wc.OpenRead(avatarPhoto.Url);
-          return Convert.ToInt64(wc.ResponseHeaders["Content-Length"]);
+          using (wc.OpenRead(avatarPhoto.Url))
+            return Convert.ToInt64(wc.ResponseHeaders["Content-Length"]);
         }
         return -1;
       }
