@@ -292,7 +292,7 @@ namespace GoogleLib.Service
 				GetTaskLists().ForEach(x => results.AddRange(_cache.GetObjects<Task>(x.Id)));
 				results.AddRange(_cache.GetObjects<Task>("@default"));
 				// When no list id is specifed return all tasks for all tasklist
-				return (!includeHidden ? results.Where(x => x.Hidden == false).ToList() : results);
+				return (!includeHidden ? results.Where(x => x.Hidden != true).ToList() : results);
 			}
 
 			return _cache.GetObjects<Task>(listId).Where(x => !x.Hidden.HasValue || (x.Hidden.Value == includeHidden)).ToList();
