@@ -56,7 +56,7 @@ namespace GoogleLib.Types
 		public const string IsOtherFax = "other_fax";
 		public const string IsCompanyMain = "company_main";
 		public const string IsMain = "main";
-		public const string IsWork2 = "Home2";
-		public const string IsHome2 = "Work2";
+		public const string IsWork2 = "Work2";
+		public const string IsHome2 = "Home2";
 	}
 }
