@@ -44,7 +44,7 @@ namespace TodoistLib.Models
                             try
                             {
                                 // First try: the value is a single error object.
-                                var theSyncStatusTest = JsonConvert.DeserializeObject<SyncStatus>(kv.Value.ToString());
+                                var theSyncStatusTest = JsonConvert.DeserializeObject<SyncStatus>(kv.Value.ToString(), new JsonSerializerSettings { MissingMemberHandling = MissingMemberHandling.Error });
                                 // Add throws on a duplicate key, which would also land in the
                                 // catch below.
                                 statuses.Add(kv.Key, theSyncStatusTest);
