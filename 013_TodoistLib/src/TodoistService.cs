@@ -186,6 +186,10 @@ namespace TodoistLib
         {
             this.LoadToken();
 
+            // a stored token is reused without prompting again.
+            if (_context.Token != null)
+                return;
+
             var code = _context.RefreshToken;
 
             // if we have a token, we are good.
@@ -386,7 +390,7 @@ namespace TodoistLib
             }
             else
             {
-                _context.Cache.RemoveObject<TodoistReminder>(reminder.id, string.Format("#{0}", reminder.GetType().Name.ToLower()));
+                _context.Cache.RemoveObject<TodoistReminder>(reminder.id, "#reminder");
                 return;
             }
         }
@@ -853,7 +857,7 @@ namespace TodoistLib
             {
 
                 var o = obj as TodoistObject;
-                commands.Add(new SyncCommand(typeof(T), (o.id == null ? SyncAction.add : SyncAction.update)) { args = obj, temp_id = o.sync_id });
+                commands.Add(new SyncCommand(typeof(T), (o.id == null ? SyncAction.add : SyncAction.update)) { args = obj, temp_id = o.sync_id ?? Guid.NewGuid().ToString() });
             }
             var response = this.sendCommands<SyncResponse>(commands, TodoistLib.Models.SyncAction.sync);
 
@@ -926,7 +930,7 @@ namespace TodoistLib
                 throw new TodoistException(response.SyncStatus.FirstOrDefault(x => x.Key == command.uuid).Value);
             }
 
-            _context.Cache.RemoveObject<T>(obj.id, string.Format("#{0}", obj.GetType().Name.ToLower()));
+            _context.Cache.RemoveObject<T>(obj.id, "#" + GetObjectId(typeof(T)));
 
 
         }
@@ -1017,7 +1021,7 @@ namespace TodoistLib
                 throw new TodoistException(response.SyncStatus.FirstOrDefault(x => x.Key == command.uuid).Value);
             }
 
-            _context.Cache.RemoveObject<T>(obj.id, string.Format("#{0}", obj.GetType().Name.ToLower()));
+            _context.Cache.RemoveObject<T>(obj.id, "#" + GetObjectId(typeof(T)));
 
 
         }
@@ -1050,10 +1054,12 @@ namespace TodoistLib
                 {
                     // Statuses from earlier pages are copied into the newest page's response, and
                     // that response becomes the result. Callers can then look up any command's
-                    // uuid in one dictionary. The other fields, such as temp_id_mapping, come only
-                    // from the last page. A uuid that appears on two pages makes Add throw.
-                    foreach (var s in result.SyncStatus)
-                        step.SyncStatus.Add(s.Key, s.Value);
+                    // uuid in one dictionary. Temp id mappings are merged the same way; the other
+                    // fields come only from the last page. A uuid that appears on two pages makes Add throw.
+                    foreach (var s in result._SyncStatus)
+                        step._SyncStatus.Add(s.Key, s.Value);
+                    foreach (var m in result.temp_id_mapping)
+                        step.temp_id_mapping[m.Key] = m.Value;
                     result = step;
                 }
             }
@@ -1098,8 +1104,8 @@ namespace TodoistLib
 
             // After a sync call, the seq numbers from the response are written back into the
             // cached state. This happens before the caller sees the result. If no state has been
-            // cached yet, state is null and this throws.
-            if (action == SyncAction.sync)
+            // cached yet, nothing is written back.
+            if (action == SyncAction.sync && state != null)
             {
                 var step2 = JsonConvert.DeserializeObject<SyncResponse>(responseXML);
                 state.seq_no = step2.seq_no;
