@@ -363,7 +363,7 @@ namespace ToodledoLib
         {
             get
             {
-                return completed != "0";
+                return completed != "0" && !string.IsNullOrEmpty(completed);
             }
         }
 
