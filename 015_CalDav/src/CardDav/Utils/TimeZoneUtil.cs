@@ -18,10 +18,11 @@ namespace CardDav.Utils
         #region Public Methods
         /// <summary>
         /// Results are cached per input string, including the local-zone fallback, so an unresolved
-        /// name always returns the same zone afterwards; a null key makes the dictionary throw.
+        /// name always returns the same zone afterwards; a null name is cached as an empty one.
         /// </summary>
         public static TimeZoneInfo GetTimeZoneInfo(string timezone)
         {
+            timezone = timezone ?? string.Empty;
             if (_lastTimeZone != timezone)
             {
                 _lastTimeZone = timezone;
@@ -146,8 +147,8 @@ namespace CardDav.Utils
         {
             if (transition.IsFixedDateRule)
             {
-                // Its Fixed Date so just return the date
-                return new DateTime(year, transition.Month, transition.Day);
+                // Its Fixed Date so just return the date and time
+                return new DateTime(year, transition.Month, transition.Day) + transition.TimeOfDay.TimeOfDay;
             }
 
             // its non logic Date due to occur N week & day -for example the last wednesday of the month
@@ -183,7 +184,7 @@ namespace CardDav.Utils
         public static DateTime GetDaylightSavingsAdjustedTime(DateTime dateTime)
         {
             TimeZoneInfo timezone = TimeZoneInfo.Local;
-            dateTime = dateTime.Add(GetTimeZoneDSTOffset(timezone.Id, dateTime.Year));
+            dateTime = dateTime.Add(timezone.IsDaylightSavingTime(dateTime) ? GetTimeZoneDSTOffset(timezone.Id, dateTime.Year) : TimeSpan.Zero);
             return dateTime;
         }
 
@@ -199,11 +200,10 @@ namespace CardDav.Utils
         /// <returns></returns>
         public static DateTime GetUniversalTime(string timeZoneId, DateTime dateTime)
         {
-            // The daylight check runs on the shifted value and uses the machine's local rules, not
-            // those of the given zone.
+            // The daylight check runs on the given wall time and uses the rules of the given zone.
             TimeZoneInfo timeZone = TimeZoneUtil.GetTimeZoneInfo(timeZoneId);
             DateTime tmpDateTime = dateTime.Subtract(timeZone.BaseUtcOffset);
-            if (tmpDateTime.IsDaylightSavingTime())
+            if (timeZone.IsDaylightSavingTime(DateTime.SpecifyKind(dateTime, DateTimeKind.Unspecified)))
             {
                 tmpDateTime = tmpDateTime.Subtract(TimeZoneUtil.GetTimeZoneDSTOffset(timeZone.Id, dateTime.Year));
             }
@@ -222,7 +222,7 @@ namespace CardDav.Utils
 
         /// <summary>
         /// Negative spans give "-" and then the absolute hhmm, for example -5h gives "-0500";
-        /// positive ones get no "+".
+        /// positive ones get "+".
         /// </summary>
         private static string fmt(System.TimeSpan timeSpan)
         {
@@ -230,11 +230,11 @@ namespace CardDav.Utils
             {
                 return "-" + timeSpan.ToString(@"hhmm");
             }
-            return timeSpan.ToString(@"hhmm");
+            return "+" + timeSpan.ToString(@"hhmm");
         }
         /// <summary>
-        /// Builds the zone block from the last adjustment rule only; a zone with no rules makes
-        /// dsts[index] throw.
+        /// Builds the zone block from the last adjustment rule only; a zone with no rules gets a
+        /// standard component only.
         /// </summary>
         public static string ToTimeZone(TimeZoneInfo timezone)
         {
@@ -244,17 +244,28 @@ namespace CardDav.Utils
             StringBuilder sb = new StringBuilder();
             sb.AppendFormat("BEGIN:VTIMEZONE\r\n");
             sb.AppendFormat("TZID:{0}\r\n", tzid);
+            if (index < 0)
+            {
+                sb.AppendFormat("BEGIN:STANDARD\r\n");
+                sb.AppendFormat("DTSTART:{0}\r\n", DateTime.MinValue.ToString(@"yyyyMMdd\THHmmss"));
+                sb.AppendFormat("TZOFFSETFROM:{0}\r\n", fmt(timezone.BaseUtcOffset));
+                sb.AppendFormat("TZOFFSETTO:{0}\r\n", fmt(timezone.BaseUtcOffset));
+                sb.AppendFormat("TZNAME:{0}\r\n", timezone.StandardName);
+                sb.AppendFormat("END:STANDARD\r\n");
+                sb.AppendFormat("END:VTIMEZONE\r\n");
+                return sb.ToString();
+            }
             sb.AppendFormat("BEGIN:DAYLIGHT\r\n");
-            sb.AppendFormat("DTSTART:{0}\r\n", dsts[index].DateStart.ToString(@"yyyyMMdd\THHmmss\Z"));
-            // Fixed-date rules take Substring(0, 2) of the day number, so days 1–9 throw.
-            sb.AppendFormat("RRULE:FREQ=YEARLY;BYDAY={0}{1};BYMONTH={2:00}\r\n", dsts[index].DaylightTransitionStart.Week.ToString().ToUpper(), dsts[index].DaylightTransitionStart.IsFixedDateRule ? dsts[index].DaylightTransitionStart.Day.ToString().Substring(0, 2).ToUpper() : dsts[index].DaylightTransitionStart.DayOfWeek.ToString().Substring(0, 2).ToUpper(), dsts[index].DaylightTransitionStart.Month);
+            sb.AppendFormat("DTSTART:{0}\r\n", GetDateFromTransitionTime(dsts[index].DaylightTransitionStart, dsts[index].DateStart.Year).ToString(@"yyyyMMdd\THHmmss"));
+            // Fixed-date rules use BYMONTHDAY; week 5 is written as -1, the last such weekday.
+            sb.AppendFormat(dsts[index].DaylightTransitionStart.IsFixedDateRule ? "RRULE:FREQ=YEARLY;BYMONTHDAY={3};BYMONTH={2:00}\r\n" : "RRULE:FREQ=YEARLY;BYDAY={0}{1};BYMONTH={2:00}\r\n", dsts[index].DaylightTransitionStart.Week == 5 ? "-1" : dsts[index].DaylightTransitionStart.Week.ToString(), dsts[index].DaylightTransitionStart.DayOfWeek.ToString().Substring(0, 2).ToUpper(), dsts[index].DaylightTransitionStart.Month, dsts[index].DaylightTransitionStart.Day);
             sb.AppendFormat("TZOFFSETFROM:{0}\r\n", fmt(timezone.BaseUtcOffset));
             sb.AppendFormat("TZOFFSETTO:{0}\r\n", fmt(dsts[index].DaylightDelta.Add(timezone.BaseUtcOffset)));
             sb.AppendFormat("TZNAME:{0}\r\n", timezone.DaylightName);
             sb.AppendFormat("END:DAYLIGHT\r\n");
             sb.AppendFormat("BEGIN:STANDARD\r\n");
-            sb.AppendFormat("DTSTART:{0}\r\n", dsts[index].DateStart.ToString(@"yyyyMMdd\THHmmss\Z"));
-            sb.AppendFormat("RRULE:FREQ=YEARLY;BYDAY={0}{1};BYMONTH={2:00}\r\n", dsts[index].DaylightTransitionEnd.Week.ToString().ToUpper(), dsts[index].DaylightTransitionEnd.IsFixedDateRule ? dsts[index].DaylightTransitionEnd.Day.ToString().Substring(0, 2).ToUpper() : dsts[index].DaylightTransitionEnd.DayOfWeek.ToString().Substring(0, 2).ToUpper(), dsts[index].DaylightTransitionEnd.Month);
+            sb.AppendFormat("DTSTART:{0}\r\n", GetDateFromTransitionTime(dsts[index].DaylightTransitionEnd, dsts[index].DateStart.Year).ToString(@"yyyyMMdd\THHmmss"));
+            sb.AppendFormat(dsts[index].DaylightTransitionEnd.IsFixedDateRule ? "RRULE:FREQ=YEARLY;BYMONTHDAY={3};BYMONTH={2:00}\r\n" : "RRULE:FREQ=YEARLY;BYDAY={0}{1};BYMONTH={2:00}\r\n", dsts[index].DaylightTransitionEnd.Week == 5 ? "-1" : dsts[index].DaylightTransitionEnd.Week.ToString(), dsts[index].DaylightTransitionEnd.DayOfWeek.ToString().Substring(0, 2).ToUpper(), dsts[index].DaylightTransitionEnd.Month, dsts[index].DaylightTransitionEnd.Day);
             sb.AppendFormat("TZOFFSETFROM:{0}\r\n", fmt(dsts[index].DaylightDelta.Add(timezone.BaseUtcOffset)));
             sb.AppendFormat("TZOFFSETTO:{0}\r\n", fmt(timezone.BaseUtcOffset));
             sb.AppendFormat("TZNAME:{0}\r\n", timezone.StandardName);
