@@ -105,7 +105,7 @@ namespace WebDavLib
         public static string DiscoveryRootAddressBook(System.Uri uri, Endpoint endpoint)
 		{
             //has to be domain of address.
-            String key = endpoint.credentials.UserName + ";" + uri.ToString();
+            String key = "root;" + endpoint.credentials.UserName + ";" + uri.ToString();
             String ret = null;
             _discoveryCache.TryGetValue(key, out ret);
             if(ret != null)
@@ -180,7 +180,10 @@ namespace WebDavLib
 		{
 			// _discoveryCache is static, so disposing any one client clears discovery results for
 			// all of them.
-			_cache.Dispose();
+			if (_cache != null)
+			{
+				_cache.Dispose();
+			}
             _discoveryCache.Clear();
 			_cache = null;
 		}
@@ -682,9 +685,8 @@ namespace WebDavLib
 			CardDavResponse response = new CardDavResponse();
 			foreach (XmlNode node in responseList)
 			{
-                // A leading "/" makes this an absolute path from the document root, not relative
-                // to node.
-                XmlNode cTypeNode = node.SelectSingleNode("/D:propstat/D:prop/D:getcontenttype", nsmgr);
+                // The path is relative to node.
+                XmlNode cTypeNode = node.SelectSingleNode("D:propstat/D:prop/D:getcontenttype", nsmgr);
                 string contentType = cTypeNode != null ? cTypeNode.InnerText : "";
 				XmlNode hNode = node.SelectSingleNode("D:href", nsmgr);
 				string href = hNode.InnerText;
