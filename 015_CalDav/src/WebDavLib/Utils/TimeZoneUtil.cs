@@ -158,14 +158,14 @@ namespace WebDavLib.Utils
         }
 
         /// <summary>
-        /// Base offset +01:00 turns 12:00 into 11:00. If the shifted value is in daylight time by
-        /// the machine's local rules, the year's delta also comes off, giving 10:00.
+        /// Base offset +01:00 turns 12:00 into 11:00. If the given time is in daylight time by
+        /// the zone's own rules, the year's delta also comes off, giving 10:00.
         /// </summary>
         public static DateTime GetUniversalTime(string timeZoneId, DateTime dateTime)
         {
             var timezoneinfo = GetTimeZoneInfo(timeZoneId);
             var tempTime = dateTime.Subtract(timezoneinfo.BaseUtcOffset);
-            if (tempTime.IsDaylightSavingTime())
+            if (timezoneinfo.IsDaylightSavingTime(DateTime.SpecifyKind(dateTime, DateTimeKind.Unspecified)))
             {
                 tempTime = tempTime.Subtract(GetTimeZoneDSTOffset(timezoneinfo.Id, dateTime.Year));
             }
