@@ -206,7 +206,7 @@ namespace WunderlistLib
         {
             LoadToken();
 
-            var authorizationCode = _context.RefreshToken;
+            var authorizationCode = _context.Token;
             if (_context.Token == null)
                 authorizationCode = _authenticator.GetAuth();
 
@@ -689,6 +689,10 @@ namespace WunderlistLib
             if (cache == false)
             {
                 //If we don't want to cache then delete all the old reminders and recreate the whole damn set
+                foreach (var item in _context.Cache.GetObjects<WunderlistReminder>("#reminder").Where(x => x.list_id == listId).ToList())
+                {
+                    _context.Cache.RemoveObject<WunderlistReminder>((item.id).ToString(), "#reminder");
+                }
                 foreach (var item in reminders) 
                 {
                     //Delete old reminders
