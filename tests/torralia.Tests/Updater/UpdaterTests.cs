@@ -16,9 +16,12 @@ namespace torralia.Tests.Updater
         }
 
         // The updater's job: download the installer named on its command line to the temp folder,
-        // then (Outlook not running) hand it to msiexec for a quiet install.
-        [Fact]
-        public void DownloadsTheInstallerAndHandsItToMsiexec()
+        // then (Outlook not running) hand it to msiexec for a quiet install; a copy left in the temp
+        // folder by an earlier (broken or older) download is replaced, not installed.
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void DownloadsTheInstallerAndHandsItToMsiexec(bool staleCopyInTemp)
         {
             string root = RepoRoot();
             string work = Path.Combine(Path.GetTempPath(), "torralia-tests", Guid.NewGuid().ToString("N"));
@@ -26,6 +29,8 @@ namespace torralia.Tests.Updater
             Directory.CreateDirectory(temp);
             string source = Path.Combine(work, "setup-1.2.msi");
             File.WriteAllText(source, "installer bytes");
+            if (staleCopyInTemp)
+                File.WriteAllText(Path.Combine(temp, "setup-1.2.msi"), "partial");
             string log = Path.Combine(work, "msiexec.log");
 
             var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(root, "008_torraliaupdater/bin/Debug/net48/torralia.updater.exe") + "\" " + new Uri(source).AbsoluteUri)
