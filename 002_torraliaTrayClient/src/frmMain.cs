@@ -710,8 +710,16 @@ namespace torralia.TrayClient
                         Controller.SetLogging(Controller.WorkingDir, settings.MAX_LOG_SIZE_MB);
                     }
                     
-				    using (Mutex mx = new Mutex(true, "torraLia.Settings.Mutex"))
+				    bool ownsMutex;
+				    using (Mutex mx = new Mutex(true, "torraLia.Settings.Mutex", out ownsMutex))
 				    { 
+					    // The add-in's settings dialog holds it while open: one editor at a time.
+					    if (!ownsMutex)
+					    {
+						    MessageBox.Show("The settings are already open in another window.", "torraLia", MessageBoxButtons.OK, MessageBoxIcon.Information);
+						    return;
+					    }
+
 					    TrayClientSettings.TraySettings trayService = TrayClientSettings.Get();
 
 					    if (trayService == null)
@@ -746,6 +754,7 @@ namespace torralia.TrayClient
                             }
                             m_frmSettings = null;
                         }
+					    mx.ReleaseMutex();
 				    }
                 }
             }
