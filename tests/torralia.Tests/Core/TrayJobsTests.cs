@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -141,6 +142,24 @@ namespace torralia.Tests.Core
                 {
                     Registry.CurrentUser.DeleteSubKey(work);
                 }
+            }
+        }
+
+        // One settings editor at a time: while the add-in's (modeless) settings are open the tray's
+        // Settings says so and opens none; once they are closed it opens its own.
+        [Fact]
+        public void SettingsWaitForTheAddinsSettingsToClose()
+        {
+            using (var outlook = new OutlookUser(addin: true))
+            using (var tray = StartTray())
+            {
+                outlook.Connect.DoSettings();
+                Call(tray, "OnSettings", null, EventArgs.Empty);
+                lock (outlook.Windows) Assert.Equal(new[] { "frmSettingsEx", "MessageBoxForm" }, outlook.Windows.Select(w => w.Split(':')[0]).Where(w => w != "BalloonWindow"));
+
+                Application.OpenForms.OfType<frmSettingsEx>().Single().Close();
+                Call(tray, "OnSettings", null, EventArgs.Empty);
+                lock (outlook.Windows) Assert.Equal("frmSettingsEx", outlook.Windows.Last().Split(':')[0]);
             }
         }
 
