@@ -391,6 +391,8 @@ namespace torralia.core
 						{
 							return ContactSyncResult.RESET_CACHE;
 						}
+						// a failed update is not recorded as synced, so it is retried next time
+						continue;
                     }
 
 					// update and save the sync entry
