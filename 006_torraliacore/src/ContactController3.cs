@@ -3912,8 +3912,8 @@ namespace torralia.core
                     lastName = name != null ? name.FamilyName : "",
                     companyName = organization != null ? organization.Name : "",
                     fileAs = googleContact.FileAses != null && googleContact.FileAses.Any() ? googleContact.FileAses.First().Value : "",
-                    yomiFirstName = useYomiName ? name.PhoneticGivenName : null,
-                    yomiLastName = useYomiName ? name.PhoneticFamilyName : null
+                    yomiFirstName = useYomiName ? name?.PhoneticGivenName : null,
+                    yomiLastName = useYomiName ? name?.PhoneticFamilyName : null
                 };
                 matchingContacts = _outlookService.FindOutlookContact(olFolder, sc);
             }
