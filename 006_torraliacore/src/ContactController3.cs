@@ -3114,7 +3114,7 @@ namespace torralia.core
 					{
 						int year = personEvent.Date.Year ?? DateTime.Now.Year;
 						year = (year == 1601 || year == 1604) ? DateTime.Now.Year : year;
-						defaultTimeZero = new DateTime(year, personEvent.Date.Month.Value, personEvent.Date.Day.Value);
+						defaultTimeZero = new DateTime(2000, personEvent.Date.Month.Value, personEvent.Date.Day.Value).AddYears(year - 2000);
                     }
 					if (contactItem.Anniversary != defaultTimeZero)
 					{
@@ -3146,7 +3146,8 @@ namespace torralia.core
 						Google.Apis.PeopleService.v1.Data.Date dt = googleContact.Birthdays.First().Date;
                         if (dt != null && dt.Day != null && dt.Month != null)
                         {
-                            defaultTimeZero = new DateTime(dt.Year ?? DateTime.Now.Year, dt.Month.Value, dt.Day.Value);
+                            // taken from a leap year, so a year-less 29 February becomes 28 February in a non-leap year
+                            defaultTimeZero = new DateTime(2000, dt.Month.Value, dt.Day.Value).AddYears((dt.Year ?? DateTime.Now.Year) - 2000);
                         }
 						else
 						{
@@ -3155,7 +3156,7 @@ namespace torralia.core
 							{
 								if (saveme.StartsWith(@"--"))
 								{
-									defaultTimeZero = DateTime.Parse(saveme = DateTime.Now.Year.ToString() + saveme.Substring(1)).Date;
+									defaultTimeZero = DateTime.Parse("2000" + saveme.Substring(1)).AddYears(DateTime.Now.Year - 2000).Date;
 								}
 								else
 								{
