@@ -23,9 +23,8 @@ namespace torralia.core.services {
         public static bool HasModifiedEvents(CalendarService service, Uri calendarPath, DateTime modifiedSince) {
             EventQuery query = new EventQuery();
             query.Uri = calendarPath;
-            // Only entries updated at or after modifiedSince count; the time is formatted without
-            // a zone offset.
-            query.ExtraParameters = ("updated-min=" + modifiedSince.ToString("yyyy-MM-dd\"T\"HH:mm:ss"));
+            // Only entries updated at or after modifiedSince count; the time is sent in UTC, marked with Z.
+            query.ExtraParameters = ("updated-min=" + modifiedSince.ToUniversalTime().ToString("yyyy-MM-dd\"T\"HH:mm:ss\"Z\""));
             EventFeed feed = service.Query(query);
             return (feed.Entries.Count > 0);
         }
