@@ -149,9 +149,9 @@ namespace torralia.core
                 modifiedSince = new DateTime(2000, 1, 1, 0, 0, 0);
 
             ContactsQuery query = new ContactsQuery(ContactsQuery.CreateContactsUri(contactService.Credentials.Username));
-            // The time is sent as local wall-clock time with no zone offset, in the form
-            // yyyy-MM-ddTHH:mm:ss.
-            query.ExtraParameters = "&updated-min=" + modifiedSince.ToLocalTime().ToString("yyyy-MM-dd\"T\"HH:mm:ss");
+            // The time (taken as UTC unless marked local, as ToLocalTime does) is sent in UTC, marked
+            // with Z, so the server does not read it in its own zone.
+            query.ExtraParameters = "&updated-min=" + modifiedSince.ToLocalTime().ToUniversalTime().ToString("yyyy-MM-dd\"T\"HH:mm:ss\"Z\"");
             ContactsFeed feed = contactService.Query(query);
             while (feed != null && feed.Entries.Count > 0)
             {
