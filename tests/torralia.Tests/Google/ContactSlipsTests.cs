@@ -69,5 +69,45 @@ namespace torralia.Tests.Google
                 }
             }
         }
+
+        // Google contacts come into Outlook whole: the web page is the primary URL, not merely the first; a birthday
+        // with no year on 29 February falls on this year's last day of February; a contact with no name is still
+        // matched and created with the custom field mapping (phonetic names) on.
+        [Fact]
+        public void GoogleContactsComeIntoOutlookWhole()
+        {
+            using (var user = new OutlookUser())
+            using (var account = new GoogleAccount())
+            {
+                using (var google = PersonService.CreateInstance(user.Dir, account.User))
+                {
+                    google.Initialize(account.User);
+                    google.Sync();
+                    google.Insert(new List<Person>
+                    {
+                        new Person { EmailAddresses = new List<EmailAddress> { new EmailAddress { Value = "noname@example.com", Type = "home" } } },
+                        new Person
+                        {
+                            Names = new List<Name> { new Name { GivenName = "Cy", FamilyName = "Moss" } },
+                            Urls = new List<Url> { new Url { Value = "http://blog.example.com", Type = "blog", Metadata = new FieldMetadata { Primary = false } },
+                                                   new Url { Value = "http://cy.example.com", Type = "homePage", Metadata = new FieldMetadata { Primary = true } } },
+                            Birthdays = new List<Birthday> { new Birthday { Date = new Date { Month = 2, Day = 29 } } }
+                        }
+                    }, null).ToList();
+                }
+                var folder = user.Folder(Outlook.OlDefaultFolders.olFolderContacts);
+                user.Sync(s => s.PeopleMappings.Add(new ContactFeedMapping
+                {
+                    Username = account.User, ContactGroupPath = "contactGroups/myContacts", ContactGroupName = "My Contacts", OutlookFolderId = folder.EntryID, OutlookStoreId = folder.StoreID,
+                    UseCustomSyncFieldMapping = true
+                }), contacts: true);
+
+                var contacts = GoogleSyncJobsTests.Items<Outlook._ContactItem>(folder);
+                Assert.Contains(contacts, x => x.Email1Address == "noname@example.com");
+                var cy = contacts.Single(x => x.FullName == "Cy Moss");
+                Assert.Equal("http://cy.example.com", cy.WebPage);
+                Assert.Equal(new DateTime(2000, 2, 29).AddYears(DateTime.Now.Year - 2000), cy.Birthday);
+            }
+        }
     }
 }
