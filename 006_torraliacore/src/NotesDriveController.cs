@@ -513,11 +513,14 @@ namespace torralia.core
                     continue;
                 }
 
-                // Skipped before the entry is removed from syncEntries, so an already synced note
-                // that later gets a category stays in the leftover list and its Drive file may be
-                // offered for deletion.
+                // Skipped, but a synced note keeps its pairing, so its Drive file is not offered
+                // for deletion.
                 if (feedMapping.OnlySyncUncategorizedItems == true && string.IsNullOrEmpty(outlookItem.Categories) == false)
                 {
+                    if (syncEntry != null)
+                    {
+                        syncEntries.Remove(syncEntry);
+                    }
                     continue;
                 }
 
@@ -538,12 +541,11 @@ namespace torralia.core
                         if ( syncEntry != null && file != null )
                         {
                             deleteNotes.Add(file);
+                            syncEntries.Remove(syncEntry);
                         }
 
                         EventLogger.Trace("Skipping Entry - Excluded based on category filter.");
 
-                        // The entry stays in syncEntries, so the same file may be queued a second
-                        // time by the leftover pass below.
                         continue;
                     }
                     else if (containsFilter == true && feedMapping.RestrictByCategory == true)
@@ -552,6 +554,7 @@ namespace torralia.core
                         if (syncEntry != null && file != null)
                         {
                             deleteNotes.Add(file);
+                            syncEntries.Remove(syncEntry);
                         }
 
                         EventLogger.Trace("Skipping Entry - Excluded based on restricted filter.");
