@@ -650,6 +650,8 @@ namespace torralia.core
         foreach (PITask pitask in _service.Update(array.ToArray<PITask>()))
         {
           SyncEntry syncEntry = syncTable.FindByGoogleID(feedMapping.FeedId, pitask.uid, feedMapping.GoogleFeedPath, taskFolder.EntryID);
+          if (syncEntry == null)
+            continue;
           taskItemEx = _outlookService.GetOutlookTask(feedMapping.OutlookFolderId, feedMapping.OutlookStoreId, syncEntry.OUTLOOK_ENTRYID, feedMapping.FollowupFolderId);
           if (taskItemEx != null)
           {
@@ -1111,7 +1113,7 @@ namespace torralia.core
           // A relative alarm is mapped to the due date minus its offset. For example, a 15-minute
           // alarm on a 10:00 due time becomes a reminder at 09:45.
           if (alarmsForEntity[0].ReminderType == PIAlarm.ReminderTypeEnum.PIAlarmRelativeMinutesBefore)
-            taskItem.ReminderTime = entry.DueDate.Subtract(alarmsForEntity[0].TimeSpanBefore);
+            taskItem.ReminderTime = (entry.dueDateHasTime ? entry.DueDate.ToLocalTime() : entry.DueDate.Date).Subtract(alarmsForEntity[0].TimeSpanBefore);
           else
             taskItem.ReminderTime = alarmsForEntity[0].TriggerDate.ToLocalTime();
           taskItem.ReminderSet = true;
@@ -1528,7 +1530,7 @@ namespace torralia.core
       }
       // A leading "X9:" style prefix in the subject is moved into fcPriority and the rest becomes
       // the title, matching how UpsertOutlookTask builds the subject.
-      Match match = Regex.Match(entry.title, "([A-z][0-9])\\s*:(.*)");
+      Match match = Regex.Match(entry.title, "^([A-z][0-9])\\s*:(.*)");
       if (match.Success)
       {
         entry.fcPriority = match.Groups[1].Value;
