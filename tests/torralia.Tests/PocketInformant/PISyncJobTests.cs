@@ -58,6 +58,31 @@ namespace torralia.Tests.PocketInformant
             }
         }
 
+        // Only a leading "A1:" code is the task's priority code; one inside the subject stays in the title.
+        [Fact]
+        public void APriorityCodeIsReadOnlyAtTheStart()
+        {
+            using (var job = new OutlookUser())
+            {
+                var account = new PIAccount();
+                var phone = account.SignIn("phone");
+                var mapping = PayRent(job, account, phone, PIAccount.Password);
+                var folder = job.Folder(Outlook.OlDefaultFolders.olFolderTasks);
+                foreach (var subject in new[] { "B2: Call Ann", "Ask room B2: projector" })
+                {
+                    var task = (Outlook.TaskItem)folder.Items.Add("IPM.Task");
+                    task.Subject = subject;
+                    task.Save();
+                }
+                job.Sync(s => s.TaskMappingsPocketInformant.Add(mapping), tasks: true);
+
+                phone.RefreshCache(false, true, false);
+                var tasks = phone.GetTasks(mapping.GoogleFeedPath);
+                Assert.Equal(new[] { " Call Ann", "Ask room B2: projector", "Pay rent" }, tasks.Select(x => x.title).OrderBy(x => x, StringComparer.Ordinal));
+                Assert.Null(tasks.Single(x => x.title.StartsWith("Ask")).fcPriority);
+            }
+        }
+
         // A mapping whose password the server refuses syncs nothing.
         [Fact]
         public void AWrongPasswordSyncsNothing()
