@@ -145,9 +145,8 @@ namespace WebDavLib.Utils
         public static DateTime GetDaylightSavingsAdjustedTime(DateTime dateTime)
         {
             var timeZone = TimeZoneInfo.Local;
-            // Adds the local zone's delta for the year without checking the date against the
-            // transition dates.
-            dateTime = dateTime.Add(GetTimeZoneDSTOffset(timeZone.Id, dateTime.Year));
+            // Adds the local zone's delta for the year only when the date is in daylight time.
+            dateTime = dateTime.Add(timeZone.IsDaylightSavingTime(dateTime) ? GetTimeZoneDSTOffset(timeZone.Id, dateTime.Year) : TimeSpan.Zero);
             return dateTime;
         }
 
