@@ -76,6 +76,18 @@ namespace torralia.Tests.CalDav
             Assert.Empty(WebDavLib.Utils.TimeZoneUtil.GetVTimeZone("UTC", 2026));
         }
 
+        // A wall time under a TZID counts as daylight time by that zone's rules, not this machine's
+        // (UTC): 12:00 in Sydney is 01:00 UTC in January (+11) and 02:00 UTC in July (+10).
+        [Fact]
+        public void ZonedWallTimeFollowsTheZonesDaylightTime()
+        {
+            foreach (var toUtc in new Func<string, DateTime, DateTime>[] { torralia.core.utility.TimeZoneUtil.GetUniversalTime, WebDavLib.Utils.TimeZoneUtil.GetUniversalTime })
+            {
+                Assert.Equal(new DateTime(2026, 1, 15, 1, 0, 0), toUtc("Australia/Sydney", new DateTime(2026, 1, 15, 12, 0, 0)));
+                Assert.Equal(new DateTime(2026, 7, 15, 2, 0, 0), toUtc("Australia/Sydney", new DateTime(2026, 7, 15, 12, 0, 0)));
+            }
+        }
+
         // Text is escaped once: the line breaks the controllers already wrote as \n stay single, and
         // commas and semicolons are escaped; reading gives the text back with real line breaks. Long
         // lines are folded at 75 characters and unfolded on reading.
