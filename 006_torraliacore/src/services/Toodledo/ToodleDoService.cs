@@ -295,8 +295,7 @@ namespace torralia.core.services.Toodledo
         [JsonIgnore]
         public bool Completed
         {
-            // Null counts as completed here, because only the literal "0" means open.
-            get { return completed != "0"; }
+            get { return completed != "0" && !string.IsNullOrEmpty(completed); }
         }
 
         [JsonIgnore]
