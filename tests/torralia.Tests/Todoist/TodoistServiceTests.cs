@@ -76,6 +76,25 @@ namespace torralia.Tests.Todoist
             Assert.Throws<InvalidCredentialsException>(() => service.Sync());
         }
 
+        // A batch of new tasks without sync ids, over one page of commands, gets every id and is
+        // cached; a deleted reminder and a deleted task leave the cache at once.
+        [Fact]
+        public void BatchAddsGetTheirIdsAndDeletesLeaveTheCache()
+        {
+            var desktop = new TodoistAccount().Open("desktop");
+            desktop.Sync();
+            var added = desktop.Upsert(Enumerable.Range(1, 101).Select(i => new TodoistItem() { content = "Task " + i }).ToArray());
+            Assert.All(added, x => Assert.True(x.success));
+            Assert.Equal(101, desktop.GetItems(false).Count());
+
+            var first = desktop.GetItem(added[0].id);
+            var reminder = desktop.UpsertReminder(new TodoistReminder() { item_id = first.id, service = "mobile", type = "absolute", DueDate = new DateTime(2030, 5, 1, 8, 0, 0, DateTimeKind.Utc) });
+            desktop.DeleteReminder(reminder);
+            Assert.Empty(desktop.GetReminders(first.id));
+            desktop.DeleteItem(first);
+            Assert.Null(desktop.GetItem(first.id));
+        }
+
         // A command the server refuses comes back as its per-command error and nothing is cached.
         [Fact]
         public void ATaskWithoutContentIsRefused()
