@@ -12,7 +12,7 @@ using Outlook = Microsoft.Office.Interop.Outlook;
 namespace torralia.Tests.Google
 {
     [Collection("Outlook stand-in")]
-    public class ContactSlipsTests
+    public class GoogleContactPairingAndImportTests
     {
         // A first pairing keeps the Google photo of a contact that has none in Outlook; a list changed
         // in Outlook is pushed and not rebuilt from Google by the Outlook pass; the update times read

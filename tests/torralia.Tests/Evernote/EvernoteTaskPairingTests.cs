@@ -9,7 +9,7 @@ using Outlook = Microsoft.Office.Interop.Outlook;
 namespace torralia.Tests.Evernote
 {
     [Collection("Outlook stand-in")]
-    public class EvernoteSlipsTests
+    public class EvernoteTaskPairingTests
     {
         // East of UTC (the zone is set for this test alone: its collection runs alone), a mapping
         // with the note's reminder as the due date: a note pairs with the Outlook task of its title

@@ -9,7 +9,7 @@ using Outlook = Microsoft.Office.Interop.Outlook;
 namespace torralia.Tests.Todoist
 {
     [Collection("Outlook stand-in")]
-    public class TodoistSlipsTests
+    public class TodoistReminderAndPriorityTests
     {
         // A mapping with reminders off, the due date taken from the reminder and completed tasks left
         // out: a task raised to High in Outlook sends its priority and keeps the reminder set on the

@@ -14,7 +14,7 @@ namespace torralia.Tests.CalDav
     /// Radicale collection of alice that is removed afterwards.
     /// </summary>
     [Collection("Outlook stand-in")]
-    public class DavSlipsTests
+    public class DavRoundTripTests
     {
         const string Todos = "<C:mkcalendar xmlns:D=\"DAV:\" xmlns:C=\"urn:ietf:params:xml:ns:caldav\"><D:set><D:prop>" +
                              "<C:supported-calendar-component-set><C:comp name=\"VTODO\"/></C:supported-calendar-component-set></D:prop></D:set></C:mkcalendar>";

@@ -14,7 +14,7 @@ namespace torralia.Tests.Google
     // The collection runs alone, after the parallel ones, so a test may move the process's local zone
     // (Mono reads TZ again once the cached zone is cleared).
     [Collection("Outlook stand-in")]
-    public class GoogleSlipsTests
+    public class GoogleTasksCalendarAndDriveTests
     {
         // Tasks as events of a Google calendar, east of UTC: a task with no due date stays out; a body with
         // "&" comes back as written; an event edited in Google after the task was edited in Outlook wins.

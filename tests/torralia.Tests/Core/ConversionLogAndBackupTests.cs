@@ -17,7 +17,7 @@ using GoogleIcal = Google.Apis.Calendar.v3.Data;
 namespace torralia.Tests.Core
 {
     [Collection("Outlook stand-in")]
-    public class CoreSlipsTests
+    public class ConversionLogAndBackupTests
     {
         private const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
 
@@ -66,8 +66,8 @@ namespace torralia.Tests.Core
                 listener.Flush();
                 System.Diagnostics.Trace.Listeners.Remove(listener);
             }
-            Assert.Contains("[CoreSlipsTests::First]", log.ToString());
-            Assert.Contains("[CoreSlipsTests::Second]", log.ToString());
+            Assert.Contains("[ConversionLogAndBackupTests::First]", log.ToString());
+            Assert.Contains("[ConversionLogAndBackupTests::Second]", log.ToString());
         }
 
         // Without a default Outlook profile the 5-second refresh leaves auto sync off; Backup's

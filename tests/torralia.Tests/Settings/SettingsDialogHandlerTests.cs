@@ -10,7 +10,7 @@ namespace torralia.Tests.Settings
 {
     // The settings dialog's lists and handlers, reached as its buttons reach them.
     [Collection("Outlook stand-in")]
-    public class SettingsSlipsTests
+    public class SettingsDialogHandlerTests
     {
         // Runs show while a timer does each step in turn (a tick does not nest in Mono: a step that
         // waits posts its work), the way a user answers the windows that open; true for each step

@@ -8,7 +8,7 @@ using Outlook = Microsoft.Office.Interop.Outlook;
 namespace torralia.Tests.SimpleNote
 {
     [Collection("Outlook stand-in")]
-    public class SimplenoteSlipsTests
+    public class SimplenoteTitleMatchTests
     {
         // A new SimpleNote note whose title only begins an Outlook note's title comes in as a note
         // of its own.

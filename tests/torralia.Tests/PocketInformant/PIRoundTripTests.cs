@@ -11,7 +11,7 @@ namespace torralia.Tests.PocketInformant
 {
     // The sync of Outlook calendars, tasks and notes with Pocket Informant (the ServiceHost stand-in).
     [Collection("Outlook stand-in")]
-    public class PISlipsTests
+    public class PIRoundTripTests
     {
         static Outlook.AppointmentItem Appointment(Outlook.MAPIFolder folder, string subject, DateTime start)
         {
