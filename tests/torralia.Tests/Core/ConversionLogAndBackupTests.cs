@@ -71,7 +71,7 @@ namespace torralia.Tests.Core
         }
 
         // Without a default Outlook profile the 5-second refresh leaves auto sync off; Backup's
-        // name is on the 24-hour clock (fails without its mend only from 13:00 to 00:59, e.g. under
+        // name is on the 24-hour clock (a 12-hour name differs only from 13:00 to 00:59, e.g. under
         // TZ=Asia/Tokyo); Restore takes back what Backup wrote beside the sign-in files.
         [Fact]
         public void TrayAutoSyncStaysOffWithoutAProfile_BackupIsNamedByTheHour_AndRestores()
