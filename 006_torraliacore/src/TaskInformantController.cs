@@ -129,13 +129,13 @@ namespace torralia.core
         EventLogger.Trace("Error reading Informant tasks. " + ex.Message);
         throw;
       }
-      TaskItemEx taskItemEx1 = null;
-      int num1 = 0;
+      TaskItemEx outlookTask = null;
+      int taskIndex = 0;
       int num2 = 0;
-      int num3 = 0;
-      int num4 = 0;
-      int num5 = 0;
-      int num6 = 0;
+      int itemsRead = 0;
+      int itemsUpdated = 0;
+      int itemsDeleted = 0;
+      int itemsAdded = 0;
       foreach (PITask taskEntry in list)
       {
         if (m_bAbortSync)
@@ -144,11 +144,11 @@ namespace torralia.core
         try
         {
           ActiveSubject = taskEntry.title;
-          ++num1;
-          ++num3;
+          ++taskIndex;
+          ++itemsRead;
           if (OnStatus != null)
-            OnStatus("Reading Informant task ...", ActiveSubject, num1, list.Count);
-          taskItemEx1 = null;
+            OnStatus("Reading Informant task ...", ActiveSubject, taskIndex, list.Count);
+          outlookTask = null;
           EventLogger.Trace("Reading sync entry ...");
           syncEntry = syncTable.FindByGoogleID(feedMapping.FeedId, taskEntry.uid, feedMapping.GoogleFeedPath, feedMapping.OutlookFolderId);
           EventLogger.Trace("=================================================================");
@@ -167,12 +167,12 @@ namespace torralia.core
           }
           else
           {
-            taskItemEx1 = null;
+            outlookTask = null;
             if (syncEntry != null)
             {
               try
               {
-                taskItemEx1 = _outlookService.GetOutlookTask(feedMapping.OutlookFolderId, feedMapping.OutlookStoreId, syncEntry.OUTLOOK_ENTRYID, feedMapping.FollowupFolderId);
+                outlookTask = _outlookService.GetOutlookTask(feedMapping.OutlookFolderId, feedMapping.OutlookStoreId, syncEntry.OUTLOOK_ENTRYID, feedMapping.FollowupFolderId);
               }
               catch (System.Exception ex)
               {
@@ -188,7 +188,7 @@ namespace torralia.core
             {
               // When completed tasks are excluded and both sides are complete, the link is dropped
               // rather than synced.
-              if (syncEntry != null && taskItemEx1 != null && (taskEntry.Completed && taskItemEx1.Complete))
+              if (syncEntry != null && outlookTask != null && (taskEntry.Completed && outlookTask.Complete))
               {
                 syncTable.RemoveEntry(syncEntry);
                 syncEntryIds.Remove(syncEntry.ID);
@@ -203,29 +203,29 @@ namespace torralia.core
                 continue;
               }
             }
-            if (taskItemEx1 == null)
+            if (outlookTask == null)
             {
               if (OnStatus != null)
-                OnStatus("Searching Outlook tasks ...", null, num1, list.Count);
-              taskItemEx1 = FindOutlookTask(mapiFolder, taskEntry, feedMapping, syncTable);
-              if (taskItemEx1 == null && feedMapping.FollowupFolderId != null)
+                OnStatus("Searching Outlook tasks ...", null, taskIndex, list.Count);
+              outlookTask = FindOutlookTask(mapiFolder, taskEntry, feedMapping, syncTable);
+              if (outlookTask == null && feedMapping.FollowupFolderId != null)
               {
                 foreach (string folderId in feedMapping.FollowupFolderId)
                 {
-                  MAPIFolder folder2 = _outlookService.GetFolder(folderId, feedMapping.OutlookStoreId);
-                  taskItemEx1 = FindOutlookTask(folder2, taskEntry, feedMapping, syncTable);
-                  if (taskItemEx1 != null)
+                  MAPIFolder followupFolder = _outlookService.GetFolder(folderId, feedMapping.OutlookStoreId);
+                  outlookTask = FindOutlookTask(followupFolder, taskEntry, feedMapping, syncTable);
+                  if (outlookTask != null)
                     break;
                 }
               }
             }
-            if (taskItemEx1 != null && syncEntry != null && IsCollision(taskEntry, taskItemEx1, syncEntry))
+            if (outlookTask != null && syncEntry != null && IsCollision(taskEntry, outlookTask, syncEntry))
             {
               if (feedMapping.OverwriteOlderEntries)
               {
                 // With overwrite-older enabled, the service version wins only when it is strictly
                 // newer. Otherwise the task is left alone and kept out of deletion.
-                if (!IsInformantTaskNewer(taskEntry, taskItemEx1))
+                if (!IsInformantTaskNewer(taskEntry, outlookTask))
                 {
                   syncEntryIds.Remove(syncEntry.ID);
                   continue;
@@ -237,7 +237,7 @@ namespace torralia.core
                 // is called without a null check, so a subscriber must be attached when
                 // overwrite-older is off.
                 ConflictResolve action = ConflictResolve.SkipOver;
-                OnCollision(taskItemEx1, taskEntry, ref action);
+                OnCollision(outlookTask, taskEntry, ref action);
                 if (action == ConflictResolve.KeepOther || action == ConflictResolve.SkipOver)
                 {
                   if (action == ConflictResolve.KeepOther && syncEntry != null)
@@ -254,19 +254,19 @@ namespace torralia.core
               }
             }
             if (OnStatus != null)
-              OnStatus("Saving Outlook task ...", null, num1, list.Count);
-            bool flag = taskItemEx1 == null;
-            taskItemEx1 = UpsertOutlookTask(taskEntry, mapiFolder, taskItemEx1, feedMapping, flag);
-            if (flag)
-              ++num6;
+              OnStatus("Saving Outlook task ...", null, taskIndex, list.Count);
+            bool isNew = outlookTask == null;
+            outlookTask = UpsertOutlookTask(taskEntry, mapiFolder, outlookTask, feedMapping, isNew);
+            if (isNew)
+              ++itemsAdded;
             else
-              ++num4;
+              ++itemsUpdated;
             if (syncEntry == null)
               syncEntry = new SyncEntry();
             syncEntry.GOOGLE_ENTRYID = taskEntry.uid;
             syncEntry.GOOGLE_ENTRYURI = taskEntry.uid;
-            syncEntry.OUTLOOK_ENTRYID = taskItemEx1.EntryID;
-            syncEntry.OUTLOOK_LASTUPDATE = taskItemEx1.LastModificationTime.ToUniversalTime();
+            syncEntry.OUTLOOK_ENTRYID = outlookTask.EntryID;
+            syncEntry.OUTLOOK_LASTUPDATE = outlookTask.LastModificationTime.ToUniversalTime();
             syncEntry.GOOGLE_SOURCE = feedMapping.GoogleFeedPath;
             syncEntry.GOOGLE_LASTUPDATE = taskEntry.lastUpdated;
             syncEntry.OUTLOOK_FOLDERID = mapiFolder.EntryID;
@@ -308,27 +308,27 @@ namespace torralia.core
         for (int index = 0; index < syncEntryIds.Count && syncEntryIds.Count > 0; ++index)
         {
           SyncEntry entry = syncTable.GetEntry(syncEntryIds[index], feedMapping.FeedId);
-          taskItemEx1 = (TaskItemEx)null;
+          outlookTask = (TaskItemEx)null;
           try
           {
             if (OnStatus != null)
               OnStatus("Reading Outlook task ...", null, (long) (index + 1), (long) syncEntryIds.Count);
-            taskItemEx1 = taskItemEx1 = _outlookService.GetOutlookTask(feedMapping.OutlookFolderId, feedMapping.OutlookStoreId, entry.OUTLOOK_ENTRYID, feedMapping.FollowupFolderId);
+            outlookTask = outlookTask = _outlookService.GetOutlookTask(feedMapping.OutlookFolderId, feedMapping.OutlookStoreId, entry.OUTLOOK_ENTRYID, feedMapping.FollowupFolderId);
           }
           catch (System.Exception ex)
           {
             EventLogger.TraceError("Failure while reading Outlook task. ", ex);
           }
-          if (taskItemEx1 != null)
+          if (outlookTask != null)
           {
             string sortWeight = sortWeight = "NoDueDate ";
             // Outlook uses year 4501 for an unset task date. The label prefers the start date,
             // then the due date, and otherwise shows "NoDueDate".
-            if (taskItemEx1.StartDate.Year != 4501)
-              sortWeight = taskItemEx1.StartDate.ToString("yyyy-MM-dd");
-            else if (taskItemEx1.DueDate.Year != 4501)
-              sortWeight = taskItemEx1.DueDate.ToString("yyyy-MM-dd");
-            dialog.AddSelection("[" + sortWeight + "] " + taskItemEx1.Subject + " " + (taskItemEx1.IsRecurring ? "[Recurring]" : ""), taskItemEx1, false);
+            if (outlookTask.StartDate.Year != 4501)
+              sortWeight = outlookTask.StartDate.ToString("yyyy-MM-dd");
+            else if (outlookTask.DueDate.Year != 4501)
+              sortWeight = outlookTask.DueDate.ToString("yyyy-MM-dd");
+            dialog.AddSelection("[" + sortWeight + "] " + outlookTask.Subject + " " + (outlookTask.IsRecurring ? "[Recurring]" : ""), outlookTask, false);
           }
           else if (entry != null)
             syncTable.RemoveEntry(entry);
@@ -351,10 +351,10 @@ namespace torralia.core
           {
             try
             {
-              taskItemEx1 = deleteEntry.Object as TaskItemEx;
+              outlookTask = deleteEntry.Object as TaskItemEx;
               if (m_bAbortSync)
                 return false;
-              SyncEntry syncEntry = syncTable.FindByOutlookGoogleID(taskItemEx1.EntryID, feedMapping.GoogleFeedPath, mapiFolder.EntryID, feedMapping.FeedId);
+              SyncEntry syncEntry = syncTable.FindByOutlookGoogleID(outlookTask.EntryID, feedMapping.GoogleFeedPath, mapiFolder.EntryID, feedMapping.FeedId);
               if (!deleteEntry.Delete)
               {
                 if (syncEntry != null)
@@ -363,12 +363,12 @@ namespace torralia.core
               else
               {
                 if (OnStatus != null)
-                  OnStatus("Deleting Outlook task ...", taskItemEx1.Subject, (long)++deleteIndex, totalItems);
+                  OnStatus("Deleting Outlook task ...", outlookTask.Subject, (long)++deleteIndex, totalItems);
                 // DeleteTask is called with confirmation off here, because the dialog already
                 // served as confirmation.
-                if (syncEntry != null && DeleteTask(taskItemEx1, false))
+                if (syncEntry != null && DeleteTask(outlookTask, false))
                 {
-                  ++num5;
+                  ++itemsDeleted;
                   syncTable.RemoveEntry(syncEntry);
                 }
               }
@@ -381,10 +381,10 @@ namespace torralia.core
         }
       }
       EventLogger.Trace("=================================================================");
-      EventLogger.Trace("Items Read    = " + (object)num3);
-      EventLogger.Trace("Items Deleted = " + (object)num5);
-      EventLogger.Trace("Items Added   = " + (object)num6);
-      EventLogger.Trace("Items Updated = " + (object)num4);
+      EventLogger.Trace("Items Read    = " + (object)itemsRead);
+      EventLogger.Trace("Items Deleted = " + (object)itemsDeleted);
+      EventLogger.Trace("Items Added   = " + (object)itemsAdded);
+      EventLogger.Trace("Items Updated = " + (object)itemsUpdated);
       EventLogger.Trace("=================================================================");
       return true;
     }
@@ -418,24 +418,24 @@ namespace torralia.core
         if (_TaskItem != null)
           taskItemExList.Add(new TaskItemEx(_TaskItem));
       }
-      int count1 = taskItemExList.Count;
+      int outlookCount = taskItemExList.Count;
       EventLogger.Trace("=================================================================");
       EventLogger.Trace("Informant Task List  = " + feedMapping.GoogleFeedPath);
       EventLogger.Trace("Outlook Folder       = " + taskFolder.FolderPath);
       EventLogger.Trace("Sync Entries         = " + (object)syncEntryIds.Count);
       EventLogger.Trace("=================================================================");
       TaskItemEx taskItemEx = (TaskItemEx)null;
-      int num3 = 0;
+      int itemsRead = 0;
       int num4 = 0;
-      List<PITask> pitaskList1 = new List<PITask>();
-      List<PITask> pitaskList2 = new List<PITask>();
+      List<PITask> tasksToInsert = new List<PITask>();
+      List<PITask> tasksToUpdate = new List<PITask>();
       foreach (TaskItemEx taskItem in taskItemExList)
       {
         if (m_bAbortSync)
           return false;
         PITask taskEntry = (PITask)null;
-        SyncEntry syncEntry1 = (SyncEntry)null;
-        ++num3;
+        SyncEntry syncEntry = (SyncEntry)null;
+        ++itemsRead;
         try
         {
           // The previous item is disposed at the start of each iteration, so only one item wrapper
@@ -453,19 +453,19 @@ namespace torralia.core
           else
           {
             if (OnStatus != null)
-              OnStatus("Reading Outlook task ...", taskItemEx != null ? taskItemEx.Subject : "", (long)num3, (long)count1);
+              OnStatus("Reading Outlook task ...", taskItemEx != null ? taskItemEx.Subject : "", (long)itemsRead, (long)outlookCount);
             ActiveSubject = taskItemEx.Subject;
-            syncEntry1 = syncTable.FindByOutlookGoogleID(taskItemEx.EntryID, feedMapping.GoogleFeedPath, taskFolder.EntryID, feedMapping.FeedId);
+            syncEntry = syncTable.FindByOutlookGoogleID(taskItemEx.EntryID, feedMapping.GoogleFeedPath, taskFolder.EntryID, feedMapping.FeedId);
             EventLogger.Trace("=================================================================");
             EventLogger.Trace("Task EntryId   : " + taskItemEx.Subject);
             EventLogger.Trace("Task DueDate   : " + (object)taskItemEx.DueDate);
             EventLogger.Trace("Task Name      : " + taskItemEx.ConversationIndex);
             EventLogger.Trace("Task EntryID   : " + taskItemEx.EntryID);
-            if (syncEntry1 != null)
-              EventLogger.Trace("Informant ID   : " + syncEntry1.GOOGLE_ENTRYID);
+            if (syncEntry != null)
+              EventLogger.Trace("Informant ID   : " + syncEntry.GOOGLE_ENTRYID);
             EventLogger.Trace("=================================================================");
             // Unlinked tasks with an empty subject are never pushed.
-            if (syncEntry1 != null || !string.IsNullOrEmpty(taskItemEx.Subject))
+            if (syncEntry != null || !string.IsNullOrEmpty(taskItemEx.Subject))
             {
               if (Controller.NaggTime(ref num4))
                 break;
@@ -482,53 +482,53 @@ namespace torralia.core
                   continue;
                 }
               }
-              if (syncEntry1 != null && !IsModified(syncEntry1, taskItemEx))
+              if (syncEntry != null && !IsModified(syncEntry, taskItemEx))
               {
-                syncEntryIds.Remove(syncEntry1.ID);
+                syncEntryIds.Remove(syncEntry.ID);
                 continue;
               }
               if (feedMapping.OnlySyncUncategorizedItems && !string.IsNullOrEmpty(taskItemEx.Categories))
                 continue;
               if (feedMapping.FilterByCategory || feedMapping.RestrictByCategory)
               {
-                bool flag = _outlookService.ContainsFilteredCategory(taskItemEx.Categories, feedMapping.Categories);
-                if (!flag && feedMapping.FilterByCategory && feedMapping.FilterByCategory)
+                bool inFilteredCategory = _outlookService.ContainsFilteredCategory(taskItemEx.Categories, feedMapping.Categories);
+                if (!inFilteredCategory && feedMapping.FilterByCategory && feedMapping.FilterByCategory)
                   continue;
                 // With RestrictByCategory, a task carrying a filtered category is excluded. Its
                 // link is removed, and its service copy is deleted as well when deletes are
                 // allowed.
-                if (flag && feedMapping.RestrictByCategory)
+                if (inFilteredCategory && feedMapping.RestrictByCategory)
                 {
-                  if (syncEntry1 != null)
+                  if (syncEntry != null)
                   {
                     if (feedMapping.AllowDeletes)
                     {
-                      if (syncEntry1 != null && syncEntry1.GOOGLE_ENTRYID.Length > 0)
+                      if (syncEntry != null && syncEntry.GOOGLE_ENTRYID.Length > 0)
                       {
                         if (OnStatus != null)
-                          OnStatus("Reading Informant task ...", null, num3, count1);
-                        taskEntry = _service.GetTask(syncEntry1.GOOGLE_ENTRYURI);
+                          OnStatus("Reading Informant task ...", null, itemsRead, outlookCount);
+                        taskEntry = _service.GetTask(syncEntry.GOOGLE_ENTRYURI);
                       }
                       if (taskEntry != null)
                       {
                         if (OnStatus != null)
-                          OnStatus("Removing Informant task ...", null, num3, count1);
+                          OnStatus("Removing Informant task ...", null, itemsRead, outlookCount);
                         DeleteTask(taskEntry, true);
                       }
                     }
-                    syncTable.RemoveEntry(syncEntry1);
-                    syncEntryIds.Remove(syncEntry1.ID);
+                    syncTable.RemoveEntry(syncEntry);
+                    syncEntryIds.Remove(syncEntry.ID);
                   }
                   EventLogger.Trace("Skipping Entry - Excluded based on category filter.");
                   continue;
                 }
               }
-              if (syncEntry1 != null)
-                taskEntry = _service.GetTask(syncEntry1.GOOGLE_ENTRYURI);
+              if (syncEntry != null)
+                taskEntry = _service.GetTask(syncEntry.GOOGLE_ENTRYURI);
               if (taskEntry == null)
               {
                 if (OnStatus != null)
-                  OnStatus("Searching Informant tasks ...", null, num3, count1);
+                  OnStatus("Searching Informant tasks ...", null, itemsRead, outlookCount);
                 string subject = taskItemEx.Subject;
                 bool isRecurring = taskItemEx.IsRecurring;
                 DateTime dueDate;
@@ -540,30 +540,30 @@ namespace torralia.core
                   dueDate = taskItemEx.ReminderTime.Date;
                 taskEntry = FindInformantTask(subject, isRecurring, dueDate, taskItemEx.StartDate, feedMapping, syncTable);
                 if (taskEntry != null)
-                  syncEntry1 = syncTable.FindByGoogleID(feedMapping.FeedId, taskEntry.uid, feedMapping.GoogleFeedPath, feedMapping.OutlookFolderId);
+                  syncEntry = syncTable.FindByGoogleID(feedMapping.FeedId, taskEntry.uid, feedMapping.GoogleFeedPath, feedMapping.OutlookFolderId);
               }
               if (feedMapping.DoNotSyncCompletedTasks)
               {
-                if (syncEntry1 != null && taskEntry != null && (taskEntry.Completed && taskItemEx.Complete))
+                if (syncEntry != null && taskEntry != null && (taskEntry.Completed && taskItemEx.Complete))
                 {
-                  syncTable.RemoveEntry(syncEntry1);
-                  syncEntryIds.Remove(syncEntry1.ID);
+                  syncTable.RemoveEntry(syncEntry);
+                  syncEntryIds.Remove(syncEntry.ID);
                   EventLogger.Trace("Skipping Entry - Item marked as completed.");
                   continue;
                 }
-                if (syncEntry1 == null && taskItemEx.Complete && !feedMapping.MoveCompletedTasksToFolder)
+                if (syncEntry == null && taskItemEx.Complete && !feedMapping.MoveCompletedTasksToFolder)
                 {
                   EventLogger.Trace("Skipping Entry - Item marked as completed.");
                   continue;
                 }
               }
-              if (taskItemEx != null && syncEntry1 != null && IsCollision(taskEntry, taskItemEx, syncEntry1))
+              if (taskItemEx != null && syncEntry != null && IsCollision(taskEntry, taskItemEx, syncEntry))
               {
                 if (feedMapping.OverwriteOlderEntries)
                 {
                   if (!IsOutlookEntryNewer(taskEntry, taskItemEx))
                   {
-                    syncEntryIds.Remove(syncEntry1.ID);
+                    syncEntryIds.Remove(syncEntry.ID);
                     continue;
                   }
                 }
@@ -573,13 +573,13 @@ namespace torralia.core
                   OnCollision(taskItemEx, taskEntry, ref action);
                   if (action == ConflictResolve.KeepOther || action == ConflictResolve.SkipOver)
                   {
-                    if (action == ConflictResolve.KeepOther && syncEntry1 != null)
+                    if (action == ConflictResolve.KeepOther && syncEntry != null)
                     {
-                      syncEntry1.OUTLOOK_LASTUPDATE = taskItemEx.LastModificationTime.ToUniversalTime();
-                      syncTable.Set(syncEntry1, true);
+                      syncEntry.OUTLOOK_LASTUPDATE = taskItemEx.LastModificationTime.ToUniversalTime();
+                      syncTable.Set(syncEntry, true);
                     }
-                    if (syncEntry1 != null)
-                      syncEntryIds.Remove(syncEntry1.ID);
+                    if (syncEntry != null)
+                      syncEntryIds.Remove(syncEntry.ID);
                     continue;
                   }
                 }
@@ -587,31 +587,31 @@ namespace torralia.core
               // A task with no service uid is new. New tasks are batched for insert and existing
               // ones for update. Sync entries for new tasks are only written once the insert
               // returns their uid.
-              bool flag1 = taskEntry == null || taskEntry.uid == null;
+              bool isNew = taskEntry == null || taskEntry.uid == null;
               taskEntry = UpsertInformantTask(taskEntry, taskItemEx, feedMapping, taskFolder);
               taskEntry.refid = taskItemEx.EntryID;
               // Any earlier queued update for the same uid is dropped, so each uid is sent only
               // once with its latest data.
-              pitaskList2 = pitaskList2.Where<PITask>((Func<PITask, bool>)(x => x.uid != taskEntry.uid)).ToList<PITask>();
-              if (flag1)
-                pitaskList1.Add(taskEntry);
+              tasksToUpdate = tasksToUpdate.Where<PITask>((Func<PITask, bool>)(x => x.uid != taskEntry.uid)).ToList<PITask>();
+              if (isNew)
+                tasksToInsert.Add(taskEntry);
               else
-                pitaskList2.Add(taskEntry);
-              if (!flag1)
+                tasksToUpdate.Add(taskEntry);
+              if (!isNew)
               {
-                if (syncEntry1 == null)
-                  syncEntry1 = new SyncEntry();
-                syncEntry1.GOOGLE_ENTRYID = taskEntry.uid;
-                syncEntry1.GOOGLE_ENTRYURI = taskEntry.uid;
-                syncEntry1.OUTLOOK_ENTRYID = taskItemEx.EntryID;
-                syncEntry1.OUTLOOK_LASTUPDATE = taskItemEx.LastModificationTime.ToUniversalTime();
-                syncEntry1.GOOGLE_SOURCE = feedMapping.GoogleFeedPath;
-                syncEntry1.GOOGLE_LASTUPDATE = taskEntry.lastUpdated;
-                syncEntry1.OUTLOOK_FOLDERID = taskFolder.EntryID;
-                syncEntry1.FEEDID = feedMapping.FeedId;
+                if (syncEntry == null)
+                  syncEntry = new SyncEntry();
+                syncEntry.GOOGLE_ENTRYID = taskEntry.uid;
+                syncEntry.GOOGLE_ENTRYURI = taskEntry.uid;
+                syncEntry.OUTLOOK_ENTRYID = taskItemEx.EntryID;
+                syncEntry.OUTLOOK_LASTUPDATE = taskItemEx.LastModificationTime.ToUniversalTime();
+                syncEntry.GOOGLE_SOURCE = feedMapping.GoogleFeedPath;
+                syncEntry.GOOGLE_LASTUPDATE = taskEntry.lastUpdated;
+                syncEntry.OUTLOOK_FOLDERID = taskFolder.EntryID;
+                syncEntry.FEEDID = feedMapping.FeedId;
                 // This update writes the sync entry with the second argument set to false, and it
                 // is written again after the batch update returns the new timestamps.
-                syncTable.Set(syncEntry1, false);
+                syncTable.Set(syncEntry, false);
               }
             }
           }
@@ -628,25 +628,25 @@ namespace torralia.core
           if (continueOnError)
             return false;
         }
-        if (syncEntry1 != null)
-          syncEntryIds.Remove(syncEntry1.ID);
+        if (syncEntry != null)
+          syncEntryIds.Remove(syncEntry.ID);
       }
       // Updates, inserts and deletes are sent to the service in batches of 25. With 50 items the
       // loop runs 3 times and the last pass has 0 items, which is skipped. The delete loop has no
       // such guard, so it sends an empty batch in that case.
-      int num5 = 25;
-      if (pitaskList2 != null && pitaskList2.Count > 0)
+      int batchSize = 25;
+      if (tasksToUpdate != null && tasksToUpdate.Count > 0)
       {
         if (OnStatus != null)
           OnStatus("Updating Informant tasks ...", null, 0L, 0L);
-    for (int index = 0; index < pitaskList2.Count / num5 + 1; ++index)
+    for (int batch = 0; batch < tasksToUpdate.Count / batchSize + 1; ++batch)
     {
-      int length = pitaskList2.Count - index * num5;
-      int num6 = length < num5 ? length : num5;
-      if (num6 != 0)
+      int length = tasksToUpdate.Count - batch * batchSize;
+      int batchLength = length < batchSize ? length : batchSize;
+      if (batchLength != 0)
       {
-        PITask[] array = new PITask[num6];
-        pitaskList2.CopyTo(index * num5, array, 0, num6);
+        PITask[] array = new PITask[batchLength];
+        tasksToUpdate.CopyTo(batch * batchSize, array, 0, batchLength);
         foreach (PITask pitask in _service.Update(array.ToArray<PITask>()))
         {
           SyncEntry syncEntry = syncTable.FindByGoogleID(feedMapping.FeedId, pitask.uid, feedMapping.GoogleFeedPath, taskFolder.EntryID);
@@ -669,18 +669,18 @@ namespace torralia.core
       }
     }
   }
-  if (pitaskList1 != null && pitaskList1.Count > 0)
+  if (tasksToInsert != null && tasksToInsert.Count > 0)
   {
     if (OnStatus != null)
       OnStatus("Inserting Informant tasks ...", null, 0L, 0L);
-        for (int index1 = 0; index1 < pitaskList1.Count / num5 + 1; ++index1)
+        for (int batch = 0; batch < tasksToInsert.Count / batchSize + 1; ++batch)
         {
-          int length = pitaskList1.Count - index1 * num5;
-          int num6 = length < num5 ? length : num5;
-          if (num6 != 0)
+          int length = tasksToInsert.Count - batch * batchSize;
+          int batchLength = length < batchSize ? length : batchSize;
+          if (batchLength != 0)
           {
-            PITask[] array = new PITask[num6];
-            pitaskList1.CopyTo(index1 * num5, array, 0, num6);
+            PITask[] array = new PITask[batchLength];
+            tasksToInsert.CopyTo(batch * batchSize, array, 0, batchLength);
             foreach (PITask pitask in _service.Insert(array.ToArray<PITask>()))
             {
               // Inserted tasks are matched back to Outlook through refid, which is set to the
@@ -719,7 +719,7 @@ namespace torralia.core
         EventLogger.Trace("Deleting [" + (object) syncEntryIds.Count + "] Informant Task(s)");
         EventLogger.Trace("=================================================================");
         frmDeleteItems dialog = new frmDeleteItems(frmDeleteItems.DeleteType.PocketInformant, frmDeleteItems.DeleteItemType.Task, "(" + feedMapping.Username + ") " + feedMapping.GoogleFeedName);
-        List<string> stringList = new List<string>();
+        List<string> uidsToDelete = new List<string>();
         for (int index = 0; index < syncEntryIds.Count && syncEntryIds.Count > 0; ++index)
         {
           PITask taskEntry = (PITask) null;
@@ -755,7 +755,7 @@ namespace torralia.core
           string uid = ((PITask) deleteEntry.Object).uid;
           if (deleteEntry.Delete)
           {
-            stringList.Add(uid);
+            uidsToDelete.Add(uid);
           }
           else
           {
@@ -764,24 +764,24 @@ namespace torralia.core
               syncTable.RemoveEntry(syncEntry);
           }
         }
-        if (stringList.Count > 0)
+        if (uidsToDelete.Count > 0)
         {
           if (OnStatus != null)
             OnStatus("Deleting Informant tasks ...", "...", 0L, 0L);
-          for (int index1 = 0; index1 < stringList.Count / num5 + 1; ++index1)
+          for (int batch = 0; batch < uidsToDelete.Count / batchSize + 1; ++batch)
           {
-            int length = stringList.Count - index1 * num5;
-            int count2 = length < num5 ? length : num5;
-            string[] array = new string[count2];
-            stringList.CopyTo(index1 * num5, array, 0, count2);
-            List<PITask> pitaskList3 = _service.Delete(((IEnumerable<string>) array).Select<string, PITask>((Func<string, PITask>) (id =>
+            int length = uidsToDelete.Count - batch * batchSize;
+            int batchLength = length < batchSize ? length : batchSize;
+            string[] array = new string[batchLength];
+            uidsToDelete.CopyTo(batch * batchSize, array, 0, batchLength);
+            List<PITask> deleted = _service.Delete(((IEnumerable<string>) array).Select<string, PITask>((Func<string, PITask>) (id =>
             {
               return new PITask()
               {
                 uid = id
               };
             })).ToArray<PITask>());
-            foreach (PITask pitask in pitaskList3)
+            foreach (PITask pitask in deleted)
             {
               SyncEntry syncEntry = syncTable.FindByGoogleID(feedMapping.FeedId, pitask.uid, feedMapping.GoogleFeedPath, feedMapping.OutlookFolderId);
               if (syncEntry != null)
@@ -866,25 +866,25 @@ namespace torralia.core
       List<TaskItemEx> taskItemExList = _outlookService.FindOutlookTask(folder, taskEntry.title);
       foreach (TaskItemEx taskItemEx in taskItemExList)
       {
-        DateTime dateTime1 = taskItemEx.DueDate;
+        DateTime outlookDate = taskItemEx.DueDate;
         // Dates are compared as local calendar days. A service date without a time is taken at
         // face value, and a missing date becomes 4501-01-01 so it matches Outlook's "none" value.
-        bool flag1 = dateTime1 == (!taskEntry.HasDueDate ? new DateTime(4501, 1, 1) : (taskEntry.dueDateHasTime ? taskEntry.DueDate.ToLocalTime().Date : taskEntry.DueDate.Date));
-        dateTime1 = taskItemEx.StartDate;
-        DateTime dateTime2 = !taskEntry.HasStartDate ? new DateTime(4501, 1, 1) : (taskEntry.startDateHasTime ? taskEntry.StartDate.ToLocalTime().Date : taskEntry.StartDate.Date);
-        bool flag2 = dateTime1 == dateTime2;
+        bool dueMatches = outlookDate == (!taskEntry.HasDueDate ? new DateTime(4501, 1, 1) : (taskEntry.dueDateHasTime ? taskEntry.DueDate.ToLocalTime().Date : taskEntry.DueDate.Date));
+        outlookDate = taskItemEx.StartDate;
+        DateTime entryStartDate = !taskEntry.HasStartDate ? new DateTime(4501, 1, 1) : (taskEntry.startDateHasTime ? taskEntry.StartDate.ToLocalTime().Date : taskEntry.StartDate.Date);
+        bool startMatches = outlookDate == entryStartDate;
         // For regenerating tasks, Outlook's start date may hold the service due date, so that
         // pairing also counts as a start-date match.
-        if (!flag2 && taskEntry.recurrenceType == PIRecurrenceEnum.PIRecurrenceRegeneration)
+        if (!startMatches && taskEntry.recurrenceType == PIRecurrenceEnum.PIRecurrenceRegeneration)
         {
           DateTime startDate = taskItemEx.StartDate;
           DateTime date = !taskEntry.HasDueDate ? new DateTime(4501, 1, 1) : (taskEntry.dueDateHasTime ? taskEntry.DueDate.ToLocalTime().Date : taskEntry.DueDate.Date);
-          flag2 = startDate == date;
+          startMatches = startDate == date;
         }
         // A candidate is accepted only if its date and recurrence flag match and it is not already
         // linked to another sync entry. This keeps one Outlook task from being paired with two
         // service tasks.
-        if (flag1 | flag2 && taskEntry.IsRepeating == taskItemEx.IsRecurring && syncTable.FindByOutlookGoogleID(taskItemEx.EntryID, feedMapping.GoogleFeedPath, folder.EntryID, feedMapping.FeedId) == null)
+        if (dueMatches | startMatches && taskEntry.IsRepeating == taskItemEx.IsRecurring && syncTable.FindByOutlookGoogleID(taskItemEx.EntryID, feedMapping.GoogleFeedPath, folder.EntryID, feedMapping.FeedId) == null)
           return taskItemEx;
       }
       return (TaskItemEx) null;
@@ -892,7 +892,7 @@ namespace torralia.core
 
     public bool IsCollision(PITask entry, TaskItemEx taskItem, SyncEntry syncEntry)
     {
-      bool flag = false;
+      bool collision = false;
       if (entry == null || taskItem == null)
         return false;
       // A link missing either ID cannot be in conflict.
@@ -901,8 +901,8 @@ namespace torralia.core
       DateTimeFormatInfo dateTimeFormat = new CultureInfo("en-US", false).DateTimeFormat;
       // A conflict exists only when both sides changed since the last sync.
       if (IsModified(syncEntry, taskItem) && IsModified(syncEntry, entry))
-        flag = true;
-      if (flag)
+        collision = true;
+      if (collision)
       {
         EventLogger.Trace("=================================================================");
         EventLogger.Trace("Outlook Item Modified   = " + taskItem.LastModificationTime.ToString("s"));
@@ -911,8 +911,8 @@ namespace torralia.core
         EventLogger.Trace("Informant Item Sync     = " + syncEntry.GOOGLE_LASTUPDATE.ToString("s"));
         EventLogger.Trace("=================================================================");
       }
-      EventLogger.Trace("Results = " + flag.ToString());
-      return flag;
+      EventLogger.Trace("Results = " + collision.ToString());
+      return collision;
     }
 
     public bool IsOutlookEntryNewer(PITask entry, TaskItemEx taskItem)
@@ -949,14 +949,14 @@ namespace torralia.core
           if (!ParseUtil.Contains(stringCollection, feedMapping.Categories[index]))
             stringCollection.Add(feedMapping.Categories[index]);
         }
-        string str2 = (string) null;
-        foreach (string str3 in stringCollection)
+        string categories = (string) null;
+        foreach (string category in stringCollection)
         {
-          if (str2 != null)
-            str2 += (string) CultureInfo.CurrentCulture.TextInfo.ListSeparator;
-          str2 += str3;
+          if (categories != null)
+            categories += (string) CultureInfo.CurrentCulture.TextInfo.ListSeparator;
+          categories += category;
         }
-        taskItem.Categories = str2;
+        taskItem.Categories = categories;
       }
       if (entry.HasStartDate)
         taskItem.StartDate = !entry.startDateHasTime ? entry.StartDate.Date : entry.StartDate.ToLocalTime();
@@ -1056,9 +1056,9 @@ namespace torralia.core
       taskItem.Categories = CategoryCustomFilter(taskItem.Categories, feedMapping, TaskFeedMapping.ToodledoMappedField.Location, entry.location);
       if (feedMapping.AutoSyncCategoryWith && feedMapping.AutoSyncCategoryWithField == TaskFeedMapping.ToodledoMappedField.Folder)
       {
-        PIFolder folder2 = _service.getFolder(entry.project);
-        if (folder2 != null)
-          taskItem.Categories = folder2.title;
+        PIFolder projectFolder = _service.getFolder(entry.project);
+        if (projectFolder != null)
+          taskItem.Categories = projectFolder.title;
         else
           taskItem.Categories = "";
       }
@@ -1213,10 +1213,10 @@ namespace torralia.core
     private PITask UpsertInformantTask(PITask entry, TaskItemEx taskItem, TaskFeedMapping feedMapping, MAPIFolder mapiFolder)
     {
       EventLogger.Trace("Updating Task [" + taskItem.Subject + "]");
-      bool flag = false;
+      bool isNew = false;
       if (entry == null)
       {
-        flag = true;
+        isNew = true;
         entry = new PITask();
       }
       string Src = "";
@@ -1349,13 +1349,13 @@ namespace torralia.core
         if (HasCustomCategoryMappingFor(feedMapping, TaskFeedMapping.ToodledoMappedField.Tag) || feedMapping.AutoSyncCategoryWith && feedMapping.AutoSyncCategoryWithField == TaskFeedMapping.ToodledoMappedField.Tag)
         {
           entry.tags = (string[]) null;
-          StringCollection stringCollection1;
+          StringCollection stringCollection;
           List<string> stringList = new List<string>();
           if (HasCustomCategoryMappingFor(feedMapping, TaskFeedMapping.ToodledoMappedField.Tag))
-            stringCollection1 = ParseUtil.SplitString(taskItem.Categories, GetCustomCategoryMatchChar(feedMapping.AutoSyncCategoryCustomMap, TaskFeedMapping.ToodledoMappedField.Tag));
+            stringCollection = ParseUtil.SplitString(taskItem.Categories, GetCustomCategoryMatchChar(feedMapping.AutoSyncCategoryCustomMap, TaskFeedMapping.ToodledoMappedField.Tag));
           else
-            stringCollection1 = ParseUtil.SplitString(taskItem.Categories);
-          foreach (string tag in stringCollection1)
+            stringCollection = ParseUtil.SplitString(taskItem.Categories);
+          foreach (string tag in stringCollection)
           {
             PITag pitag = _service.getTagByName(tag.Trim());
             string categoryColor = _outlookService.GetCategoryColor(tag.Trim(), mapiFolder);
@@ -1393,7 +1393,7 @@ namespace torralia.core
           entry.dueDateHasTime = true;
           entry.DueDate = new DateTime(taskItem.DueDate.Year, taskItem.DueDate.Month, taskItem.DueDate.Day, feedMapping.TaskDueTime.Hour, feedMapping.TaskDueTime.Minute, feedMapping.TaskDueTime.Second).ToUniversalTime();
         }
-        else if (flag)
+        else if (isNew)
         {
           entry.dueDateHasTime = false;
           entry.DueDate = taskItem.DueDate.Date;
@@ -1537,7 +1537,7 @@ namespace torralia.core
         entry.title = match.Groups[2].Value;
       }
       // An existing recurring task completed in Outlook is sent without recurrence.
-      if (!flag && taskItem.IsRecurring && taskItem.Complete)
+      if (!isNew && taskItem.IsRecurring && taskItem.Complete)
         entry.recurrence = (PIRecurrence) null;
       return entry;
     }
@@ -1612,11 +1612,11 @@ namespace torralia.core
       {
         if (pitask.IsRepeating == recurring)
         {
-          bool flag1 = dueDate == (!pitask.HasDueDate ? new DateTime(4501, 1, 1) : (pitask.dueDateHasTime ? pitask.DueDate.ToLocalTime().Date : pitask.DueDate.Date));
-          bool flag2 = startDate == (!pitask.HasStartDate ? new DateTime(4501, 1, 1) : (pitask.startDateHasTime ? pitask.StartDate.ToLocalTime().Date : pitask.StartDate.Date));
+          bool dueMatches = dueDate == (!pitask.HasDueDate ? new DateTime(4501, 1, 1) : (pitask.dueDateHasTime ? pitask.DueDate.ToLocalTime().Date : pitask.DueDate.Date));
+          bool startMatches = startDate == (!pitask.HasStartDate ? new DateTime(4501, 1, 1) : (pitask.startDateHasTime ? pitask.StartDate.ToLocalTime().Date : pitask.StartDate.Date));
           // A start-date match counts only when the service task has no due date. A task already
           // linked in the sync table is never returned, so two Outlook tasks cannot claim it.
-          if (string.Compare(pitask.title.Trim(), subject.Trim(), true) == 0 && (flag1 || flag2 && !pitask.HasDueDate) && syncTable.FindByGoogleID(feedMapping.FeedId, pitask.uid, feedMapping.GoogleFeedPath, feedMapping.OutlookFolderId) == null)
+          if (string.Compare(pitask.title.Trim(), subject.Trim(), true) == 0 && (dueMatches || startMatches && !pitask.HasDueDate) && syncTable.FindByGoogleID(feedMapping.FeedId, pitask.uid, feedMapping.GoogleFeedPath, feedMapping.OutlookFolderId) == null)
             return pitask;
         }
       }
