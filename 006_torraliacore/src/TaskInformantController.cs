@@ -112,7 +112,7 @@ namespace torralia.core
       EventLogger.Trace("=================================================================");
       EventLogger.Trace("Informant Task List  = " + feedMapping.GoogleFeedPath);
       EventLogger.Trace("Outlook Folder       = " + mapiFolder.FolderPath);
-      EventLogger.Trace("Sync Entries         = " + (object) syncEntryIds.Count);
+      EventLogger.Trace("Sync Entries         = " + syncEntryIds.Count);
       EventLogger.Trace("=================================================================");
       if (OnStatus != null)
         OnStatus("Reading Informant tasks ...", "...", 0L, 0L);
@@ -122,7 +122,7 @@ namespace torralia.core
       {
         // Completed tasks are sorted first (true before false), so they are processed before open
         // ones.
-        list = (from x in _service.GetTasks(googleFeedPath) orderby x.Completed descending select x).ToList<PITask>();
+        list = (from x in _service.GetTasks(googleFeedPath) orderby x.Completed descending select x).ToList();
       }
       catch (System.Exception ex)
       {
@@ -302,17 +302,17 @@ namespace torralia.core
       if (feedMapping.AllowDeletes && syncEntryIds.Count > 0 && !m_bAbortSync)
       {
         EventLogger.Trace("=================================================================");
-        EventLogger.Trace("Deleting [" + (object) syncEntryIds.Count + "] Outlook task(s)");
+        EventLogger.Trace("Deleting [" + syncEntryIds.Count + "] Outlook task(s)");
         EventLogger.Trace("=================================================================");
         frmDeleteItems dialog = new frmDeleteItems(frmDeleteItems.DeleteType.Outlook, frmDeleteItems.DeleteItemType.Task, mapiFolder.FullFolderPath);
         for (int index = 0; index < syncEntryIds.Count && syncEntryIds.Count > 0; ++index)
         {
           SyncEntry entry = syncTable.GetEntry(syncEntryIds[index], feedMapping.FeedId);
-          outlookTask = (TaskItemEx)null;
+          outlookTask = null;
           try
           {
             if (OnStatus != null)
-              OnStatus("Reading Outlook task ...", null, (long) (index + 1), (long) syncEntryIds.Count);
+              OnStatus("Reading Outlook task ...", null, index + 1, syncEntryIds.Count);
             outlookTask = outlookTask = _outlookService.GetOutlookTask(feedMapping.OutlookFolderId, feedMapping.OutlookStoreId, entry.OUTLOOK_ENTRYID, feedMapping.FollowupFolderId);
           }
           catch (System.Exception ex)
@@ -363,7 +363,7 @@ namespace torralia.core
               else
               {
                 if (OnStatus != null)
-                  OnStatus("Deleting Outlook task ...", outlookTask.Subject, (long)++deleteIndex, totalItems);
+                  OnStatus("Deleting Outlook task ...", outlookTask.Subject, ++deleteIndex, totalItems);
                 // DeleteTask is called with confirmation off here, because the dialog already
                 // served as confirmation.
                 if (syncEntry != null && DeleteTask(outlookTask, false))
@@ -381,10 +381,10 @@ namespace torralia.core
         }
       }
       EventLogger.Trace("=================================================================");
-      EventLogger.Trace("Items Read    = " + (object)itemsRead);
-      EventLogger.Trace("Items Deleted = " + (object)itemsDeleted);
-      EventLogger.Trace("Items Added   = " + (object)itemsAdded);
-      EventLogger.Trace("Items Updated = " + (object)itemsUpdated);
+      EventLogger.Trace("Items Read    = " + itemsRead);
+      EventLogger.Trace("Items Deleted = " + itemsDeleted);
+      EventLogger.Trace("Items Added   = " + itemsAdded);
+      EventLogger.Trace("Items Updated = " + itemsUpdated);
       EventLogger.Trace("=================================================================");
       return true;
     }
@@ -411,7 +411,7 @@ namespace torralia.core
       items.Sort("[IsRecurring] AND [Ordinal]", OlSortOrder.olAscending);
       int count = items.Count;
       List<TaskItemEx> taskItemExList = new List<TaskItemEx>();
-      taskItemExList.AddRange((IEnumerable<TaskItemEx>)_outlookService.GetFollowupItems(feedMapping.FollowupFolderId, feedMapping.OutlookStoreId));
+      taskItemExList.AddRange(_outlookService.GetFollowupItems(feedMapping.FollowupFolderId, feedMapping.OutlookStoreId));
       for (int index = 0; index < count; ++index)
       {
         _TaskItem _TaskItem = items[index + 1] as _TaskItem;
@@ -422,9 +422,9 @@ namespace torralia.core
       EventLogger.Trace("=================================================================");
       EventLogger.Trace("Informant Task List  = " + feedMapping.GoogleFeedPath);
       EventLogger.Trace("Outlook Folder       = " + taskFolder.FolderPath);
-      EventLogger.Trace("Sync Entries         = " + (object)syncEntryIds.Count);
+      EventLogger.Trace("Sync Entries         = " + syncEntryIds.Count);
       EventLogger.Trace("=================================================================");
-      TaskItemEx taskItemEx = (TaskItemEx)null;
+      TaskItemEx taskItemEx = null;
       int itemsRead = 0;
       int num4 = 0;
       List<PITask> tasksToInsert = new List<PITask>();
@@ -433,8 +433,8 @@ namespace torralia.core
       {
         if (m_bAbortSync)
           return false;
-        PITask taskEntry = (PITask)null;
-        SyncEntry syncEntry = (SyncEntry)null;
+        PITask taskEntry = null;
+        SyncEntry syncEntry = null;
         ++itemsRead;
         try
         {
@@ -443,7 +443,7 @@ namespace torralia.core
           if (taskItemEx != null)
           {
             taskItemEx.Dispose();
-            taskItemEx = (TaskItemEx)null;
+            taskItemEx = null;
           }
           taskItemEx = taskItem;
           if (taskItemEx == null)
@@ -453,12 +453,12 @@ namespace torralia.core
           else
           {
             if (OnStatus != null)
-              OnStatus("Reading Outlook task ...", taskItemEx != null ? taskItemEx.Subject : "", (long)itemsRead, (long)outlookCount);
+              OnStatus("Reading Outlook task ...", taskItemEx != null ? taskItemEx.Subject : "", itemsRead, outlookCount);
             ActiveSubject = taskItemEx.Subject;
             syncEntry = syncTable.FindByOutlookGoogleID(taskItemEx.EntryID, feedMapping.GoogleFeedPath, taskFolder.EntryID, feedMapping.FeedId);
             EventLogger.Trace("=================================================================");
             EventLogger.Trace("Task EntryId   : " + taskItemEx.Subject);
-            EventLogger.Trace("Task DueDate   : " + (object)taskItemEx.DueDate);
+            EventLogger.Trace("Task DueDate   : " + taskItemEx.DueDate);
             EventLogger.Trace("Task Name      : " + taskItemEx.ConversationIndex);
             EventLogger.Trace("Task EntryID   : " + taskItemEx.EntryID);
             if (syncEntry != null)
@@ -592,7 +592,7 @@ namespace torralia.core
               taskEntry.refid = taskItemEx.EntryID;
               // Any earlier queued update for the same uid is dropped, so each uid is sent only
               // once with its latest data.
-              tasksToUpdate = tasksToUpdate.Where<PITask>((Func<PITask, bool>)(x => x.uid != taskEntry.uid)).ToList<PITask>();
+              tasksToUpdate = tasksToUpdate.Where(x => x.uid != taskEntry.uid).ToList();
               if (isNew)
                 tasksToInsert.Add(taskEntry);
               else
@@ -647,7 +647,7 @@ namespace torralia.core
       {
         PITask[] array = new PITask[batchLength];
         tasksToUpdate.CopyTo(batch * batchSize, array, 0, batchLength);
-        foreach (PITask pitask in _service.Update(array.ToArray<PITask>()))
+        foreach (PITask pitask in _service.Update(array.ToArray()))
         {
           SyncEntry syncEntry = syncTable.FindByGoogleID(feedMapping.FeedId, pitask.uid, feedMapping.GoogleFeedPath, taskFolder.EntryID);
           if (syncEntry == null)
@@ -664,7 +664,7 @@ namespace torralia.core
             syncTable.Set(syncEntry, true);
           }
           syncEntryIds.Remove(syncEntry.ID);
-          taskItemEx = (TaskItemEx) null;
+          taskItemEx = null;
         }
       }
     }
@@ -681,7 +681,7 @@ namespace torralia.core
           {
             PITask[] array = new PITask[batchLength];
             tasksToInsert.CopyTo(batch * batchSize, array, 0, batchLength);
-            foreach (PITask pitask in _service.Insert(array.ToArray<PITask>()))
+            foreach (PITask pitask in _service.Insert(array.ToArray()))
             {
               // Inserted tasks are matched back to Outlook through refid, which is set to the
               // Outlook EntryID before queuing.
@@ -705,7 +705,7 @@ namespace torralia.core
                 };
                 syncTable.Set(syncEntry, true);
                 syncEntryIds.Remove(syncEntry.ID);
-                taskItemEx = (TaskItemEx) null;
+                taskItemEx = null;
               }
             }
           }
@@ -716,16 +716,16 @@ namespace torralia.core
       if (feedMapping.AllowDeletes && syncEntryIds.Count > 0 && !m_bAbortSync)
       {
         EventLogger.Trace("=================================================================");
-        EventLogger.Trace("Deleting [" + (object) syncEntryIds.Count + "] Informant Task(s)");
+        EventLogger.Trace("Deleting [" + syncEntryIds.Count + "] Informant Task(s)");
         EventLogger.Trace("=================================================================");
         frmDeleteItems dialog = new frmDeleteItems(frmDeleteItems.DeleteType.PocketInformant, frmDeleteItems.DeleteItemType.Task, "(" + feedMapping.Username + ") " + feedMapping.GoogleFeedName);
         List<string> uidsToDelete = new List<string>();
         for (int index = 0; index < syncEntryIds.Count && syncEntryIds.Count > 0; ++index)
         {
-          PITask taskEntry = (PITask) null;
+          PITask taskEntry = null;
           SyncEntry syncEntry = syncTable.GetEntry(syncEntryIds[index], feedMapping.FeedId);
           if (OnStatus != null)
-            OnStatus("Reading Informant task ...", null, (long) (index + 1), (long) syncEntryIds.Count);
+            OnStatus("Reading Informant task ...", null, index + 1, syncEntryIds.Count);
           if (syncEntry != null)
             taskEntry = _service.GetTask(syncEntry.GOOGLE_ENTRYURI);
           if (taskEntry != null && taskEntry.uid != null)
@@ -774,13 +774,13 @@ namespace torralia.core
             int batchLength = length < batchSize ? length : batchSize;
             string[] array = new string[batchLength];
             uidsToDelete.CopyTo(batch * batchSize, array, 0, batchLength);
-            List<PITask> deleted = _service.Delete(((IEnumerable<string>) array).Select<string, PITask>((Func<string, PITask>) (id =>
+            List<PITask> deleted = _service.Delete(array.Select(id =>
             {
               return new PITask()
               {
                 uid = id
               };
-            })).ToArray<PITask>());
+            }).ToArray());
             foreach (PITask pitask in deleted)
             {
               SyncEntry syncEntry = syncTable.FindByGoogleID(feedMapping.FeedId, pitask.uid, feedMapping.GoogleFeedPath, feedMapping.OutlookFolderId);
@@ -799,7 +799,7 @@ namespace torralia.core
         OnStatus("Moving completed tasks ...", null, 0L, 0L);
       SyncEntryList syncEntries = syncTable.GetSyncEntries(feedMapping.FeedId);
       List<string> outlookIds = new List<string>();
-      syncEntries.ForEach((Action<SyncEntry>)(x => outlookIds.Add(x.OUTLOOK_ENTRYID)));
+      syncEntries.ForEach(x => outlookIds.Add(x.OUTLOOK_ENTRYID));
       List<string> list = _outlookService.MoveCompletedOutlookTasks(feedMapping.MoveToFolderId, feedMapping.MoveToFolderStoreId, outlookIds, feedMapping.OutlookStoreId);
       return true;
     }
@@ -887,7 +887,7 @@ namespace torralia.core
         if (dueMatches | startMatches && taskEntry.IsRepeating == taskItemEx.IsRecurring && syncTable.FindByOutlookGoogleID(taskItemEx.EntryID, feedMapping.GoogleFeedPath, folder.EntryID, feedMapping.FeedId) == null)
           return taskItemEx;
       }
-      return (TaskItemEx) null;
+      return null;
     }
 
     public bool IsCollision(PITask entry, TaskItemEx taskItem, SyncEntry syncEntry)
@@ -949,11 +949,11 @@ namespace torralia.core
           if (!ParseUtil.Contains(stringCollection, feedMapping.Categories[index]))
             stringCollection.Add(feedMapping.Categories[index]);
         }
-        string categories = (string) null;
+        string categories = null;
         foreach (string category in stringCollection)
         {
           if (categories != null)
-            categories += (string) CultureInfo.CurrentCulture.TextInfo.ListSeparator;
+            categories += CultureInfo.CurrentCulture.TextInfo.ListSeparator;
           categories += category;
         }
         taskItem.Categories = categories;
@@ -1009,19 +1009,19 @@ namespace torralia.core
           OlDaysOfWeek olDaysOfWeek = 0;
           // The service numbers weekdays 1 = Sunday to 7 = Saturday. DayOfWeekToPIDayOfWeek
           // performs the reverse mapping.
-          if (((IEnumerable<int>)entry.recurrence.daysOfWeek).Contains<int>(1))
+          if (entry.recurrence.daysOfWeek.Contains(1))
             olDaysOfWeek |= OlDaysOfWeek.olSunday;
-          if (((IEnumerable<int>)entry.recurrence.daysOfWeek).Contains<int>(2))
+          if (entry.recurrence.daysOfWeek.Contains(2))
             olDaysOfWeek |= OlDaysOfWeek.olMonday;
-          if (((IEnumerable<int>)entry.recurrence.daysOfWeek).Contains<int>(3))
+          if (entry.recurrence.daysOfWeek.Contains(3))
             olDaysOfWeek |= OlDaysOfWeek.olTuesday;
-          if (((IEnumerable<int>)entry.recurrence.daysOfWeek).Contains<int>(4))
+          if (entry.recurrence.daysOfWeek.Contains(4))
             olDaysOfWeek |= OlDaysOfWeek.olWednesday;
-          if (((IEnumerable<int>)entry.recurrence.daysOfWeek).Contains<int>(5))
+          if (entry.recurrence.daysOfWeek.Contains(5))
             olDaysOfWeek |= OlDaysOfWeek.olThursday;
-          if (((IEnumerable<int>)entry.recurrence.daysOfWeek).Contains<int>(6))
+          if (entry.recurrence.daysOfWeek.Contains(6))
             olDaysOfWeek |= OlDaysOfWeek.olFriday;
-          if (((IEnumerable<int>)entry.recurrence.daysOfWeek).Contains<int>(7))
+          if (entry.recurrence.daysOfWeek.Contains(7))
             olDaysOfWeek |= OlDaysOfWeek.olSaturday;
           recurrencePattern.DayOfWeekMask = olDaysOfWeek;
         }
@@ -1273,8 +1273,8 @@ namespace torralia.core
         if (ContainsFieldMapping(feedMapping.FieldMapping, TaskFeedMapping.ToodledoMappedField.Context))
         {
           string name = _outlookService.GetTaskItemUserPropertyValue(taskItem, GetOutlookFieldNameFromInformantFieldId(feedMapping.FieldMapping, TaskFeedMapping.ToodledoMappedField.Context));
-          PIContext pIContext = (PIContext) null;
-          entry.context = (string) null;
+          PIContext pIContext = null;
+          entry.context = null;
           if (!string.IsNullOrEmpty(name))
           {
             pIContext = _service.getContextByName(name.Trim());
@@ -1292,8 +1292,8 @@ namespace torralia.core
         if (ContainsFieldMapping(feedMapping.FieldMapping, TaskFeedMapping.ToodledoMappedField.Folder))
         {
           string name = _outlookService.GetTaskItemUserPropertyValue(taskItem, GetOutlookFieldNameFromInformantFieldId(feedMapping.FieldMapping, TaskFeedMapping.ToodledoMappedField.Folder));
-          PIFolder pifolder = (PIFolder) null;
-          entry.project = (string) null;
+          PIFolder pifolder = null;
+          entry.project = null;
           if (!string.IsNullOrEmpty(name))
           {
             pifolder = _service.getFolderByName(name.Trim());
@@ -1308,7 +1308,7 @@ namespace torralia.core
       {
         if (HasCustomCategoryMappingFor(feedMapping, TaskFeedMapping.ToodledoMappedField.Folder) || feedMapping.AutoSyncCategoryWith && feedMapping.AutoSyncCategoryWithField == TaskFeedMapping.ToodledoMappedField.Folder)
         {
-          entry.project = (string) null;
+          entry.project = null;
           StringCollection stringCollection;
           if (HasCustomCategoryMappingFor(feedMapping, TaskFeedMapping.ToodledoMappedField.Folder))
             stringCollection = ParseUtil.SplitString(taskItem.Categories, GetCustomCategoryMatchChar(feedMapping.AutoSyncCategoryCustomMap, TaskFeedMapping.ToodledoMappedField.Folder));
@@ -1329,7 +1329,7 @@ namespace torralia.core
         }
         if (HasCustomCategoryMappingFor(feedMapping, TaskFeedMapping.ToodledoMappedField.Context) || feedMapping.AutoSyncCategoryWith && feedMapping.AutoSyncCategoryWithField == TaskFeedMapping.ToodledoMappedField.Context)
         {
-          entry.context = (string) null;
+          entry.context = null;
           StringCollection stringCollection;
           if (HasCustomCategoryMappingFor(feedMapping, TaskFeedMapping.ToodledoMappedField.Context))
             stringCollection = ParseUtil.SplitString(taskItem.Categories, GetCustomCategoryMatchChar(feedMapping.AutoSyncCategoryCustomMap, TaskFeedMapping.ToodledoMappedField.Context));
@@ -1348,7 +1348,7 @@ namespace torralia.core
         }
         if (HasCustomCategoryMappingFor(feedMapping, TaskFeedMapping.ToodledoMappedField.Tag) || feedMapping.AutoSyncCategoryWith && feedMapping.AutoSyncCategoryWithField == TaskFeedMapping.ToodledoMappedField.Tag)
         {
-          entry.tags = (string[]) null;
+          entry.tags = null;
           StringCollection stringCollection;
           List<string> stringList = new List<string>();
           if (HasCustomCategoryMappingFor(feedMapping, TaskFeedMapping.ToodledoMappedField.Tag))
@@ -1431,7 +1431,7 @@ namespace torralia.core
           entry.Reminder.relativeTrigger = 0;
         }
         else
-          entry.Reminder = (PIAlarm) null;
+          entry.Reminder = null;
       }
       if (!feedMapping.SyncOutlookUserDefinedFields || entry.priority == PIPriorityEnum.PIPriorityNone || string.IsNullOrEmpty(entry.project))
       {
@@ -1459,7 +1459,7 @@ namespace torralia.core
         else if (taskItem.Status == OlTaskStatus.olTaskComplete)
           entry.action = PIActionEnum.PIActionEnumNone;
       }
-      entry.recurrence = (PIRecurrence) null;
+      entry.recurrence = null;
       if (taskItem.IsRecurring && !taskItem.Complete)
       {
         RecurrencePattern recurrencePattern = taskItem.GetRecurrencePattern();
@@ -1472,13 +1472,13 @@ namespace torralia.core
           // the rest of the recurrence blob is read through MAPI and its code picks daily, weekly,
           // monthly or yearly instead. Any other code keeps the type reported by the pattern.
           MAPI.GetTaskRecurrence(Marshal.GetIUnknownForObject(taskItem.MAPIOBJECT), ref restOfRecurPattern);
-          if (restOfRecurPattern == (short) 8202)
+          if (restOfRecurPattern == 8202)
             recurrenceType = OlRecurrenceType.olRecursDaily;
-          else if (restOfRecurPattern == (short) 8203)
+          else if (restOfRecurPattern == 8203)
             recurrenceType = OlRecurrenceType.olRecursWeekly;
-          else if (restOfRecurPattern == (short) 8204)
+          else if (restOfRecurPattern == 8204)
             recurrenceType = OlRecurrenceType.olRecursMonthly;
-          else if (restOfRecurPattern == (short) 8205)
+          else if (restOfRecurPattern == 8205)
             recurrenceType = OlRecurrenceType.olRecursYearly;
         }
         entry.recurrenceType = !recurrencePattern.Regenerate ? PIRecurrenceEnum.PIRecurrenceFixed : PIRecurrenceEnum.PIRecurrenceRegeneration;
@@ -1538,7 +1538,7 @@ namespace torralia.core
       }
       // An existing recurring task completed in Outlook is sent without recurrence.
       if (!isNew && taskItem.IsRecurring && taskItem.Complete)
-        entry.recurrence = (PIRecurrence) null;
+        entry.recurrence = null;
       return entry;
     }
 
@@ -1571,7 +1571,7 @@ namespace torralia.core
         if (field.ToodledoFieldName == fieldName)
           return field.OutlookFieldName;
       }
-      return (string) null;
+      return null;
     }
 
     private bool ContainsFieldMapping(IEnumerable<TaskFeedMapping.TaskFieldMap> fieldList, TaskFeedMapping.ToodledoMappedField fieldName)
@@ -1601,7 +1601,7 @@ namespace torralia.core
         if (map.fieldType == fieldType)
           return map.matchChar;
       }
-      return (string) null;
+      return null;
     }
 
     public PITask FindInformantTask(string subject, bool recurring, DateTime dueDate, DateTime startDate, TaskFeedMapping feedMapping, SyncTable syncTable)
@@ -1620,7 +1620,7 @@ namespace torralia.core
             return pitask;
         }
       }
-      return (PITask) null;
+      return null;
     }
 
     private string CategoryCustomFilter(string categories, TaskFeedMapping feedMapping, TaskFeedMapping.ToodledoMappedField fieldType, string sourceValue)
