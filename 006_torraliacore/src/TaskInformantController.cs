@@ -313,7 +313,7 @@ namespace torralia.core
           {
             if (OnStatus != null)
               OnStatus("Reading Outlook task ...", null, index + 1, syncEntryIds.Count);
-            outlookTask = outlookTask = _outlookService.GetOutlookTask(feedMapping.OutlookFolderId, feedMapping.OutlookStoreId, entry.OUTLOOK_ENTRYID, feedMapping.FollowupFolderId);
+            outlookTask = _outlookService.GetOutlookTask(feedMapping.OutlookFolderId, feedMapping.OutlookStoreId, entry.OUTLOOK_ENTRYID, feedMapping.FollowupFolderId);
           }
           catch (System.Exception ex)
           {
@@ -321,7 +321,7 @@ namespace torralia.core
           }
           if (outlookTask != null)
           {
-            string sortWeight = sortWeight = "NoDueDate ";
+            string sortWeight = "NoDueDate ";
             // Outlook uses year 4501 for an unset task date. The label prefers the start date,
             // then the due date, and otherwise shows "NoDueDate".
             if (outlookTask.StartDate.Year != 4501)
@@ -730,7 +730,7 @@ namespace torralia.core
             taskEntry = _service.GetTask(syncEntry.GOOGLE_ENTRYURI);
           if (taskEntry != null && taskEntry.uid != null)
           {
-            string sortWeight = sortWeight = "NoDueDate ";
+            string sortWeight = "NoDueDate ";
             if (taskEntry.HasStartDate)
               sortWeight = taskEntry.StartDate.ToLocalTime().ToString("yyyy-MM-dd");
             else if (taskEntry.HasDueDate)

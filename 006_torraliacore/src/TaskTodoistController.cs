@@ -332,7 +332,7 @@ namespace torralia.core {
                         if (OnStatus != null)
                             OnStatus("Reading Outlook task ...", null, i + 1, syncList.Count);
 
-                        olItem = olItem = this._outlookService.GetOutlookTask(feedMapping.OutlookFolderId, feedMapping.OutlookStoreId, syncEntry.OUTLOOK_ENTRYID, feedMapping.FollowupFolderId);
+                        olItem = this._outlookService.GetOutlookTask(feedMapping.OutlookFolderId, feedMapping.OutlookStoreId, syncEntry.OUTLOOK_ENTRYID, feedMapping.FollowupFolderId);
                     }
                     catch (System.Exception ex)
                     {
