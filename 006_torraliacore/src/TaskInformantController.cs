@@ -800,7 +800,7 @@ namespace torralia.core
       SyncEntryList syncEntries = syncTable.GetSyncEntries(feedMapping.FeedId);
       List<string> outlookIds = new List<string>();
       syncEntries.ForEach(x => outlookIds.Add(x.OUTLOOK_ENTRYID));
-      List<string> list = _outlookService.MoveCompletedOutlookTasks(feedMapping.MoveToFolderId, feedMapping.MoveToFolderStoreId, outlookIds, feedMapping.OutlookStoreId);
+      _outlookService.MoveCompletedOutlookTasks(feedMapping.MoveToFolderId, feedMapping.MoveToFolderStoreId, outlookIds, feedMapping.OutlookStoreId);
       return true;
     }
 
