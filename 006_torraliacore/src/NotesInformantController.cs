@@ -952,7 +952,7 @@ namespace torralia.core
         {
             EventLogger.Trace("FindOutlookNote() => [{0}]", new object[1]
             {
-        (object) piNoteEntry.title
+        piNoteEntry.title
             });
             List<Outlook._NoteItem> appointments = _outlookService.FindOutlookNote(olFolder, piNoteEntry.title);
 
@@ -1007,7 +1007,7 @@ namespace torralia.core
 
         public bool IsOutlookEntryNewer(PocketInformantLib.PINote entry, Outlook._NoteItem noteItem)
         {
-            EventLogger.Trace(string.Format("Criteria: PocketInformant [{0}] Outlook [{1}]", (object)entry.lastUpdated.ToString("s"), (object)noteItem.LastModificationTime.ToString("s")));
+            EventLogger.Trace(string.Format("Criteria: PocketInformant [{0}] Outlook [{1}]", entry.lastUpdated.ToString("s"), noteItem.LastModificationTime.ToString("s")));
             // Outlook time is converted to UTC before comparing, so the server lastUpdated is
             // taken as UTC here.
             return noteItem.LastModificationTime.ToUniversalTime() > entry.lastUpdated;
@@ -1015,7 +1015,7 @@ namespace torralia.core
 
         public bool IsInformantNoteNoteNewer(PocketInformantLib.PINote entry, Outlook._NoteItem noteItem)
         {
-            EventLogger.Trace(string.Format("Criteria: PocketInformant [{0}] Outlook [{1}]", (object)entry.lastUpdated.ToString("s"), (object)noteItem.LastModificationTime.ToString("s")));
+            EventLogger.Trace(string.Format("Criteria: PocketInformant [{0}] Outlook [{1}]", entry.lastUpdated.ToString("s"), noteItem.LastModificationTime.ToString("s")));
             // A strict less-than: equal timestamps count as not newer, so with
             // OverwriteOlderEntries the Outlook side is kept.
             return noteItem.LastModificationTime.ToUniversalTime() < entry.lastUpdated;

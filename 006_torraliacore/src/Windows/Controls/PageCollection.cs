@@ -35,13 +35,13 @@ namespace torralia.core.Windows.Controls
 			}
 			set
 			{
-				List[index] = (object)value;
+				List[index] = value;
 			}
 		}
 
 		public int Add(WizardPage value)
 		{
-			int i = List.Add((object)value);
+			int i = List.Add(value);
 			
 			
 			
@@ -61,27 +61,27 @@ namespace torralia.core.Windows.Controls
 		public int IndexOf(WizardPage value)
 		{
 			
-			   return List.IndexOf((object)value);
+			   return List.IndexOf(value);
 		}
 
 		public void Insert(int index, WizardPage value)
 		{
 			
-			List.Insert(index, (object)value);
+			List.Insert(index, value);
 
 		}
 
 		public void Remove(WizardPage value)
 		{
 			
-			List.Remove((object)value);
+			List.Remove(value);
 
 		}
 
 		public bool Contains(WizardPage value)
 		{
 			// If value is not of type WizardPage, this will return false.
-			return (List.Contains((object)value));
+			return (List.Contains(value));
 		}
 
 
