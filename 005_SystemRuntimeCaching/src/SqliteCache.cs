@@ -117,7 +117,7 @@ namespace System.Runtime.Caching
             // WAL journal with synchronous off means SQLite does not wait for writes to reach
             // disk, so the latest commits can be lost on power failure. A file that fails the
             // quick_check below is deleted and rebuilt.
-            var __csb = new SQLiteConnectionStringBuilder
+            var connectionString = new SQLiteConnectionStringBuilder
             {
                 DataSource = CacheFile,
                 JournalMode = SQLiteJournalModeEnum.Wal,
@@ -127,7 +127,7 @@ namespace System.Runtime.Caching
             // The field must be assigned before any ExecCMD call below, because ExecCMD calls back
             // into this method and relies on the early return to reuse this connection instead of
             // recursing.
-            _connection = new SQLiteConnection(__csb.ToString(), true);
+            _connection = new SQLiteConnection(connectionString.ToString(), true);
             _connection.Open();
 
 
@@ -165,12 +165,12 @@ namespace System.Runtime.Caching
             // The lookup makes deleting a missing entry a no-op. The method always returns null.
             if (GetDb(key, regionName) != null)
             {
-                using (var __command = CreateSqliteContext().CreateCommand())
+                using (var command = CreateSqliteContext().CreateCommand())
                 {
-                    __command.CommandText = "DELETE FROM  CACHE WHERE CacheKey = @CacheKey AND CacheRegion = @CacheRegion";
-                    __command.Parameters.AddWithValue("@CacheKey", key ?? "");
-                    __command.Parameters.AddWithValue("@CacheRegion", regionName ?? "");
-                    __command.ExecuteNonQuery();
+                    command.CommandText = "DELETE FROM  CACHE WHERE CacheKey = @CacheKey AND CacheRegion = @CacheRegion";
+                    command.Parameters.AddWithValue("@CacheKey", key ?? "");
+                    command.Parameters.AddWithValue("@CacheRegion", regionName ?? "");
+                    command.ExecuteNonQuery();
                 }
             }
 
@@ -185,14 +185,14 @@ namespace System.Runtime.Caching
         /// <returns>null</returns>
         private object FlushDb(DateTime minDate, string regionName = null)
         {
-            using (var __command = CreateSqliteContext().CreateCommand())
+            using (var command = CreateSqliteContext().CreateCommand())
             {
                 // Deletes only within the one region, with null meaning the "" region, and only
                 // rows whose last write (local ticks) is strictly earlier than minDate.
-                __command.CommandText = "DELETE FROM CACHE WHERE ItemAdded < @MinDate AND CacheRegion = @CacheRegion";
-                __command.Parameters.AddWithValue("@MinDate", minDate.Ticks);
-                __command.Parameters.AddWithValue("@CacheRegion", regionName ?? "");
-                __command.ExecuteNonQuery();
+                command.CommandText = "DELETE FROM CACHE WHERE ItemAdded < @MinDate AND CacheRegion = @CacheRegion";
+                command.Parameters.AddWithValue("@MinDate", minDate.Ticks);
+                command.Parameters.AddWithValue("@CacheRegion", regionName ?? "");
+                command.ExecuteNonQuery();
             }
             return null;
         }
@@ -206,18 +206,18 @@ namespace System.Runtime.Caching
         {
             try
             {
-                using (var __command = CreateSqliteContext().CreateCommand())
+                using (var command = CreateSqliteContext().CreateCommand())
                 {
-                    __command.CommandText = cmd;
-                    __command.ExecuteNonQuery();
+                    command.CommandText = cmd;
+                    command.ExecuteNonQuery();
                 }
                 return true;
             }
-            catch (Exception __e)
+            catch (Exception ex)
             {
                 // Every failure is swallowed and only traced, so callers must check the return
                 // value.
-                Trace.TraceWarning(__e.Message);
+                Trace.TraceWarning(ex.Message);
                 return false;
             }
 
@@ -232,39 +232,39 @@ namespace System.Runtime.Caching
         /// <returns>Reference to the object or null</returns>
         private SqliteCachePayload GetDb(string key, string regionName = null)
         {
-            var __conn = CreateSqliteContext();
+            var connection = CreateSqliteContext();
             //https://code.google.com/p/system-data-sqlite/wiki/FAQ#How_do_I_use_a_DataAdapter_with_SQLiteParameters?
-            using (var __dot = new SQLiteDataAdapter("SELECT * FROM CACHE WHERE CacheKey = @CacheKey AND CacheRegion = @CacheRegion", __conn))
+            using (var adapter = new SQLiteDataAdapter("SELECT * FROM CACHE WHERE CacheKey = @CacheKey AND CacheRegion = @CacheRegion", connection))
             {
                 // A null region is queried as an empty string, matching SetDb, which stores a null
                 // region as "".
-                __dot.SelectCommand.Parameters.AddWithValue("@CacheKey", key ?? "");
-                __dot.SelectCommand.Parameters.AddWithValue("@CacheRegion", regionName ?? "");
+                adapter.SelectCommand.Parameters.AddWithValue("@CacheKey", key ?? "");
+                adapter.SelectCommand.Parameters.AddWithValue("@CacheRegion", regionName ?? "");
 
-                var __dt = new DataTable();
-                __dot.Fill(__dt);
+                var dataTable = new DataTable();
+                adapter.Fill(dataTable);
 
-                if (__dt.Rows.Count == 0)
+                if (dataTable.Rows.Count == 0)
                 {
                     return null;
                 }
 
                 // Only the first matching row is read. SetDb updates rather than inserts when the
                 // key already exists.
-                var __payload = new SqliteCachePayload(__dt.Rows[0]["CacheValue"]);
+                var payload = new SqliteCachePayload(dataTable.Rows[0]["CacheValue"]);
 
-                var __policy = new CacheItemPolicy();
+                var policy = new CacheItemPolicy();
 
                 // Initializer order matters here. SlidingExpiration is set first, because its
                 // setter replaces AbsoluteExpiration with now plus the span whenever that span
                 // is positive; the stored AbsoluteExpiration is assigned after it.
-                __payload.Policy = new SerializableCacheItemPolicy(__policy)
+                payload.Policy = new SerializableCacheItemPolicy(policy)
                 {
-                    SlidingExpiration = new TimeSpan((long)__dt.Rows[0]["SlidingExpiration"]),
-                    AbsoluteExpiration = new DateTimeOffset((long)__dt.Rows[0]["AbsoluteExpiration"], new TimeSpan(0))
+                    SlidingExpiration = new TimeSpan((long)dataTable.Rows[0]["SlidingExpiration"]),
+                    AbsoluteExpiration = new DateTimeOffset((long)dataTable.Rows[0]["AbsoluteExpiration"], new TimeSpan(0))
                 };
 
-                return __payload;
+                return payload;
             }
 
 
@@ -443,21 +443,21 @@ namespace System.Runtime.Caching
         /// <returns>Value indicating the policy for key/regionName pair</returns>
         public CacheItemPolicy GetPolicy(string key, string regionName = null)
         {
-            var __policy = new CacheItemPolicy();
-            var __result = GetDb(key, regionName);
-            if (__result != null)
+            var policy = new CacheItemPolicy();
+            var result = GetDb(key, regionName);
+            if (result != null)
             {
                 try
                 {
-                    __policy.SlidingExpiration = __result.Policy.SlidingExpiration;
-                    __policy.AbsoluteExpiration = __result.Policy.AbsoluteExpiration;
+                    policy.SlidingExpiration = result.Policy.SlidingExpiration;
+                    policy.AbsoluteExpiration = result.Policy.AbsoluteExpiration;
                 }
                 catch (Exception)
                 {
                     //this item might not be cached
                 }
             }
-            return __policy;
+            return policy;
         }
 
         /// <summary>
@@ -468,15 +468,15 @@ namespace System.Runtime.Caching
         /// <returns>Array of keys</returns>
         public string[] GetKeys(string regionName = null)
         {
-            var __region = "";
+            var region = "";
             // Null and empty both mean the "" region, where entries stored with a null region
             // live.
             if (!String.IsNullOrEmpty(regionName))
             {
-                __region = regionName;
+                region = regionName;
             }
 
-            return GetDbKeys(__region).ToArray();
+            return GetDbKeys(region).ToArray();
         }
 
         /// <summary>
@@ -491,27 +491,27 @@ namespace System.Runtime.Caching
         {
             // The entry is read before writing so the previous value can be returned. The new
             // value is stored whether or not an entry existed.
-            var __oldItem = GetDb(key, regionName);
-            var __policy = new SerializableCacheItemPolicy(policy);
-            var __payload = new SqliteCachePayload(value, __policy);
-            SetDb(key, __payload, regionName);
+            var oldItem = GetDb(key, regionName);
+            var serializablePolicy = new SerializableCacheItemPolicy(policy);
+            var payload = new SqliteCachePayload(value, serializablePolicy);
+            SetDb(key, payload, regionName);
 
-            return __oldItem == null ? null : __oldItem.Payload;
+            return oldItem == null ? null : oldItem.Payload;
         }
 
         public override CacheItem AddOrGetExisting(CacheItem value, CacheItemPolicy policy)
         {
-            var __val = AddOrGetExisting(value.Key, value.Value, policy, value.RegionName);
-            CacheItem __existing = null;
-            if (__val != null)
+            var existing = AddOrGetExisting(value.Key, value.Value, policy, value.RegionName);
+            CacheItem result = null;
+            if (existing != null)
             {
-                __existing = new CacheItem(value.Key)
+                result = new CacheItem(value.Key)
                 {
-                    Value = __val,
+                    Value = existing,
                     RegionName = value.RegionName
                 };
             }
-            return __existing;
+            return result;
         }
 
         /// <summary>
@@ -524,9 +524,9 @@ namespace System.Runtime.Caching
         /// <returns>The previously cached value or null</returns>
         public override object AddOrGetExisting(string key, object value, DateTimeOffset absoluteExpiration, string regionName = null)
         {
-            var __policy = new CacheItemPolicy();
-            __policy.AbsoluteExpiration = absoluteExpiration;
-            return AddOrGetExisting(key, value, __policy, regionName);
+            var policy = new CacheItemPolicy();
+            policy.AbsoluteExpiration = absoluteExpiration;
+            return AddOrGetExisting(key, value, policy, regionName);
         }
 
         /// <summary>
@@ -573,16 +573,16 @@ namespace System.Runtime.Caching
         /// <returns>A reference to the cached object</returns>
         public override object Get(string key, string regionName = null)
         {
-            var __result = GetDb(key, regionName);
-            if (__result != null)
+            var result = GetDb(key, regionName);
+            if (result != null)
             {
 
                 // DateTime.Now converts implicitly to a DateTimeOffset with the local offset for
                 // this comparison. An expired entry yields null and its row is deleted; a failed
                 // delete is swallowed, so the caller still gets null.
-                if (__result.Policy.AbsoluteExpiration < DateTime.Now)
+                if (result.Policy.AbsoluteExpiration < DateTime.Now)
                 {
-                    __result.Payload = null;
+                    result.Payload = null;
                     try
                     {
                         RemoveDb(key, regionName);
@@ -592,21 +592,21 @@ namespace System.Runtime.Caching
                         // ignore errors due to race condition
                     }
                 }
-                else if (__result.Policy.SlidingExpiration > new TimeSpan())
+                else if (result.Policy.SlidingExpiration > new TimeSpan())
                 {
                     // A sliding entry is pushed out by its span on every read and written back,
                     // which also refreshes ItemAdded.
-                    __result.Policy.AbsoluteExpiration = DateTime.Now.Add(__result.Policy.SlidingExpiration);
-                    SetDb(key, __result, regionName);
+                    result.Policy.AbsoluteExpiration = DateTime.Now.Add(result.Policy.SlidingExpiration);
+                    SetDb(key, result, regionName);
                 }
             }
             else
             {
                 RemoveDb(key, regionName);
                 // A missing key yields null through a placeholder payload.
-                __result = new SqliteCachePayload(null);
+                result = new SqliteCachePayload(null);
             }
-            return __result.Payload;
+            return result.Payload;
         }
 
         /// <summary>
@@ -619,8 +619,8 @@ namespace System.Runtime.Caching
         {
             // Always returns a CacheItem; a missing or expired entry gives one whose Value is
             // null.
-            var __val = Get(key, regionName);
-            return new CacheItem(key) { Value = __val, RegionName = regionName };
+            var value = Get(key, regionName);
+            return new CacheItem(key) { Value = value, RegionName = regionName };
         }
 
         /// <summary>
@@ -649,16 +649,16 @@ namespace System.Runtime.Caching
         /// </remarks>
         public IEnumerator<KeyValuePair<string, object>> GetEnumerator(string regionName = null)
         {
-            var __col = new List<KeyValuePair<string, object>>();
+            var results = new List<KeyValuePair<string, object>>();
 
             // Each value goes through Get. Expired entries therefore come back as null and are
             // deleted, and sliding entries get their expiry extended during enumeration.
             var keys = GetDbKeys(regionName);
-            foreach (var __key in keys)
+            foreach (var key in keys)
             {
-                __col.Add(new KeyValuePair<string, object>(__key, Get(__key, regionName)));
+                results.Add(new KeyValuePair<string, object>(key, Get(key, regionName)));
             }
-            return __col.GetEnumerator();
+            return results.GetEnumerator();
         }
 
         protected override IEnumerator<KeyValuePair<string, object>> GetEnumerator()
@@ -676,14 +676,14 @@ namespace System.Runtime.Caching
         /// <returns></returns>
         public override IDictionary<string, object> GetValues(IEnumerable<string> keys, string regionName = null)
         {
-            var __ret = new Dictionary<string, object>();
+            var result = new Dictionary<string, object>();
             // Keys that don't exist map to null. A repeated key just overwrites the same
             // dictionary slot.
-            foreach (var __key in keys)
+            foreach (var key in keys)
             {
-                __ret[__key] = Get(__key, regionName);
+                result[key] = Get(key, regionName);
             }
-            return __ret;
+            return result;
         }
 
 
