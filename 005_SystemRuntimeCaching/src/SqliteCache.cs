@@ -109,7 +109,7 @@ namespace System.Runtime.Caching
 
             // True when the file was absent before opening. Together with the rebuild below, it
             // decides whether CreateCache runs.
-            var exists = !CacheExists();
+            var createTable = !CacheExists();
 
             // Creates any missing folders on the path and does nothing when they already exist.
             if (!string.IsNullOrEmpty(CacheDir))
@@ -138,13 +138,13 @@ namespace System.Runtime.Caching
                 // Reopening the same object reuses its connection string, so SQLite creates a new
                 // empty file at CacheFile. The flag is set so the table gets created in it.
                 _connection.Open();
-                exists = true;
+                createTable = true;
             }
 
             //create the index
             ExecCMD("CREATE INDEX idx1 ON CACHE(CacheKey, CacheRegion)");
 
-            if (exists)
+            if (createTable)
             {
                 CreateCache();
             }
