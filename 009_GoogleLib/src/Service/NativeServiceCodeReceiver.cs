@@ -181,60 +181,60 @@ namespace GoogleLib.Service
 
         public Process launchBrowser(string url)
         {
-            string _pathToBrowser = null;
-            string _argument = null;
+            string browserPath = null;
+            string arguments = null;
 
-            using (RegistryKey _userChoiceKey = Registry.CurrentUser.OpenSubKey($"Software\\Microsoft\\Windows\\Shell\\Associations\\UrlAssociations\\http\\UserChoice"))
+            using (RegistryKey userChoiceKey = Registry.CurrentUser.OpenSubKey($"Software\\Microsoft\\Windows\\Shell\\Associations\\UrlAssociations\\http\\UserChoice"))
             {
-                if (_userChoiceKey != null)
+                if (userChoiceKey != null)
                 {
-                    string _progId = null;
+                    string openCommand = null;
                     // Try to look up the desired browser executable's path in the registry.
-                    object _x = _userChoiceKey.GetValue("Progid");
+                    object progId = userChoiceKey.GetValue("Progid");
 
-                    RegistryKey _rk_cr_progid_to = Microsoft.Win32.Registry.ClassesRoot.OpenSubKey($"{_x}\\shell\\open\\command");
-                    if (_rk_cr_progid_to != null)
+                    RegistryKey commandKey = Microsoft.Win32.Registry.ClassesRoot.OpenSubKey($"{progId}\\shell\\open\\command");
+                    if (commandKey != null)
                     {
-                        _progId = _rk_cr_progid_to.GetValue(null) as string;
+                        openCommand = commandKey.GetValue(null) as string;
                     }
 
                     // Try to parse the path out of the above value. If that succeeds, launch the browser.
-                    if (!string.IsNullOrEmpty(_progId))
+                    if (!string.IsNullOrEmpty(openCommand))
                     {
                         // Group 1 is the executable: a quoted path, or all of an unquoted value.
                         // An unquoted path followed by arguments fails File.Exists below, so the
                         // URL is opened through the shell.
-                        _pathToBrowser = Regex.Match(_progId, @"""{0,1}([^""]*)""{0,1}\s*(.*)").Groups[1].Value;
+                        browserPath = Regex.Match(openCommand, @"""{0,1}([^""]*)""{0,1}\s*(.*)").Groups[1].Value;
                     }
-                    if (string.IsNullOrEmpty(_pathToBrowser) || !File.Exists(_pathToBrowser))
+                    if (string.IsNullOrEmpty(browserPath) || !File.Exists(browserPath))
                     {
-                        _pathToBrowser = null;
+                        browserPath = null;
                     }
 
-                    if (_x != null)
+                    if (progId != null)
                     {
                         // Known ProgIds get a flag that opens a separate window. Others get no
                         // argument.
-                        switch (_x.ToString().ToLower())
+                        switch (progId.ToString().ToLower())
                         {
                             case "chromehtml":
-                                _argument = "--new-window ";
+                                arguments = "--new-window ";
                                 break;
                             case "firefoxurl":
-                                _argument = "-new-window ";
+                                arguments = "-new-window ";
                                 break;
                             case "ie.http":
-                                _argument = "-noframemerging";
+                                arguments = "-noframemerging";
                                 break;
                         }
                     }
                 }
             }
-            Process _launchedProcess = null;
-            if (!string.IsNullOrEmpty(_pathToBrowser))
+            Process launchedProcess = null;
+            if (!string.IsNullOrEmpty(browserPath))
             {
                 // The URL is quoted so the browser receives it as one argument.
-                _launchedProcess = System.Diagnostics.Process.Start(new ProcessStartInfo(_pathToBrowser, _argument + $" \"{url}\"")
+                launchedProcess = System.Diagnostics.Process.Start(new ProcessStartInfo(browserPath, arguments + $" \"{url}\"")
                 {
                     UseShellExecute = false
                 });
@@ -242,9 +242,9 @@ namespace GoogleLib.Service
             else
             {
                 // The shell opens the URL with the default handler, without any new-window flag.
-                _launchedProcess = System.Diagnostics.Process.Start(url);
+                launchedProcess = System.Diagnostics.Process.Start(url);
             }
-            return _launchedProcess;
+            return launchedProcess;
         }
 
         /// <summary>
