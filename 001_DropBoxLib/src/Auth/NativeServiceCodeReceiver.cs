@@ -192,22 +192,22 @@ namespace DropBoxLib.Auth
             {
                 if (userKey != null)
                 {
-                    string progId = null;
-                    object value = userKey.GetValue("Progid");
+                    string openCommand = null;
+                    object progId = userKey.GetValue("Progid");
                     using (var cmdKey = Microsoft.Win32.Registry.ClassesRoot.OpenSubKey(
-                         string.Format(@"{0}\shell\open\command", value)))
+                         string.Format(@"{0}\shell\open\command", progId)))
                     {
                         if (cmdKey != null)
                         {
-                            progId = cmdKey.GetValue(null) as string;
+                            openCommand = cmdKey.GetValue(null) as string;
                         }
                     }
-                    if (!string.IsNullOrEmpty(progId))
+                    if (!string.IsNullOrEmpty(openCommand))
                     {
                         // Takes the executable path from the open command, with or without
                         // surrounding quotes.
                         browserPath = System.Text.RegularExpressions.Regex.Match(
-                            progId, "\"{0,1}([^\"]*)\"{0,1}\\s*(.*)").Groups[1].Value;
+                            openCommand, "\"{0,1}([^\"]*)\"{0,1}\\s*(.*)").Groups[1].Value;
                     }
                     // A command that cannot be parsed or points at a missing file falls back to
                     // shell execution.
@@ -215,9 +215,9 @@ namespace DropBoxLib.Auth
                     {
                         browserPath = null;
                     }
-                    if (value != null)
+                    if (progId != null)
                     {
-                        switch (value.ToString().ToLower())
+                        switch (progId.ToString().ToLower())
                         {
                             case "chromehtml":
                                 arguments = "--new-window ";
