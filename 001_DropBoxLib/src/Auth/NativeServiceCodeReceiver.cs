@@ -50,16 +50,16 @@ namespace DropBoxLib.Auth
             var tokenEndpoint = "https://api.dropboxapi.com/oauth2/token";
             using (var client = new WebClient())
             {
-                client.Credentials = new NetworkCredential(TodoistAccessKeys.CLIENT_ID, TodoistAccessKeys.CLIENT_SECRET);
+                client.Credentials = new NetworkCredential(DropboxAccessKeys.CLIENT_ID, DropboxAccessKeys.CLIENT_SECRET);
                 client.Headers[HttpRequestHeader.ContentType] = "application/x-www-form-urlencoded";//for post
 
                 var response = client.UploadValues(tokenEndpoint, new NameValueCollection()
                 {
                     { "code", code},
                     { "grant_type", "authorization_code"},
-                    { "redirect_uri", TodoistAccessKeys.REDIRECT},
-                    { "client_id", TodoistAccessKeys.CLIENT_ID},
-                    { "client_secret", TodoistAccessKeys.CLIENT_SECRET}
+                    { "redirect_uri", DropboxAccessKeys.REDIRECT},
+                    { "client_id", DropboxAccessKeys.CLIENT_ID},
+                    { "client_secret", DropboxAccessKeys.CLIENT_SECRET}
                 });
                 var item = (Newtonsoft.Json.Linq.JObject)Newtonsoft.Json.JsonConvert.DeserializeObject(System.Text.Encoding.UTF8.GetString(response));
                 return new AccessTokenResponse
@@ -81,7 +81,7 @@ namespace DropBoxLib.Auth
             // is rejected.
             var state = Guid.NewGuid().ToString("N");
             var authorizeUri = DropboxOAuth2Helper.GetAuthorizeUri(
-                OAuthResponseType.Code, TodoistAccessKeys.CLIENT_ID, new Uri(TodoistAccessKeys.REDIRECT), state,
+                OAuthResponseType.Code, DropboxAccessKeys.CLIENT_ID, new Uri(DropboxAccessKeys.REDIRECT), state,
                 tokenAccessType: TokenAccessType.Offline);
            
              var qs=    new NameValueCollection();

@@ -1,6 +1,6 @@
 namespace DropBoxLib.Auth
 {
-    public class TodoistAccessKeys
+    public class DropboxAccessKeys
     {
         /// <summary>
         /// Used for the authorization URL and token exchange, and must match the app key passed to
