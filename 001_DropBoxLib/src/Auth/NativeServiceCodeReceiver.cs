@@ -16,9 +16,6 @@ namespace DropBoxLib.Auth
     /// <see cref="https://www.dropbox.com/developers/reference/oauth-guide#auths-from-installed-apps"/>
     public class NativeServiceCodeReceiver
     {
-        // The OAuth 2 endpoint where the native app can get the authorization code.
-        private const string LoopbackCallback = "http://localhost:8094/auth/";
-
         private const string ClosePageResponse = @"<html>
           <head><title>OAuth 2.0 Authentication Token Received</title></head>
           <body>
@@ -90,7 +87,7 @@ namespace DropBoxLib.Auth
             using (var http = new HttpListener())
             {
                 // The OAuth 2 endpoint where the native app can get the authorization code.
-                http.Prefixes.Add(LoopbackCallback);
+                http.Prefixes.Add(DropboxAccessKeys.REDIRECT);
                 try
                 {
                     // The wait dialog runs on its own thread so GetContext below can block;
@@ -106,7 +103,7 @@ namespace DropBoxLib.Auth
                             {
                                 // The short-timeout client only needs to wake the listener; its
                                 // reply is not awaited.
-                                wb.DownloadStringAsync(new Uri(LoopbackCallback));
+                                wb.DownloadStringAsync(new Uri(DropboxAccessKeys.REDIRECT));
                             }
                         }
 
