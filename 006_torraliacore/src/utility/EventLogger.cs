@@ -85,11 +85,11 @@ namespace torralia.core.utility
 			if (methodName != _lastSource)
 			{
 				_lastSource = methodName;
-                System.Diagnostics.Trace.WriteLine("[" + _lastSource + "]", "gSync");
+                System.Diagnostics.Trace.WriteLine("[" + _lastSource + "]", ApplicationTraceListener.CATEGORY_GSYNC);
 			}
 
             if (!String.IsNullOrEmpty(message))
-                System.Diagnostics.Trace.WriteLine(String.Format("[{0}] [{1}] {2}", DateTime.Now, level, message), "gSync");
+                System.Diagnostics.Trace.WriteLine(String.Format("[{0}] [{1}] {2}", DateTime.Now, level, message), ApplicationTraceListener.CATEGORY_GSYNC);
 		}
 	}
 }
