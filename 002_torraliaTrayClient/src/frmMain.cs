@@ -286,10 +286,10 @@ namespace torralia.TrayClient
         [STAThread]
         static void Main(string[] args)
         {
-            List<string> argsx = new List<string>(args);
+            List<string> argumentList = new List<string>(args);
             // With /startOutlook the process only launches Outlook and exits, without creating the
             // tray form.
-            if (argsx.Any(x => x == "/startOutlook" ))
+            if (argumentList.Any(x => x == "/startOutlook" ))
             {
                 Process.Start("outlook");
                 return;
