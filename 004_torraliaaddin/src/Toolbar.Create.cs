@@ -46,7 +46,7 @@ namespace torralia.addin
 				AddButton(m_commandBar2.Controls, "Sync Contacts", Toolbar_SyncContacts),
 				AddButton(m_commandBar2.Controls, "Sync Tasks", Toolbar_SyncTasks),
 				AddButton(m_commandBar2.Controls, "Sync Notes", Toolbar_SyncNotes),
-				AddButton(m_commandBar2.Controls, "Remove Duplicates", Toolbar_RemoveuDuplicates),
+				AddButton(m_commandBar2.Controls, "Remove Duplicates", Toolbar_RemoveDuplicates),
 				AddButton(m_commandBar2.Controls, "Help", Toolbar_Help)
 			};
 		}

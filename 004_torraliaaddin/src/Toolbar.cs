@@ -102,7 +102,7 @@ namespace torralia.addin
 				_source.OnHelp();
 			}
 		}
-		private void Toolbar_RemoveuDuplicates(Microsoft.Office.Core.CommandBarButton Ctrl, ref bool CancelDefault)
+		private void Toolbar_RemoveDuplicates(Microsoft.Office.Core.CommandBarButton Ctrl, ref bool CancelDefault)
 		{
 			lock (this)
 			{
