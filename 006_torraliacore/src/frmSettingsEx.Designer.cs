@@ -578,7 +578,7 @@ namespace torralia.core
             this.button117.TabIndex = 15;
             this.button117.Text = "Reset Settings";
             this.button117.UseVisualStyleBackColor = true;
-            this.button117.Click += new System.EventHandler(this.button117_Click);
+            this.button117.Click += new System.EventHandler(this.OnResetSettings);
 
             this.label75.AutoSize = true;
             this.label75.Font = new System.Drawing.Font("Tahoma", 8.25F, System.Drawing.FontStyle.Bold);
@@ -596,7 +596,7 @@ namespace torralia.core
             this.button96.TabIndex = 14;
             this.button96.Text = "Repair Outlook Add-in";
             this.button96.UseVisualStyleBackColor = true;
-            this.button96.Click += new System.EventHandler(this.button96_Click_1);
+            this.button96.Click += new System.EventHandler(this.OnRepairAddin);
 
             this.label71.AutoSize = true;
             this.label71.Font = new System.Drawing.Font("Tahoma", 8.25F, System.Drawing.FontStyle.Bold);
@@ -613,7 +613,7 @@ namespace torralia.core
             this.button90.TabIndex = 13;
             this.button90.Text = "Clear Sync Cache";
             this.button90.UseVisualStyleBackColor = true;
-            this.button90.Click += new System.EventHandler(this.button90_Click);
+            this.button90.Click += new System.EventHandler(this.OnClearSyncCache);
 
             this.cbSyncWhenOffline.AutoSize = true;
             this.cbSyncWhenOffline.BackColor = System.Drawing.Color.Transparent;

@@ -608,7 +608,7 @@ namespace torralia.core
 		}
 
 		// Internet Options
-		private void button89_Click(object sender, EventArgs e)
+		private void OnInternetOptions(object sender, EventArgs e)
 		{
 			try
 			{
@@ -621,7 +621,7 @@ namespace torralia.core
 		}
 
 		// Clear Sync Cache
-		private void button90_Click(object sender, EventArgs e)
+		private void OnClearSyncCache(object sender, EventArgs e)
 		{
 			if (MessageBox.Show(this, "Clear the sync cache? The next sync pairs all items again.", "torraLia", MessageBoxButtons.YesNo) != DialogResult.Yes)
 				return;
@@ -640,7 +640,7 @@ namespace torralia.core
 		}
 
 		// Repair Outlook Add-in
-		private void button96_Click_1(object sender, EventArgs e)
+		private void OnRepairAddin(object sender, EventArgs e)
 		{
 			try
 			{
@@ -655,7 +655,7 @@ namespace torralia.core
 		}
 
 		/// <summary>Reset Settings: every setting and mapping back to its default; OK keeps it.</summary>
-		private void button117_Click(object sender, EventArgs e)
+		private void OnResetSettings(object sender, EventArgs e)
 		{
 			if (MessageBox.Show(this, "Reset all settings and mappings to their defaults?", "torraLia", MessageBoxButtons.YesNo) != DialogResult.Yes)
 				return;

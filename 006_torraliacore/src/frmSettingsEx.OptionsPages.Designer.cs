@@ -169,7 +169,7 @@ namespace torralia.core
             button89.TabIndex = 13;
             button89.Text = "Internet Options";
             button89.UseVisualStyleBackColor = true;
-            button89.Click += new System.EventHandler(this.button89_Click);
+            button89.Click += new System.EventHandler(this.OnInternetOptions);
 
             txtTestConnectionURI.Font = new System.Drawing.Font("Tahoma", 8.25F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte) (0)));
             txtTestConnectionURI.ForeColor = System.Drawing.SystemColors.ControlText;
