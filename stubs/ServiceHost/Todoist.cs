@@ -1,4 +1,4 @@
-// Stand-in for the Todoist web API (sync v1) as 013_TodoistLib calls it, under /todoist/:
+// Stand-in for the Todoist web API (sync v1) as TodoistLib calls it, under /todoist/:
 //   POST api/v1/sync  sync_token=&resource_types=[...]   -> full or incremental read of the account
 //   POST api/v1/sync  commands=[{type,uuid,temp_id,args}] -> per-command sync_status, temp_id_mapping
 //   GET  api/v1/tasks/completed/by_completion_date?limit&offset&since&until -> {items, projects}

@@ -33,7 +33,7 @@ namespace torralia.Tests.Updater
                 File.WriteAllText(Path.Combine(temp, "setup-1.2.msi"), "partial");
             string log = Path.Combine(work, "msiexec.log");
 
-            var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(root, "008_torraliaupdater/bin/Debug/net48/torralia.updater.exe") + "\" " + new Uri(source).AbsoluteUri)
+            var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(root, "torralia.updater/bin/Debug/net48/torralia.updater.exe") + "\" " + new Uri(source).AbsoluteUri)
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
