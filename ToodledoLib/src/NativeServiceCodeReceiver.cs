@@ -38,7 +38,7 @@ namespace ToodledoLib
                                     + "YOUR_CLIENT_ID" + "&state=1234&scope=tasks%20notes%20write";
 
             NameValueCollection query = new NameValueCollection();
-            AuthorizeWait _authWait = null;
+            AuthorizeWait authWait = null;
 
             using(HttpListener listen = new HttpListener())
             {
@@ -50,9 +50,9 @@ namespace ToodledoLib
                     TaskFactory taskFactory = new TaskFactory();
                     taskFactory.StartNew(() =>
                     {
-                        _authWait = new AuthorizeWait();
-                        _authWait.StartPosition = FormStartPosition.CenterScreen;
-                        if (_authWait.ShowDialog() == DialogResult.Abort)
+                        authWait = new AuthorizeWait();
+                        authWait.StartPosition = FormStartPosition.CenterScreen;
+                        if (authWait.ShowDialog() == DialogResult.Abort)
                         {
                             using (MyWebClient client = new MyWebClient())
                             {
@@ -74,9 +74,9 @@ namespace ToodledoLib
                     query = context.Request.QueryString;
 
                     context.Response.Close(Encoding.UTF8.GetBytes(NativeServiceCodeReceiver.ClosePageResponse), true);
-                     if (_authWait != null && _authWait.Visible)
-                            _authWait.Invoke((MethodInvoker)delegate {
-                                _authWait.Close();
+                     if (authWait != null && authWait.Visible)
+                            authWait.Invoke((MethodInvoker)delegate {
+                                authWait.Close();
                             });
                     if (p != null && !p.HasExited)
                         p.CloseMainWindow();

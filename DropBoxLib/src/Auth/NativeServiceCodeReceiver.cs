@@ -83,7 +83,7 @@ namespace DropBoxLib.Auth
            
              var qs=    new NameValueCollection();
 
-            AuthorizeWait _authWait = null;
+            AuthorizeWait authWait = null;
             using (var http = new HttpListener())
             {
                 // The OAuth 2 endpoint where the native app can get the authorization code.
@@ -95,9 +95,9 @@ namespace DropBoxLib.Auth
                     Task.Factory.StartNew(() =>
                     {
                 
-                        _authWait = new AuthorizeWait();
-                        _authWait.StartPosition = FormStartPosition.CenterScreen;
-                        if (_authWait.ShowDialog() == DialogResult.Abort)
+                        authWait = new AuthorizeWait();
+                        authWait.StartPosition = FormStartPosition.CenterScreen;
+                        if (authWait.ShowDialog() == DialogResult.Abort)
                         {
                             using (var wb = new MyWebClient())
                             {
@@ -123,13 +123,13 @@ namespace DropBoxLib.Auth
                      qs = ctx.Request.QueryString;
 
                     ctx.Response.Close(Encoding.UTF8.GetBytes(ClosePageResponse), true);
-                    if (_authWait != null)
+                    if (authWait != null)
                     {
-                        if (_authWait.Visible)
+                        if (authWait.Visible)
                         {
                             // The form belongs to the dialog thread, so it must be closed through
                             // Invoke.
-                            _authWait.Invoke(new MethodInvoker(() => _authWait.Close()));
+                            authWait.Invoke(new MethodInvoker(() => authWait.Close()));
                             
                         }
                    

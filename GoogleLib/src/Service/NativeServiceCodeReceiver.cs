@@ -103,7 +103,7 @@ namespace GoogleLib.Service
             string authorizationUrl = url.Build().ToString();
 
             NameValueCollection _authValues = new NameValueCollection();
-            AuthorizeWait _authWait = null;
+            AuthorizeWait authWait = null;
 
             // Creates a redirect URI using an available port on the loopback address.
             using (HttpListener listener = new HttpListener())
@@ -115,9 +115,9 @@ namespace GoogleLib.Service
                     // waits for the redirect.
                     new TaskFactory().StartNew(() =>
                     {
-                        _authWait = new AuthorizeWait();
-                        _authWait.StartPosition = FormStartPosition.CenterScreen;
-                        if (_authWait.ShowDialog() == System.Windows.Forms.DialogResult.Abort)
+                        authWait = new AuthorizeWait();
+                        authWait.StartPosition = FormStartPosition.CenterScreen;
+                        if (authWait.ShowDialog() == System.Windows.Forms.DialogResult.Abort)
                         {
                             // On Abort, a query-less request to the redirect URI ends
                             // GetContextAsync. The empty query string then makes the method throw
@@ -128,11 +128,11 @@ namespace GoogleLib.Service
                     });
 
                     // Launches the authorization URL in the default browser.
-                    Process _authProcess = launchBrowser(authorizationUrl + "&login_hint=" + Uri.EscapeDataString(this.Username ?? string.Empty));
+                    Process authProcess = launchBrowser(authorizationUrl + "&login_hint=" + Uri.EscapeDataString(this.Username ?? string.Empty));
                     // This can be null when the shell hands the URL to a browser that is already
                     // running.
-                    if (_authProcess != null)
-                        _authProcess.EnableRaisingEvents = true;
+                    if (authProcess != null)
+                        authProcess.EnableRaisingEvents = true;
 
                     listener.Start();
 
@@ -145,16 +145,16 @@ namespace GoogleLib.Service
                     // Sends the close page response.
                     context.Response.Close(Encoding.UTF8.GetBytes(ClosePageResponse), true);
 
-                    if (_authProcess != null && !_authProcess.HasExited)
-                        _authProcess.CloseMainWindow();
+                    if (authProcess != null && !authProcess.HasExited)
+                        authProcess.CloseMainWindow();
 
                     // The dialog was created on another thread, so it must be closed through
                     // BeginInvoke on that thread.
-                    if (_authWait != null && _authWait.Visible)
+                    if (authWait != null && authWait.Visible)
                     {
-                        _authWait.BeginInvoke((MethodInvoker)delegate ()
+                        authWait.BeginInvoke((MethodInvoker)delegate ()
                         {
-                            _authWait.Close();
+                            authWait.Close();
                         });
                     }
                 }
