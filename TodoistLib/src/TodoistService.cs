@@ -1056,6 +1056,9 @@ namespace TodoistLib
                     // that response becomes the result. Callers can then look up any command's
                     // uuid in one dictionary. Temp id mappings are merged the same way; the other
                     // fields come only from the last page. A uuid that appears on two pages makes Add throw.
+                    // An empty last page (an exact multiple of 100) may come back without either.
+                    step._SyncStatus = step._SyncStatus ?? new Dictionary<string, Newtonsoft.Json.Linq.JToken>();
+                    step.temp_id_mapping = step.temp_id_mapping ?? new Dictionary<string, string>();
                     foreach (var s in result._SyncStatus)
                         step._SyncStatus.Add(s.Key, s.Value);
                     foreach (var m in result.temp_id_mapping)

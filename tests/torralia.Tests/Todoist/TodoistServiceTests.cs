@@ -83,9 +83,9 @@ namespace torralia.Tests.Todoist
         {
             var desktop = new TodoistAccount().Open("desktop");
             desktop.Sync();
-            var added = desktop.Upsert(Enumerable.Range(1, 101).Select(i => new TodoistItem() { content = "Task " + i }).ToArray());
+            var added = desktop.Upsert(Enumerable.Range(1, 200).Select(i => new TodoistItem() { content = "Task " + i }).ToArray());
             Assert.All(added, x => Assert.True(x.success));
-            Assert.Equal(101, desktop.GetItems(false).Count());
+            Assert.Equal(200, desktop.GetItems(false).Count());
 
             var first = desktop.GetItem(added[0].id);
             var reminder = desktop.UpsertReminder(new TodoistReminder() { item_id = first.id, service = "mobile", type = "absolute", DueDate = new DateTime(2030, 5, 1, 8, 0, 0, DateTimeKind.Utc) });
