@@ -1,4 +1,4 @@
-// Stand-in for the Dropbox SDK (Dropbox.Api): the members 001 DropBoxNotesService and its receiver call.
+// Stand-in for the Dropbox SDK (Dropbox.Api): the members DropBoxLib's DropBoxNotesService and its receiver call.
 // Instead of HTTPS calls, an account's Dropbox is the folder <DROPBOX_STANDIN_DIR>/<access token>/
 // (default under the user's local application data); a token with no such folder is refused as the
 // service refuses an invalid token. Paths are Dropbox paths ("" or "/a/b"); errors carry Dropbox's

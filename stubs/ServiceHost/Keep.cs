@@ -1,4 +1,4 @@
-// Stand-in for Google Keep as 009 GoogleLib's KeepService calls it: the sign-in (android.clients.google.com/auth:
+// Stand-in for Google Keep as GoogleLib's KeepService calls it: the sign-in (android.clients.google.com/auth:
 // form Email/Passwd, reply "Auth=<token>"; the first sign-in of an address opens its account with that password)
 // and the change feed (www.googleapis.com/notes/v1/changes: the client's changed nodes and labels in, the nodes
 // changed since its targetVersion out). Paths: /keep/auth, /keep/changes. State: keep.json.

@@ -1,4 +1,4 @@
-// Stand-in for the product's licence server, as Controller.Register (006) calls it, under /licence/:
+// Stand-in for the product's licence server, as Controller.Register (torralia.core) calls it, under /licence/:
 //   POST check (form: name, email, key) -> 403: no key is valid here, so every registration is
 //   refused and each copy stays unregistered. The attempts are kept in licence.json in SERVICEHOST_DIR.
 using System;

@@ -1,4 +1,4 @@
-// Stand-in for the Pocket Informant sync service as 010/011 PocketInformantLib's PIClient calls it,
+// Stand-in for the Pocket Informant sync service as PocketInformantLib's PIClient calls it,
 // under /pocketinformant/ (JSON, header X-Api-Key, session kept in the PISESSION cookie):
 //   POST session {username,password} -> session (sessionID, userID); 401 on a wrong password
 //   GET session -> 200 while the session lives, else 401;  DELETE session -> ends it;  GET user -> the user

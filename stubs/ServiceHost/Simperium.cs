@@ -1,5 +1,5 @@
 // Stand-in for Simperium (auth.simperium.com / api.simperium.com), the store behind SimpleNote, as
-// 012 SharpnoteRepository calls it: login (authorize; the first sign-in of a name opens its account
+// SharpNoteLib's SharpnoteRepository calls it: login (authorize; the first sign-in of a name opens its account
 // with that password), the Note bucket's index, one note's get/save/delete, and the Tag index (the
 // tags of the stored notes).
 // Paths: /simperium/1/<app>/{authorize/,Note/index,Note/i/<id>,Tag/index}. State: simperium.json.

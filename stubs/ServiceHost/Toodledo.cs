@@ -1,4 +1,4 @@
-// Stand-in for the Toodledo API v3 (api.toodledo.com/3/) as 014 ToodleDoClient calls it for the mapping
+// Stand-in for the Toodledo API v3 (api.toodledo.com/3/) as ToodledoLib's ToodleDoClient calls it for the mapping
 // dialogs: account/token.php (a code or refresh token gives an access token; here the code names the
 // account, which the real sign-in page would have chosen), account/get.php, and get/add/edit/delete of
 // folders (contexts, goals and locations answer the same way). Form posts, JSON replies, Toodledo's

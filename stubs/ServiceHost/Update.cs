@@ -1,4 +1,4 @@
-// Stand-in for the product's update server, as Controller.PromptForUpdate (006) and the updater (008)
+// Stand-in for the product's update server, as Controller.PromptForUpdate (torralia.core) and the updater (torralia.updater)
 // call it, under /update/:
 //   GET latest[?channel=beta] -> two text lines: the latest version, then the installer's URL
 //   GET files/<name>          -> the installer file itself

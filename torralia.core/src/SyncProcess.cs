@@ -143,7 +143,7 @@ namespace torralia.core
 
 		private void SyncCalendars()
 		{
-			// FeedMappings -> CalendarController (009 GoogleLib)
+			// FeedMappings -> CalendarController (GoogleLib)
 			foreach (CalendarFeedMapping fm in Mappings(_settings.FeedMappings))
 			{
 				using (var service = GoogleLib.Service.CalendarService.CreateInstance(Controller.WorkingDir, fm.Username))
@@ -160,7 +160,7 @@ namespace torralia.core
 						false, null);
 				}
 			}
-			// CalendarMappingsPocketInformant -> CalendarInformantController (010 PocketInformantLib)
+			// CalendarMappingsPocketInformant -> CalendarInformantController (PocketInformantLib)
 			foreach (CalendarFeedMapping fm in Mappings(_settings.CalendarMappingsPocketInformant))
 			{
 				using (var cache = InformantCache(fm.Username))
@@ -179,7 +179,7 @@ namespace torralia.core
 					service.SessionEnd();
 				}
 			}
-			// CalendarCalDavMapping -> CalendarDavController (015 CalDav)
+			// CalendarCalDavMapping -> CalendarDavController (CalDav)
 			foreach (CalendarFeedMapping fm in Mappings(_settings.CalendarCalDavMapping))
 			{
 				var c = new CalendarDavController(_outlook.Instance, new WebDavLib.CalDavClient(DavEndpoint(fm.WebDavServer, fm.Username, fm.Password)));
@@ -195,7 +195,7 @@ namespace torralia.core
 
 		private void SyncContacts()
 		{
-			// PeopleMappings -> ContactController3 (009 GoogleLib)
+			// PeopleMappings -> ContactController3 (GoogleLib)
 			foreach (ContactFeedMapping fm in Mappings(_settings.PeopleMappings))
 			{
 				using (var service = GoogleLib.Service.PersonService.CreateInstance(Controller.WorkingDir, fm.Username))
@@ -221,7 +221,7 @@ namespace torralia.core
 						});
 				}
 			}
-			// ContactCardDavMapping -> ContactDavController (015 CalDav)
+			// ContactCardDavMapping -> ContactDavController (CalDav)
 			foreach (ContactFeedMapping fm in Mappings(_settings.ContactCardDavMapping))
 			{
 				using (var client = WebDavLib.CardDavClient.CreateInstance(Controller.WorkingDir, DavEndpoint(fm.ContactGroupPath, fm.Username, fm.Password)))
@@ -239,7 +239,7 @@ namespace torralia.core
 
 		private void SyncTasks()
 		{
-			// TaskMappings -> TaskListController2, TaskMappingGoogleCal -> TaskCalController (009 GoogleLib)
+			// TaskMappings -> TaskListController2, TaskMappingGoogleCal -> TaskCalController (GoogleLib)
 			foreach (TaskFeedMapping fm in Mappings(_settings.TaskMappings))
 			{
 				using (var service = GoogleLib.Service.TaskService.CreateInstance(Controller.WorkingDir, fm.Username))
@@ -268,7 +268,7 @@ namespace torralia.core
 						fm.Sync2Google, () => { refresh(); c.UpdateGoogleCalendar(_syncTable, fm); });
 				}
 			}
-			// TaskCalDavMapping -> TaskDavController (015 CalDav)
+			// TaskCalDavMapping -> TaskDavController (CalDav)
 			foreach (TaskFeedMapping fm in Mappings(_settings.TaskCalDavMapping))
 			{
 				var c = new TaskDavController(_outlook.Instance, new WebDavLib.CalDavClient(DavEndpoint(fm.WebDavServer, fm.Username, fm.Password)));
@@ -278,7 +278,7 @@ namespace torralia.core
 					fm.Sync2Outlook, () => c.UpdateOutlookTasks(_syncTable, fm),
 					fm.Sync2Google, () => c.UpdateServerTasks(_syncTable, fm, _settings));
 			}
-			// TaskMappingsPocketInformant -> TaskInformantController (010 PocketInformantLib)
+			// TaskMappingsPocketInformant -> TaskInformantController (PocketInformantLib)
 			foreach (TaskFeedMapping fm in Mappings(_settings.TaskMappingsPocketInformant))
 			{
 				using (var cache = InformantCache(fm.Username))
@@ -303,7 +303,7 @@ namespace torralia.core
 					fm.Sync2Outlook, () => c.UpdateOutlookTasks(_syncTable, fm),
 					fm.Sync2Google, () => c.UpdateEvernoteNotes(_syncTable, fm));
 			}
-			// TaskMappingsTodoist -> TaskTodoistController (013 TodoistLib)
+			// TaskMappingsTodoist -> TaskTodoistController (TodoistLib)
 			foreach (TaskFeedMapping fm in Mappings(_settings.TaskMappingsTodoist))
 			{
 				using (var cache = new ObjectCache.JsonObjectCache(System.IO.Path.Combine(Controller.WorkingDir, @"Cache\Todoist", fm.Username), ObjectCache.JsonObjectCache.CacheMode.Persistent, "cache"))
@@ -324,7 +324,7 @@ namespace torralia.core
 
 		private void SyncNotes()
 		{
-			// NoteMappings -> NotesDriveController, NotesMappingGmail -> NotesGmailController, NotesMappingKeep -> NotesKeepController (009 GoogleLib)
+			// NoteMappings -> NotesDriveController, NotesMappingGmail -> NotesGmailController, NotesMappingKeep -> NotesKeepController (GoogleLib)
 			foreach (NotesFeedMapping fm in Mappings(_settings.NoteMappings))
 			{
 				var service = new GoogleLib.Service.DocumentService();
@@ -373,7 +373,7 @@ namespace torralia.core
 					fm.Sync2Outlook, () => c.UpdateOutlookNotes(_syncTable, fm),
 					fm.Sync2Google, () => c.UpdateSimplenoteNotes(_syncTable, fm));
 			}
-			// NotesMappingsPocketInformant -> NotesInformantController (010 PocketInformantLib)
+			// NotesMappingsPocketInformant -> NotesInformantController (PocketInformantLib)
 			foreach (NotesFeedMapping fm in Mappings(_settings.NotesMappingsPocketInformant))
 			{
 				using (var cache = InformantCache(fm.Username))
