@@ -23,7 +23,9 @@ namespace GoogleLib.Utility
 				catch (Exception ex)
 				{
 					exception = ex;
-					Thread.Sleep(incrementalRetry);
+					// no wait after the last attempt
+					if (i < retryCount - 1)
+						Thread.Sleep(incrementalRetry);
 					incrementalRetry += retryInterval;
 				}
 			}
