@@ -106,7 +106,7 @@ namespace torralia.Tests.Google
                 Assert.Contains(contacts, x => x.Email1Address == "noname@example.com");
                 var cy = contacts.Single(x => x.FullName == "Cy Moss");
                 Assert.Equal("http://cy.example.com", cy.WebPage);
-                Assert.Equal(new DateTime(2000, 2, 29).AddYears(DateTime.Now.Year - 2000), cy.Birthday);
+                Assert.Equal(new DateTime(DateTime.Now.Year, 2, DateTime.IsLeapYear(DateTime.Now.Year) ? 29 : 28), cy.Birthday);
             }
         }
     }
