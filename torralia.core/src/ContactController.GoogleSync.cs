@@ -499,9 +499,8 @@ namespace torralia.core
 
 
                         // A sync record is written only once the push succeeded and Google has
-                        // assigned an Id. Both
-                        // timestamps are stored in UTC so the next run's IsModified check compares
-                        // like with like.
+                        // assigned an Id. Both timestamps are stored in UTC so the next run's
+                        // IsModified check compares like with like.
                         if (bPushed && googleContactEntry.Id.Uri != null)
                         {
                             syncedOutlookEntry.GOOGLE_ENTRYID = Path.GetFileName(googleContactEntry.Id.Uri.Content);
