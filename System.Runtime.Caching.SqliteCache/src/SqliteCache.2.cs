@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Runtime.Serialization;
+using System.Runtime.Serialization.Formatters.Binary;
 
 namespace System.Runtime.Caching
 {
@@ -175,7 +176,9 @@ namespace System.Runtime.Caching
     {
       SQLiteConnection sqlContext = CreateSqliteContext();
 
-      string sql = "SELECT * FROM CACHE WHERE CacheKey = @CacheKey AND CacheRegion = @CacheRegion";
+      // +CacheValue has no declared type, so a value SetDb stored as a blob comes back as its
+      // bytes, not as text.
+      string sql = "SELECT *, +CacheValue AS StoredValue FROM CACHE WHERE CacheKey = @CacheKey AND CacheRegion = @CacheRegion";
 
       using( var sda = new SQLiteDataAdapter( sql, sqlContext ) )
       {
@@ -186,7 +189,11 @@ namespace System.Runtime.Caching
         if( dataTable.Rows.Count == 0 )
           return null;
 
-        SqliteCachePayload payload = new SqliteCachePayload( dataTable.Rows[0]["CacheValue"] );
+        // Bytes are an object SetDb serialized.
+        object value = dataTable.Rows[0]["StoredValue"];
+        if( value is byte[] bytes )
+          value = new BinaryFormatter { Binder = _binder }.Deserialize( new MemoryStream( bytes ) );
+        SqliteCachePayload payload = new SqliteCachePayload( value );
         CacheItemPolicy policy = new CacheItemPolicy();
         payload.Policy = new SerializableCacheItemPolicy( policy );
         // This is assigned before AbsoluteExpiration. A positive sliding span makes the setter
@@ -233,12 +240,22 @@ namespace System.Runtime.Caching
       else
         sql = string.Format( "INSERT INTO Cache (CacheKey, CacheValue, CacheRegion, ItemAdded, SlidingExpiration, AbsoluteExpiration) VALUES (?, ?, ?, ?, ?, ?)" );
 
+      // A string is stored as text and any other object as its serialized bytes, which GetDb turns
+      // back into the object.
+      object value = payload.Payload;
+      if( value != null && !( value is string ) )
+      {
+        var stream = new MemoryStream();
+        new BinaryFormatter().Serialize( stream, value );
+        value = stream.ToArray();
+      }
+
       using( var transaction = sqlContext.BeginTransaction() )
       {
         using( var command = new SQLiteCommand( sql, sqlContext, transaction ) )
         {
           var param = new SQLiteParameter( "CacheKey", DbType.String ); param.Value = key;
-          var param2 = new SQLiteParameter( "CacheValue", DbType.String ); param2.Value = payload.Payload;
+          var param2 = new SQLiteParameter( "CacheValue", value is byte[] ? DbType.Binary : DbType.String ); param2.Value = value;
           var param3 = new SQLiteParameter( "CacheRegion", DbType.String ); param3.Value = ( regionName ?? "" );
           // This records local clock ticks and resets them on every update. Flush compares against
           // this value.
@@ -335,19 +352,20 @@ namespace System.Runtime.Caching
 
     public override object AddOrGetExisting( string key, object value, CacheItemPolicy policy, string regionName = null )
     {
-      var payload = GetDb( key, regionName );
+      // An entry that exists and has not expired is kept and its value returned; otherwise the new
+      // value is stored and null is returned.
+      object oldValue = Get( key, regionName );
       SerializableCacheItemPolicy sPolicy = new SerializableCacheItemPolicy( policy );
       SqliteCachePayload newPayload = new SqliteCachePayload( value, sPolicy );
-      SetDb( key, newPayload, regionName );
-      // This always writes the new value, even when a row already exists, and returns the previous
-      // value or null, so the method acts as an overwrite that reports the old value.
-      return payload == null ? null : payload.Payload;
+      if( oldValue == null )
+        SetDb( key, newPayload, regionName );
+      return oldValue;
     }
 
 
     public override CacheItem AddOrGetExisting( CacheItem value, CacheItemPolicy policy )
     {
-      // The item is always written. The result is null when no earlier value existed.
+      // The item is written only when no value exists; the result is then null.
       var existing = AddOrGetExisting( value.Key, value.Value, policy, value.RegionName );
       CacheItem result = null;
       if( existing != null )
@@ -500,15 +518,16 @@ namespace System.Runtime.Caching
 
     public override void Set( string key, object value, CacheItemPolicy policy, string regionName = null )
     {
-      Add( key, value, policy, regionName );
+      // Writes whether or not the key exists; Add and AddOrGetExisting keep an existing entry.
+      SetDb( key, new SqliteCachePayload( value, new SerializableCacheItemPolicy( policy ) ), regionName );
     }
     public override void Set( CacheItem item, CacheItemPolicy policy )
     {
-      Add( item, policy );
+      Set( item.Key, item.Value, policy, item.RegionName );
     }
     public override void Set( string key, object value, DateTimeOffset absoluteExpiration, string regionName = null )
     {
-      Add( key, value, absoluteExpiration, regionName );
+      Set( key, value, new CacheItemPolicy { AbsoluteExpiration = absoluteExpiration }, regionName );
     }
 
     public override object this[string key]

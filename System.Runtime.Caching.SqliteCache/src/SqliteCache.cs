@@ -7,6 +7,7 @@ namespace System.Runtime.Caching
     using System.IO;
     using System.Reflection;
     using System.Runtime.Serialization;
+    using System.Runtime.Serialization.Formatters.Binary;
     using System.Data.SQLite;
 
     /// <summary>
@@ -234,7 +235,9 @@ namespace System.Runtime.Caching
         {
             var connection = CreateSqliteContext();
             //https://code.google.com/p/system-data-sqlite/wiki/FAQ#How_do_I_use_a_DataAdapter_with_SQLiteParameters?
-            using (var adapter = new SQLiteDataAdapter("SELECT * FROM CACHE WHERE CacheKey = @CacheKey AND CacheRegion = @CacheRegion", connection))
+            // +CacheValue has no declared type, so a value SetDb stored as a blob comes back as
+            // its bytes, not as text.
+            using (var adapter = new SQLiteDataAdapter("SELECT *, +CacheValue AS StoredValue FROM CACHE WHERE CacheKey = @CacheKey AND CacheRegion = @CacheRegion", connection))
             {
                 // A null region is queried as an empty string, matching SetDb, which stores a null
                 // region as "".
@@ -250,8 +253,11 @@ namespace System.Runtime.Caching
                 }
 
                 // Only the first matching row is read. SetDb updates rather than inserts when the
-                // key already exists.
-                var payload = new SqliteCachePayload(dataTable.Rows[0]["CacheValue"]);
+                // key already exists. Bytes are an object SetDb serialized.
+                var value = dataTable.Rows[0]["StoredValue"];
+                if (value is byte[] bytes)
+                    value = new BinaryFormatter { Binder = _binder }.Deserialize(new MemoryStream(bytes));
+                var payload = new SqliteCachePayload(value);
 
                 var policy = new CacheItemPolicy();
 
@@ -328,6 +334,16 @@ namespace System.Runtime.Caching
                     , "CacheKey", "CacheValue", "CacheRegion", "ItemAdded", "SlidingExpiration", "AbsoluteExpiration");
             }
 
+            // A string is stored as text and any other object as its serialized bytes, which
+            // GetDb turns back into the object.
+            var value = payload.Payload;
+            if (value != null && !(value is string))
+            {
+                var stream = new MemoryStream();
+                new BinaryFormatter().Serialize(stream, value);
+                value = stream.ToArray();
+            }
+
             using (var transaction = conn.BeginTransaction())
             {
                 using (SQLiteCommand command = new SQLiteCommand(cmdText, conn, transaction))
@@ -336,7 +352,7 @@ namespace System.Runtime.Caching
                     // position. These Adds must therefore stay in the INSERT column order: key,
                     // value, region, added, sliding, absolute.
                     SQLiteParameter paramKey = new SQLiteParameter("CacheKey", DbType.String) { Value = key };
-                    SQLiteParameter paramValue = new SQLiteParameter("CacheValue", DbType.String) { Value = payload.Payload };
+                    SQLiteParameter paramValue = new SQLiteParameter("CacheValue", value is byte[] ? DbType.Binary : DbType.String) { Value = value };
                     SQLiteParameter paramRegion = new SQLiteParameter("CacheRegion", DbType.String) { Value = regionName ?? "" };
                     // This is set on every write, UPDATE included, so Flush compares against the
                     // last write time. A sliding refresh in Get counts as a write too.
@@ -480,7 +496,7 @@ namespace System.Runtime.Caching
         }
 
         /// <summary>
-        /// Stores a key/value pair in the cache and returns the entry that existed before, if any
+        /// Stores a key/value pair in the cache unless the key exists, and returns the entry that exists, if any
         /// </summary>
         /// <param name="key">A key to use for storage and retrieval</param>
         /// <param name="value">The value to cache against that key</param>
@@ -489,14 +505,15 @@ namespace System.Runtime.Caching
         /// <returns>The previously cached value or null</returns>
         public override object AddOrGetExisting(string key, object value, CacheItemPolicy policy, string regionName = null)
         {
-            // The entry is read before writing so the previous value can be returned. The new
-            // value is stored whether or not an entry existed.
-            var oldItem = GetDb(key, regionName);
+            // An entry that exists and has not expired is kept and its value returned; otherwise
+            // the new value is stored and null is returned.
+            var oldValue = Get(key, regionName);
             var serializablePolicy = new SerializableCacheItemPolicy(policy);
             var payload = new SqliteCachePayload(value, serializablePolicy);
-            SetDb(key, payload, regionName);
+            if (oldValue == null)
+                SetDb(key, payload, regionName);
 
-            return oldItem == null ? null : oldItem.Payload;
+            return oldValue;
         }
 
         public override CacheItem AddOrGetExisting(CacheItem value, CacheItemPolicy policy)
@@ -720,25 +737,22 @@ namespace System.Runtime.Caching
         /// <param name="regionName">Optional Region name where to insert this object</param>
         public override void Set(string key, object value, CacheItemPolicy policy, string regionName = null)
         {
-            // ObjectCache.Add calls AddOrGetExisting and reports whether it returned null. The
-            // overwrite happens because AddOrGetExisting always writes.
-            Add(key, value, policy, regionName);
+            // Writes whether or not the key exists; Add and AddOrGetExisting keep an existing entry.
+            SetDb(key, new SqliteCachePayload(value, new SerializableCacheItemPolicy(policy)), regionName);
         }
 
 
         public override void Set(CacheItem item, CacheItemPolicy policy)
         {
-            // Goes through ObjectCache.Add, which calls the CacheItem overload of
-            // AddOrGetExisting, so an existing entry is overwritten.
-            Add(item, policy);
+            // Overwrites an existing entry, as the overload above does.
+            Set(item.Key, item.Value, policy, item.RegionName);
         }
 
 
         public override void Set( string key, object value, DateTimeOffset absoluteExpiration, string regionName = null)
         {
-            // Goes through ObjectCache.Add, which calls the DateTimeOffset overload of
-            // AddOrGetExisting, so an existing entry is overwritten.
-            Add( key, value, absoluteExpiration, regionName);
+            // Overwrites an existing entry, as the overload above does.
+            Set( key, value, new CacheItemPolicy { AbsoluteExpiration = absoluteExpiration }, regionName);
         }
 
 

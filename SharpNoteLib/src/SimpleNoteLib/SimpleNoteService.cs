@@ -28,6 +28,8 @@ namespace SimpleNoteLib {
 
         private Dictionary<string, Note> _noteList = null;
 
+        private string _noteListTag;
+
         private string _workingDir;
 
         public SimpleNoteService() {
@@ -125,16 +127,16 @@ namespace SimpleNoteLib {
 
         public List<Note> FindNote(string title, string tagName) {
             if (!_authenticated) Authenticate();
-            if (_noteList == null) {
+            if (_noteList == null || _noteListTag != tagName) {
                 List<Note> notes = GetNotes(tagName);
+                _noteListTag = tagName;
                 _noteList = new Dictionary<string, Note>();
                 foreach (Note note in notes) {
                     if (note.Id != null) _noteList.Add(note.Id, note);
                 }
             }
-            // The cache is filled only on the first call, using that call's tag, so later calls
-            // search the same set whatever tag they pass. Matching is a case-insensitive prefix
-            // test on the note content, not on a separate title.
+            // The cache is filled on the first call and again when the tag changes. Matching is a
+            // case-insensitive prefix test on the note content, not on a separate title.
             return _noteList.Values.Where((x) => x.Content.StartsWith(title, true, System.Globalization.CultureInfo.CurrentCulture)).ToList();
         }
 

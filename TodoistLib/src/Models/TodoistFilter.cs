@@ -14,10 +14,7 @@ namespace TodoistLib.Models
         public string name { get; set; }
         public string color { get; set; }
         public Nullable<bool> is_deleted { get; set; }
-        /// <summary>
-        /// item_order is a bool here, while other models use a number.
-        /// </summary>
-        public Nullable<bool> item_order { get; set; }
+        public Nullable<Int64> item_order { get; set; }
         public string query { get; set; }
     }
 }

@@ -46,5 +46,23 @@ namespace torralia.Tests.Caches
                 Assert.Equal(new[] { "b" }, cache.GetObjectsEx<Item>("tasks").Select(i => i.Id));
             }
         }
+
+        // The Database mode's store as an ObjectCache: Add keeps an entry that exists, Set replaces
+        // it, and a value that is not a string comes back as stored.
+        [Fact]
+        public void TheDatabaseStoreAddsOnlyNewKeysAndKeepsObjects()
+        {
+            using (var store = new System.Runtime.Caching.SqliteCache(Path.Combine(NewFolder(), "cache.db")))
+            {
+                Assert.True(store.Add("a", "first", DateTimeOffset.MaxValue));
+                Assert.False(store.Add("a", "second", DateTimeOffset.MaxValue));
+                Assert.Equal("first", store.Get("a"));
+                store.Set("a", "third", DateTimeOffset.MaxValue);
+                Assert.Equal("third", store.Get("a"));
+
+                store.Set("n", 42, DateTimeOffset.MaxValue);
+                Assert.Equal(42, store.Get("n"));
+            }
+        }
     }
 }

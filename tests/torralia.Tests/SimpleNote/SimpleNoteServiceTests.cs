@@ -30,6 +30,7 @@ namespace torralia.Tests.SimpleNote
             Assert.Equal(3, desktop.GetNotes(null).Count);
             Assert.Equal(new[] { "Home", "Phone" }, desktop.getTags().OrderBy(t => t));
             Assert.Equal(shopping.Id, desktop.FindNote("groceries", "Home").Single().Id);
+            Assert.Single(desktop.FindNote("untagged", null));
 
             var phone = SimplenoteAccount.Open(dir + "-phone", user, "secret");
             var edited = phone.GetNote(shopping.Id);

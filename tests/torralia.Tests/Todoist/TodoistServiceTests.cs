@@ -1,5 +1,8 @@
 using System;
+using System.Configuration;
 using System.Linq;
+using System.Net;
+using Newtonsoft.Json.Linq;
 using TodoistLib;
 using TodoistLib.Models;
 using Xunit;
@@ -93,6 +96,35 @@ namespace torralia.Tests.Todoist
             Assert.Empty(desktop.GetReminders(first.id));
             desktop.DeleteItem(first);
             Assert.Null(desktop.GetItem(first.id));
+        }
+
+        // A filter another client placed third in the list keeps its place when this one renames it.
+        [Fact]
+        public void ARenamedFilterKeepsItsOrder()
+        {
+            var account = new TodoistAccount();
+            Web(account, "commands=[{\"type\":\"filter_add\",\"uuid\":\"1\",\"temp_id\":\"t\",\"args\":{\"name\":\"Soon\",\"query\":\"7 days\",\"item_order\":3}}]");
+            var desktop = account.Open("desktop");
+            desktop.Sync();
+            var soon = desktop.GetFilters().Single();
+            soon.name = "This week";
+            desktop.Upsert(new[] { soon });
+
+            var filter = (JObject)Web(account, "sync_token=*")["filters"].Single();
+            Assert.Equal("This week", (string)filter["name"]);
+            Assert.Equal(JTokenType.Integer, filter["item_order"].Type);
+            Assert.Equal(3, (int)filter["item_order"]);
+        }
+
+        // As another client (the web app) calls the server.
+        static JObject Web(TodoistAccount account, string form)
+        {
+            using (var wc = new WebClient())
+            {
+                wc.Headers[HttpRequestHeader.Authorization] = "Bearer " + account.Token;
+                wc.Headers[HttpRequestHeader.ContentType] = "application/x-www-form-urlencoded";
+                return JObject.Parse(wc.UploadString(ConfigurationManager.AppSettings["TodoistBaseUri"] + "api/v1/sync", form));
+            }
         }
 
         // A command the server refuses comes back as its per-command error and nothing is cached.
