@@ -484,7 +484,7 @@ namespace torralia.core
             foreach (TaskItemEx taskItem in entries)
             {
                 if (_abortSync)
-                    break;
+                    return false;
 
                 index++;
 
@@ -571,21 +571,21 @@ namespace torralia.core
                 }
 
                 // FilterByCategory keeps only tasks with a listed category, and RestrictByCategory
-                // drops tasks that have one. A dropped synced task queues googleEvent for
-                // deletion, which may be null if the fetch failed.
+                // drops tasks that have one. A dropped synced task queues its Google event for
+                // deletion when that event could be fetched.
                 if (feedMapping.FilterByCategory || feedMapping.RestrictByCategory)
                 {
                     bool filtered = _outlookService.ContainsFilteredCategory(taskItem.Categories, feedMapping.Categories);
                     if (filtered == false && feedMapping.FilterByCategory)
                     {
-                        if (syncEntry != null) deleteEvents.Add(googleEvent);
+                        if (syncEntry != null && googleEvent != null) deleteEvents.Add(googleEvent);
                         EventLogger.Trace("Skipping Entry - Excluded based on category filter.");
                         continue;
                     }
 
                     if (filtered && feedMapping.RestrictByCategory)
                     {
-                        if (syncEntry != null) deleteEvents.Add(googleEvent);
+                        if (syncEntry != null && googleEvent != null) deleteEvents.Add(googleEvent);
                         EventLogger.Trace("Skipping Entry - Excluded based on restricted filter.");
                         continue;
                     }
@@ -1014,16 +1014,16 @@ namespace torralia.core
             if (feedMapping.SyncTaskPropInDesc && !String.IsNullOrEmpty(desc))
             {
                 // The patterns need a carriage return after the value, which matches the "\r\n"
-                // lines WriteGoogleEvent writes. Complete is instead matched after a line feed and
-                // must be capitalised, such as "True".
+                // lines WriteGoogleEvent writes. Complete is instead matched after a line feed, so
+                // that PercentComplete is not taken for it.
                 if (ParseUtil.ContainsStringPart(desc, @"Priority:(.*)\r"))
                 {
                     taskItem.SchedulePlusPriority = ParseUtil.GetStringPart(desc, @"Priority:(.*)\r", 1);
                 }
 
-                if (ParseUtil.ContainsStringPart(desc, @"(\n)Complete:([A-Z][a-z]*)"))
+                if (ParseUtil.ContainsStringPart(desc, @"(\n)Complete: *([A-Z][a-z]*)"))
                 {
-                    string complete = ParseUtil.GetStringPart(desc, @"(\n)Complete:([A-Z][a-z]*)", 2);
+                    string complete = ParseUtil.GetStringPart(desc, @"(\n)Complete: *([A-Z][a-z]*)", 2);
                     taskItem.Complete = Convert.ToBoolean(complete);
                 }
 

@@ -139,8 +139,9 @@ namespace torralia.Tests.Google
             }
         }
 
-        // Outlook tasks to and from events of a Google calendar: an all-day event becomes a task due that day, a
-        // task becomes an event on its due day, a restricted one stays in Outlook; a renamed event renames its task.
+        // Outlook tasks to and from events of a Google calendar: an all-day event becomes a task due that day (and
+        // complete when its description says "Complete: True"), a task becomes an event on its due day, a restricted
+        // one stays in Outlook; a renamed event renames its task; an aborted Outlook pass keeps every pairing.
         [Fact]
         public void TasksGoToAndFromAGoogleCalendar()
         {
@@ -153,7 +154,7 @@ namespace torralia.Tests.Google
                 {
                     google.Initialize(account.User);
                     calendarId = google.GetCalendarList().Single().Id;
-                    google.InsertEvent(new List<Event> { new Event { Summary = "Gym", Start = google.ToDate(day, true), End = google.ToDate(day.AddDays(1), true) } }, calendarId);
+                    google.InsertEvent(new List<Event> { new Event { Summary = "Gym", Description = "Locker 12\nComplete: True", Start = google.ToDate(day, true), End = google.ToDate(day.AddDays(1), true) } }, calendarId);
                 }
                 NewTask(user, "Dentist", day.AddDays(1));
                 NewTask(user, "Secret", day, "Private");
@@ -168,6 +169,7 @@ namespace torralia.Tests.Google
                 var tasks = Items<Outlook._TaskItem>(folder);
                 Assert.Equal(new[] { "Dentist", "Gym", "Secret" }, tasks.Select(x => x.Subject).OrderBy(x => x).ToArray());
                 Assert.Equal(day, tasks.Single(x => x.Subject == "Gym").DueDate);
+                Assert.True(tasks.Single(x => x.Subject == "Gym").Complete);
                 using (var google = CalendarService.CreateInstance(user.Dir, account.User))
                 {
                     google.Initialize(account.User);
@@ -185,6 +187,18 @@ namespace torralia.Tests.Google
                 user.Sync(tasks: true);
 
                 Assert.Equal(new[] { "Dentist", "Gym class", "Secret" }, Items<Outlook._TaskItem>(folder).Select(x => x.Subject).OrderBy(x => x).ToArray());
+
+                var mapping = user.Settings.TaskMappingGoogleCal.Single();
+                var table = new SyncTable(torralia.core.Controller.SyncTableFile);
+                Assert.Equal(2, table.GetSyncEntries(mapping.FeedId).Count);
+                using (var google = CalendarService.CreateInstance(user.Dir, account.User))
+                {
+                    google.Initialize(account.User);
+                    var controller = new torralia.core.TaskCalController(user.App, google);
+                    controller.OnStatus += (status, subject, i, n) => controller.AbortCurrentSync();
+                    Assert.False(controller.UpdateGoogleCalendar(table, mapping));
+                }
+                Assert.Equal(2, table.GetSyncEntries(mapping.FeedId).Count);
             }
         }
 
