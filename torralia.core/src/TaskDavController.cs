@@ -481,10 +481,9 @@ namespace torralia.core
             if ((todo.Alarm != null) && todo.Alarm.Any())
             {
                 taskItem.ReminderSet = true;
-                // The first alarm is used even if a later alarm is the one with a trigger date,
-                // and that would throw on Trigger.Value.
+                // The first alarm with a trigger date gives the reminder time.
                 if (todo.Alarm.Any(x => x.Trigger != null && (x.Trigger.DateTime != null)))
-                    taskItem.ReminderTime = todo.Alarm.First().Trigger.DateTime.Value.ToLocalTime();
+                    taskItem.ReminderTime = todo.Alarm.First(x => x.Trigger != null && (x.Trigger.DateTime != null)).Trigger.DateTime.Value.ToLocalTime();
             }
             else taskItem.ReminderSet = false;
 
@@ -880,7 +879,7 @@ namespace torralia.core
             foreach (var entry in allEntries)
             {
                 var vEvent = _taskService.GetCalendar(entry);
-                if (vEvent.ToDos != null)
+                if (vEvent?.ToDos != null)
                 {
                     if (vEvent.ToDos.Any())
                     {

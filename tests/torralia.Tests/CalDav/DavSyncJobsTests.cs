@@ -93,6 +93,11 @@ namespace torralia.Tests.CalDav
                 remind.ReminderSet = true;
                 remind.ReminderTime = DateTime.Today.AddDays(1).AddHours(9);
                 remind.Save();
+                // A server to-do whose first alarm is relative and second one absolute.
+                var dentistAt = DateTime.Today.AddDays(2).AddHours(8).ToUniversalTime();
+                client.Query(url + Guid.NewGuid().ToString("N") + ".ics", "PUT", "BEGIN:VCALENDAR\r\nVERSION:2.0\r\nBEGIN:VTODO\r\nUID:" + Guid.NewGuid() + "\r\nSUMMARY:Dentist\r\n" +
+                    "BEGIN:VALARM\r\nACTION:DISPLAY\r\nTRIGGER:-PT15M\r\nEND:VALARM\r\nBEGIN:VALARM\r\nACTION:DISPLAY\r\nTRIGGER;VALUE=DATE-TIME:" +
+                    dentistAt.ToString("yyyyMMdd'T'HHmmss'Z'") + "\r\nEND:VALARM\r\nEND:VTODO\r\nEND:VCALENDAR\r\n", "text/calendar", null, null);
 
                 outlook.Sync(s => s.TaskCalDavMapping.Add(new TaskFeedMapping { WebDavServer = url, Username = "alice", Password = "secret", OutlookFolderId = folder.EntryID, OutlookStoreId = folder.StoreID }),
                      c => c.OnSyncTasks());
@@ -103,12 +108,45 @@ namespace torralia.Tests.CalDav
                 var serverRemind = todos.Keys.Single(t => t.Summary == "Call back");
                 Assert.Equal(Statuses.NEEDS_ACTION, serverRemind.Status);
                 Assert.Equal(DateTime.Today.AddDays(1).AddHours(9).ToUniversalTime(), serverRemind.Alarm.Single().Trigger.DateTime.Value.ToUniversalTime());
+                Assert.Equal(dentistAt, outlook.Folder(OlDefaultFolders.olFolderTasks).Items.Cast<TaskItem>().Single(t => t.Subject == "Dentist").ReminderTime.ToUniversalTime());
 
                 var calendar = client.GetCalendar(todos[serverRemind]);
                 calendar.ToDos.Single().Summary = "Call back soon";
                 client.Save(new Uri(url), calendar, todos[serverRemind].eTag);
                 outlook.Sync(null, c => c.OnSyncTasks());
                 Assert.Equal("Call back soon", ((TaskItem)outlook.App.Session.GetItemFromID(remind.EntryID)).Subject);
+            }
+        }
+
+        // A to-do that is listed but gone when read (deleted by another client meanwhile) is passed
+        // over when a new Outlook task looks for its server copy.
+        [Fact]
+        public void TaskPairingPassesOverAGoneToDo()
+        {
+            var port = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            port.Start();
+            var url = "http://127.0.0.1:" + ((IPEndPoint)port.LocalEndpoint).Port + "/alice/tasks/";
+            port.Stop();
+            using (var server = new HttpListener())
+            {
+                server.Prefixes.Add(url);
+                server.Start();
+                var serve = System.Threading.Tasks.Task.Run(() =>
+                {
+                    for (int i = 0; i < 2; i++)
+                    {
+                        var context = server.GetContext();
+                        var body = System.Text.Encoding.UTF8.GetBytes(context.Request.HttpMethod != "REPORT" ? "" :
+                            "<D:multistatus xmlns:D=\"DAV:\"><D:response><D:href>/alice/tasks/gone.ics</D:href><D:propstat><D:prop><D:getetag>\"1\"</D:getetag></D:prop></D:propstat></D:response></D:multistatus>");
+                        context.Response.StatusCode = body.Length > 0 ? 207 : 404;
+                        context.Response.ContentType = "text/xml";
+                        context.Response.OutputStream.Write(body, 0, body.Length);
+                        context.Response.Close();
+                    }
+                });
+                var controller = new TaskDavController(null, new CalDavClient(new WebDavEndpoint.Endpoint { uri = url, credentials = new NetworkCredential("alice", "secret") }));
+                Assert.Null(controller.FindTodoTask("Call back", false, DateTime.Today, DateTime.Today, new TaskFeedMapping(), null));
+                Assert.True(serve.Wait(5000));
             }
         }
 
