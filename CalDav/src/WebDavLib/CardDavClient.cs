@@ -773,10 +773,8 @@ namespace WebDavLib
 			{
 				try
 				{
-					// The cache key is the last path segment without its extension. For
-					// ".../addressbooks/user/default/" LocalPath ends in "/", so the id is "" and
-					// every such book shares one key.
-					string addressBookId = Path.GetFileNameWithoutExtension(addressBookUri.LocalPath);
+					// The cache key is the whole address book uri, so each book keeps its own token.
+					string addressBookId = addressBookUri.AbsoluteUri;
 					// Get the last sync-token that was created for the specific addressBook.
 					syncToken = _cache.GetObject<string>("sync-token", addressBookId + "-sync-token");
                     //if it is null we need to clear the cache.
@@ -898,7 +896,7 @@ namespace WebDavLib
             // on the next refresh.
             if (!string.IsNullOrEmpty(syncToken))
             {
-				string addressBookId = Path.GetFileNameWithoutExtension(addressBookUri.LocalPath);
+				string addressBookId = addressBookUri.AbsoluteUri;
 				_cache.AddObject("sync-token", syncToken, addressBookId + "-sync-token");
             }
 
@@ -906,7 +904,7 @@ namespace WebDavLib
 			// refresh starts from the beginning again.
 			if (recacheFromBeginning && total == 0)
 			{
-				string addressBookId = Path.GetFileNameWithoutExtension(addressBookUri.LocalPath);
+				string addressBookId = addressBookUri.AbsoluteUri;
 				_cache.RemoveObject<string>("sync-token", addressBookId + "-sync-token");
 			}
         }
