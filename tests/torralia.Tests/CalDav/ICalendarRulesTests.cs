@@ -7,6 +7,7 @@ using Xunit;
 namespace torralia.Tests.CalDav
 {
     /// <summary>The iCalendar rules the Dav controllers rest on, through the CalDav model.</summary>
+    [Collection("Outlook stand-in")]
     public class ICalendarRulesTests
     {
         static Calendar Read(string text)
@@ -77,7 +78,8 @@ namespace torralia.Tests.CalDav
         }
 
         // A wall time under a TZID counts as daylight time by that zone's rules, not this machine's
-        // (UTC): 12:00 in Sydney is 01:00 UTC in January (+11) and 02:00 UTC in July (+10).
+        // (UTC): 12:00 in Sydney is 01:00 UTC in January (+11) and 02:00 UTC in July (+10); the same
+        // for a local wall time on a machine in Sydney.
         [Fact]
         public void ZonedWallTimeFollowsTheZonesDaylightTime()
         {
@@ -86,6 +88,11 @@ namespace torralia.Tests.CalDav
                 Assert.Equal(new DateTime(2026, 1, 15, 1, 0, 0), toUtc("Australia/Sydney", new DateTime(2026, 1, 15, 12, 0, 0)));
                 Assert.Equal(new DateTime(2026, 7, 15, 2, 0, 0), toUtc("Australia/Sydney", new DateTime(2026, 7, 15, 12, 0, 0)));
             }
+            OutlookUser.InZone("Australia/Sydney", () =>
+            {
+                Assert.Equal(new DateTime(2026, 1, 15, 1, 0, 0), WebDavLib.Utils.TimeZoneUtil.GetLocalToUTC(new DateTime(2026, 1, 15, 12, 0, 0)));
+                Assert.Equal(new DateTime(2026, 7, 15, 2, 0, 0), WebDavLib.Utils.TimeZoneUtil.GetLocalToUTC(new DateTime(2026, 7, 15, 12, 0, 0)));
+            });
         }
 
         // Text is escaped once: the line breaks the controllers already wrote as \n stay single, and

@@ -211,12 +211,12 @@ namespace CardDav.Utils
         }
 
         /// <summary>
-        /// Removes only the base offset; daylight time is never applied here.
+        /// Removes the base offset, and the daylight delta when the time is in daylight time.
         /// </summary>
         public static DateTime GetLocalToUTC(DateTime dateTime)
         {
             TimeZoneInfo timeZone = TimeZoneInfo.Local;
-            DateTime tmpDateTime = dateTime.Subtract(timeZone.BaseUtcOffset);
+            DateTime tmpDateTime = dateTime.Subtract(timeZone.GetUtcOffset(DateTime.SpecifyKind(dateTime, DateTimeKind.Unspecified)));
             return tmpDateTime;
         }
 

@@ -172,12 +172,13 @@ namespace WebDavLib.Utils
         }
 
         /// <summary>
-        /// Base offset only, with no daylight correction: a base of -05:00 turns 09:00 into 14:00.
+        /// The local offset at that wall time, daylight included: at -05:00 (-04:00 in daylight time)
+        /// 09:00 turns into 14:00 in January and 13:00 in July.
         /// </summary>
         public static DateTime GetLocalToUTC(DateTime dateTime)
         {
             var timezoneinfo = TimeZoneInfo.Local;
-            return dateTime.Subtract(timezoneinfo.BaseUtcOffset);
+            return dateTime.Subtract(timezoneinfo.GetUtcOffset(DateTime.SpecifyKind(dateTime, DateTimeKind.Unspecified)));
         }
 
         /// <summary>
