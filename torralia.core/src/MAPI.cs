@@ -730,8 +730,8 @@ namespace torralia.core
                 //First get the IMAPI wrapper
                 HrGetOneProp(imapiProp, propTag, out ptrProp);
                 // This overload writes only when the property already has a value. It keeps the
-                // existing tag and type and replaces only Value. It still returns true when
-                // nothing was written.
+                // existing tag and type and replaces only Value. It returns false when nothing
+                // was written.
                 if (ptrProp != IntPtr.Zero)
                 {
                     prop = (SPropValue)Marshal.PtrToStructure(ptrProp, typeof(SPropValue));
@@ -745,6 +745,8 @@ namespace torralia.core
                     Marshal.FreeHGlobal(ptrProp);
                     ptrProp = IntPtr.Zero;
                 }
+                else
+                    return false;
 
                 return true;
             }

@@ -652,7 +652,7 @@ namespace torralia.core.utility
 
         /// <summary>
         /// Only properties that already exist are updated, because the existing tag supplies the
-        /// value type. A missing property is skipped, yet the method still returns true.
+        /// value type. A missing property is skipped, and the method returns false.
         /// </summary>
         public static bool SetMessageNamedProperty(object mapiObject, uint propSet, uint namedId, long value)
         {
@@ -712,7 +712,7 @@ namespace torralia.core.utility
                     Marshal.FreeHGlobal(pNewProp);
                 }
 
-                return true;
+                return pProp != IntPtr.Zero;
             }
             catch
             {
