@@ -1960,6 +1960,7 @@ namespace torralia.core
 			catch (Exception)
 			{
 			}
+			GC.SuppressFinalize(this);
 		}
 	}
 }
