@@ -434,9 +434,8 @@ namespace torralia.core
                     }
                     else if (!String.IsNullOrEmpty(sv))
                     {
-                        // Reached only for text that TryParse rejected, so this Parse throws on
-                        // it.
-                        entry.starred = bool.Parse(sv);
+                        // Other text typed in the field, such as a word or a mark, stars the task.
+                        entry.starred = true;
                     }
                 }
 
