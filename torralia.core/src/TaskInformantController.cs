@@ -1262,7 +1262,7 @@ namespace torralia.core
           if (bool.TryParse(propertyValue, out result))
             entry.flagged = result ? true : false;
           else if (!string.IsNullOrEmpty(propertyValue))
-            entry.flagged = bool.Parse(propertyValue);
+            entry.flagged = true;
         }
         if (ContainsFieldMapping(feedMapping.FieldMapping, TaskFeedMapping.ToodledoMappedField.Tag))
         {

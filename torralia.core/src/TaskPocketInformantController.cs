@@ -2304,7 +2304,7 @@ namespace torralia.core {
                     }
                     else if (!string.IsNullOrEmpty(sFlag))
                     {
-                        entry.flagged = bool.Parse(sFlag);
+                        entry.flagged = true;
                     }
                 }
 

@@ -83,6 +83,27 @@ namespace torralia.Tests.PocketInformant
             }
         }
 
+        // A word typed in the Outlook field mapped to the star flags the task; it does not stop its sync.
+        [Fact]
+        public void AWordInTheStarFieldFlagsTheTask()
+        {
+            using (var job = new OutlookUser(addin: true))
+            {
+                var account = new PIAccount();
+                var phone = account.SignIn("phone");
+                var mapping = PayRent(job, account, phone, PIAccount.Password);
+                var rent = job.Folder(Outlook.OlDefaultFolders.olFolderTasks).Items.Cast<Outlook.TaskItem>().Single();
+                rent.UserProperties.Add("Starred", Outlook.OlUserPropertyType.olText).Value = "yes";
+                rent.Save();
+                mapping.SyncOutlookUserDefinedFields = true;
+                mapping.FieldMapping = new[] { new TaskFeedMapping.TaskFieldMap { OutlookFieldName = "Starred", ToodledoFieldName = TaskFeedMapping.ToodledoMappedField.Star } };
+                job.Sync(s => s.TaskMappingsPocketInformant.Add(mapping), tasks: true);
+
+                phone.RefreshCache(false, true, false);
+                Assert.True(phone.GetTasks(mapping.GoogleFeedPath).Single(x => x.title == "Pay rent").flagged);
+            }
+        }
+
         // A mapping whose password the server refuses syncs nothing.
         [Fact]
         public void AWrongPasswordSyncsNothing()
