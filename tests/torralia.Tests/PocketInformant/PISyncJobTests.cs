@@ -87,6 +87,7 @@ namespace torralia.Tests.PocketInformant
         [Fact]
         public void AWordInTheStarFieldFlagsTheTask()
         {
+            // addin: its window watcher closes an error window, so a failed sync ends the test.
             using (var job = new OutlookUser(addin: true))
             {
                 var account = new PIAccount();
